@@ -1,0 +1,10 @@
+namespace Exportation
+{
+	public class ExportationXML:Exportation
+	{
+		protected override void SauvegarderFichier()
+		{
+			this.objDataSet.WriteXml(cheminFichier);
+		}
+	}
+}

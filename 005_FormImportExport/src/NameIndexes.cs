@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+class NameIndexes
+{
+    /// <summary>
+    /// Starts null; every reader needs it assigned first.
+    /// </summary>
+    internal static Dictionary<string, int> Indexes;
+}
