@@ -1149,11 +1149,11 @@ namespace Communication
                                     {
                                         // Over USB the centrale type is passed along to the link
                                         // layer with the raw line.
-                                        lblnContinuer = this.Réseau.EmettreTrame(trame, out reponse, this.TypeCentrale);
+                                        lblnContinuer = this.Réseau.EmettreTrame(trame, ref reponse, this.TypeCentrale);
                                     }
                                     else
                                     {
-                                        lblnContinuer = this.Réseau.EmettreTrame(trame, out reponse);
+                                        lblnContinuer = this.Réseau.EmettreTrame(trame, ref reponse);
                                     }
 
 
@@ -2500,7 +2500,7 @@ namespace Communication
                     for (int i = 0; i < itération; i++)
                     {
                         DéclencherOnTrameEmise();
-                        if (réseau.EmettreTrame(trameEmise, out reponse, this, pause))
+                        if (réseau.EmettreTrame(trameEmise, ref reponse, this, pause))
                         {
                             lblnSuccés = true;
                             break;

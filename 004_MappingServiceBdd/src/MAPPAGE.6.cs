@@ -18,12 +18,12 @@ namespace MappingServiceBdd
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
 			{
-				a += value;
+				ouvertureHandler += value;
 			}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			remove
 			{
-				a -= value;
+				ouvertureHandler -= value;
 			}
 		}
 
@@ -62,7 +62,7 @@ namespace MappingServiceBdd
 
 			// Raised with no null check, so the call throws when no handler is subscribed to
 			// OnOuvertureImpulsionnelle.
-			a(this, OpenArgs);
+			ouvertureHandler(this, OpenArgs);
 		}
 
 		#region Fonctions de calcul des d'adresse en mémoire
@@ -481,7 +481,7 @@ namespace MappingServiceBdd
 		/// <param name="Param"></param>
 		/// <param name="Défaut"></param>
 		/// <returns></returns>
-		public int ParamInstall(string Param, int Défaut)
+		public int ParamInstall(string Param, int Défaut = 0)
 		{
 			// The result is also stored in the Parametre field. The default is returned when the
 			// key is missing. A value that is not an integer makes int.Parse throw.

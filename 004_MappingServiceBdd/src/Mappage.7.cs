@@ -6,7 +6,6 @@ using System.Data;
 using DataAccess;
 using TracageErreurs;
 
-using ExportationCSV;
 
 
 namespace MappingServiceBdd

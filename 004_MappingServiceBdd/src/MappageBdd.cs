@@ -16,12 +16,12 @@ namespace MappingServiceBdd
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.b = (Mappage.SortieEventHandler)Delegate.Combine(this.b, value);
+                this.sortieHandler = (Mappage.SortieEventHandler)Delegate.Combine(this.sortieHandler, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.b = (Mappage.SortieEventHandler)Delegate.Remove(this.b, value);
+                this.sortieHandler = (Mappage.SortieEventHandler)Delegate.Remove(this.sortieHandler, value);
             }
         }
         #endregion
@@ -480,7 +480,7 @@ namespace MappingServiceBdd
 								// The opening event identifies the reader by its position as two
 								// lowercase hex digits. Position 10 gives "0a".
 								e.lecteur = byte.Parse(DTSetEqu.Tables[0].Rows[0]["Position"].ToString()).ToString("x02");
-								a(this,e);
+								ouvertureHandler(this,e);
 							}
 							else
 							{
@@ -801,7 +801,7 @@ namespace MappingServiceBdd
 			sortie.sortie = Sortie;
 			sortie.état = Etat;
 			sortie.tempo = Tempo;
-			b(sortie);
+			sortieHandler(sortie);
 		}
 	}
 }

@@ -1,0 +1,31 @@
+using System.Collections;
+using Communication;
+using Xunit;
+
+public class TrameTests
+{
+    private static Centrale Créer(TypeCentrale type, int adresse)
+    {
+        Outils.EcrireConnexion("", "travail");
+        Réseau réseau = RéseauProvider.GetRéseau("r", 1, "127.0.0.1-1", TypeRéseau.IP);
+        return CentraleProvider.GetCentrale(type, réseau, adresse, 1);
+    }
+
+    [Fact]
+    public void TrameC1CodéeAvecCrcEtEchappements()
+    {
+        Centrale centrale = Créer(TypeCentrale.C1P2FX, 1);
+        object[] args = { (byte)0x00, 0, "", (byte)0x10 };
+        Outils.Appeler(centrale, "FormaterTrame", args);
+        Assert.Equal("04 10 16 0E 1C 38 70 17 0E 18 88 06", Outils.Hex((ArrayList)Outils.Champ(centrale, "trameEmise")));
+    }
+
+    [Fact]
+    public void TrameC4CodéeAvecSommeXor()
+    {
+        Centrale centrale = Créer(TypeCentrale.C4Plus, 3);
+        object[] args = { (byte)0x00, 0, "", (byte)0x10 };
+        Outils.Appeler(centrale, "FormaterTrame", args);
+        Assert.Equal("0E 17 0E 1C 38 60 07 0E 1C 38 70 07 0E 1C 38 70 07 0E 1C 38 70 07 03", Outils.Hex((ArrayList)Outils.Champ(centrale, "trameEmise")));
+    }
+}
