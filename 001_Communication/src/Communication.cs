@@ -465,7 +465,15 @@ namespace Communication
 		Occupée,
 		EcritureFlash,
 		HorsConnexion,
-		RéseauIndisponible
+		RéseauIndisponible,
+		CommunicationMonoCentrale,
+		InitLecteur,
+		// Other names of the states above, as the service reads them.
+		Init = Nominal,
+		Prête = Nominal,
+		ClientWeb = HorsConnexion,
+		Initialisation = Reset,
+		Programmation = EcritureFlash
 	}
 
 	/// <summary>
@@ -480,7 +488,9 @@ namespace Communication
 		C4PlusIO = 17,
 		C4PlusFX = 18,
 		C4PlusBio = 19,
-		C4PlusFX4_0 = 20
+		C4PlusFX4_0 = 20,
+		C4PlusEX = 15,
+		BioVein = C1BioVein
 	}
 	
 	/// <summary>
@@ -495,7 +505,15 @@ namespace Communication
 		WiegandEDEN				= 10,
 		BioFxProx				= 77,
 		CBMProx					= 66,
-		BioVein					= 99
+		BioVein					= 99,
+		CR_QE					= 110,
+		CR_02					= 111,
+		CY_01					= 112,
+		MC_01					= 113,
+		MC_02					= 114,
+		CBM600Proximity			= 116,
+		CYT_02					= 117,
+		GTP_QE					= 118
 	}
 
 	/// <summary>
@@ -508,7 +526,10 @@ namespace Communication
 		traBadge = 2,
 		traESBadge = 3,
 		traEntreBadge = 4,
-		traSortieBadge = 5		
+		traSortieBadge = 5,
+		AsAPBCentrale = traBadge,
+		sortantaentrant = traEntreBadge,
+		entrantasorti = traSortieBadge
 	}
 
 	/// <summary>
@@ -519,6 +540,59 @@ namespace Communication
 		ProgrammationFinie = 0,
 		ProgrammationEnAttente = 1,
 		ProgrammationEnCours = 2,
-		ProgrammationEchec = 3
+		ProgrammationEchec = 3,
+		// Value of the column Centrale.TypeProgrammation that forces the programming.
+		Normal = 1
+	}
+
+	/// <summary>
+	/// Natures d'évènements (table TypeEvènement) que le service compare ou insère
+	/// </summary>
+	public enum TypeEvènement
+	{
+		SORTIE_ACTIVEE = 9,
+		DECLENCHEMENT_AUTOMATISME = 24,
+		FIN_AUTOMATISME = 25,
+		DBChange = 37,
+		CommandeEnAttente = 42,
+		Deconnexion = 44,
+		Connexion = 45,
+		BadgeEncode = 46,
+		DEFAUT_TENSION_BATTERIE_RESEAU = 47,
+		DEFAUT_SECTEUR = 48,
+		DEFAUT_BATTERIE = 49,
+		SORTIE_ACTIVEE2 = 50,
+		DECONNEXION = Deconnexion
+	}
+
+	/// <summary>
+	/// Etapes de programmation : le mode de Mappage.GetFichierFlash
+	/// </summary>
+	public enum EtapesProgrammation
+	{
+		Programmation = 1,
+		ProgrammationLecteur = 2,
+		ProgrammationCarteEntrée = 3,
+		ProgrammationCarteSortie = 4
+	}
+
+	/// <summary>
+	/// Destinataires d'une remise à zéro de l'anti-passback
+	/// </summary>
+	public enum DestinataireAPB
+	{
+		CentraleEtLecteurs = 1
+	}
+
+	public static class Commande
+	{
+		/// <summary>
+		/// Types de la table AutoCommande
+		/// </summary>
+		public enum ZoneCommande
+		{
+			ComBadge = 1,
+			ComZone = 3
+		}
 	}
 }

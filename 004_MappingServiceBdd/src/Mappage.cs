@@ -58,7 +58,7 @@ namespace MappingServiceBdd
             // Settings are read from the first row of the first table of connexion.xml; a missing
             // file, table, row or column throws here, and a non-numeric posteActuel makes
             // int.Parse throw, so no instance is created.
-            string Chemin = @"C:\drasario_config\";
+            string Chemin = @"C:\eden_config\";
             DataSet Infos = new DataSet();
             Infos.ReadXml(Chemin + "connexion.xml");
 
