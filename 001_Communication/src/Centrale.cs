@@ -1113,12 +1113,12 @@ namespace Communication
                                 {
                                     // Remise en forme de la trame
                                     byte[] datas = System.Text.Encoding.Default.GetBytes(trame);
-                                    trame = "";
+                                    string trameHex = "";
                                     foreach (byte b in datas)
                                     {
-                                        trame += b.ToString("x02");
+                                        trameHex += b.ToString("x02");
                                     }
-                                    if (Communiquer(0x0C, this.adresseCentrale, trame, (byte)(trame.Length / 2), 3))
+                                    if (Communiquer(0x0C, this.adresseCentrale, trameHex, (byte)(trameHex.Length / 2), 3))
                                     {
                                         pourcentage = (compteurLigne) * 100 / maxo;
                                         compteurLigne += 1;
@@ -1211,7 +1211,7 @@ namespace Communication
                                             statutCentrale = StatutCentrale.EcritureFlash;
                                             this.DéclencherOnStatutChange();
                                         }
-                                        lastChaîne = this.reponse[0].ToString();
+                                        lastChaîne = ((char)(byte)this.reponse[0]).ToString();
                                         this.NbSecondesDepuisMinuit();
                                     }
                                     else
@@ -1386,15 +1386,15 @@ namespace Communication
 
                             // Remise en forme de la trame
                             byte[] datas = System.Text.Encoding.Default.GetBytes(trame);
-                            trame = "";
+                            string trameHex = "";
                             foreach (byte b in datas)
                             {
-                                trame += b.ToString("x02");
+                                trameHex += b.ToString("x02");
                             }                            
 
                             // Each line must be acknowledged with a reply of at least 8 bytes;
                             // otherwise it is retried within the attempt limit.
-                            if (Communiquer(0x0C, this.adresseCentrale, trame, (byte)(trame.Length / 2), 3) && reponse.Count >= 8)
+                            if (Communiquer(0x0C, this.adresseCentrale, trameHex, (byte)(trameHex.Length / 2), 3) && reponse.Count >= 8)
                             {						
                                 // Routine de calcul d'avancement de programmation                                                
                                 pourcentage = compteurLigne * 100 / maxo;

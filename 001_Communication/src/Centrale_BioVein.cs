@@ -54,11 +54,11 @@ namespace Communication
             // the remaining counter.
             if (!Communiquer(0, 0x20, "", 6 + 1, 3))
                 return;
-            int nbEvéElementsTotal = (int)reponse[8] * 256 + (int)reponse[9];
-            int nbEvéElementsRestant = (int)reponse[10];
+            int nbEvéElementsTotal = (byte)reponse[8] * 256 + (byte)reponse[9];
+            int nbEvéElementsRestant = (byte)reponse[10];
             // Byte 11 at zero means the dongle is gone; the event fires only on the transition
             // from detected to absent.
-            if (estDongleDétecté && (int)reponse[11] == 0)
+            if (estDongleDétecté && (byte)reponse[11] == 0)
             {
                 estDongleDétecté = false;
                 Communication.Réseau.ValeurDongle = 0;

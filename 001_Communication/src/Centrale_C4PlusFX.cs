@@ -177,10 +177,10 @@ namespace Communication
             if (!Communiquer(0, 0x10, "", 6, 3))
                 return;
             // Here the remaining counter is two bytes (8-9) and the dongle flag is byte 10.
-            int nbEvéElementsTotal = (int)reponse[6] * 256 + (int)reponse[7];
-            int nbEvéElementsRestant = (int)reponse[8] * 256 + (int)reponse[9];
+            int nbEvéElementsTotal = (byte)reponse[6] * 256 + (byte)reponse[7];
+            int nbEvéElementsRestant = (byte)reponse[8] * 256 + (byte)reponse[9];
 
-            if (estDongleDétecté && (int)reponse[10] == 0)
+            if (estDongleDétecté && (byte)reponse[10] == 0)
             {
                 estDongleDétecté = false;
                 Communication.Réseau.ValeurDongle = 0;

@@ -1010,8 +1010,8 @@ namespace CommunicationCentrales2
             objCentrale.OnLectureCompteur += new Centrale.LectureCompteurEventHandler(objCentrale_OnLectureCompteur);
             objCentrale.onApprentissageTypeLecteur += new Centrale.CentraleEventHandler(objCentrale_onApprentissageTypeLecteur);
 
-            // USB networks must be Réseau_Modem instances; any other class fails this cast.
-            if (objRéseau.TypeRéseau == TypeRéseau.USB)
+            // Modem networks report their connection status.
+            if (objRéseau.TypeRéseau == TypeRéseau.Modem)
             {
                 Réseau_Modem objCom = (Réseau_Modem)objRéseau;
                 objCom.onStatutConnexionChange += new Communication.Réseau_Modem.ConnexionModemEventHandler(objRéseauModem_onStatutConnexionChange);                       // Modifie le statut de connexion du modem
@@ -2291,7 +2291,7 @@ namespace CommunicationCentrales2
                                             c.FileToLoad = fileToLoad;
                                             c.EstCarteEntréeEnProgrammation = false;
                                             c.DemandeUpgradeIO = true;
-                                            objMappage.ResetUpgradeCartesEntrées(c.NuméroCentrale, numCarteSortie);
+                                            objMappage.ResetUpgradeCartesSorties(c.NuméroCentrale, numCarteSortie);
                                         }
                                     }
                                 }
