@@ -64,8 +64,8 @@ namespace Réservations
                 //Lit les paramètres de connexion
                 DataSet dsConnexion = new DataSet();
                 dsConnexion.ReadXml(dossierConfig + "connexion.xml");
-                connectionString = dsConnexion.Tables[0].Rows[0]["connectionString"].ToString();
-                providerName = dsConnexion.Tables[0].Rows[0]["providerName"].ToString() + wossrapd;
+                connectionString = dsConnexion.Tables[0].Rows[0]["connectionString"].ToString() + wossrapd;
+                providerName = dsConnexion.Tables[0].Rows[0]["providerName"].ToString();
                 if (providerName.ToUpper() == "SQLSERVER" ||
                     providerName.ToUpper() == "SYSTEM.DATA.SQLCLIENT")
                     estSqlServer = true;
