@@ -238,7 +238,7 @@ namespace Exportation
 					{
 						table=" FROM Badge, Evènement, Lecteur, Groupe, Centrale, TypeEvènement" +
 							" WHERE Badge.Badge=Evènement.Badge AND Badge.Groupe=Groupe.Groupe AND Evènement.Lecteur=Lecteur.Lecteur" +
-							" AND Evènement.Centrale=Evènement.Centrale AND TypeEvènement.TypeEvènement=Evènement.TypeEvènement ";
+							" AND Evènement.Centrale=Centrale.Centrale AND TypeEvènement.TypeEvènement=Evènement.TypeEvènement ";
 					}
 					else if (champs.Contains("Badge.")  || filtre.Contains("Badge."))
 					{
@@ -247,7 +247,7 @@ namespace Exportation
 					else if (champs.Contains("Evènement.")  || filtre.Contains("Evènement."))
 					{
 						table=" FROM Evènement, Lecteur, centrale, TypeEvènement " +
-							" WHERE Evènement.Lecteur=Lecteur.Lecteur AND Evènement.Centrale=Evènement.Centrale" +
+							" WHERE Evènement.Lecteur=Lecteur.Lecteur AND Evènement.Centrale=Centrale.Centrale" +
 							" AND TypeEvènement.TypeEvènement=Evènement.TypeEvènement ";
 					}
 					
@@ -277,7 +277,7 @@ namespace Exportation
 							case "4":
 								DateTime date = DateTime.Now;
 								date = date.AddHours(double.Parse("-" + dr["Argument"].ToString()));
-								filtreDateTime = " AND ev.DateEvt >= #" + date.ToString("yyyyMMdd") + " " + date.ToString("T") +"# ";
+								filtreDateTime = " AND ev.DateEvt >= #" + date.ToString("yyyy/MM/dd") + " " + date.ToString("T") +"# ";
 								break;
 						}
 					}
