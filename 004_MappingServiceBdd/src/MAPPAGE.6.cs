@@ -116,14 +116,13 @@ namespace MappingServiceBdd
 
 		#region chargement des modéles et qq fonctions de conversion
 		/// <summary>
-		/// Writes valeur into ImageFutureSPI over [adresse, adresse + taille); the Image argument
-		/// is not used.
+		/// Writes valeur into Image over [adresse, adresse + taille).
 		/// </summary>
 		private void InitImage(ref byte[] Image, byte valeur, int taille, int adresse)
 		{
 			for (int i = adresse; i < adresse + taille; i++)
 			{
-				ImageFutureSPI[i] = valeur;
+				Image[i] = valeur;
 			}
 		}
 

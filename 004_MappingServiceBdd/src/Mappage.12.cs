@@ -705,7 +705,7 @@ namespace MappingServiceBdd
                     }
                     else
                     {
-                        OffsetPos = (OffsetPos * 2) + Offset + 1024;
+                        OffsetPos = (OffsetPos * 2) + Offset + 768;
                     }
 
                     ImageFutureSPI[OffsetPos] = (byte)(delaiTransit / 0x100 & 0XFF);

@@ -170,9 +170,9 @@ namespace MappingServiceBdd
         /// </summary>
         public void ThreadCentraleLecteurGenius()
         {
-            int i = 0;
             DataAccess.DataAccess da = DataAccess.DataProvider.GetDataAccess(connectionString, providerName);
             DataSet dsCentrale = da.GetDataSet("SELECT * FROM Centrale WHERE Centrale = " + _centrale);
+            int version = dsCentrale.Tables[0].Rows.Count > 0 ? int.Parse(dsCentrale.Tables[0].Rows[0]["version"].ToString()) : 0;
             string strMotpasse;
             
             try
@@ -723,7 +723,7 @@ namespace MappingServiceBdd
                         {
                             // When the keypad resource is a type 100 reader, the requirement is 6.
                             // Any other keypad resource gives 1.
-                            if (GetTypeLecteurCentrale(_centrale, 22, int.Parse(dsLecteur.Tables[0].Rows[i2]["RessourceDigicode"].ToString()), i) == 100)
+                            if (GetTypeLecteurCentrale(_centrale, 22, int.Parse(dsLecteur.Tables[0].Rows[i2]["RessourceDigicode"].ToString()), version) == 100)
                             {
                                 nouvelleExigence = 6; // BADGEY + NPP
                             }
@@ -772,7 +772,7 @@ namespace MappingServiceBdd
                         ImageFutureSPI[position + 19] = byte.Parse(dsLecteur.Tables[0].Rows[i2]["PlageClavierIntegrer"].ToString());
                         // Profiles are loaded into this reader's door block, using the same
                         // position.
-                        ChargementProfilsLecteur(int.Parse(dsLecteur.Tables[0].Rows[i2]["Lecteur"].ToString()), position, i, true);
+                        ChargementProfilsLecteur(int.Parse(dsLecteur.Tables[0].Rows[i2]["Lecteur"].ToString()), position, version, true);
 
                         // mise à jour Télécommande
                         string sqlCommande;
@@ -800,7 +800,7 @@ namespace MappingServiceBdd
                         ImageFutureSPI[position + 18] = byte.Parse(dsLecteur.Tables[0].Rows[i2]["DélaiBlocage"].ToString());
                         ImageFutureSPI[position + 19] = byte.Parse(dsLecteur.Tables[0].Rows[i2]["PlageClavierIntegrer"].ToString());
                         ImageFutureSPI[position + 20] = byte.Parse(dsLecteur.Tables[0].Rows[i2]["PlageCode"].ToString());
-                        ChargementProfilsLecteur(int.Parse(dsLecteur.Tables[0].Rows[i2]["Lecteur"].ToString()), position, i, true);
+                        ChargementProfilsLecteur(int.Parse(dsLecteur.Tables[0].Rows[i2]["Lecteur"].ToString()), position, version, true);
                     }
                 }
             }

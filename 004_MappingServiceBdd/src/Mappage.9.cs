@@ -208,7 +208,7 @@ namespace MappingServiceBdd
                         ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
                         ImageFuture[j2 + 1 + (j1 * 4)] = 0;
                         ImageFuture[j2 + 2 + (j1 * 4)] = 4;
-                        ImageFuture[j2 + 2 + (j1 * 4)] = (byte)i6;
+                        ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
                         Param1 = i6;
                         j1++;
                         i6++;
@@ -239,7 +239,7 @@ namespace MappingServiceBdd
                             ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
                             ImageFuture[j2 + 1 + (j1 * 4)] = 0;
                             ImageFuture[j2 + 2 + (j1 * 4)] = 4;
-                            ImageFuture[j2 + 2 + (j1 * 4)] = (byte)i6;
+                            ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
                             Param2 = i6;
                             j1++;
                             i6++;
@@ -274,7 +274,7 @@ namespace MappingServiceBdd
                         ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
                         ImageFuture[j2 + 1 + (j1 * 4)] = (byte)Param2;
                         ImageFuture[j2 + 2 + (j1 * 4)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Opération"].ToString());
-                        ImageFuture[j2 + 2 + (j1 * 4)] = (byte)i6;
+                        ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
 
                         Param3 = i6;
                         j1++;
@@ -371,7 +371,7 @@ namespace MappingServiceBdd
                         }
                         else
                         {
-                            StartAdr = 128;
+                            StartAdr += 16;
                         }
                     }
                 }
@@ -611,7 +611,7 @@ namespace MappingServiceBdd
                         }
                         else
                         {
-                            StartAdr = 128;
+                            StartAdr += 16;
                         }
                     }
                 }
@@ -763,7 +763,7 @@ namespace MappingServiceBdd
                         }
                         else
                         {
-                            startadr = 0x80;
+                            startadr += 16;
                         }
                     }
                 }
@@ -957,7 +957,7 @@ namespace MappingServiceBdd
                         }
                         else
                         {
-                            startadr = 0x80;
+                            startadr += 16;
                         }
                     }
                 }
