@@ -1221,7 +1221,8 @@ namespace CommunicationCentrales2
             // Lecture du type de centrale
             TypeCentrale = objMappage.GetTypeCentraleByCentrale(centrale);
             // Empreinte exigée par lecteur
-            EmpreinteExigee = objMappage.EstEmpreinteExigéeByLecteur(lecteurEv);
+            DataSet dsLecteurEv = objMappage.GetLecteurByCentraleEtPosition(centrale, lecteurEv);
+            EmpreinteExigee = dsLecteurEv.Tables[0].Rows.Count > 0 && objMappage.EstEmpreinteExigéeByLecteur(int.Parse(dsLecteurEv.Tables[0].Rows[0]["Lecteur"].ToString()));
 
             try
             {
@@ -1855,12 +1856,13 @@ namespace CommunicationCentrales2
                                             c.SetImageFuture(objMappageTH.GetImageFuture());
                                             break;
 
-                                        case TypeCentrale.C4Plus:
+                                        case TypeCentrale.C4PlusFX:
                                             objMappageTH.SetImageCentraleC4PlusFX(c.NuméroCentrale);
                                             c.SetImageFutureRésiduelle(objMappageTH.GetImageFutureRésiduelle());
                                             c.SetImageFuture(objMappageTH.GetImageFuture());
                                             break;
 
+                                        case TypeCentrale.C4Plus:
                                         case TypeCentrale.C4PlusEX:
                                             objMappageTH.SetImageCentraleC4Plus(c.NuméroCentrale);
                                             c.SetImageFuture(objMappageTH.GetImageFuture());
@@ -1871,7 +1873,7 @@ namespace CommunicationCentrales2
                                             c.SetImageFuture(objMappageTH.GetImageFuture());
                                             break;
 
-                                        case TypeCentrale.C4PlusFX:
+                                        case TypeCentrale.C4PlusFX4_0:
                                             objMappageTH.SetImageCentraleNewC4PLUSFX(c.NuméroCentrale);
                                             c.SetImageFutureSPI(objMappageTH.GetImageFutureSPI());
                                             c.SetImageFuture(objMappageTH.GetImageFuture());

@@ -253,9 +253,8 @@ namespace MappingServiceBdd
             string SQL="Select Count(Badge) As Nb From Badge Where DernierLecteur In(Select Lecteur From ZoneLecteur Where [Zone] = " +
                 ZoneToCheck + " And Lecteur In(Select Lecteur From Lecteur Where ModeAPB = 1)) And StatutAPB = 1";
 
-            // No space is put before "And", so the appended filter follows directly after "= 1".
             if (GroupeToCheck != 0)
-                SQL = SQL + "And Groupe = " + GroupeToCheck;
+                SQL = SQL + " And Groupe = " + GroupeToCheck;
 
             DataAccess.DataAccess dataAccess = DataProvider.GetDataAccess(connectionString, providerName);
             DataSet data = dataAccess.GetDataSet(SQL);
@@ -372,14 +371,14 @@ namespace MappingServiceBdd
             if (GroupeToCheck == true)
             {
                 SQLAll = "Select DateDernierPassage From Badge Where Groupe = " + valeurToCheck +
-                    " And StatutAPB = 1 And DateDernierPassage <> null" +
+                    " And StatutAPB = 1 And DateDernierPassage IS NOT NULL" +
                     " And DernierLecteur In (Select Lecteur.Lecteur From Lecteur Inner Join ZoneLecteur on(Lecteur.Lecteur=ZoneLecteur.Lecteur)" +
                         " Where  Lecteur.ModeAPB = 1) ";
             }
             else
             {
                 SQLAll = "Select DateDernierPassage From Badge Where Badge=" + valeurToCheck +
-                " And StatutAPB= 1 And DateDernierPassage<>null And DernierLecteur In " +
+                " And StatutAPB= 1 And DateDernierPassage IS NOT NULL And DernierLecteur In " +
                 "(Select Lecteur.Lecteur From Lecteur" +
                 " Inner Join ZoneLecteur on(Lecteur.Lecteur=ZoneLecteur.Lecteur) Where  Lecteur.ModeAPB = 1) ";
             }
@@ -591,11 +590,10 @@ namespace MappingServiceBdd
                         }
                         else
                             ImageFuture[LigneLecteur] = byte.Parse(data.Tables[0].Rows[k]["ModeAPB"].ToString());
-                        // When OriPlage is not negative, ++ moves the cursor to byte 1 and the
-                        // following ++ writes continue from there. The other branch writes byte 1
-                        // without moving the cursor, so the next field also lands on byte 1.
+                        // Byte 1 holds the free-access range (or OriPlage); the cursor moves to it
+                        // and the following ++ writes continue from there.
                         if (OriPlage < 0)
-                            ImageFuture[LigneLecteur + 1] = byte.Parse(data.Tables[0].Rows[k]["PlageAccèsLibre"].ToString());
+                            ImageFuture[++LigneLecteur] = byte.Parse(data.Tables[0].Rows[k]["PlageAccèsLibre"].ToString());
                         else
                             ImageFuture[++LigneLecteur] = (byte)OriPlage;
 

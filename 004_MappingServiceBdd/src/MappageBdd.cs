@@ -581,8 +581,23 @@ namespace MappingServiceBdd
 								int retour = da.ExecuteNonQuery("DELETE FROM badge WHERE badge=" + BadgeActuel);
 								// On met a jour la table AutoCommande seulement si le badge a ete effectivement supprime
 								if(int.Parse(retour.ToString()) > 0)
-									ExecuteAction("INSERT INTO CommandeCentrale(typeCommande, Badge, NombreBadge, IndexBadge, Centrale, Commande) VALUES (2," +
-										BadgeActuel + ", 1, 0, 0, @commande)");
+								{
+									// The command bytes are bound to @commande, as Résa does for the same insert.
+									System.Data.Common.DbConnection cnx = providerName.ToUpper() == "SQLSERVER" || providerName.ToUpper() == "SYSTEM.DATA.SQLCLIENT"
+										? (System.Data.Common.DbConnection)new System.Data.SqlClient.SqlConnection(connectionString) : new System.Data.OleDb.OleDbConnection(connectionString);
+									using (cnx)
+									{
+										System.Data.Common.DbCommand cmd = cnx.CreateCommand();
+										cmd.CommandText = "INSERT INTO CommandeCentrale(typeCommande, Badge, NombreBadge, IndexBadge, Centrale, Commande) VALUES (2," +
+										BadgeActuel + ", 1, 0, 0, @commande)";
+										System.Data.Common.DbParameter param = cmd.CreateParameter();
+										param.ParameterName = "@commande";
+										param.Value = System.Text.Encoding.Default.GetString(commande);
+										cmd.Parameters.Add(param);
+										cnx.Open();
+										cmd.ExecuteNonQuery();
+									}
+								}
 							}
 							else
 							{
