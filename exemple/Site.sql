@@ -8,3 +8,5 @@ INSERT INTO [Centrale] ([Centrale], [Libellé], [Réseau], [Adresse], [TypeCentr
 GO
 INSERT INTO [Centrale] ([Centrale], [Libellé], [Réseau], [Adresse], [TypeCentrale]) VALUES (2, 'Parking', 1, 2, 16);
 GO
+INSERT INTO [ConfigurationXML] ([ConfigurationXML], [TraiterXML]) VALUES (1, 0);
+GO

@@ -232,7 +232,8 @@ namespace Réservations
             catch (Exception e)
             {
                 TraceErreur.TracerErreur(e);
-                File.Delete(plusAncienFichier);
+                if (plusAncienFichier != "")
+                    File.Delete(plusAncienFichier);
             }
         }
 

@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+
+/// <summary>
+/// Starts the stand-ins the tests talk to (SQL Server with a database made from the schema
+/// script, and the panels), once per test run, and stops them when the run ends.
+/// </summary>
+public static class Serveurs
+{
+    public const int PortSql = 14331;
+    public static readonly string Racine = TrouverRacine();
+    public static string ChaîneConnexion(string bdd) { return "Data Source=127.0.0.1," + PortSql + ";Initial Catalog=" + bdd + ";User ID=sa;Password="; }
+
+    private static Process sql;
+
+    private static string TrouverRacine()
+    {
+        string d = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(d, "ControleAcces.sln"))) d = Path.GetDirectoryName(d);
+        return d;
+    }
+
+    public static Process Lancer(string dll, string arguments, int port)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + arguments);
+        psi.UseShellExecute = false;
+        psi.RedirectStandardInput = true;
+        psi.RedirectStandardOutput = true;
+        Process p = Process.Start(psi);
+        p.OutputDataReceived += (s, e) => { };
+        p.BeginOutputReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
+        for (int i = 0; i < 100; i++)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return p; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        throw new TimeoutException(dll + " ne répond pas");
+    }
+
+    /// <summary>The SQL Server stand-in, with the database "Site" made from the schema script.</summary>
+    public static void DémarrerSql()
+    {
+        if (sql != null) return;
+        string dossier = Path.Combine(Path.GetTempPath(), "bdd-tests-" + Process.GetCurrentProcess().Id);
+        sql = Lancer(Path.Combine(Racine, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll"),
+            PortSql + " \"" + dossier + "\" --replace Site \"" + Path.Combine(Racine, "005_FormImportExport/SenatorFx.sql") + "\"", PortSql);
+    }
+}

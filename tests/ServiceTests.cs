@@ -1,0 +1,52 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Communication;
+using MappingServiceBdd;
+using Xunit;
+
+public class ServiceTests
+{
+    /// <summary>Starts the service as its users do; the caller stops it.</summary>
+    public static Process DémarrerService(int poste)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Serveurs.Racine, "002_CommunicationCentrales2/bin/Debug/net48/CommunicationCentrales2.exe") + "\" \""
+            + Serveurs.ChaîneConnexion("Site").Replace(' ', '%') + "\" System.Data.SqlClient \"" + Path.GetFullPath("travail") + "/\" " + poste);
+        psi.UseShellExecute = false;
+        psi.WorkingDirectory = Environment.CurrentDirectory;
+        Process p = Process.Start(psi);
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
+        return p;
+    }
+
+    public static void Attendre(Func<bool> condition, int secondes)
+    {
+        for (int i = 0; i < secondes * 10 && !condition(); i++) Thread.Sleep(100);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public void LeDémarrageÉcritLaConnexionEtLanceLesCentralesDuPoste()
+    {
+        Serveurs.DémarrerSql();
+        DataAccess.DataAccess da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
+        da.ExecuteNonQuery("DELETE FROM Réseau");
+        da.ExecuteNonQuery("DELETE FROM Centrale");
+        da.ExecuteNonQuery("DELETE FROM ConfigurationXML");
+        da.ExecuteNonQuery("INSERT INTO ConfigurationXML (ConfigurationXML, TraiterXML) VALUES (1, 0)");
+        da.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (5, 'r', 2, '127.0.0.1-9', 3)");
+        da.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, EtatCentrale) VALUES (50, 5, 1, 22, 0)");
+        Directory.CreateDirectory("travail");
+        Process service = DémarrerService(3);
+        try
+        {
+            // No panel answers on that port: the service writes that the network is unavailable.
+            Attendre(() => (int)da.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 50") == (int)StatutCentrale.RéseauIndisponible, 30);
+        }
+        finally { service.Kill(); }
+        Mappage mappage = new Mappage();
+        Assert.Equal(3, mappage.PosteActuel);
+        Assert.Equal((int)StatutCentrale.RéseauIndisponible, mappage.GetStatutCentrale(50));
+    }
+}
