@@ -46,8 +46,9 @@ namespace USB
         }
 
         /// <summary>
-        /// Sends the bytes of the hex frame, waits pauseMs, then reads the reply: up to endByte when
-        /// readToEndByte, else expectedLen bytes; a text line takes what arrives first. The reply
+        /// Sends the bytes of the hex frame, waits pauseMs, then reads the reply: up to endByte (when
+        /// not 0) or, unless readToEndByte, expectedLen bytes at most; a text line takes what arrives
+        /// first. The reply
         /// bytes go into rep as boxed bytes, raw.
         /// </summary>
         public bool CommandeC485FX(string hex, ref ArrayList rep, int device, int endByte, int pauseMs, bool readToEndByte, bool textLine, int expectedLen, int timeoutMs)
@@ -69,7 +70,7 @@ namespace USB
                     if (b < 0) return false;
                     rep.Add((byte)b);
                     if (textLine && !flux.DataAvailable) break;
-                    if (readToEndByte && !textLine && b == endByte && rep.Count > 1) break;
+                    if (!textLine && endByte != 0 && b == endByte && rep.Count > 1) break;
                 } while (readToEndByte || textLine || rep.Count < expectedLen);
                 return true;
             }
