@@ -43,10 +43,17 @@ public class ServiceTests
         {
             // No panel answers on that port: the service writes that the network is unavailable.
             Attendre(() => (int)da.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 50") == (int)StatutCentrale.RéseauIndisponible, 30);
+            Mappage mappage = new Mappage();
+            Assert.Equal(3, mappage.PosteActuel);
+            Assert.Equal((int)StatutCentrale.RéseauIndisponible, mappage.GetStatutCentrale(50));
+
+            // The stop command for this host: the service quits after resetting the states.
+            da.ExecuteNonQuery("UPDATE Réseau SET EtatDG = 1");
+            da.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (16, 0, '" + Environment.MachineName + "')");
+            Assert.True(service.WaitForExit(30000));
+            Assert.Equal(0, (int)da.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 50"));
+            Assert.Equal(0, (int)da.ExecuteScalar("SELECT EtatDG FROM Réseau WHERE Réseau = 5"));
         }
-        finally { service.Kill(); }
-        Mappage mappage = new Mappage();
-        Assert.Equal(3, mappage.PosteActuel);
-        Assert.Equal((int)StatutCentrale.RéseauIndisponible, mappage.GetStatutCentrale(50));
+        finally { if (!service.HasExited) service.Kill(); }
     }
 }
