@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using FormImportExport;
+using Xunit;
+
+public class MigrationTests : System.IDisposable
+{
+    private readonly FormMain form = new FormMain("/tmp/base.dbs", 1036);
+
+    // A button clicks only when it can be selected: the window is shown.
+    public MigrationTests() { form.Show(); }
+
+    public void Dispose() { form.Dispose(); }
+
+    private T Contrôle<T>(string nom) { return (T)Outils.Champ(form, nom); }
+
+    private List<string> MigrerEtLireMessages()
+    {
+        Contrôle<Button>("buttonMigration").PerformClick();
+        ((Thread)Outils.Champ(form, "th")).Join(10000);
+        return (List<string>)Outils.Champ(form, "messages");
+    }
+
+    [Fact]
+    public void ActualiserListeLeServeurQuiRépondAuBrowser()
+    {
+        Serveurs.DémarrerSql();
+        Contrôle<Button>("buttonActualiser").PerformClick();
+        ComboBox serveurs = Contrôle<ComboBox>("comboServeur");
+        Assert.Contains(serveurs.Items.Cast<object>(), s => s.ToString().EndsWith(@"\SQLEXPRESS"));
+    }
+
+    [Fact]
+    public void MigrationSansServeurLeSignale()
+    {
+        Contrôle<ComboBox>("comboServeur").Text = "";
+        Assert.Equal(new[] { "Aucun serveur SQL Server n'est sélectionné." }, MigrerEtLireMessages());
+    }
+
+    [Fact]
+    public void MigrationAvecConnexionSqlSansUtilisateurLeSignale()
+    {
+        Contrôle<ComboBox>("comboServeur").Text = "serveur";
+        Contrôle<RadioButton>("radioButtonSQLSERVER").Checked = true;
+        Contrôle<TextBox>("textBoxName").Text = "";
+        Assert.Equal(new[] { "Le nom d'utilisateur SQL Server est obligatoire." }, MigrerEtLireMessages());
+    }
+}
