@@ -7,7 +7,7 @@ using Xunit;
 
 public class MigrationTests : System.IDisposable
 {
-    private readonly FormMain form = new FormMain("/tmp/base.dbs", 1036);
+    private readonly FormMain form = new FormMain(@"C:\sites\Migration.dbs", 1036);
 
     // A button clicks only when it can be selected: the window is shown.
     public MigrationTests() { form.Show(); }
@@ -46,5 +46,20 @@ public class MigrationTests : System.IDisposable
         Contrôle<RadioButton>("radioButtonSQLSERVER").Checked = true;
         Contrôle<TextBox>("textBoxName").Text = "";
         Assert.Equal(new[] { "Le nom d'utilisateur SQL Server est obligatoire." }, MigrerEtLireMessages());
+    }
+
+    [Fact]
+    public void LeCôtéSqlDeLaMigrationCréeLaBaseDepuisLesScripts()
+    {
+        Serveurs.DémarrerSql();
+        typeof(FormMain).GetField("serverName", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, "127.0.0.1," + Serveurs.PortSql);
+        Contrôle<RadioButton>("radioButtonSenatorFx").Checked = true;
+        Assert.True((bool)Outils.Appeler(form, "SqlServerConnexion"));
+        Outils.Appeler(form, "SqlFindBdd", "Migration");
+        Assert.True((bool)Outils.Appeler(form, "SqlCreateBdd", "Migration"));
+        Assert.True((bool)Outils.Appeler(form, "SqlCreateTables", "Migration"));
+        Assert.True((bool)Outils.Appeler(form, "SqlAddConstrainte", "Constrainte.sql"));
+        DataAccess.DataAccess da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Migration"), "System.Data.SqlClient");
+        Assert.Equal(0, (int)da.ExecuteScalar("SELECT COUNT(*) FROM Badge"));
     }
 }
