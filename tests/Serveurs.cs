@@ -10,7 +10,8 @@ using System.Threading;
 /// </summary>
 public static class Serveurs
 {
-    public const int PortSql = 14331;
+    // Another port may be given for runs side by side on one machine.
+    public static readonly int PortSql = int.Parse(Environment.GetEnvironmentVariable("PORT_SQL_TESTS") ?? "14331");
     public static readonly string Racine = TrouverRacine();
     public static string ChaîneConnexion(string bdd) { return "Data Source=127.0.0.1," + PortSql + ";Initial Catalog=" + bdd + ";User ID=sa;Password="; }
 
