@@ -16,6 +16,7 @@ public static class Serveurs
     public static string ChaîneConnexion(string bdd) { return "Data Source=127.0.0.1," + PortSql + ";Initial Catalog=" + bdd + ";User ID=sa;Password="; }
 
     private static Process sql;
+    private static readonly string Schéma = Path.Combine(Racine, "005_FormImportExport/SenatorFx.sql");
 
     private static string TrouverRacine()
     {
@@ -24,14 +25,18 @@ public static class Serveurs
         return d;
     }
 
-    public static Process Lancer(string dll, string arguments, int port)
+    public static Process Lancer(string dll, string arguments, int port, System.Collections.Generic.List<string> sortie = null)
     {
+        // A stand-in left by an earlier run that was stopped short still holds the port.
+        string fichierPid = Path.Combine(Path.GetTempPath(), "stand-in-" + port + ".pid");
+        try { Process.GetProcessById(int.Parse(File.ReadAllText(fichierPid))).Kill(); Thread.Sleep(500); } catch { }
         ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + arguments);
         psi.UseShellExecute = false;
         psi.RedirectStandardInput = true;
         psi.RedirectStandardOutput = true;
         Process p = Process.Start(psi);
-        p.OutputDataReceived += (s, e) => { };
+        File.WriteAllText(fichierPid, p.Id.ToString());
+        p.OutputDataReceived += (s, e) => { if (sortie != null && e.Data != null) lock (sortie) sortie.Add(e.Data); };
         p.BeginOutputReadLine();
         AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
         for (int i = 0; i < 100; i++)
@@ -42,12 +47,12 @@ public static class Serveurs
         throw new TimeoutException(dll + " ne répond pas");
     }
 
-    /// <summary>The SQL Server stand-in, with the database "Site" made from the schema script.</summary>
+    /// <summary>The SQL Server stand-in, with the databases "Site" and "Demarrage" made from the schema script.</summary>
     public static void DémarrerSql()
     {
         if (sql != null) return;
         string dossier = Path.Combine(Path.GetTempPath(), "bdd-tests-" + Process.GetCurrentProcess().Id);
         sql = Lancer(Path.Combine(Racine, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll"),
-            PortSql + " \"" + dossier + "\" --replace Site \"" + Path.Combine(Racine, "005_FormImportExport/SenatorFx.sql") + "\"", PortSql);
+            PortSql + " \"" + dossier + "\" --replace Site \"" + Schéma + "\" Demarrage \"" + Schéma + "\"", PortSql);
     }
 }

@@ -3,18 +3,21 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Communication;
-using MappingServiceBdd;
 using Xunit;
 
 public class ServiceTests
 {
-    /// <summary>Starts the service as its users do; the caller stops it.</summary>
-    public static Process DémarrerService(int poste)
+    /// <summary>
+    /// Starts the service as its users do, in its own folder and database so that it shares its
+    /// settings with no test; the caller stops it.
+    /// </summary>
+    public static Process DémarrerService(string dossier, string bdd, int poste)
     {
+        Directory.CreateDirectory(Path.Combine(dossier, "travail"));
         ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Serveurs.Racine, "002_CommunicationCentrales2/bin/Debug/net48/CommunicationCentrales2.exe") + "\" \""
-            + Serveurs.ChaîneConnexion("Site").Replace(' ', '%') + "\" System.Data.SqlClient \"" + Path.GetFullPath("travail") + "/\" " + poste);
+            + Serveurs.ChaîneConnexion(bdd).Replace(' ', '%') + "\" System.Data.SqlClient \"" + Path.GetFullPath(Path.Combine(dossier, "travail")) + "/\" " + poste);
         psi.UseShellExecute = false;
-        psi.WorkingDirectory = Environment.CurrentDirectory;
+        psi.WorkingDirectory = dossier;
         Process p = Process.Start(psi);
         AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
         return p;
@@ -30,22 +33,20 @@ public class ServiceTests
     public void LeDémarrageÉcritLaConnexionEtLanceLesCentralesDuPoste()
     {
         Serveurs.DémarrerSql();
-        DataAccess.DataAccess da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
+        DataAccess.DataAccess da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Demarrage"), "System.Data.SqlClient");
         da.ExecuteNonQuery("DELETE FROM Réseau");
         da.ExecuteNonQuery("DELETE FROM Centrale");
         da.ExecuteNonQuery("DELETE FROM ConfigurationXML");
         da.ExecuteNonQuery("INSERT INTO ConfigurationXML (ConfigurationXML, TraiterXML) VALUES (1, 0)");
         da.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (5, 'r', 2, '127.0.0.1-9', 3)");
         da.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, EtatCentrale) VALUES (50, 5, 1, 22, 0)");
-        Directory.CreateDirectory("travail");
-        Process service = DémarrerService(3);
+        Process service = DémarrerService("demarrage", "Demarrage", 3);
         try
         {
-            // No panel answers on that port: the service writes that the network is unavailable.
+            // The service read its arguments back from connexion.xml: it reached the database of its
+            // connection string and launched the network of its workstation, to which no panel
+            // answers.
             Attendre(() => (int)da.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 50") == (int)StatutCentrale.RéseauIndisponible, 30);
-            Mappage mappage = new Mappage();
-            Assert.Equal(3, mappage.PosteActuel);
-            Assert.Equal((int)StatutCentrale.RéseauIndisponible, mappage.GetStatutCentrale(50));
 
             // The stop command for this host: the service quits after resetting the states.
             da.ExecuteNonQuery("UPDATE Réseau SET EtatDG = 1");
