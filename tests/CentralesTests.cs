@@ -40,4 +40,51 @@ public class CentralesTests
         Réseau.ValeurDongle = 1;
         ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Evènement WHERE Badge = 305419896 AND Centrale = 91 AND TypeEvènement = 1") == 1, 20);
     }
+
+    [Fact]
+    public void LesEvènementsDeChaqueFamilleSontDécodésEtEnregistrés()
+    {
+        Réseau.ValeurDongle = 1;
+        // Panel codes of "access accepted" (database nature 1) for each type, in ServiceEnCours.Types order.
+        int[] natures = { 2, 1, 2, 2, 1, 2, 1 };
+        // A BioVein panel (49) reports the biometric index of the badge.
+        bdd.ExecuteNonQuery("DELETE FROM Badge WHERE Badge = 8004");
+        bdd.ExecuteNonQuery("INSERT INTO Badge (Badge, IndexBadgeBio) VALUES (8004, 7004)");
+        for (int i = 0; i < natures.Length; i++)
+            ServiceEnCours.Saisir((i + 1) + " 1 " + natures[i] + " " + (7000 + i));
+        for (int i = 0; i < natures.Length; i++)
+        {
+            string où = " FROM Evènement WHERE TypeEvènement = 1 AND Badge = " + (ServiceEnCours.Types[i] == 49 ? 8004 : 7000 + i) + " AND Centrale = " + ServiceEnCours.Numéro(i);
+            ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*)" + où) == 1, 20);
+        }
+    }
+
+    [Fact]
+    public void UnPassageMetAJourAntiPassbackDernierLecteurPassagesEtOccupation()
+    {
+        Réseau.ValeurDongle = 1;
+        foreach (string sql in new[] {
+            "DELETE FROM Lecteur WHERE Lecteur IN (901, 902)", "DELETE FROM Badge WHERE Badge = 5000",
+            "DELETE FROM [Zone] WHERE [Zone] = 9", "DELETE FROM ZoneLecteur WHERE [Zone] = 9",
+            "INSERT INTO Lecteur (Lecteur, Centrale, [Position], ModeAPB, AutoriseComptage) VALUES (901, 91, 1, 1, -1)",
+            "INSERT INTO Lecteur (Lecteur, Centrale, [Position], ModeAPB, AutoriseComptage) VALUES (902, 91, 2, 2, -1)",
+            "INSERT INTO [Zone] ([Zone], Occupation) VALUES (9, 0)",
+            "INSERT INTO ZoneLecteur ([Zone], Lecteur) VALUES (9, 901)", "INSERT INTO ZoneLecteur ([Zone], Lecteur) VALUES (9, 902)",
+            "INSERT INTO Badge (Badge, StatutAPB, TypeSérie, PassagesRestant) VALUES (5000, 0, 2, 3)" })
+            bdd.ExecuteNonQuery(sql);
+
+        // Entry on reader 1 of panel 1 (type 22), then exit on its reader 2.
+        ServiceEnCours.Saisir("1 1 0 5000");
+        // The zone occupation is the last rule applied to an event.
+        ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT Occupation FROM [Zone] WHERE [Zone] = 9") == 1, 20);
+        Assert.Equal(901, (int)bdd.ExecuteScalar("SELECT DernierLecteur FROM Badge WHERE Badge = 5000"));
+        Assert.Equal(1, (int)bdd.ExecuteScalar("SELECT StatutAPB FROM Badge WHERE Badge = 5000"));
+        Assert.Equal(2, (int)bdd.ExecuteScalar("SELECT PassagesRestant FROM Badge WHERE Badge = 5000"));
+        Assert.IsType<System.DateTime>(bdd.ExecuteScalar("SELECT DateDernierPassage FROM Badge WHERE Badge = 5000"));
+
+        ServiceEnCours.Saisir("1 2 0 5000");
+        ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT Occupation FROM [Zone] WHERE [Zone] = 9") == 0, 20);
+        Assert.Equal(902, (int)bdd.ExecuteScalar("SELECT DernierLecteur FROM Badge WHERE Badge = 5000"));
+        Assert.Equal(2, (int)bdd.ExecuteScalar("SELECT StatutAPB FROM Badge WHERE Badge = 5000"));
+    }
 }
