@@ -87,4 +87,25 @@ public class CentralesTests
         Assert.Equal(902, (int)bdd.ExecuteScalar("SELECT DernierLecteur FROM Badge WHERE Badge = 5000"));
         Assert.Equal(2, (int)bdd.ExecuteScalar("SELECT StatutAPB FROM Badge WHERE Badge = 5000"));
     }
+
+    [Theory]
+    [InlineData(1, "", "panel 1 op 80")]          // initialise the panel
+    [InlineData(3, "0102", "panel 1 op 10")]      // enrolment
+    [InlineData(5, "1", "panel 1 op 40")]         // open a door
+    [InlineData(6, "5000", "panel 1 op E0")]      // anti-passback reset of a badge
+    [InlineData(7, "3", "panel 1 op E0")]         // of a group
+    [InlineData(8, "", "panel 1 op E0")]          // of the panel
+    [InlineData(10, "", "panel 1 op 08")]         // card test
+    [InlineData(11, "4321", "panel 1 op 01 .*@000008")] // new password
+    [InlineData(17, "", "panel 1 op 00 .*@000030")] // counters read again
+    [InlineData(18, "", "panel 1 op 20")]         // clock
+    [InlineData(20, "1,2", "panel 1 op 1B")]      // learn a reader's type
+    public void UneCommandeDeLaBaseAtteintLaCentrale(int codeOp, string commande, string attendu)
+    {
+        Réseau.ValeurDongle = 1;
+        int avant = ServiceEnCours.Lignes().Length;
+        bdd.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (" + codeOp + ", 91, '" + commande + "')");
+        ServiceTests.Attendre(() => ServiceEnCours.Lignes().Skip(avant).Any(l => System.Text.RegularExpressions.Regex.IsMatch(l, attendu)), 20);
+        ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM CommandeCom") == 0, 10);
+    }
 }
