@@ -108,4 +108,14 @@ public class CentralesTests
         ServiceTests.Attendre(() => ServiceEnCours.Lignes().Skip(avant).Any(l => System.Text.RegularExpressions.Regex.IsMatch(l, attendu)), 20);
         ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM CommandeCom") == 0, 10);
     }
+
+    [Fact]
+    public void UneCommandeBadgeEstEnvoyéeAuxCentralesC1()
+    {
+        Réseau.ValeurDongle = 1;
+        int avant = ServiceEnCours.Lignes().Length;
+        bdd.ExecuteNonQuery("INSERT INTO CommandeCentrale (typeCommande, Badge, NombreBadge, Centrale) VALUES (2, 6000, 1, 0)");
+        // Delete badge 6000 (0x1770), one badge: op 0B at the command address 96816 (0x17A30).
+        ServiceTests.Attendre(() => ServiceEnCours.Lignes().Skip(avant).Any(l => l.Contains("panel 1 op 0B") && l.Contains("02 00 00 17 70 00 01")), 30);
+    }
 }

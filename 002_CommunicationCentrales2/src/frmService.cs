@@ -2496,9 +2496,9 @@ namespace CommunicationCentrales2
                                 if (c.Commandes.Tables[0].Rows.Count == 0)
                                 {
                                     // Command lists are reloaded only when empty, and only for
-                                    // Centrale_C1P2FXGénérique centrales that are neither in Init
-                                    // nor in CommunicationMonoCentrale.
-                                    if (c is Centrale_C1P2FXGénérique && c.StatutCentrale != StatutCentrale.Init && c.StatutCentrale != StatutCentrale.CommunicationMonoCentrale)
+                                    // Centrale_C1P2FXGénérique centrales that are working (Init or
+                                    // CommunicationMonoCentrale).
+                                    if (c is Centrale_C1P2FXGénérique && (c.StatutCentrale == StatutCentrale.Init || c.StatutCentrale == StatutCentrale.CommunicationMonoCentrale))
                                     {
                                         c.Commandes = objMappage.GetListeCommandes(c.NuméroCentrale, c.VersionCentrale, (int)c.TypeCentrale);
                                     }
