@@ -118,4 +118,30 @@ public class CentralesTests
         // Delete badge 6000 (0x1770), one badge: op 0B at the command address 96816 (0x17A30).
         ServiceTests.Attendre(() => ServiceEnCours.Lignes().Skip(avant).Any(l => l.Contains("panel 1 op 0B") && l.Contains("02 00 00 17 70 00 01")), 30);
     }
+
+    [Fact]
+    public void LaPerteEtLeRetourDUneCentraleSontJournalisés()
+    {
+        string standIn = System.IO.Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll");
+        bdd.ExecuteNonQuery("DELETE FROM Evènement WHERE Centrale = 81");
+        System.Diagnostics.Process panneau = Serveurs.Lancer(standIn, "--tcp 10102 --panel 1:22", 10102);
+        bdd.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (80, 'Seconde', 2, '127.0.0.1-10102', 1)");
+        bdd.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale) VALUES (81, 80, 1, 22)");
+        try
+        {
+            ServiceTests.Attendre(() => ServiceEnCours.Centrales().Any(c => c.NuméroCentrale == 81 && c.StatutCentrale == StatutCentrale.Nominal), 20);
+            panneau.Kill();
+            ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Evènement WHERE Centrale = 81 AND TypeEvènement = " + (int)TypeEvènement.Deconnexion) == 1, 20);
+            Assert.NotEqual((int)StatutCentrale.Nominal, (int)bdd.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 81"));
+            panneau = Serveurs.Lancer(standIn, "--tcp 10102 --panel 1:22", 10102);
+            ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Evènement WHERE Centrale = 81 AND TypeEvènement = " + (int)TypeEvènement.Connexion) == 1, 30);
+            Assert.Equal((int)StatutCentrale.Nominal, (int)bdd.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 81"));
+        }
+        finally
+        {
+            bdd.ExecuteNonQuery("DELETE FROM Centrale WHERE Centrale = 81");
+            bdd.ExecuteNonQuery("DELETE FROM Réseau WHERE Réseau = 80");
+            panneau.Kill();
+        }
+    }
 }
