@@ -27,8 +27,8 @@ public static class Outils
     {
         for (System.Type t = o.GetType(); t != null; t = t.BaseType)
         {
-            MethodInfo m = t.GetMethod(méthode, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
-            if (m != null && m.GetParameters().Length == args.Length) return m.Invoke(o, args);
+            foreach (MethodInfo m in t.GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                if (m.Name == méthode && m.GetParameters().Length == args.Length) return m.Invoke(o, args);
         }
         throw new System.MissingMethodException(méthode);
     }
