@@ -33,8 +33,9 @@ public class CentralesTests
         int avant = ServiceEnCours.Lignes().Length;
         ServiceEnCours.Saisir("1 1 2 305419896");
         Thread.Sleep(3000);
-        // Locked: only the dongle cell is read, nothing reaches the database.
-        Assert.All(ServiceEnCours.Lignes().Skip(avant).Where(l => l.Contains(" op ")), l => Assert.Matches("op 00 read @0000(23|14) n=1", l));
+        // Locked: besides identifying a panel and setting its clock, only the dongle cell is read;
+        // nothing reaches the database.
+        Assert.All(ServiceEnCours.Lignes().Skip(avant).Where(l => l.Contains(" op ")), l => Assert.Matches("op 00 read @0000(23|14) n=1|op 00 read @000000 n=16|op 20 clock", l));
         Assert.Equal(0, (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Evènement WHERE Badge = 305419896"));
 
         Réseau.ValeurDongle = 1;
@@ -143,5 +144,18 @@ public class CentralesTests
             bdd.ExecuteNonQuery("DELETE FROM Réseau WHERE Réseau = 80");
             panneau.Kill();
         }
+    }
+
+    [Fact]
+    public void UneCentraleHorsConnexionEstClientWebSansÉvènementDeConnexion()
+    {
+        bdd.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, activeConnexion) VALUES (98, 90, 8, 22, -1)");
+        try
+        {
+            ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 98") == (int)StatutCentrale.ClientWeb, 20);
+            Thread.Sleep(2000);
+            Assert.Equal(0, (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Evènement WHERE Centrale = 98"));
+        }
+        finally { bdd.ExecuteNonQuery("DELETE FROM Centrale WHERE Centrale = 98"); }
     }
 }

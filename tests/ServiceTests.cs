@@ -38,15 +38,17 @@ public class ServiceTests
         da.ExecuteNonQuery("DELETE FROM Centrale");
         da.ExecuteNonQuery("DELETE FROM ConfigurationXML");
         da.ExecuteNonQuery("INSERT INTO ConfigurationXML (ConfigurationXML, TraiterXML) VALUES (1, 0)");
-        da.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (5, 'r', 2, '127.0.0.1-9', 3)");
+        da.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (5, 'r', 2, '127.0.0.1-10103', 3)");
         da.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, EtatCentrale) VALUES (50, 5, 1, 22, 0)");
+        Process panneau = Serveurs.Lancer(Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll"), "--tcp 10103 --panel 1:22", 10103);
         Process service = DémarrerService("demarrage", "Demarrage", 3);
         try
         {
             // The service read its arguments back from connexion.xml: it reached the database of its
-            // connection string and launched the network of its workstation, to which no panel
-            // answers.
-            Attendre(() => (int)da.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 50") == (int)StatutCentrale.RéseauIndisponible, 30);
+            // connection string and launched the network of its workstation, whose panel it
+            // identified.
+            Attendre(() => da.ExecuteScalar("SELECT NuméroSérie FROM Centrale WHERE Centrale = 50").ToString() == "1001", 30);
+            Assert.Equal((int)StatutCentrale.Nominal, (int)da.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 50"));
 
             // The stop command for this host: the service quits after resetting the states.
             da.ExecuteNonQuery("UPDATE Réseau SET EtatDG = 1");
@@ -55,6 +57,6 @@ public class ServiceTests
             Assert.Equal(0, (int)da.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 50"));
             Assert.Equal(0, (int)da.ExecuteScalar("SELECT EtatDG FROM Réseau WHERE Réseau = 5"));
         }
-        finally { if (!service.HasExited) service.Kill(); }
+        finally { if (!service.HasExited) service.Kill(); panneau.Kill(); }
     }
 }
