@@ -692,7 +692,7 @@ namespace MappingServiceBdd
                     valeur = int.Parse(RsLecteur.Tables[0].Rows[ligne]["RessBP"].ToString());
                     ressCP = int.Parse(RsLecteur.Tables[0].Rows[ligne]["RessCP"].ToString());
                     // RessBP takes priority over RessCP. A resource above 80 gives 0, and any
-                    // other nonzero resource gives 1.
+                    // other nonzero resource gives 1; with neither, the byte stays 0.
                     if (valeur > 0)
                     {
                         this.ImageFuture[++startadr] = (byte)(valeur > 80 ? 0 : 1);
@@ -700,6 +700,10 @@ namespace MappingServiceBdd
                     else if (ressCP > 0)
                     {
                         this.ImageFuture[++startadr] = (byte)(ressCP > 80 ? 0 : 1);
+                    }
+                    else
+                    {
+                        ++startadr;
                     }
                     valeur = int.Parse(RsLecteur.Tables[0].Rows[ligne]["ModeAPB"].ToString());
                     if (ReturnVal < 0x30)
