@@ -885,7 +885,6 @@ namespace MappingServiceBdd
             int X = 0;
             int Y = 0;
             string TmpTx = "";
-            int[] TabPlage = new int[288];
             int[] TableauPlage = new int[144];
 
             //création du tableau
@@ -896,6 +895,8 @@ namespace MappingServiceBdd
                 // output byte is then the mask of the days that are active in that slot.
                 X = exp(2, Jour); //un bit par jour
                 TmpTx = TabeCrenau[Jour];
+                // Each day starts from no slot, so an empty day string sets none of its bits.
+                int[] TabPlage = new int[288];
                 for (int i = 0; i < TmpTx.Length; i++)
                 {
                     TabPlage[i] = int.Parse(TmpTx.Substring(i, 1), System.Globalization.NumberStyles.HexNumber);
