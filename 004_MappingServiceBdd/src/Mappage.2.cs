@@ -457,6 +457,10 @@ namespace MappingServiceBdd
 		{
             ImageFutureSPI = new byte[TAILLE_IMAGE_BIOVEIN];
             _centrale = Centrale;
+			//init image a zéro sauf en code AS CII
+			for (int i=0 ; i<ImageFutureSPI.Length; i++ ) 
+				ImageFutureSPI[i] = 0xFF;
+			InitImage( ref ImageFutureSPI, 0, 112, 0 ) ;
 	
 			//Creation des trhreads pour télécharger chaque image en //
 			try 
@@ -485,10 +489,6 @@ namespace MappingServiceBdd
 		{
 			int Version;
 		
-			//init image a zéro sauf en code AS CII
-			for (int i=0 ; i<ImageFutureSPI.Length; i++ ) 
-				ImageFutureSPI[i] = 0xFF;
-			InitImage( ref ImageFutureSPI, 0, 112, 0 ) ;
 			// Chargement de la table Centrale
 			DataAccess.DataAccess db = DataAccess.DataProvider.GetDataAccess(connectionString, providerName);
 			DataSet dsCentrale = db.GetDataSet("SELECT * FROM Centrale WHERE Centrale = " + _centrale) ;
@@ -679,8 +679,8 @@ namespace MappingServiceBdd
 			int indexmemoirefinal = 64;//pour index au départ à lecture du première #
 			// Chargement de la table Automatisme
 
-			//init image a 0xFF
-			InitImage( ref ImageFutureSPI, 0xFF, 4096, 64 );
+			//init image a 0xFF, up to the time slots at 4144
+			InitImage( ref ImageFutureSPI, 0xFF, 4080, 64 );
 			DataAccess.DataAccess db = DataAccess.DataProvider.GetDataAccess(connectionString, providerName);
 			DataSet  dsAutomatisme = db.GetDataSet("SELECT * FROM Automatisme where Centrale = " + _centrale) ;
 			try 

@@ -20,9 +20,10 @@ namespace MappingServiceBdd
 
             adresse = 128;
 
-            // The 4096-byte area at offset 64 is filled with 255 before any rows are read, so
-            // slots with no automation keep 255.
-            InitImage(ref this.ImageFutureSPI, 255, 4096, 64);
+            // The 4096-byte area at offset 112, after the door blocks and up to the ranges at
+            // 4208, is filled with 255 before any rows are read, so slots with no automation keep
+            // 255.
+            InitImage(ref this.ImageFutureSPI, 255, 4096, 112);
 
             // Each call fills one region of ImageFutureSPI; the caller sees no return value, and
             // every failure is only logged through TraceErreur, leaving that region with its fill
