@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Communication;
+using MappingServiceBdd;
+using Xunit;
+
+/// <summary>
+/// Configuration images: each builder on the site of tests/Images.sql, called as the service
+/// calls it (a new Mappage per build), then the push of an image to the panel stand-in.
+/// </summary>
+public class ImagesTests
+{
+    private readonly DataAccess.DataAccess da;
+
+    public ImagesTests()
+    {
+        Serveurs.DémarrerSql();
+        da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
+        foreach (string lot in Regex.Split(File.ReadAllText(Path.Combine(Serveurs.Racine, "tests/Images.sql")), @"^GO\s*$", RegexOptions.Multiline))
+            if (lot.Trim() != "") da.ExecuteNonQuery(lot);
+        Outils.EcrireConnexion(Serveurs.ChaîneConnexion("Site"), Path.GetFullPath("travail"));
+    }
+
+    private static string Hex(byte[] image, int adresse, int n) { return BitConverter.ToString(image, adresse, n).Replace('-', ' '); }
+
+    private static string Texte(byte[] image, int adresse, int n) { return Encoding.ASCII.GetString(image, adresse, n); }
+
+    // C1 family (C1P2FX, Genius share the layout): badges go by command, not in the image. Time
+    // range 1 at 0x4370: 8-byte head, then 40 bytes a day from Monday, Sunday's 08:00-12:00 in BCD
+    // after the empty Saturday; groups of 10 bytes from 0xB270 (range of reader 1, range of reader
+    // 2); labels of 16 bytes from 0xDA70, text from byte 1.
+    [Theory]
+    [InlineData("SetImageCentraleC1P2FX", 22)]
+    [InlineData("SetImageCentraleGenius", 58)]
+    public void C1P2FXEtGeniusPlacentPlagesEtGroupes(string constructeur, int centrale)
+    {
+        Mappage m = new Mappage();
+        Outils.Appeler(m, constructeur, centrale);
+        byte[] spi = m.GetImageFutureSPI();
+        Assert.Equal("08 00 12 00", Hex(spi, 0x4370 + 8 + 6 * 40, 4));
+        Assert.Equal("01 FF", Hex(spi, 0xB270, 2));
+        Assert.Equal("FF 01", Hex(spi, 0xB27A, 2));
+        Assert.Equal("Personnel", Texte(spi, 0xDA71, 9));
+        Assert.Equal("Visiteurs", Texte(spi, 0xDA81, 9));
+    }
+
+    [Fact]
+    public void NewC4PLUSFXPlacePlagesEtGroupes()
+    {
+        Mappage m = new Mappage();
+        m.SetImageCentraleNewC4PLUSFX(20);
+        byte[] spi = m.GetImageFutureSPI();
+        // Ranges from 17792, groups of 18 bytes from 46208 (a range per reader 1-4), labels from 64640.
+        Assert.Equal("08 00 12 00", Hex(spi, 17792 + 8 + 6 * 40, 4));
+        Assert.Equal("01 FF FF FF", Hex(spi, 46208, 4));
+        Assert.Equal("FF 01 FF FF", Hex(spi, 46208 + 18, 4));
+        Assert.Equal("Visiteurs", Texte(spi, 64640 + 16 + 1, 9));
+    }
+
+    [Fact]
+    public void BioVeinPlacePlagesEtGroupes()
+    {
+        Mappage m = new Mappage();
+        m.SetImageCentraleBioVein(49);
+        byte[] spi = m.GetImageFutureSPI();
+        // One reader: ranges from 17200, groups of 3 bytes from 0xB230 (range, max counter), labels
+        // from 0xBE30; group 2 has no reader here.
+        Assert.Equal("08 00 12 00", Hex(spi, 17200 + 8 + 6 * 40, 4));
+        Assert.Equal("01 00 00 FF", Hex(spi, 0xB230, 4));
+        Assert.Equal("Personnel", Texte(spi, 0xBE31, 9));
+    }
+
+    [Fact]
+    public void C4PlusFXPlaceBadgesGroupesEtPlages()
+    {
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusFX(18);
+        byte[] f = m.GetImageFuture();
+        // The site has C4Plus panels: no FX layout. Badges from 24128: series head (type, first
+        // badge, count, next), then group and range slot * 4 per badge.
+        Assert.Equal("00 00 03 E9 00 02 00 00 01 04 02 04", Hex(f, 24128, 12));
+        // Groups of 18 bytes from 17984: forbidden flag, then 255 per reader the group opens.
+        Assert.Equal("00 FF 00", Hex(f, 17984, 3));
+        Assert.Equal("00 00 FF", Hex(f, 17984 + 18, 3));
+        // Range slot 1 at 3968, a byte per 10 minutes, a bit per day from Monday: 08:00-18:00 on
+        // weekdays (1F), Sunday (40) until 12:00, nothing on the empty Saturday and holiday.
+        Assert.Equal("00 5F 5F", Hex(f, 3968 + 47, 3));
+        Assert.Equal("5F 1F", Hex(f, 3968 + 71, 2));
+    }
+
+    // C4Plus and C4PlusIO: badge series (first badge on 4 bytes, count, next), then per badge the
+    // rights of its group's readers (8 = reader 1, 4 = reader 2) and its range; ranges of 128 bytes
+    // from 0x4000, 16 a day (Sunday after the empty Saturday); reader blocks from 0x40, of 8 bytes
+    // on C4Plus (TempoCG, exit or door flag, mode, free range, TempoCP, door flag, remote, 1) and
+    // 16 on C4PlusIO (mode, free range, RessCG, TempoCG, ...).
+    [Theory]
+    [InlineData("SetImageCentraleC4Plus", 16, 0x4C0, "03 00 00 00 00 00 00 01")]
+    [InlineData("SetImageCentraleC4PlusIO", 17, 1504, "00 00 01 03 00 00 00 00 00 00 00 00 00 00 01 00")]
+    public void C4PlusEtC4PlusIOPlacentBadgesGroupesEtPlages(string constructeur, int centrale, int badges, string lecteur1)
+    {
+        Mappage m = new Mappage();
+        Outils.Appeler(m, constructeur, centrale);
+        byte[] f = m.GetImageFuture();
+        Assert.Equal("00 00 03 E9 00 02 00 00 08 01 04 01", Hex(f, badges, 12));
+        Assert.Equal("08 00 12 00", Hex(f, 0x4000 + 6 * 16, 4));
+        Assert.Equal(lecteur1, Hex(f, 0x40, lecteur1.Length / 3 + 1));
+    }
+
+    [Fact]
+    public void LImageEstPousséeBlocParBlocEtLeFichierÉcrit()
+    {
+        foreach (string fichier in Directory.GetFiles(".", "travail*Centrale_22*")) File.Delete(fichier);
+        List<string> lignes = new List<string>();
+        Process panneau = Serveurs.Lancer(Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll"), "--tcp 10302 --panel 22:22", 10302);
+        panneau.OutputDataReceived += (s, e) => { lock (lignes) lignes.Add(e.Data ?? ""); };
+        // Reads back from the panel's flash (the stand-in answers in order, after the writes it
+        // logged), then gives the blocks written since the last call.
+        Func<string, string, string[]> relire = (adresse, octets) =>
+        {
+            panneau.StandardInput.WriteLine("dump 22 " + adresse + " " + (octets.Length + 1) / 3 + " flash");
+            ServiceTests.Attendre(() => { lock (lignes) return lignes.Any(x => x.Contains("@00" + adresse + ": " + octets)); }, 5);
+            lock (lignes)
+            {
+                string[] blocs = lignes.Where(x => x.Contains("write flash")).Select(x => x.Substring(x.IndexOf('@') + 1, 6)).ToArray();
+                lignes.Clear();
+                return blocs;
+            }
+        };
+        try
+        {
+            Réseau_IP réseau = new Réseau_IP("r", 1, "127.0.0.1-10302", TypeRéseau.IP);
+            réseau.OuvrirCommunication();
+            Centrale c = CentraleProvider.GetCentrale(TypeCentrale.C1P2FX, réseau, 22, 22);
+            c.SetImagesActuelles();
+            Réseau.ValeurDongle = 1;
+            c.Travailler();
+            Assert.Equal(StatutCentrale.Nominal, c.StatutCentrale);
+
+            // As ThreadCréationImage hands the image over; the next pass pushes it.
+            Action pousser = () =>
+            {
+                Mappage m = new Mappage();
+                m.SetImageCentraleC1P2FX(22);
+                c.SetImageFutureSPI(m.GetImageFutureSPI());
+                c.SetImageFuture(m.GetImageFuture());
+                c.DemandeCréationImage = true;
+                c.Travailler();
+            };
+            pousser();
+            Assert.Contains("00DA00", relire("DA71", "50 65 72 73 6F 6E 6E 65 6C"));
+            Assert.Equal(Encoding.ASCII.GetBytes("Personnel"), File.ReadAllBytes(@"travail\Centrale_22_SPI.imgedn").Skip(0xDA71).Take(9));
+
+            // A new label: only its block goes to the panel.
+            da.ExecuteNonQuery("UPDATE Groupe SET Libellé = 'Livreurs' WHERE Groupe = 2");
+            pousser();
+            Assert.Equal(new[] { "00DA80" }, relire("DA81", "4C 69 76 72 65 75 72 73"));
+        }
+        finally
+        {
+            Réseau.ValeurDongle = 0;
+            panneau.Kill();
+        }
+    }
+}
