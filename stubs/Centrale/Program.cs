@@ -7,8 +7,8 @@
 //   dotnet Centrale.dll --tcp <port> --panel <addr>:<type>[:<version>] [--panel ...]
 //   dotnet Centrale.dll --serial <device> [--modem] [--echo none|c4|all] --panel ...
 //     --tcp     listen on 127.0.0.1:<port> (the IP network's argument is "127.0.0.1-<port>")
-//     --serial  open a serial device path as a file, e.g. one end of a pty pair made by
-//               socat -d -d pty,raw,echo=0,link=/tmp/ttyA pty,raw,echo=0,link=/tmp/ttyB
+//     --serial  open a serial device path as a file, e.g. the pty linked by the serial port
+//               stand-in (stubs/PortSerie) whose port file the service opens
 //     --modem   on the serial side, answer the AT dialogue first (ATD -> CONNECT 9600)
 //     --echo    serial bus echo sent before each reply: c4 (default) echoes C4 requests, which
 //               the code skips; all also echoes C1 requests, which makes the code fail them
