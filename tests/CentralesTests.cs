@@ -125,8 +125,8 @@ public class CentralesTests
     {
         string standIn = System.IO.Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll");
         bdd.ExecuteNonQuery("DELETE FROM Evènement WHERE Centrale = 81");
-        System.Diagnostics.Process panneau = Serveurs.Lancer(standIn, "--tcp 10102 --panel 1:22", 10102);
-        bdd.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (80, 'Seconde', 2, '127.0.0.1-10102', 1)");
+        System.Diagnostics.Process panneau = Serveurs.Lancer(standIn, "--tcp " + (ServiceEnCours.PortCentrales + 1) + " --panel 1:22", ServiceEnCours.PortCentrales + 1);
+        bdd.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (80, 'Seconde', 2, '127.0.0.1-" + (ServiceEnCours.PortCentrales + 1) + "', 1)");
         bdd.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale) VALUES (81, 80, 1, 22)");
         try
         {
@@ -134,7 +134,7 @@ public class CentralesTests
             panneau.Kill();
             ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Evènement WHERE Centrale = 81 AND TypeEvènement = " + (int)TypeEvènement.Deconnexion) == 1, 20);
             Assert.NotEqual((int)StatutCentrale.Nominal, (int)bdd.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 81"));
-            panneau = Serveurs.Lancer(standIn, "--tcp 10102 --panel 1:22", 10102);
+            panneau = Serveurs.Lancer(standIn, "--tcp " + (ServiceEnCours.PortCentrales + 1) + " --panel 1:22", ServiceEnCours.PortCentrales + 1);
             ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Evènement WHERE Centrale = 81 AND TypeEvènement = " + (int)TypeEvènement.Connexion) == 1, 30);
             Assert.Equal((int)StatutCentrale.Nominal, (int)bdd.ExecuteScalar("SELECT EtatCentrale FROM Centrale WHERE Centrale = 81"));
         }

@@ -39,7 +39,7 @@ public static class Serveurs
         p.OutputDataReceived += (s, e) => { if (sortie != null && e.Data != null) lock (sortie) sortie.Add(e.Data); };
         p.BeginOutputReadLine();
         AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < 600; i++)
         {
             try { using (new TcpClient("127.0.0.1", port)) return p; }
             catch (SocketException) { Thread.Sleep(100); }

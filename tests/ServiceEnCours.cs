@@ -32,7 +32,8 @@ public class CollectionService { }
 /// </summary>
 public static class ServiceEnCours
 {
-    public const int PortCentrales = 10101;
+    // Other ports (this one and the next two) may be given for runs side by side on one machine.
+    public static readonly int PortCentrales = int.Parse(System.Environment.GetEnvironmentVariable("PORT_CENTRALES_TESTS") ?? "10101");
     public static readonly int[] Types = { 22, 16, 18, 20, 49, 58, 17 };
     /// <summary>What the panel stand-in printed: one line per request answered.</summary>
     public static readonly List<string> Journal = new List<string>();

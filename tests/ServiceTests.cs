@@ -38,9 +38,9 @@ public class ServiceTests
         da.ExecuteNonQuery("DELETE FROM Centrale");
         da.ExecuteNonQuery("DELETE FROM ConfigurationXML");
         da.ExecuteNonQuery("INSERT INTO ConfigurationXML (ConfigurationXML, TraiterXML) VALUES (1, 0)");
-        da.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (5, 'r', 2, '127.0.0.1-10103', 3)");
+        da.ExecuteNonQuery("INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (5, 'r', 2, '127.0.0.1-" + (ServiceEnCours.PortCentrales + 2) + "', 3)");
         da.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, EtatCentrale) VALUES (50, 5, 1, 22, 0)");
-        Process panneau = Serveurs.Lancer(Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll"), "--tcp 10103 --panel 1:22", 10103);
+        Process panneau = Serveurs.Lancer(Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll"), "--tcp " + (ServiceEnCours.PortCentrales + 2) + " --panel 1:22", ServiceEnCours.PortCentrales + 2);
         Process service = DémarrerService("demarrage", "Demarrage", 3);
         try
         {
