@@ -29,7 +29,7 @@ public class MigrationTests : System.IDisposable
         Serveurs.DémarrerSql();
         Contrôle<Button>("buttonActualiser").PerformClick();
         ComboBox serveurs = Contrôle<ComboBox>("comboServeur");
-        Assert.Contains(serveurs.Items.Cast<object>(), s => s.ToString().EndsWith(@"\SQLEXPRESS"));
+        Assert.Contains(@"127.0.0.1\SQLEXPRESS", serveurs.Items.Cast<object>().Select(s => s.ToString()));
     }
 
     [Fact]

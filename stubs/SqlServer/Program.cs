@@ -93,7 +93,8 @@ namespace SqlServerStandIn
             UdpClient udp;
             try { udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434)); }
             catch (SocketException e) { Console.WriteLine("browser port 1434 not available (" + e.Message + "): instance names will not resolve"); return; }
-            string info = $"ServerName;{Environment.MachineName};InstanceName;{instance};IsClustered;No;Version;11.0.2100.60;tcp;{port};;";
+            // The server is named by the only address it listens on, so "127.0.0.1\INSTANCE" reaches it.
+            string info = $"ServerName;127.0.0.1;InstanceName;{instance};IsClustered;No;Version;11.0.2100.60;tcp;{port};;";
             byte[] body = Encoding.ASCII.GetBytes(info);
             byte[] resp = new byte[] { 0x05, (byte)body.Length, (byte)(body.Length >> 8) }.Concat(body).ToArray();
             while (true)
