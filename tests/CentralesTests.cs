@@ -158,4 +158,24 @@ public class CentralesTests
         }
         finally { bdd.ExecuteNonQuery("DELETE FROM Centrale WHERE Centrale = 98"); }
     }
+
+    [Fact]
+    public void UneDemandeDImageEstConstruiteEtPousséeÀLaCentrale()
+    {
+        Réseau.ValeurDongle = 1;
+        // The images asked at the service's start go first.
+        Centrale centrale = ServiceEnCours.Centrales().First(c => c.NuméroCentrale == 91);
+        ServiceTests.Attendre(() => !(bool)Outils.Champ(centrale, "demandeCréationImage") && !centrale.EstCréationImangeEnCours && !(bool)bdd.ExecuteScalar("SELECT DemandeCréationImage FROM Centrale WHERE Centrale = 91"), 30);
+        bdd.ExecuteNonQuery("DELETE FROM Groupe WHERE Groupe = 77");
+        bdd.ExecuteNonQuery("INSERT INTO Groupe (Groupe, Libellé) VALUES (77, 'Nocturne')");
+        // The panel object writes its image files once the panel has taken the blocks that
+        // changed. Group labels stand in the SPI image of a C1P2FX, written to the panel by op 05.
+        string fichier = @"travail\Centrale_91_SPI.imgedn";
+        System.IO.File.Delete(fichier);
+        int avant = ServiceEnCours.Lignes().Length;
+        bdd.ExecuteNonQuery("UPDATE Centrale SET DemandeCréationImage = 1 WHERE Centrale = 91");
+        ServiceTests.Attendre(() => System.IO.File.Exists(fichier) && System.Text.Encoding.Default.GetString(System.IO.File.ReadAllBytes(fichier)).Contains("Nocturne"), 30);
+        Assert.Contains(ServiceEnCours.Lignes().Skip(avant), l => l.Contains("panel 1 op 05 write flash"));
+        Assert.False((bool)bdd.ExecuteScalar("SELECT DemandeCréationImage FROM Centrale WHERE Centrale = 91"));
+    }
 }

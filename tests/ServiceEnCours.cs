@@ -53,7 +53,7 @@ public static class ServiceEnCours
         string panneaux = "--tcp " + PortCentrales;
         for (int i = 0; i < Types.Length; i++)
         {
-            Bdd.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale) VALUES (" + Numéro(i) + ", 90, " + (i + 1) + ", " + Types[i] + ")");
+            Bdd.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, MotPasse) VALUES (" + Numéro(i) + ", 90, " + (i + 1) + ", " + Types[i] + ", '0000')");
             panneaux += " --panel " + (i + 1) + ":" + Types[i];
         }
         Panneaux = Serveurs.Lancer(Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll"), panneaux, PortCentrales, Journal);
