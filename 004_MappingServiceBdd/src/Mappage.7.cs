@@ -162,14 +162,13 @@ namespace MappingServiceBdd
             // asked for.
             if (Plage == "") { return false;};
 
-            // Slots run from 0 at 00:00 to 287 at 23:55, so the schedule text must be at least 289
-            // characters long or Substring throws.
+            // Slots run from 0 at 00:00 to 287 at 23:55, one character each in the 288 of the
+            // schedule text, as the images read it.
             int Minute = (DateTime.Now.Hour * 12) + (DateTime.Now.Minute / 5);
 
-            // The schedule string holds one character per 5-minute slot, with one leading
-            // character skipped; 14:37 gives slot 14*12 + 37/5 = 175, so character 176 is read and
-            // compared as a digit against the wanted state.
-            return int.Parse(Plage.Substring(Minute + 1, 1)) == EtatToChack;
+            // 14:37 gives slot 14*12 + 37/5 = 175, so character 175 is read and compared as a
+            // digit against the wanted state.
+            return int.Parse(Plage.Substring(Minute, 1)) == EtatToChack;
 
         }
 
