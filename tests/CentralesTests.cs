@@ -111,6 +111,29 @@ public class CentralesTests
     }
 
     [Fact]
+    public void UnUpgradeDeLecteurPrendLeTypeÀLaPositionDuLecteur()
+    {
+        // Locked and not forced: the panel object keeps the request without starting the loader
+        // (its file would be read from a Jet database, which Mono cannot open).
+        Réseau.ValeurDongle = 0;
+        Centrale centrale = ServiceEnCours.Centrales().First(c => c.NuméroCentrale == 91);
+        bdd.ExecuteNonQuery("INSERT INTO Lecteur (Lecteur, Centrale, [Position], NuméroSérieBioFX, FichierFlash) VALUES (915, 91, 1, 12, 'lecteur.hex')");
+        bdd.ExecuteNonQuery("INSERT INTO TypeLecteurCentrale (TypeLecteurCentrale, Centrale, [Position], TypeLecteur) VALUES (915, 91, 1, " + (int)TypeLecteur.CR_02 + ")");
+        try
+        {
+            bdd.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (13, 91, '915')");
+            ServiceTests.Attendre(() => centrale.DemandeUpgrade && centrale.LecteurProgrammation == 915, 20);
+            Assert.Equal(12 + 1048576, centrale.LecteurTrait);
+        }
+        finally
+        {
+            centrale.DemandeUpgrade = false;
+            bdd.ExecuteNonQuery("DELETE FROM Lecteur WHERE Lecteur = 915");
+            bdd.ExecuteNonQuery("DELETE FROM TypeLecteurCentrale WHERE TypeLecteurCentrale = 915");
+        }
+    }
+
+    [Fact]
     public void UneCommandeBadgeEstEnvoyéeAuxCentralesC1()
     {
         Réseau.ValeurDongle = 1;

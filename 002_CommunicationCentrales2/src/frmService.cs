@@ -2197,8 +2197,11 @@ namespace CommunicationCentrales2
                                             int numCommande = int.Parse(dsCommandes.Tables[0].Rows[0]["Commande"].ToString());
                                             int typeL = objMappage.GetNuméroSérieFromLecteur(numCommande);
                                             int n = 0;
-                                            // typ 64 returns the reader's serial number.
-                                            typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, (int)c.TypeCentrale, numCommande, 64); // typ=64 pour récupérer le numérosérielecteur du lecteur
+                                            // The reader's type is read at the reader's position on its panel, among the
+                                            // panel's readers awaiting an upgrade (64: a C4 from version 64 keeps its
+                                            // reader types per position).
+                                            DataRow lecteurUpgrade = objMappage.GetDemandeUpgradeLecteur(c.NuméroCentrale).Tables[0].Select("lecteur=" + numCommande)[0];
+                                            typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, (int)c.TypeCentrale, (int)lecteurUpgrade["Position"], 64); // type du lecteur à sa position
 
                                             // n is the serial number plus a multiple of 1048576
                                             // (2^20) that depends on the reader type. For example,
