@@ -6,8 +6,7 @@ public class BddTests
 
     public BddTests()
     {
-        Serveurs.DémarrerSql();
-        da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
+        da = Serveurs.Base("Site");
     }
 
     [Fact]

@@ -12,9 +12,8 @@ public class ExportTests
 
     public ExportTests()
     {
-        Serveurs.DémarrerSql();
+        da = Serveurs.Base("Site");
         Outils.EcrireConnexion(Serveurs.ChaîneConnexion("Site"), "travail");
-        da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
         foreach (string t in new[] { "Export", "EltExport", "ChampRequete", "Groupe", "Badge", "Zone", "ZoneLecteur", "Lecteur", "Centrale", "TypeEvènement", "Evènement" })
             da.ExecuteNonQuery("DELETE FROM " + t);
         foreach (string s in new[] {

@@ -19,8 +19,7 @@ public class ImagesTests
 
     public ImagesTests()
     {
-        Serveurs.DémarrerSql();
-        da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
+        da = Serveurs.Base("Site");
         foreach (string lot in Regex.Split(File.ReadAllText(Path.Combine(Serveurs.Racine, "tests/Images.sql")), @"^GO\s*$", RegexOptions.Multiline))
             if (lot.Trim() != "") da.ExecuteNonQuery(lot);
         Outils.EcrireConnexion(Serveurs.ChaîneConnexion("Site"), Path.GetFullPath("travail"));

@@ -59,7 +59,7 @@ public class MigrationTests : System.IDisposable
         Assert.True((bool)Outils.Appeler(form, "SqlCreateBdd", "Migration"));
         Assert.True((bool)Outils.Appeler(form, "SqlCreateTables", "Migration"));
         Assert.True((bool)Outils.Appeler(form, "SqlAddConstrainte", "Constrainte.sql"));
-        DataAccess.DataAccess da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Migration"), "System.Data.SqlClient");
+        DataAccess.DataAccess da = Serveurs.Base("Migration");
         Assert.Equal(0, (int)da.ExecuteScalar("SELECT COUNT(*) FROM Badge"));
     }
 }

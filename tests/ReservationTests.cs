@@ -13,9 +13,8 @@ public class ReservationTests
 
     public ReservationTests()
     {
-        Serveurs.DémarrerSql();
+        da = Serveurs.Base("Site");
         Outils.EcrireConnexion(Serveurs.ChaîneConnexion("Site"), Path.GetFullPath("travail") + "/");
-        da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
         foreach (string table in new[] { "Badge", "AutoCommande", "CommandeCentrale", "Journal", "ConfigurationXML", "Groupe", "fichierXML" })
             da.ExecuteNonQuery("DELETE FROM " + table);
         da.ExecuteNonQuery("INSERT INTO Groupe (Groupe, Libellé) VALUES (7, 'Visiteurs')");

@@ -47,6 +47,13 @@ public static class Serveurs
         throw new TimeoutException(dll + " ne répond pas");
     }
 
+    /// <summary>A database of the SQL Server stand-in, which is started first if need be.</summary>
+    public static DataAccess.DataAccess Base(string bdd)
+    {
+        DémarrerSql();
+        return DataAccess.DataProvider.GetDataAccess(ChaîneConnexion(bdd), "System.Data.SqlClient");
+    }
+
     /// <summary>The SQL Server stand-in, with the databases "Site" and "Demarrage" made from the schema script.</summary>
     public static void DémarrerSql()
     {

@@ -44,8 +44,7 @@ public static class ServiceEnCours
     public static void Démarrer()
     {
         if (Service != null) return;
-        Serveurs.DémarrerSql();
-        Bdd = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Site"), "System.Data.SqlClient");
+        Bdd = Serveurs.Base("Site");
         foreach (string table in new[] { "Réseau", "Centrale", "ConfigurationXML", "Evènement" })
             Bdd.ExecuteNonQuery("DELETE FROM " + table);
         Bdd.ExecuteNonQuery("INSERT INTO ConfigurationXML (ConfigurationXML, TraiterXML) VALUES (1, 0)");

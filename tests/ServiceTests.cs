@@ -32,8 +32,7 @@ public class ServiceTests
     [Fact]
     public void LeDémarrageÉcritLaConnexionEtLanceLesCentralesDuPoste()
     {
-        Serveurs.DémarrerSql();
-        DataAccess.DataAccess da = DataAccess.DataProvider.GetDataAccess(Serveurs.ChaîneConnexion("Demarrage"), "System.Data.SqlClient");
+        DataAccess.DataAccess da = Serveurs.Base("Demarrage");
         da.ExecuteNonQuery("DELETE FROM Réseau");
         da.ExecuteNonQuery("DELETE FROM Centrale");
         da.ExecuteNonQuery("DELETE FROM ConfigurationXML");
