@@ -110,6 +110,33 @@ public class ImagesTests
         Assert.Equal(lecteur1, Hex(f, 0x40, lecteur1.Length / 3 + 1));
     }
 
+    // Automatic range 1 (07:00-09:00) with an empty Saturday: Sunday's slot still 16 bytes a day on.
+    [Theory]
+    [InlineData("SetImageCentraleC4Plus", 16, 0x60)]
+    [InlineData("SetImageCentraleC4PlusIO", 17, 384)]
+    public void C4PlusEtC4PlusIOPlacentLaPlageAutomatiqueAprèsUnJourVide(string constructeur, int centrale, int plages)
+    {
+        da.ExecuteNonQuery("UPDATE PlageAutom SET Samedi = '' WHERE PlageAutom = 1");
+        Mappage m = new Mappage();
+        Outils.Appeler(m, constructeur, centrale);
+        Assert.Equal("07 00 09 00", Hex(m.GetImageFuture(), plages + 6 * 16, 4));
+    }
+
+    // C4PlusIO automatism on event 8 of resources 1 and 2 with operation 1: orders of 4 bytes from
+    // 288 (input, second input, operation, output resource from 64), event 8 giving an order of its
+    // own (operation 4); then the automatism from 96 (index, resource, event, action, its resource,
+    // tempo) on the combined order's output.
+    [Fact]
+    public void C4PlusIOPlaceLesOrdresDUnAutomatisme()
+    {
+        da.ExecuteNonQuery("UPDATE Automatisme SET Evt1 = 8, Ressource2 = 2, Evt2 = 8, Opération = 1 WHERE Automatisme = 17");
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusIO(17);
+        byte[] f = m.GetImageFuture();
+        Assert.Equal("01 00 04 40 02 00 04 41 40 41 01 42", Hex(f, 288, 12));
+        Assert.Equal("01 42 04 01 02 05", Hex(f, 96, 6));
+    }
+
     [Fact]
     public void LImageEstPousséeBlocParBlocEtLeFichierÉcrit()
     {

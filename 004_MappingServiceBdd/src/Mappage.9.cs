@@ -236,7 +236,7 @@ namespace MappingServiceBdd
                                 break;
                             }
 
-                            ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
+                            ImageFuture[j2 + (j1 * 4)] = (byte)Param2;
                             ImageFuture[j2 + 1 + (j1 * 4)] = 0;
                             ImageFuture[j2 + 2 + (j1 * 4)] = 4;
                             ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
