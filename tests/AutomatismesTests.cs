@@ -196,7 +196,9 @@ public class AutomatismesTests : IDisposable
     [InlineData(false, "09 0003 00000001 00000005", false)]         // global counter 3 at least 5
     [InlineData(false, "0A 0000 00000000 00000001", true)]          // 00:00 passed
     [InlineData(false, "0A 0000 000000 000001", true)]              // the same in a 9-byte record
-    [InlineData(false, "0B 0000 00000000 00000008", true)]          // someone of group 8 present
+    [InlineData(false, "0B 0013 00000000 00000008", true)]          // someone of group 8 present in zone 19
+    [InlineData(false, "0B 0014 00000000 00000008", false)]         // in zone 20
+    [InlineData(false, "0C 0013 00000078 000013ED", true)]          // badge 5101 in zone 19 for more than 120 minutes
     [InlineData(false, "10 0000 00000046 00000000", true)]          // automatism 70 in state 0
     [InlineData(false, "0A 0000 00000000 00000001 3E 09 0003 00000001 00000005", false)] // and
     [InlineData(false, "0A 0000 00000000 00000001 3D 09 0003 00000001 00000005", true)]  // or

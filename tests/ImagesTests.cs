@@ -92,6 +92,34 @@ public class ImagesTests
         Assert.Equal("5F 1F", Hex(f, 3968 + 71, 2));
     }
 
+    [Fact]
+    public void C4PlusFXPrendLeLecteurDeSonClavierSurSaCentrale()
+    {
+        // A keypad at position 3 of panel 18 used by its reader 2; reader 1 of panel 16 uses the
+        // keypad at position 3 of its own panel.
+        da.ExecuteNonQuery("INSERT INTO Lecteur (Lecteur, Centrale, [Position], EstUnClavier) VALUES (183, 18, 3, 1)");
+        da.ExecuteNonQuery("UPDATE Lecteur SET RessourceDigicode = 3 WHERE Lecteur IN (161, 182)");
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusFX(18);
+        // Keypad block at 96: byte 14 the mask of the reader that uses it (position 2), then 192.
+        Assert.Equal("02 C0", Hex(m.GetImageFuture(), 96 + 14, 2));
+    }
+
+    [Fact]
+    public void C4PlusFXACinqLecteursPlaceLesCartesDesQuatrePremiers()
+    {
+        // Readers at positions 3 to 5; I/O card 1 of panel 18 serves reader 4.
+        foreach (int p in new[] { 3, 4, 5 }) da.ExecuteNonQuery("INSERT INTO Lecteur (Lecteur, Centrale, [Position]) VALUES (18" + p + ", 18, " + p + ")");
+        da.ExecuteNonQuery("DELETE FROM CarteIO WHERE CarteIO = 18");
+        da.ExecuteNonQuery("DELETE FROM GroupeCarteIO WHERE CarteIO = 18");
+        da.ExecuteNonQuery("INSERT INTO CarteIO (CarteIO, Centrale, Adresse) VALUES (18, 18, 1)");
+        da.ExecuteNonQuery("INSERT INTO GroupeCarteIO (Groupe, CarteIO, Lecteur) VALUES (1, 18, 184)");
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusFX(18);
+        // Cards from 24016, 13 bytes a reader: the 10 bits of card 1 in the last two.
+        Assert.Equal("00 00 00 00 00 00 00 00 00 00 00 3F F0", Hex(m.GetImageFuture(), 24016 + 3 * 13, 13));
+    }
+
     // C4Plus and C4PlusIO: badge series (first badge on 4 bytes, count, next), then per badge the
     // rights of its group's readers (8 = reader 1, 4 = reader 2) and its range; ranges of 128 bytes
     // from 0x4000, 16 a day (Sunday after the empty Saturday); reader blocks from 0x40, of 8 bytes

@@ -372,22 +372,21 @@ namespace MappingServiceBdd
                 SQLAll = "Select DateDernierPassage From Badge Where Groupe = " + valeurToCheck +
                     " And StatutAPB = 1 And DateDernierPassage IS NOT NULL" +
                     " And DernierLecteur In (Select Lecteur.Lecteur From Lecteur Inner Join ZoneLecteur on(Lecteur.Lecteur=ZoneLecteur.Lecteur)" +
-                        " Where  Lecteur.ModeAPB = 1) ";
+                        " Where  Lecteur.ModeAPB = 1 And ZoneLecteur.[Zone] = " + ZoneToCheck + ") ";
             }
             else
             {
                 SQLAll = "Select DateDernierPassage From Badge Where Badge=" + valeurToCheck +
                 " And StatutAPB= 1 And DateDernierPassage IS NOT NULL And DernierLecteur In " +
                 "(Select Lecteur.Lecteur From Lecteur" +
-                " Inner Join ZoneLecteur on(Lecteur.Lecteur=ZoneLecteur.Lecteur) Where  Lecteur.ModeAPB = 1) ";
+                " Inner Join ZoneLecteur on(Lecteur.Lecteur=ZoneLecteur.Lecteur) Where  Lecteur.ModeAPB = 1 And ZoneLecteur.[Zone] = " + ZoneToCheck + ") ";
             }
             DataAccess.DataAccess dataAccess = DataProvider.GetDataAccess(connectionString, providerName);
             DataSet dataAll = dataAccess.GetDataSet(SQLAll);
             for (int i = 0; i < dataAll.Tables[0].Rows.Count; i++)
             {
-                // DateTime.CompareTo returns only -1, 0 or 1, so this is true only when duree is
-                // negative or 0 and the last passage is in the past.
-                if (DateTime.Now.CompareTo(dataAll.Tables[0].Rows[i]["DateDernierPassage"]) > duree)
+                // True when the last passage is more than duree minutes in the past.
+                if (DateTime.Now.Subtract((DateTime)dataAll.Tables[0].Rows[i]["DateDernierPassage"]).TotalMinutes > duree)
                 {
                     Result = true;
                     break;
@@ -643,9 +642,8 @@ namespace MappingServiceBdd
 
                         ImageFuture[++LigneLecteur] = byte.Parse(data.Tables[0].Rows[k]["TempoCarteIO"].ToString());
 
-                        // A database null reaches here as DBNull, which is not a C# null, so this
-                        // branch is skipped and int.Parse is the one that meets it.
-                        if (data.Tables[0].Rows[k]["RessourceDigicode"] == null)
+                        // A database null reaches here as DBNull and gives no keypad.
+                        if (data.Tables[0].Rows[k]["RessourceDigicode"] is DBNull)
                         {
                             ImageFuture[++LigneLecteur] = 0;
                         }
@@ -697,7 +695,7 @@ namespace MappingServiceBdd
                             else
                             {
                                 Mode = int.Parse(data.Tables[0].Rows[k]["Télécommande"].ToString()) | 128;
-                                Mode |= (int.Parse(data.Tables[0].Rows[k]["RessourceDigicode"].ToString()) > 0) ? 32 : 0;
+                                Mode |= (!(data.Tables[0].Rows[k]["RessourceDigicode"] is DBNull) && int.Parse(data.Tables[0].Rows[k]["RessourceDigicode"].ToString()) > 0) ? 32 : 0;
                                 Mode |= bool.Parse(data.Tables[0].Rows[k]["AutoriserBadgeSansCode"].ToString()) ? 16 : 0;
                                 Mode |= (bool.Parse(data.Tables[0].Rows[k]["AutoriseComptage"].ToString()) && (!ExistePlusdeUneCentraleAvecLecteurPassage())) ? 4 : 0;
                                 Mode |= bool.Parse(data.Tables[0].Rows[k]["ReagitPassage"].ToString()) ? 8 : 0;
@@ -726,7 +724,7 @@ namespace MappingServiceBdd
                         PositionLecteur = int.Parse(data.Tables[0].Rows[k]["Position"].ToString()) - 1;
                         LigneLecteur = 64 + (16 * PositionLecteur);
                         DataSet dsDigicode = dataAccess.GetDataSet("Select RessourceDigicode, Lecteur, [Position] From Lecteur Where EstUnClavier = 0 And RessourceDigicode = " +
-                            (PositionLecteur + 1));
+                            (PositionLecteur + 1) + " And Centrale = " + _centrale);
                         if (dsDigicode.Tables[0].Rows.Count > 0)
                         {
                             if (dsDigicode.Tables[0].Rows[0]["RessourceDigicode"] != null)

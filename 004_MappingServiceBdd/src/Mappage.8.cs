@@ -567,7 +567,7 @@ namespace MappingServiceBdd
             int i;
             int J;
             //on rempli le tableau des Id de lecteur
-            for (i = 0; i < dsCarteLecteurs.Tables[0].Rows.Count; i++)
+            for (i = 0; i < dsCarteLecteurs.Tables[0].Rows.Count && i < 4; i++)
             {
                 lecteurEncours = int.Parse(dsCarteLecteurs.Tables[0].Rows[i]["Lecteur"].ToString());
                 // Only the first 4 non-keypad readers, in position order, are used. Missing
