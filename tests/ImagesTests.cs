@@ -139,6 +139,30 @@ public class ImagesTests
     }
 
     [Fact]
+    public void C4PlusBioPlaceLecteurMessagesEtBadges()
+    {
+        // Panel 19 (version 48), its reader with 3 attempts, message 1 read before message 0, the
+        // null-line marker, badge 1001 with a fingerprint.
+        da.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, Version) VALUES (19, 1, 19, 19, 48)");
+        da.ExecuteNonQuery("INSERT INTO Lecteur (Lecteur, Centrale, [Position], NombreEssais) VALUES (191, 19, 1, 3)");
+        da.ExecuteNonQuery("DELETE FROM Message WHERE Centrale = 19");
+        da.ExecuteNonQuery("INSERT INTO Message (Message, Centrale, Ligne1, Ligne2) VALUES (1, 19, 'Porte', '[HMN]')");
+        da.ExecuteNonQuery("INSERT INTO Message (Message, Centrale, Ligne1, Ligne2) VALUES (0, 19, 'Bienvenue', 'Site')");
+        da.ExecuteNonQuery("UPDATE Badge SET CodeEmpreinte = 1 WHERE Badge = 1001");
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusBio(19, 0);
+        byte[] f = m.GetImageFuture();
+        // Reader from 80: attempts at 95, then the remote byte (bit 7, bit 3 for the attempts).
+        Assert.Equal("03 88", Hex(f, 95, 2));
+        // Message 0 at 25568, its line 2 at 25616; message 1 at 25632; lines centred in 16.
+        Assert.Equal("    BIENVENUE   ", Texte(f, 25568, 16));
+        Assert.Equal("      SITE      ", Texte(f, 25616, 16));
+        Assert.Equal("      PORTE           11111     ", Texte(f, 25632, 32));
+        // Badge from 7376: 17 header bytes (version above 16), then the name in 16.
+        Assert.Equal("MARTIN          ", Texte(f, 7376 + 17, 16));
+    }
+
+    [Fact]
     public void LImageEstPousséeBlocParBlocEtLeFichierÉcrit()
     {
         foreach (string fichier in Directory.GetFiles(".", "travail*Centrale_22*")) File.Delete(fichier);

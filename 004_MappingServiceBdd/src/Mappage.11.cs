@@ -136,11 +136,11 @@ namespace MappingServiceBdd
 					int nombreessai = Int32.Parse(dataSetLecteur.Tables[0].Rows[lecteur]["NombreEssais"].ToString());
 					ImageFuture[++index] = (byte)(nombreessai==0?1:nombreessai);
 
-					// Bit 7 is always set. Bit 3 comes from the NombreEssais column parsed as a
-					// boolean, bit 2 from ReagitPassage, and the low two bits from Télécommande
+					// Bit 7 is always set. Bit 3 is set when the NombreEssais column is not 0,
+					// bit 2 from ReagitPassage, and the low two bits from Télécommande
 					// modulo 4. For example, ReagitPassage true with Télécommande 6 gives 128+4+2
 					// = 134. The same column also feeds the attempts byte above as an integer.
-					int typetelecommande = 128 + (System.Boolean.Parse(dataSetLecteur.Tables[0].Rows[lecteur]["NombreEssais"].ToString())?8:0);
+					int typetelecommande = 128 + (System.Int32.Parse(dataSetLecteur.Tables[0].Rows[lecteur]["NombreEssais"].ToString())!=0?8:0);
 					typetelecommande += System.Boolean.Parse(dataSetLecteur.Tables[0].Rows[lecteur]["ReagitPassage"].ToString())?4:0;
 					typetelecommande += (System.Int32.Parse(dataSetLecteur.Tables[0].Rows[lecteur]["Télécommande"].ToString())%4);
 					ImageFuture[++index] = (byte)typetelecommande;
@@ -315,23 +315,22 @@ namespace MappingServiceBdd
 				{
 					if (System.Int32.Parse(dataSetMessage.Tables[0].Rows[message]["Message"].ToString()) == 0 )
 					{
+						index=25568;
 						tempMessageLigne1 = dataSetMessage.Tables[0].Rows[message]["Ligne1"].ToString().ToUpper();
-						// String.Replace returns a new string, so these calls do not change the
-						// line that gets written.
-						tempMessageLigne1.Replace(messageLigneNulle, "11111");
-						tempMessageLigne1.Replace(messageLigneNulle, "22222222");
-						tempMessageLigne1.Replace(messageLigneNulle, "3333333333333333");
+						// The null-line marker is replaced in the line that gets written.
+						tempMessageLigne1 = tempMessageLigne1.Replace(messageLigneNulle, "11111");
+						tempMessageLigne1 = tempMessageLigne1.Replace(messageLigneNulle, "22222222");
+						tempMessageLigne1 = tempMessageLigne1.Replace(messageLigneNulle, "3333333333333333");
 
 						if (dataSetMessage.Tables[0].Rows[message]["Ligne1"].ToString().Length < 47 )
 						{
 							longueur = tempMessageLigne1.Length;
-							// A line shorter than 16 is padded on both sides by half its length.
-							// For example, 6 characters gain 3 spaces on each side, giving 12. At
-							// least 16 characters are needed for the loop below, so a short line
-							// fails there.
+							// A line shorter than 16 is padded on both sides by half of what it
+							// lacks, rounded up, and the loop below takes its first 16 characters.
+							// For example, 6 characters gain 5 spaces on each side, giving 16.
 							if ( longueur < 16)
 							{
-								longueur = longueur / 2 ;
+								longueur = (16 - longueur + 1) / 2 ;
 								for ( int space =0 ; space < longueur ; space++)
 								{
 									tempMessageLigne1 = tempMessageLigne1 + " " ;
@@ -340,10 +339,8 @@ namespace MappingServiceBdd
 							}
 							for (int tm1=0; tm1<16; tm1++)
 							{
-								// Each character is parsed as a single hex digit, so only 0-9 and
-								// A-F are accepted. Any other character throws and ends the
-								// message section.
-								ImageFuture[index+tm1] = System.Byte.Parse(tempMessageLigne1.Substring(tm1, 1), System.Globalization.NumberStyles.HexNumber);
+								// Each character is written as its byte in the default code page.
+								ImageFuture[index+tm1] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[tm1];
 							}
 							ImageFuture[index+0x11] = 0x20;
 							ImageFuture[index+0x12] = 0x00;
@@ -352,21 +349,21 @@ namespace MappingServiceBdd
 						{
 							for (int tm1=0; tm1<tempMessageLigne1.Length; tm1++)
 							{
-								ImageFuture[index+tm1] = System.Byte.Parse(tempMessageLigne1.Substring(tm1, 1), System.Globalization.NumberStyles.HexNumber);
+								ImageFuture[index+tm1] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[tm1];
 							}
 							// After a long line, a space byte marks where the text ends.
 							ImageFuture[index+tempMessageLigne1.Length] = 0x20; // ] + Espace --> pour identifier les caractères de fin
 						}
 
 						tempMessageLigne2 = dataSetMessage.Tables[0].Rows[message]["Ligne2"].ToString().ToUpper();
-						tempMessageLigne2.Replace(messageLigneNulle, "11111");
-						tempMessageLigne2.Replace(messageLigneNulle, "22222222");
-						tempMessageLigne2.Replace(messageLigneNulle, "3333333333333333");
+						tempMessageLigne2 = tempMessageLigne2.Replace(messageLigneNulle, "11111");
+						tempMessageLigne2 = tempMessageLigne2.Replace(messageLigneNulle, "22222222");
+						tempMessageLigne2 = tempMessageLigne2.Replace(messageLigneNulle, "3333333333333333");
 
 						longueur = tempMessageLigne2.Length;
 						if ( longueur < 16)
 						{
-							longueur = longueur / 2 ;
+							longueur = (16 - longueur + 1) / 2 ;
 							for ( int space =0 ; space < longueur ; space++)
 							{
 								tempMessageLigne2 = tempMessageLigne2 + " " ;
@@ -375,26 +372,25 @@ namespace MappingServiceBdd
 						}
 						for (int tm2=0; tm2<16; tm2++)
 						{
-							ImageFuture[index+48+tm2] = System.Byte.Parse(tempMessageLigne2.Substring(tm2, 1), System.Globalization.NumberStyles.HexNumber);
+							ImageFuture[index+48+tm2] = System.Text.Encoding.Default.GetBytes(tempMessageLigne2)[tm2];
 						}
 					}
 					else
 					{
 						longueurLigne = dataSetMessage.Tables[0].Rows[message]["Ligne1"].ToString().ToUpper();
-						longueurLigne.Replace(messageLigneNulle, "11111");
-						longueurLigne.Replace(messageLigneNulle, "22222222");
-						longueurLigne.Replace(messageLigneNulle, "3333333333333333");
+						longueurLigne = longueurLigne.Replace(messageLigneNulle, "11111");
+						longueurLigne = longueurLigne.Replace(messageLigneNulle, "22222222");
+						longueurLigne = longueurLigne.Replace(messageLigneNulle, "3333333333333333");
 						longueur = longueurLigne.Length;
 						if (longueur < 16 )
 						{
-							longueur = longueur /2;
+							longueur = (16 - longueur + 1) /2;
+							tempMessageLigne1 = longueurLigne.PadRight(16 - longueur);
 							for ( int space = 0; space < longueur; space++)
 							{
-								// Each pass rebuilds from the unpadded line, so the result is the
-								// line plus at most one space. Lines of 0 or 1 characters leave
-								// the previous value in place.
-								tempMessageLigne1 = longueurLigne + " ";
-								tempMessageLigne1 = " "+longueurLigne;
+								// The line, padded on the right, gains a space before it each pass,
+								// so it is centred in 16 characters.
+								tempMessageLigne1 = " "+tempMessageLigne1;
 							}
 						}
 						else if (longueur > 16)
@@ -405,17 +401,17 @@ namespace MappingServiceBdd
 						tempMessageLigne2 = "";
 
 						longueurLigne = dataSetMessage.Tables[0].Rows[message]["Ligne2"].ToString().ToUpper();
-						longueurLigne.Replace(messageLigneNulle, "11111");
-						longueurLigne.Replace(messageLigneNulle, "22222222");
-						longueurLigne.Replace(messageLigneNulle, "3333333333333333");
+						longueurLigne = longueurLigne.Replace(messageLigneNulle, "11111");
+						longueurLigne = longueurLigne.Replace(messageLigneNulle, "22222222");
+						longueurLigne = longueurLigne.Replace(messageLigneNulle, "3333333333333333");
 						longueur = longueurLigne.Length;
 						if (longueur < 16 )
 						{
-							longueur = longueur /2;
+							longueur = (16 - longueur + 1) /2;
+							tempMessageLigne2 = longueurLigne.PadRight(16 - longueur);
 							for ( int space = 0; space < longueur; space++)
 							{
-								tempMessageLigne2 = longueurLigne + " ";
-								tempMessageLigne2 = " "+longueurLigne;
+								tempMessageLigne2 = " "+tempMessageLigne2;
 							}
 						}
 						else if (longueur > 16)
@@ -429,7 +425,7 @@ namespace MappingServiceBdd
 						index = 25632 + 32 * (System.Int32.Parse(dataSetMessage.Tables[0].Rows[message]["Message"].ToString())-1);
 						for (int tm1=0; tm1 < 32; tm1++)
 						{
-							ImageFuture[index+tm1] = System.Byte.Parse(tempMessageLigne1.Substring(tm1, 1), System.Globalization.NumberStyles.HexNumber);
+							ImageFuture[index+tm1] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[tm1];
 						}
 					}
 				}
@@ -571,11 +567,10 @@ namespace MappingServiceBdd
 						  // The 16 header bytes are followed by 16 name bytes.
 						  index+=16;
 						
-						  String nomBadge = dataSetBadges.Tables[0].Rows[badgelue]["Nom"].ToString().ToUpper();
+						  // The name is padded with spaces to 16 characters.
+						  String nomBadge = dataSetBadges.Tables[0].Rows[badgelue]["Nom"].ToString().ToUpper().PadRight(16);
 						  for (int b=0; b<16; b++)
 						  {
-							  // The name must encode to at least 16 bytes, or this throws. That
-							  // ends the badge section, and later badges are not written.
 							  ImageFuture[index+b] = System.Text.Encoding.Default.GetBytes(nomBadge) [b];
 						  }
 						  index += 16;
