@@ -92,6 +92,34 @@ public class ImagesTests
         Assert.Equal("5F 1F", Hex(f, 3968 + 71, 2));
     }
 
+    [Fact]
+    public void C4PlusFXPrendLeLecteurDeSonClavierSurSaCentrale()
+    {
+        // A keypad at position 3 of panel 18 used by its reader 2; reader 1 of panel 16 uses the
+        // keypad at position 3 of its own panel.
+        da.ExecuteNonQuery("INSERT INTO Lecteur (Lecteur, Centrale, [Position], EstUnClavier) VALUES (183, 18, 3, 1)");
+        da.ExecuteNonQuery("UPDATE Lecteur SET RessourceDigicode = 3 WHERE Lecteur IN (161, 182)");
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusFX(18);
+        // Keypad block at 96: byte 14 the mask of the reader that uses it (position 2), then 192.
+        Assert.Equal("02 C0", Hex(m.GetImageFuture(), 96 + 14, 2));
+    }
+
+    [Fact]
+    public void C4PlusFXACinqLecteursPlaceLesCartesDesQuatrePremiers()
+    {
+        // Readers at positions 3 to 5; I/O card 1 of panel 18 serves reader 4.
+        foreach (int p in new[] { 3, 4, 5 }) da.ExecuteNonQuery("INSERT INTO Lecteur (Lecteur, Centrale, [Position]) VALUES (18" + p + ", 18, " + p + ")");
+        da.ExecuteNonQuery("DELETE FROM CarteIO WHERE CarteIO = 18");
+        da.ExecuteNonQuery("DELETE FROM GroupeCarteIO WHERE CarteIO = 18");
+        da.ExecuteNonQuery("INSERT INTO CarteIO (CarteIO, Centrale, Adresse) VALUES (18, 18, 1)");
+        da.ExecuteNonQuery("INSERT INTO GroupeCarteIO (Groupe, CarteIO, Lecteur) VALUES (1, 18, 184)");
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusFX(18);
+        // Cards from 24016, 13 bytes a reader: the 10 bits of card 1 in the last two.
+        Assert.Equal("00 00 00 00 00 00 00 00 00 00 00 3F F0", Hex(m.GetImageFuture(), 24016 + 3 * 13, 13));
+    }
+
     // C4Plus and C4PlusIO: badge series (first badge on 4 bytes, count, next), then per badge the
     // rights of its group's readers (8 = reader 1, 4 = reader 2) and its range; ranges of 128 bytes
     // from 0x4000, 16 a day (Sunday after the empty Saturday); reader blocks from 0x40, of 8 bytes
@@ -135,6 +163,30 @@ public class ImagesTests
         byte[] f = m.GetImageFuture();
         Assert.Equal("01 00 04 40 02 00 04 41 40 41 01 42", Hex(f, 288, 12));
         Assert.Equal("01 42 04 01 02 05", Hex(f, 96, 6));
+    }
+
+    [Fact]
+    public void C4PlusBioPlaceLecteurMessagesEtBadges()
+    {
+        // Panel 19 (version 48), its reader with 3 attempts, message 1 read before message 0, the
+        // null-line marker, badge 1001 with a fingerprint.
+        da.ExecuteNonQuery("INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale, Version) VALUES (19, 1, 19, 19, 48)");
+        da.ExecuteNonQuery("INSERT INTO Lecteur (Lecteur, Centrale, [Position], NombreEssais) VALUES (191, 19, 1, 3)");
+        da.ExecuteNonQuery("DELETE FROM Message WHERE Centrale = 19");
+        da.ExecuteNonQuery("INSERT INTO Message (Message, Centrale, Ligne1, Ligne2) VALUES (1, 19, 'Porte', '[HMN]')");
+        da.ExecuteNonQuery("INSERT INTO Message (Message, Centrale, Ligne1, Ligne2) VALUES (0, 19, 'Bienvenue', 'Site')");
+        da.ExecuteNonQuery("UPDATE Badge SET CodeEmpreinte = 1 WHERE Badge = 1001");
+        Mappage m = new Mappage();
+        m.SetImageCentraleC4PlusBio(19, 0);
+        byte[] f = m.GetImageFuture();
+        // Reader from 80: attempts at 95, then the remote byte (bit 7, bit 3 for the attempts).
+        Assert.Equal("03 88", Hex(f, 95, 2));
+        // Message 0 at 25568, its line 2 at 25616; message 1 at 25632; lines centred in 16.
+        Assert.Equal("    BIENVENUE   ", Texte(f, 25568, 16));
+        Assert.Equal("      SITE      ", Texte(f, 25616, 16));
+        Assert.Equal("      PORTE           11111     ", Texte(f, 25632, 32));
+        // Badge from 7376: 17 header bytes (version above 16), then the name in 16.
+        Assert.Equal("MARTIN          ", Texte(f, 7376 + 17, 16));
     }
 
     [Fact]
