@@ -90,6 +90,19 @@ public class ReservationTests
     }
 
     [Fact]
+    public void SansBaseLeNuméroDeSérieÉchoueAuLieuDeChercherSansFin()
+    {
+        Outils.EcrireConnexion("Data Source=127.0.0.1,1;Connect Timeout=1;Initial Catalog=Site;User ID=sa;Password=", Path.GetFullPath("travail") + "/");
+        Réservations.Résa résa = new Réservations.Résa();
+        Exception erreur = null;
+        Thread t = new Thread(() => { try { Outils.Appeler(résa, "GetSérie"); } catch (Exception e) { erreur = e; } });
+        t.IsBackground = true;
+        t.Start();
+        Assert.True(t.Join(20000));
+        Assert.NotNull(erreur);
+    }
+
+    [Fact]
     public void UneModificationMetLeBadgeÀJour()
     {
         da.ExecuteNonQuery("INSERT INTO Badge (Série, Badge, Nom) VALUES (4, 123, 'Martin')");
@@ -139,6 +152,22 @@ public class ReservationTests
         Assert.False(Traiter("2024-02-01 10:00:00", Ligne("A", 123, "Martin"), ""));
         Assert.EndsWith("ECHEC cause:CRC non trouvé\n", Journal());
         Assert.Equal(0, da.ExecuteScalar("SELECT COUNT(*) FROM Badge"));
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int readlink(string chemin, byte[] tampon, int taille);
+
+    [Fact]
+    public void UnFichierMalforméEstSuppriméEtRefermé()
+    {
+        string fichier = Path.Combine(dossier, "resa.xml");
+        File.WriteAllText(fichier, "<resas><resa><badge>123</badge></resas>");
+        new Réservations.Résa().TraiterXML();
+        Assert.False(File.Exists(fichier));
+        // A file left open cannot be deleted under Windows; here the process would still hold it.
+        byte[] lien = new byte[4096];
+        foreach (string fd in Directory.GetFiles("/proc/self/fd"))
+            Assert.DoesNotMatch("/resa.xml \\(deleted\\)$", System.Text.Encoding.UTF8.GetString(lien, 0, Math.Max(0, readlink(fd, lien, lien.Length))));
     }
 
     [Fact]

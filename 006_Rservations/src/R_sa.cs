@@ -361,16 +361,21 @@ namespace Réservations
             XmlTextReader r = new XmlTextReader(fichierXML);
             r.WhitespaceHandling = WhitespaceHandling.None;
 
-            while (r.Read())
+            try
             {
-                if (r.LocalName == "crc")
+                while (r.Read())
                 {
-                    crc = r.ReadString();
-                    break;
+                    if (r.LocalName == "crc")
+                    {
+                        crc = r.ReadString();
+                        break;
+                    }
                 }
             }
-
-            r.Close();
+            finally
+            {
+                r.Close();
+            }
             return crc;
         }
 
@@ -1623,6 +1628,7 @@ namespace Réservations
                 }
                 catch
                 {
+                    throw;
                 }
                 finally
                 {
