@@ -24,6 +24,23 @@ public class MigrationTests : System.IDisposable
     }
 
     [Fact]
+    public void LaTraceReçoitChaqueMessageDuTraitementEnCours()
+    {
+        // The migration thread logs (here a base that cannot be created, without a connection) while the timer empties the list.
+        // A window not shown does not redraw its trace at each line, so the timer ticks as often as the thread logs.
+        using (FormMain f = new FormMain(@"C:\sites\Migration.dbs", 1036))
+        {
+            Thread th = new Thread(() => { for (int i = 0; i < 6000; i++) Outils.Appeler(f, "SqlCreateBdd", "Migration"); });
+            typeof(FormMain).GetField("th", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, th);
+            Outils.Appeler(f, "timerImportExport_Tick", null, System.EventArgs.Empty);
+            th.Start();
+            while (th.IsAlive) Outils.Appeler(f, "timerImportExport_Tick", null, System.EventArgs.Empty);
+            Outils.Appeler(f, "timerImportExport_Tick", null, System.EventArgs.Empty);
+            Assert.Equal(6000, ((TextBox)Outils.Champ(f, "textBoxTrace")).Lines.Count(l => l.EndsWith("La création de la base de données a échoué.")));
+        }
+    }
+
+    [Fact]
     public void ActualiserListeLeServeurQuiRépondAuBrowser()
     {
         Serveurs.DémarrerSql();

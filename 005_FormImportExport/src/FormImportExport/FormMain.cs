@@ -369,7 +369,7 @@ namespace FormImportExport
         {
             try
             {
-                messages.Add(resources.GetString("string29") + PathAccess);
+                lock (messages) messages.Add(resources.GetString("string29") + PathAccess);
                 if (radioButtonSQLSERVER.Checked == true)
                 {
                     strSqlServer = "Server=" + serverName + ";User ID=" + userName + ";Password=" + password + ";";
@@ -388,7 +388,7 @@ namespace FormImportExport
             }
             catch (Exception ex)
             {
-                messages.Add(resources.GetString("string6") + ex.Message);
+                lock (messages) messages.Add(resources.GetString("string6") + ex.Message);
             }
             return false;
         } //SqlServerConnexion
@@ -404,7 +404,7 @@ namespace FormImportExport
             }
             catch (Exception ex)
             {
-                messages.Add(resources.GetString("string7") + ex.Message);
+                lock (messages) messages.Add(resources.GetString("string7") + ex.Message);
             }
             return false;
         } // Fin AccesSConnect()
@@ -416,7 +416,7 @@ namespace FormImportExport
                 string sqlText = "DROP DATABASE [" + EscapeSqlName(bddname) + "]";
                 System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(sqlText, connSqlServer);
                 command.ExecuteNonQuery();
-                messages.Add(resources.GetString("string8") + bddname + resources.GetString("string9"));
+                lock (messages) messages.Add(resources.GetString("string8") + bddname + resources.GetString("string9"));
             }
             catch (Exception)
             {
@@ -430,12 +430,12 @@ namespace FormImportExport
                 string sqlText = "CREATE DATABASE [" + EscapeSqlName(bddname) + "]";
                 System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(sqlText, connSqlServer);
                 command.ExecuteNonQuery();
-                messages.Add(resources.GetString("string31") + bddname);
+                lock (messages) messages.Add(resources.GetString("string31") + bddname);
                 return true;
             }
             catch (Exception)
             {
-                messages.Add(resources.GetString("string10"));
+                lock (messages) messages.Add(resources.GetString("string10"));
             }
             return false;
         } // Fin SqlCreateBdd()
@@ -461,11 +461,11 @@ namespace FormImportExport
             }
             catch (FileNotFoundException)
             {
-                messages.Add(resources.GetString("string11") + filename);
+                lock (messages) messages.Add(resources.GetString("string11") + filename);
             }
             catch (Exception ex)
             {
-                messages.Add(resources.GetString("string12") + ex.Message);
+                lock (messages) messages.Add(resources.GetString("string12") + ex.Message);
             }
             return false;
         } // Fin SqlCreateTables()
@@ -513,13 +513,13 @@ namespace FormImportExport
         {
             if (serverName == "")
             {
-                messages.Add(resources.GetString("string13"));
+                lock (messages) messages.Add(resources.GetString("string13"));
                 comboServeur.Focus();
                 return false;
             }
             if (radioButtonSQLSERVER.Checked == true && textBoxName.Text == "")
             {
-                messages.Add(resources.GetString("string14"));
+                lock (messages) messages.Add(resources.GetString("string14"));
                 textBoxName.Focus();
                 return false;
             }
@@ -638,6 +638,14 @@ namespace FormImportExport
                         // on remplace les retours à la ligne par des \n
                         result.Append(val.Replace("\r", "").Replace("\n", "\\n"));
                     }
+                }
+                else if (o is byte[])
+                {
+                    // les octets sont écrits comme les textes spéciaux, en liste d'octets
+                    string test = "TAB:";
+                    foreach (byte b in (byte[])o)
+                        test += b + "||";
+                    result.Append(test);
                 }
                 else
                 {
@@ -784,7 +792,7 @@ namespace FormImportExport
                                     }
                                     catch (Exception ex)
                                     {
-                                        messages.Add(ex.ToString());
+                                        lock (messages) messages.Add(ex.ToString());
                                     }
                                 }
                                 else
@@ -1316,11 +1324,11 @@ namespace FormImportExport
             }
             catch (FileNotFoundException)
             {
-                messages.Add(resources.GetString("string11") + filename);
+                lock (messages) messages.Add(resources.GetString("string11") + filename);
             }
             catch (Exception ex)
             {
-                messages.Add(resources.GetString("string15") + " SqlAddConstrainte: " + ex.Message);
+                lock (messages) messages.Add(resources.GetString("string15") + " SqlAddConstrainte: " + ex.Message);
             }
             return false;
         } // Fin SqlAddConstrainte
@@ -1427,10 +1435,16 @@ namespace FormImportExport
                     return;
                 }
                 SqlFindBdd(BddName);
-                SqlCreateBdd(BddName);
-                SqlCreateTables(BddName);
-                messages.Add(resources.GetString("string3"));
-                messages.Add("********************************************************************************");
+                if (SqlCreateBdd(BddName) == false)
+                {
+                    return;
+                }
+                if (SqlCreateTables(BddName) == false)
+                {
+                    return;
+                }
+                lock (messages) messages.Add(resources.GetString("string3"));
+                lock (messages) messages.Add("********************************************************************************");
                 ListeTables = GetTables();
                 foreach (string file in ListeTables)
                 {
@@ -1447,12 +1461,12 @@ namespace FormImportExport
                         string table = "";
                         ArrayList erreurs;
                         int nbLignes = FromFileAscii(file, ref table, out erreurs);
-                        messages.Add(resources.GetString("string4") + table + " ( " + nbLignes + resources.GetString("string5") + " )");
+                        lock (messages) messages.Add(resources.GetString("string4") + table + " ( " + nbLignes + resources.GetString("string5") + " )");
                         foreach (string error in erreurs)
                         {
-                            messages.Add(resources.GetString("string20") + table + " ( " + error + ")");
+                            lock (messages) messages.Add(resources.GetString("string20") + table + " ( " + error + ")");
                         }
-                        messages.Add("********************************************************************************");
+                        lock (messages) messages.Add("********************************************************************************");
                     }
                 }
                 // Modification pour ajouter les tables TypeEvènement à la base de donnée
@@ -1465,23 +1479,23 @@ namespace FormImportExport
                     ArrayList erreurs;
 
                     int nbLignes = FromFileAscii(PathAccess.Remove(PathAccess.Length - length, length) + "\\Badge.csv", ref t, out erreurs);
-                    messages.Add(resources.GetString("string21") + nbLignes + resources.GetString("string22"));
+                    lock (messages) messages.Add(resources.GetString("string21") + nbLignes + resources.GetString("string22"));
                     bColonneSpe = false;
                 }
-                messages.Add("********************************************************************************");
-                messages.Add(resources.GetString("string23"));
+                lock (messages) messages.Add("********************************************************************************");
+                lock (messages) messages.Add(resources.GetString("string23"));
                 // Ajout de la constraintes
                 SqlAddConstrainte("Constrainte.sql");
                 // Fin
                 CloseBdd();
                 CreateFile();
                 DeleteFileCsv();
-                messages.Add(resources.GetString("string24"));
+                lock (messages) messages.Add(resources.GetString("string24"));
                th.Suspend(); 
             }
             catch (Exception ex0)
             {
-                messages.Add(ex0.ToString());
+                lock (messages) messages.Add(ex0.ToString());
             }
         } // Fin ImportExport
 
@@ -1530,7 +1544,7 @@ namespace FormImportExport
             }
             catch (Exception ex)
             {
-                messages.Add(ex.ToString());
+                lock (messages) messages.Add(ex.ToString());
                 System.Windows.Forms.MessageBox.Show(resources.GetString("string25"));
             }
             finally
@@ -1570,9 +1584,13 @@ namespace FormImportExport
             }
 
             // on recupère le tableau des message et on le vide
-            String[] messg = new String[messages.ToArray().Length];
-            Array.Copy(messages.ToArray(), messg, messages.ToArray().Length);
-            messages.Clear();
+            String[] messg;
+            lock (messages)
+            {
+                messg = new String[messages.ToArray().Length];
+                Array.Copy(messages.ToArray(), messg, messages.ToArray().Length);
+                messages.Clear();
+            }
             if (messg.Length > 0)
             {
                 // Mise à jour du textbox
@@ -1636,7 +1654,7 @@ namespace FormImportExport
                         System.Data.SqlClient.SqlCommand command = new System.Data.SqlClient.SqlCommand(sqlText, connSqlServer);
                         command.ExecuteNonQuery();
 
-                        messages.Add("La table : " + listable[i] + " a été ajouté.");
+                        lock (messages) messages.Add("La table : " + listable[i] + " a été ajouté.");
 
                         // Ajoute ensuite les lignes
                         sqlText = "SELECT * FROM [" + listable[i] + "]";
@@ -1666,14 +1684,14 @@ namespace FormImportExport
                             }
                             catch (Exception e)
                             {
-                                messages.Add(e.Message);
+                                lock (messages) messages.Add(e.Message);
                             }
                         }
                         reader.Close(); // Fermeture du lecteur.
                     }
                     catch (Exception e)
                     {
-                        messages.Add(e.Message); 
+                        lock (messages) messages.Add(e.Message); 
                     }
                 }
             }            
