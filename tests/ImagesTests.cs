@@ -48,6 +48,49 @@ public class ImagesTests
         Assert.Equal("Visiteurs", Texte(spi, 0xDA81, 9));
     }
 
+    // Messages of 32 bytes by message number (line 2 after 16), an empty line left blank (FF);
+    // then the transit delays, a table of 256 two-byte delays per destination reader, FF where none.
+    [Theory]
+    [InlineData("SetImageCentraleC1P2FX", 22, 0x138B0, 0x16AB0)]
+    [InlineData("SetImageCentraleGenius", 58, 80048, 92848)]
+    [InlineData("SetImageCentraleNewC4PLUSFX", 20, 86464, 98816 + 256)]
+    public void UnMessageÀUneLigneVideVaDansSonEmplacement(string constructeur, int centrale, int messages, int délaisLecteur2)
+    {
+        da.ExecuteNonQuery("UPDATE MessageC1P2FX SET Ligne2 = '' WHERE Centrale = " + centrale);
+        da.ExecuteNonQuery("INSERT INTO MessageC1P2FX ([Message], [Centrale], [Ligne1], [Ligne2]) VALUES (2, " + centrale + ", '', 'Au revoir')");
+        Mappage m = new Mappage();
+        Outils.Appeler(m, constructeur, centrale);
+        byte[] spi = m.GetImageFutureSPI();
+        Assert.Equal("BIENVENUE", Texte(spi, messages + 32, 9));
+        Assert.Equal("FF FF", Hex(spi, messages + 48, 2));
+        Assert.Equal("FF FF", Hex(spi, messages + 64, 2));
+        Assert.Equal("AU REVOIR", Texte(spi, messages + 80, 9));
+        Assert.Equal("FF FF", Hex(spi, délaisLecteur2, 2));
+    }
+
+    // An empty password: the panel settings after it are written all the same (tamper flag, byte 0).
+    [Theory]
+    [InlineData("SetImageCentraleC1P2FX", 22)]
+    [InlineData("SetImageCentraleGenius", 58)]
+    [InlineData("SetImageCentraleBioVein", 49)]
+    [InlineData("SetImageCentraleNewC4PLUSFX", 20)]
+    public void UnMotDePasseVideLaisseÉcrireLesParamètres(string constructeur, int centrale)
+    {
+        da.ExecuteNonQuery("UPDATE Centrale SET MotPasse = '', EffractionBoitier = 1 WHERE Centrale = " + centrale);
+        Mappage m = new Mappage();
+        Outils.Appeler(m, constructeur, centrale);
+        Assert.Equal(1, m.GetImageFutureSPI()[0]);
+    }
+
+    // A pending opening (remote mode 2, plus 4) is taken off by the build, no one listening here.
+    [Fact]
+    public void UneOuvertureSansAbonnéEstIgnorée()
+    {
+        da.ExecuteNonQuery("UPDATE Lecteur SET Télécommande = 6 WHERE Lecteur = 221");
+        new Mappage().SetImageCentraleC1P2FX(22);
+        Assert.Equal(2, da.ExecuteScalar("SELECT Télécommande FROM Lecteur WHERE Lecteur = 221"));
+    }
+
     [Fact]
     public void NewC4PLUSFXPlacePlagesEtGroupes()
     {
@@ -92,6 +135,26 @@ public class ImagesTests
         Assert.Equal("5F 1F", Hex(f, 3968 + 71, 2));
     }
 
+    // C4Plus bio (SPI): a record of 34 bytes from 20000 per badge address (status, ..., badge from
+    // byte 4, name from byte 18); from 0, two bytes per fingerprint code give the address.
+    [Fact]
+    public void C4PlusBioPlaceLesNomsDesBadgesÀEmpreinte()
+    {
+        da.ExecuteNonQuery("UPDATE Centrale SET ModeGestionMémoire = 1 WHERE Centrale = 18");
+        da.ExecuteNonQuery("UPDATE Badge SET CodeEmpreinte = 1, Adresse = 1 WHERE Badge = 1001");
+        Mappage m = new Mappage();
+        Outils.Appeler(m, "SetImageCentraleC4PlusBioSPI", 18);
+        byte[] spi = m.GetImageFutureSPI();
+        Assert.Equal("00 03 E9", Hex(spi, 20000 + 4, 3));
+        Assert.Equal("MARTIN 00", Texte(spi, 20000 + 18, 6) + " " + Hex(spi, 20000 + 24, 1));
+        Assert.Equal("00 01", Hex(spi, 0, 2));
+        // Without badges, the fixed area alone.
+        da.ExecuteNonQuery("DELETE FROM Badge");
+        m = new Mappage();
+        Outils.Appeler(m, "SetImageCentraleC4PlusBioSPI", 18);
+        Assert.Equal(156000, m.GetImageFutureSPI().Length);
+    }
+
     // C4Plus and C4PlusIO: badge series (first badge on 4 bytes, count, next), then per badge the
     // rights of its group's readers (8 = reader 1, 4 = reader 2) and its range; ranges of 128 bytes
     // from 0x4000, 16 a day (Sunday after the empty Saturday); reader blocks from 0x40, of 8 bytes
@@ -108,6 +171,21 @@ public class ImagesTests
         Assert.Equal("00 00 03 E9 00 02 00 00 08 01 04 01", Hex(f, badges, 12));
         Assert.Equal("08 00 12 00", Hex(f, 0x4000 + 6 * 16, 4));
         Assert.Equal(lecteur1, Hex(f, 0x40, lecteur1.Length / 3 + 1));
+    }
+
+    // Commands of the database as the service reads them: a badge command carries the remaining
+    // passes (bytes 89-90) and, for a BioVein, the vein template index (bytes 5-6), big-endian;
+    // one queued initialisation is seen.
+    [Fact]
+    public void LesCommandesSontLuesCommeLesCentralesLesAttendent()
+    {
+        da.ExecuteNonQuery("INSERT INTO Badge (Badge, PassagesRestant, IndexBadgeBio) VALUES (16843009, 300, 300)");
+        da.ExecuteNonQuery("INSERT INTO CommandeCentrale (typeCommande, Badge, NombreBadge, Centrale, Commande) VALUES (1, 16843009, 1, 0, '1\u0001\u0001\u0001\u0001" + new string('0', 95) + "')");
+        byte[] commande = Encoding.Default.GetBytes(new Mappage().GetListeCommandes(49, 48, 49).Tables[0].Rows[0]["Commande"].ToString());
+        Assert.Equal("01 2C", Hex(commande, 5, 2));
+        Assert.Equal("01 2C", Hex(commande, 89, 2));
+        da.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (1, 22, '')");
+        Assert.True(new Mappage().EstCommandeInitialisationPrésente());
     }
 
     [Fact]

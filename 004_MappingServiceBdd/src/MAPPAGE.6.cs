@@ -60,9 +60,9 @@ namespace MappingServiceBdd
 			// for position 3.
 			OpenArgs.lecteur = octet.ToString("x02");
 
-			// Raised with no null check, so the call throws when no handler is subscribed to
-			// OnOuvertureImpulsionnelle.
-			ouvertureHandler(this, OpenArgs);
+			// Without a handler subscribed to OnOuvertureImpulsionnelle the opening is ignored.
+			if (ouvertureHandler != null)
+				ouvertureHandler(this, OpenArgs);
 		}
 
 		#region Fonctions de calcul des d'adresse en mémoire
@@ -203,10 +203,8 @@ namespace MappingServiceBdd
 				// The pool number starts at 1, so pool 2 starts at adresse + 23.
 				Adresse = adresse + ((int.Parse(ds.Tables[0].Rows[i]["PoolEntrées"].ToString()) - 1) * 23);
 
-				// A DataRow field that is DBNull is not null, so this test is always true and the
-				// Active branch is never reached. DBNull.ToString() returns "", which makes
-				// byte.Parse throw.
-				if (ds.Tables[0].Rows[i]["ActiveInactive"] != null)
+				// A null ActiveInactive falls back to the Active flag.
+				if (ds.Tables[0].Rows[i]["ActiveInactive"] != DBNull.Value)
 					ImageFutureSPI[Adresse] = byte.Parse(ds.Tables[0].Rows[i]["ActiveInactive"].ToString());
 				else
 					// Le pool est il activé?
@@ -292,7 +290,7 @@ namespace MappingServiceBdd
 
 					Adresse = adresse + ((int.Parse(ds.Tables[0].Rows[i]["PoolEntrées"].ToString()) - 1) * 24);
 
-					if (ds.Tables[0].Rows[i]["ActiveInactive"] != null)
+					if (ds.Tables[0].Rows[i]["ActiveInactive"] != DBNull.Value)
 						ImageFutureSPI[Adresse] = byte.Parse(ds.Tables[0].Rows[i]["ActiveInactive"].ToString());
 					else
 						ImageFutureSPI[Adresse] = (byte)(bool.Parse(ds.Tables[0].Rows[i]["Active"].ToString()) ? 1 : 0);

@@ -100,7 +100,8 @@ namespace MappingServiceBdd
             // Image size is 34 bytes per record up to the highest badge address, plus a fixed area
             // whose size depends on the memory mode (292000 bytes for mode 2 and above, 156000
             // otherwise). Example: max address 100 in mode 1 gives 100*34 + 156000 = 159400 bytes.
-            TailleImageFuture = (int.Parse(dsCentrale.Tables[0].Rows[0]["max"].ToString()) * 34) + ((ModeMemoire >= 2) ? 292000 : 156000);
+            // An empty badge table has no maximum and counts as 0.
+            TailleImageFuture = ((dsCentrale.Tables[0].Rows[0]["max"] == DBNull.Value) ? 0 : int.Parse(dsCentrale.Tables[0].Rows[0]["max"].ToString()) * 34) + ((ModeMemoire >= 2) ? 292000 : 156000);
             ImageFutureSPI = new byte[TailleImageFuture];
 
             //Vide ImageFutureSPI
@@ -270,11 +271,11 @@ namespace MappingServiceBdd
 
                     //Ajoute les Noms
                     string sNomEmployé = dsPersonnes.Tables[0].Rows[i]["Nom"].ToString().ToUpper();
-                    // Exactly 16 name bytes are copied. A name that encodes to fewer than 16 bytes
-                    // throws.
-                    for (int j = 0; j < 0x10; j++)
+                    // At most 16 name bytes follow the 18 header bytes of the record; a shorter
+                    // name leaves the rest of its 16 bytes at 0.
+                    for (int j = 0; j < 0x10 && j < Encoding.Default.GetBytes(sNomEmployé).Length; j++)
                     {
-                        this.ImageFuture[Offset_Image + j] = Encoding.Default.GetBytes(sNomEmployé)[j];
+                        this.ImageFutureSPI[Offset_Image + 18 + j] = Encoding.Default.GetBytes(sNomEmployé)[j];
                     }
                     Offset_Image += 16;
 

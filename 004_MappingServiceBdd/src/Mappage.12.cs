@@ -36,11 +36,10 @@ namespace MappingServiceBdd
                     // ligne 0
                     int i = 0;
                     string motPasse = DsCentrale.Tables[0].Rows[0]["motpasse"].ToString();
-                    for (int j = 0; j < 3; j++)
+                    for (int j = 0; j < 3 && j < Encoding.Default.GetBytes(motPasse).Length; j++)
                     {
                         // These three bytes go into ImageFuture, not ImageFutureSPI, at indexes 12
-                        // to 14. The password must encode to at least 3 bytes; otherwise the
-                        // exception skips every panel setting after this one.
+                        // to 14. A shorter password leaves the rest at 0.
                         ImageFuture[12 + j] = (byte)(Encoding.Default.GetBytes(motPasse)[j]);
                     }
                     ImageFutureSPI[0] = byte.Parse(DsCentrale.Tables[0].Rows[0]["EffractionBoitier"].ToString());
@@ -588,8 +587,9 @@ namespace MappingServiceBdd
             {
                 for (int i = 0; i < dsMessage.Tables[0].Rows.Count; i++)
                 {
-                    // When a line column is empty, that line keeps the text from the previous row
-                    // rather than being cleared.
+                    // When a line column is empty, that line is left blank.
+                    ligne1 = "";
+                    ligne2 = "";
                     if (dsMessage.Tables[0].Rows[i]["Ligne1"].ToString() != "")
                     {
                         ligne1 = dsMessage.Tables[0].Rows[i]["Ligne1"].ToString().ToUpper();
@@ -600,9 +600,8 @@ namespace MappingServiceBdd
                         ligne2 = dsMessage.Tables[0].Rows[i]["Ligne2"].ToString().ToUpper();
                     }
 
-                    // The target slot is 32 × Message from the start of the area. When Ligne2 is
-                    // empty, the slot from the previous row is reused.
-                    if (dsMessage.Tables[0].Rows[i]["Ligne2"].ToString().Length != 0)
+                    // The target slot is 32 × Message from the start of the area.
+                    if (dsMessage.Tables[0].Rows[i]["Message"].ToString().Length != 0)
                     {
                         offsetMessage = Offset + (32 * int.Parse(dsMessage.Tables[0].Rows[i]["Message"].ToString()));
                     }

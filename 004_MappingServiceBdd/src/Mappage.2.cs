@@ -232,15 +232,15 @@ namespace MappingServiceBdd
                 int NbPass = this.GetNombrePassage(BadgeCalcul);
                 if (NbPass >= 0)
                 {
-                    // Worked example: with NbPass = 250, byte 89 gets 2 and byte 90 gets 250.
-                    tableaubyte[89] = (byte)((NbPass / 100) & 0xFF);
+                    // Big-endian: with NbPass = 300, byte 89 gets 1 and byte 90 gets 44.
+                    tableaubyte[89] = (byte)((NbPass / 0x100) & 0xFF);
                     tableaubyte[90] = (byte)((NbPass) & 0xFF);
                 }
             }
 
 
             // Type 49 controllers also get the vein template index and the companion count. Both
-            // are split like the pass count: an index of 250 gives 2 and 250.
+            // are split like the pass count: an index of 300 gives 1 and 44.
             if (typecentrale == 49) //rajout des Empreintes Bio avec les anciennes pour pour gérer le script de l'automate !!!
             {
                 int indexBiov = 0;
@@ -251,9 +251,9 @@ namespace MappingServiceBdd
                 // ChargerCommande and GetListeCommandes, because neither catches it.
                 indexBiov = int.Parse(dt.Rows[0]["IndexBadgeBio"].ToString());
                 Nbexistant = this.ExistantIndexEmpreinte(long.Parse(dt.Rows[0]["Accompagnateur"].ToString())); //le nb emp des accompagnateurs !!!
-                tableaubyte[5] = (byte)((indexBiov / 100) & 0xFF);
+                tableaubyte[5] = (byte)((indexBiov / 0x100) & 0xFF);
                 tableaubyte[6] = (byte)((indexBiov) & 0xFF);
-                tableaubyte[7] = (byte)((Nbexistant / 100) & 0xFF);
+                tableaubyte[7] = (byte)((Nbexistant / 0x100) & 0xFF);
                 tableaubyte[8] = (byte)((Nbexistant) & 0xFF);
 
                 //raz basse et haute Badge
@@ -509,10 +509,9 @@ namespace MappingServiceBdd
 					motdepasse = dsCentrale.Tables[0].Rows[0]["motpasse"].ToString();
 					if ( motdepasse != null )
 					{
-						// The password needs at least 4 bytes. A shorter one throws, and the catch
-						// below skips the remaining settings bytes. These bytes go to ImageFuture,
-						// not to the vein image.
-						for( int i=0; i<4; i++ )
+						// At most 4 password bytes; a shorter password leaves the rest at 0.
+						// These bytes go to ImageFuture, not to the vein image.
+						for( int i=0; i<4 && i<System.Text.Encoding.Default.GetBytes(motdepasse).Length; i++ )
 							ImageFuture[ 12+i ] = System.Text.Encoding.Default.GetBytes(motdepasse)[i]  ;
 					}
 					ImageFutureSPI[0] = byte.Parse( dsCentrale.Tables[0].Rows[0]["EffractionBoitier"].ToString() );

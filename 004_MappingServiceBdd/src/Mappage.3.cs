@@ -189,12 +189,11 @@ namespace MappingServiceBdd
                     strMotpasse = dsCentrale.Tables[0].Rows[0]["motpasse"].ToString();
                     if (strMotpasse != null)
                     {
-                        for (int j = 0; j < 4; j++)
+                        for (int j = 0; j < 4 && j < System.Text.Encoding.Default.GetBytes(strMotpasse).Length; j++)
                         {
                             // Writes the first four bytes of the password, in the default
                             // encoding, to offsets 12..15 of ImageFuture, not the SPI image. A
-                            // password shorter than four bytes throws here and skips the rest of
-                            // the header.
+                            // password shorter than four bytes leaves the rest at 0.
                             ImageFuture[12 + j] = System.Text.Encoding.Default.GetBytes(strMotpasse)[j];
                         }
                     }

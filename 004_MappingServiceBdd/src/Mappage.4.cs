@@ -201,17 +201,17 @@ namespace MappingServiceBdd
             {
                 for (j = 0; j < resultDA2.Tables[0].Rows.Count; j++)
                 {
-                    // An empty Ligne1 or Ligne2 keeps the text of the previous row, so that line
-                    // repeats on the next message.
+                    // An empty Ligne1 or Ligne2 leaves that line blank.
+                    ligneUn = "";
+                    ligneDeux = "";
                     if (resultDA2.Tables[0].Rows[j]["Ligne1"].ToString() != "")
                         ligneUn = resultDA2.Tables[0].Rows[j]["Ligne1"].ToString().ToUpper();
 
                     if (resultDA2.Tables[0].Rows[j]["Ligne2"].ToString() != "")
                         ligneDeux = resultDA2.Tables[0].Rows[j]["Ligne2"].ToString().ToUpper();
 
-                    // The target address changes only when Ligne2 is not empty; otherwise the row
-                    // writes at the previous message's slot, or at absolute 0 on the first row.
-                    if (resultDA2.Tables[0].Rows[j]["Ligne2"].ToString().Length != 0)
+                    // The target address is the slot of the row's message.
+                    if (resultDA2.Tables[0].Rows[j]["Message"].ToString().Length != 0)
                     {
                         // Each message takes 32 bytes, two 16-character lines; message 2 starts at
                         // 80048 + 64.
@@ -241,7 +241,8 @@ namespace MappingServiceBdd
 
 
             adresse = 92336;
-            InitImage(ref ImageFutureSPI, 255, 256 * 2, adresse);
+            // Two tables of 256 two-byte delays, one per destination reader.
+            InitImage(ref ImageFutureSPI, 255, 256 * 2 * 2, adresse);
             int delai1er = 0;
             int delai2eme = 0;
 

@@ -55,12 +55,11 @@ namespace MappingServiceBdd
                     int adresseCartes;
                     int niveauAlerte;
                     // ToString on a DataRow value never returns null, so this test always passes.
-                    // A password shorter than four bytes makes the indexer throw, which skips the
-                    // rest of the header.
+                    // A password shorter than four bytes leaves the rest of its four bytes at 0.
                     Test = dSet.Tables[0].Rows[0]["motpasse"].ToString();
                     if (Test != null)
                     {
-                        for (indexCar = 0; indexCar < 4; indexCar++)
+                        for (indexCar = 0; indexCar < 4 && indexCar < Encoding.Default.GetBytes(Test).Length; indexCar++)
                         {
                             // The password goes into ImageFuture, not ImageFutureSPI. The string
                             // is encoded again on every pass, and only the first four bytes are
@@ -810,8 +809,9 @@ namespace MappingServiceBdd
                 int indexCar;
                 for (ligne = 0; ligne < dataSet9.Tables[0].Rows.Count; ligne++)
                 {
-                    // An empty line keeps the text from the previous message, because ligne1 and
-                    // ligne2 are not reset per row.
+                    // An empty line is left blank.
+                    ligne1 = "";
+                    ligne2 = "";
                     if (dataSet9.Tables[0].Rows[ligne]["Ligne1"].ToString() != "")
                     {
                         ligne1 = dataSet9.Tables[0].Rows[ligne]["Ligne1"].ToString().ToUpper();
@@ -820,9 +820,8 @@ namespace MappingServiceBdd
                     {
                         ligne2 = dataSet9.Tables[0].Rows[ligne]["Ligne2"].ToString().ToUpper();
                     }
-                    // The target address is only updated when Ligne2 is not empty. Otherwise the
-                    // message is written where the previous one ended.
-                    if (dataSet9.Tables[0].Rows[ligne]["Ligne2"].ToString().Length > 0)
+                    // The target address is the slot of the row's message.
+                    if (dataSet9.Tables[0].Rows[ligne]["Message"].ToString().Length > 0)
                     {
                         // Messages are 0x20 bytes each, placed by message number: line 1 in the
                         // first 16 bytes, line 2 in the next 16, both uppercased and cut to 16
@@ -852,7 +851,7 @@ namespace MappingServiceBdd
             }
 
             adresse = 0x168b0;
-            InitImage(ref ImageFutureSPI, 0xff, 0x200, adresse);
+            InitImage(ref ImageFutureSPI, 0xff, 0x400, adresse);
             int typeLecteurCentrale1 = 0;
             int typeLecteurCentrale2 = 0;
             // This reads the TypeLecteurCentrale id of each position, which the transit delay
