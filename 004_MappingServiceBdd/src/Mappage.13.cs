@@ -603,10 +603,10 @@ namespace MappingServiceBdd
                                 break;
                         }
 
-                        // Only for 5-byte records: stop when fewer than one more record remains,
-                        // or when the byte right after this record is '!'. The '!' marks where the
-                        // contrary-action records start, so the normal pass never runs them.
-                        if (((typeCentrale != 18) || this.GetVersionCentraleByCentrale(Centrale) >= 64) && ((chars.Length <= (5 + i)) || (chars[(i + 5)] == '!')))
+                        // Stop when fewer than one more record remains, or when the byte right
+                        // after this record is '!'. The '!' marks where the contrary-action
+                        // records start, so the normal pass never runs them.
+                        if ((chars.Length <= (intTypeAction + i)) || (chars[(i + intTypeAction)] == '!'))
                         {
                             break;
                         }

@@ -221,9 +221,8 @@ namespace MappingServiceBdd
             string requete = "SELECT count(CompteurCom) FROM CommandeCom WHERE CodeOP IN(1, 2)";
 
             int nbRésultats = int.Parse(DA.ExecuteScalar(requete).ToString());
-            // A count of one returns false; at least two initialisation commands (code 1 or 2)
-            // must be queued to return true.
-            if (nbRésultats <= 1)
+            // One initialisation command (code 1 or 2) queued or more returns true.
+            if (nbRésultats < 1)
                 return false;
 
             return true;

@@ -480,7 +480,8 @@ namespace MappingServiceBdd
 								// The opening event identifies the reader by its position as two
 								// lowercase hex digits. Position 10 gives "0a".
 								e.lecteur = byte.Parse(DTSetEqu.Tables[0].Rows[0]["Position"].ToString()).ToString("x02");
-								ouvertureHandler(this,e);
+								if(ouvertureHandler != null)
+									ouvertureHandler(this,e);
 							}
 							else
 							{
