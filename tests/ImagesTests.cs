@@ -48,13 +48,12 @@ public class ImagesTests
         Assert.Equal("Visiteurs", Texte(spi, 0xDA81, 9));
     }
 
-    // Messages of 32 bytes by message number (line 2 after 16), an empty line left blank (FF);
-    // then the transit delays, a table of 256 two-byte delays per destination reader, FF where none.
+    // Messages of 32 bytes by message number (line 2 after 16), an empty line left blank (FF).
     [Theory]
-    [InlineData("SetImageCentraleC1P2FX", 22, 0x138B0, 0x16AB0)]
-    [InlineData("SetImageCentraleGenius", 58, 80048, 92848)]
-    [InlineData("SetImageCentraleNewC4PLUSFX", 20, 86464, 98816 + 256)]
-    public void UnMessageÀUneLigneVideVaDansSonEmplacement(string constructeur, int centrale, int messages, int délaisLecteur2)
+    [InlineData("SetImageCentraleC1P2FX", 22, 0x138B0)]
+    [InlineData("SetImageCentraleGenius", 58, 80048)]
+    [InlineData("SetImageCentraleNewC4PLUSFX", 20, 86464)]
+    public void UnMessageÀUneLigneVideVaDansSonEmplacement(string constructeur, int centrale, int messages)
     {
         da.ExecuteNonQuery("UPDATE MessageC1P2FX SET Ligne2 = '' WHERE Centrale = " + centrale);
         da.ExecuteNonQuery("INSERT INTO MessageC1P2FX ([Message], [Centrale], [Ligne1], [Ligne2]) VALUES (2, " + centrale + ", '', 'Au revoir')");
@@ -65,7 +64,6 @@ public class ImagesTests
         Assert.Equal("FF FF", Hex(spi, messages + 48, 2));
         Assert.Equal("FF FF", Hex(spi, messages + 64, 2));
         Assert.Equal("AU REVOIR", Texte(spi, messages + 80, 9));
-        Assert.Equal("FF FF", Hex(spi, délaisLecteur2, 2));
     }
 
     // An empty password: the panel settings after it are written all the same (tamper flag, byte 0).

@@ -241,8 +241,7 @@ namespace MappingServiceBdd
 
 
             adresse = 92336;
-            // Two tables of 256 two-byte delays, one per destination reader.
-            InitImage(ref ImageFutureSPI, 255, 256 * 2 * 2, adresse);
+            InitImage(ref ImageFutureSPI, 255, 256 * 2, adresse);
             int delai1er = 0;
             int delai2eme = 0;
 

@@ -851,7 +851,7 @@ namespace MappingServiceBdd
             }
 
             adresse = 0x168b0;
-            InitImage(ref ImageFutureSPI, 0xff, 0x400, adresse);
+            InitImage(ref ImageFutureSPI, 0xff, 0x200, adresse);
             int typeLecteurCentrale1 = 0;
             int typeLecteurCentrale2 = 0;
             // This reads the TypeLecteurCentrale id of each position, which the transit delay
