@@ -10,8 +10,9 @@ namespace MappingServiceBdd
 	public partial class Mappage
 	{
 		/// <summary>
-		/// Subscribers are held in the delegate field a; the synchronized add and remove lock the
-		/// instance so concurrent subscribe and unsubscribe calls do not lose a handler.
+		/// Subscribers are held in the delegate field ouvertureHandler; the synchronized add and
+		/// remove lock the instance so concurrent subscribe and unsubscribe calls do not lose a
+		/// handler.
 		/// </summary>
 		public event OuvertureEventHandler OnOuvertureImpulsionnelle
 		{
