@@ -102,6 +102,24 @@ public class ImagesTests
         Assert.Equal("Visiteurs", Texte(spi, 64640 + 16 + 1, 9));
     }
 
+    // Transit delays from 98816: a block of 256 bytes per destination reader (positions 1-4), the
+    // delay in seconds at 2 × (source address - 1).
+    [Fact]
+    public void NewC4PLUSFXPlaceLeDélaiDeTransitVersLeLecteur4()
+    {
+        da.ExecuteNonQuery("INSERT INTO TypeLecteurCentrale (TypeLecteurCentrale, Centrale, [Position], TypeLecteur, NombreBit) VALUES (204, 20, 4, 1, 26)");
+        da.ExecuteNonQuery("UPDATE TypeLecteurCentrale SET AdresseLecteur = 3 WHERE TypeLecteurCentrale = 201");
+        da.ExecuteNonQuery("DELETE FROM DelaiTransit WHERE Lecteur2 = 204");
+        da.ExecuteNonQuery("INSERT INTO DelaiTransit (Lecteur1, Lecteur2, Delai) VALUES (201, 204, 2)");
+        try
+        {
+            Mappage m = new Mappage();
+            m.SetImageCentraleNewC4PLUSFX(20);
+            Assert.Equal("00 78", Hex(m.GetImageFutureSPI(), 98816 + 768 + 4, 2));
+        }
+        finally { da.ExecuteNonQuery("DELETE FROM DelaiTransit WHERE Lecteur2 = 204"); }
+    }
+
     [Fact]
     public void BioVeinPlacePlagesEtGroupes()
     {
