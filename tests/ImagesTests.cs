@@ -48,6 +48,47 @@ public class ImagesTests
         Assert.Equal("Visiteurs", Texte(spi, 0xDA81, 9));
     }
 
+    // Messages of 32 bytes by message number (line 2 after 16), an empty line left blank (FF).
+    [Theory]
+    [InlineData("SetImageCentraleC1P2FX", 22, 0x138B0)]
+    [InlineData("SetImageCentraleGenius", 58, 80048)]
+    [InlineData("SetImageCentraleNewC4PLUSFX", 20, 86464)]
+    public void UnMessageÀUneLigneVideVaDansSonEmplacement(string constructeur, int centrale, int messages)
+    {
+        da.ExecuteNonQuery("UPDATE MessageC1P2FX SET Ligne2 = '' WHERE Centrale = " + centrale);
+        da.ExecuteNonQuery("INSERT INTO MessageC1P2FX ([Message], [Centrale], [Ligne1], [Ligne2]) VALUES (2, " + centrale + ", '', 'Au revoir')");
+        Mappage m = new Mappage();
+        Outils.Appeler(m, constructeur, centrale);
+        byte[] spi = m.GetImageFutureSPI();
+        Assert.Equal("BIENVENUE", Texte(spi, messages + 32, 9));
+        Assert.Equal("FF FF", Hex(spi, messages + 48, 2));
+        Assert.Equal("FF FF", Hex(spi, messages + 64, 2));
+        Assert.Equal("AU REVOIR", Texte(spi, messages + 80, 9));
+    }
+
+    // An empty password: the panel settings after it are written all the same (tamper flag, byte 0).
+    [Theory]
+    [InlineData("SetImageCentraleC1P2FX", 22)]
+    [InlineData("SetImageCentraleGenius", 58)]
+    [InlineData("SetImageCentraleBioVein", 49)]
+    [InlineData("SetImageCentraleNewC4PLUSFX", 20)]
+    public void UnMotDePasseVideLaisseÉcrireLesParamètres(string constructeur, int centrale)
+    {
+        da.ExecuteNonQuery("UPDATE Centrale SET MotPasse = '', EffractionBoitier = 1 WHERE Centrale = " + centrale);
+        Mappage m = new Mappage();
+        Outils.Appeler(m, constructeur, centrale);
+        Assert.Equal(1, m.GetImageFutureSPI()[0]);
+    }
+
+    // A pending opening (remote mode 2, plus 4) is taken off by the build, no one listening here.
+    [Fact]
+    public void UneOuvertureSansAbonnéEstIgnorée()
+    {
+        da.ExecuteNonQuery("UPDATE Lecteur SET Télécommande = 6 WHERE Lecteur = 221");
+        new Mappage().SetImageCentraleC1P2FX(22);
+        Assert.Equal(2, da.ExecuteScalar("SELECT Télécommande FROM Lecteur WHERE Lecteur = 221"));
+    }
+
     [Fact]
     public void NewC4PLUSFXPlacePlagesEtGroupes()
     {
@@ -59,6 +100,24 @@ public class ImagesTests
         Assert.Equal("01 FF FF FF", Hex(spi, 46208, 4));
         Assert.Equal("FF 01 FF FF", Hex(spi, 46208 + 18, 4));
         Assert.Equal("Visiteurs", Texte(spi, 64640 + 16 + 1, 9));
+    }
+
+    // Transit delays from 98816: a block of 256 bytes per destination reader (positions 1-4), the
+    // delay in seconds at 2 × (source address - 1).
+    [Fact]
+    public void NewC4PLUSFXPlaceLeDélaiDeTransitVersLeLecteur4()
+    {
+        da.ExecuteNonQuery("INSERT INTO TypeLecteurCentrale (TypeLecteurCentrale, Centrale, [Position], TypeLecteur, NombreBit) VALUES (204, 20, 4, 1, 26)");
+        da.ExecuteNonQuery("UPDATE TypeLecteurCentrale SET AdresseLecteur = 3 WHERE TypeLecteurCentrale = 201");
+        da.ExecuteNonQuery("DELETE FROM DelaiTransit WHERE Lecteur2 = 204");
+        da.ExecuteNonQuery("INSERT INTO DelaiTransit (Lecteur1, Lecteur2, Delai) VALUES (201, 204, 2)");
+        try
+        {
+            Mappage m = new Mappage();
+            m.SetImageCentraleNewC4PLUSFX(20);
+            Assert.Equal("00 78", Hex(m.GetImageFutureSPI(), 98816 + 768 + 4, 2));
+        }
+        finally { da.ExecuteNonQuery("DELETE FROM DelaiTransit WHERE Lecteur2 = 204"); }
     }
 
     [Fact]
@@ -118,6 +177,26 @@ public class ImagesTests
         m.SetImageCentraleC4PlusFX(18);
         // Cards from 24016, 13 bytes a reader: the 10 bits of card 1 in the last two.
         Assert.Equal("00 00 00 00 00 00 00 00 00 00 00 3F F0", Hex(m.GetImageFuture(), 24016 + 3 * 13, 13));
+    }
+
+    // C4Plus bio (SPI): a record of 34 bytes from 20000 per badge address (status, ..., badge from
+    // byte 4, name from byte 18); from 0, two bytes per fingerprint code give the address.
+    [Fact]
+    public void C4PlusBioPlaceLesNomsDesBadgesÀEmpreinte()
+    {
+        da.ExecuteNonQuery("UPDATE Centrale SET ModeGestionMémoire = 1 WHERE Centrale = 18");
+        da.ExecuteNonQuery("UPDATE Badge SET CodeEmpreinte = 1, Adresse = 1 WHERE Badge = 1001");
+        Mappage m = new Mappage();
+        Outils.Appeler(m, "SetImageCentraleC4PlusBioSPI", 18);
+        byte[] spi = m.GetImageFutureSPI();
+        Assert.Equal("00 03 E9", Hex(spi, 20000 + 4, 3));
+        Assert.Equal("MARTIN 00", Texte(spi, 20000 + 18, 6) + " " + Hex(spi, 20000 + 24, 1));
+        Assert.Equal("00 01", Hex(spi, 0, 2));
+        // Without badges, the fixed area alone.
+        da.ExecuteNonQuery("DELETE FROM Badge");
+        m = new Mappage();
+        Outils.Appeler(m, "SetImageCentraleC4PlusBioSPI", 18);
+        Assert.Equal(156000, m.GetImageFutureSPI().Length);
     }
 
     // C4Plus and C4PlusIO: badge series (first badge on 4 bytes, count, next), then per badge the
@@ -187,6 +266,21 @@ public class ImagesTests
         Assert.Equal("      PORTE           11111     ", Texte(f, 25632, 32));
         // Badge from 7376: 17 header bytes (version above 16), then the name in 16.
         Assert.Equal("MARTIN          ", Texte(f, 7376 + 17, 16));
+    }
+
+    // Commands of the database as the service reads them: a badge command carries the remaining
+    // passes (bytes 89-90) and, for a BioVein, the vein template index (bytes 5-6), big-endian;
+    // one queued initialisation is seen.
+    [Fact]
+    public void LesCommandesSontLuesCommeLesCentralesLesAttendent()
+    {
+        da.ExecuteNonQuery("INSERT INTO Badge (Badge, PassagesRestant, IndexBadgeBio) VALUES (16843009, 300, 300)");
+        da.ExecuteNonQuery("INSERT INTO CommandeCentrale (typeCommande, Badge, NombreBadge, Centrale, Commande) VALUES (1, 16843009, 1, 0, '1\u0001\u0001\u0001\u0001" + new string('0', 95) + "')");
+        byte[] commande = Encoding.Default.GetBytes(new Mappage().GetListeCommandes(49, 48, 49).Tables[0].Rows[0]["Commande"].ToString());
+        Assert.Equal("01 2C", Hex(commande, 5, 2));
+        Assert.Equal("01 2C", Hex(commande, 89, 2));
+        da.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (1, 22, '')");
+        Assert.True(new Mappage().EstCommandeInitialisationPrésente());
     }
 
     [Fact]
