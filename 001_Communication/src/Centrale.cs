@@ -541,7 +541,8 @@ namespace Communication
                 {
                     // The current row is dropped when statuses are not being checked, or when the
                     // last status is not 2, or on the third consecutive failed check. Otherwise
-                    // the same row is kept and counted as one more failure.
+                    // the same row is kept, counted as one more failure and sent again on the next
+                    // call.
                     if ((this.VérifierStatutCommande && (statutDernièreCommande != 2 || this.compteurCommandeEchec == 3)) || !this.VérifierStatutCommande)
                     {
                         this.dernierIndexCommande = int.Parse(this.drCommande["IndexCommande"].ToString());
@@ -554,6 +555,7 @@ namespace Communication
                     else
                     {
                         compteurCommandeEchec++;
+                        this.drCommande = null;
                     }
 
                     // The checking flag is reset here. A command type that needs its status
@@ -581,7 +583,8 @@ namespace Communication
                 else
                 {
                     // Commands are always taken from the head of the table. A row leaves the table
-                    // only on a later call, after the status rule above has been applied.
+                    // only on a later call, after the status rule above has been applied; a send
+                    // that fails lets the row go, so the next call sends it again.
                     this.drCommande = this.dsCommandes.Tables[0].Rows[0];
                     commande = "";
                     // The command text is turned into hex with the platform default encoding, two
@@ -614,7 +617,7 @@ namespace Communication
                     {
                         case 1:
                             // The length in bytes is half the length of the hex string.
-                            if (!Communiquer(0x0B, adresseCode, commande, (byte)(commande.Length / 2), 3)) return;
+                            if (!Communiquer(0x0B, adresseCode, commande, (byte)(commande.Length / 2), 3)) { this.drCommande = null; return; }
                             break;
                         case 3:
                             // Type 3 uses opcode 0x18 with no address on C1P2FX from version 34,
@@ -622,11 +625,11 @@ namespace Communication
                             // block write at the command address.
                             if (typeCentrale == TypeCentrale.C1P2FX && this.versioncentrale >= 34 || this.typeCentrale == TypeCentrale.C4PlusFX4_0 || this.typeCentrale == TypeCentrale.Genius)
                             {
-                                if (!Communiquer(0x18, 0, commande, (byte)(commande.Length / 2), 3)) return;
+                                if (!Communiquer(0x18, 0, commande, (byte)(commande.Length / 2), 3)) { this.drCommande = null; return; }
                             }
                             else
                             {
-                                if (!Communiquer(0x0B, adresseCode, commande, (byte)(commande.Length / 2), 3)) return;
+                                if (!Communiquer(0x0B, adresseCode, commande, (byte)(commande.Length / 2), 3)) { this.drCommande = null; return; }
                             }
                             break;
                         case 2:
@@ -634,7 +637,7 @@ namespace Communication
                             // 7 bytes in all. For example type 2, badge 0x1234 and count 5 give
                             // "02" + "00001234" + "0005".
                             if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08") + nombreBadge.ToString("x04"),
-                                0x07, 0x03)) return;
+                                0x07, 0x03)) { this.drCommande = null; return; }
                             break;
                         case 4:
                             this.VérifierStatutCommande = true;
@@ -661,16 +664,16 @@ namespace Communication
                             for (k = 0; k < 3; k++)
                             {
                                 trame = hexEmpreinte.Substring(k * 256, 256);
-                                if (!Communiquer(0x05, adresseEmpreinte + k * 128, trame, 0x80, 0x03)) return;
+                                if (!Communiquer(0x05, adresseEmpreinte + k * 128, trame, 0x80, 0x03)) { this.drCommande = null; return; }
                             }
                             // The trailing 0x02 makes the command six bytes long: one byte of
                             // type, four bytes of badge and this one byte.
-                            if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08") + 0x02.ToString("x02"), 0x06, 0x03)) return;
+                            if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08") + 0x02.ToString("x02"), 0x06, 0x03)) { this.drCommande = null; return; }
                             break;
                         case 5:
                         case 12:
                             this.VérifierStatutCommande = true;
-                            if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08"), 0x05, 0x03)) return;
+                            if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08"), 0x05, 0x03)) { this.drCommande = null; return; }
                             break;
                         case 6:
                             // Types 6 and 7 are sent only to C1P2FX units above version 34, to
@@ -680,14 +683,14 @@ namespace Communication
                             {
                                 this.VérifierStatutCommande = true;
                                 if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08") + commande,
-                                    (byte)(commande.Length / 2 + 0x05), 0x03)) return;
+                                    (byte)(commande.Length / 2 + 0x05), 0x03)) { this.drCommande = null; return; }
                             }
                             break;
                         case 7:
                             if (typeCentrale == TypeCentrale.C1P2FX && this.versioncentrale > 34 || this.typeCentrale == TypeCentrale.C4PlusFX4_0 || this.typeCentrale == TypeCentrale.Genius)
                             {
                                 this.VérifierStatutCommande = true;
-                                if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08"), 0x05, 0x03)) return;
+                                if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08"), 0x05, 0x03)) { this.drCommande = null; return; }
                             }
                             break;
                         case 8:                            
@@ -739,11 +742,11 @@ namespace Communication
                                 for (y = 0; y < 3; y++)
                                 {
                                     trame = hexEmpreinteBV.Substring(y * 256, 256);
-                                    if (!Communiquer(0x05, adresseEmpreinte + y * 128, trame, 0x80, 0x03)) return;
+                                    if (!Communiquer(0x05, adresseEmpreinte + y * 128, trame, 0x80, 0x03)) { this.drCommande = null; return; }
                                 }
                                 trame = hexEmpreinteBV.Substring(768, 32);
-                                if (!Communiquer(0x05, adresseEmpreinte + 384, trame, 0x10, 0x03)) return;
-                                if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08") + hexNombreBadge, 0x06, 0x03)) return;
+                                if (!Communiquer(0x05, adresseEmpreinte + 384, trame, 0x10, 0x03)) { this.drCommande = null; return; }
+                                if (!Communiquer(0x0B, adresseCode, type.ToString("x02") + badge.ToString("x08") + hexNombreBadge, 0x06, 0x03)) { this.drCommande = null; return; }
                             }
                             break;
                     }
@@ -1831,7 +1834,7 @@ namespace Communication
                             {
                                 for (int j = 0; j < 8; j++)
                                 {
-                                    this.Communiquer(0x00, adr + (j * 16), "", 0x10, 0x03);
+                                    if (!this.Communiquer(0x00, adr + (j * 16), "", 0x10, 0x03)) return;
                                     // Over USB the 128 bytes of counters are read as eight 16-byte
                                     // blocks. Other links read them in one request. Data starts
                                     // after a header of 8 bytes on C1P2FX/BioVein and 6 bytes on
@@ -1841,7 +1844,7 @@ namespace Communication
                             }
                             else
                             {
-                                this.Communiquer(0x00, adr, "", 0x80, 0x03);
+                                if (!this.Communiquer(0x00, adr, "", 0x80, 0x03)) return;
                                 Array.Copy(reponse.ToArray(), ignore, datasCompteur, 0, 128);
                             }
                         }
@@ -1853,7 +1856,7 @@ namespace Communication
                             ignore = 0x06;
                             for (int j = 0; j < 8; j++)
                             {
-                                this.Communiquer(0x00, adr + (j * 16), "", 0x10, 0x03);
+                                if (!this.Communiquer(0x00, adr + (j * 16), "", 0x10, 0x03)) return;
                                 Array.Copy(reponse.ToArray(), ignore, datasCompteur, j * 16, 16);
                             }
                         }
@@ -1981,8 +1984,9 @@ namespace Communication
                 if (this.VérifierStatutCommande)
                 {
                     // When the last command needs a check, its status is read from register 0x27
-                    // (data byte 8). EnvoyerCommandes then decides whether the row is done.
-                    Communiquer(0x00, 0x27, "", 0x01, 0x03);
+                    // (data byte 8). EnvoyerCommandes then decides whether the row is done; a
+                    // failed read leaves the row for the next pass.
+                    if (!Communiquer(0x00, 0x27, "", 0x01, 0x03)) return;
                     this.statutDernièreCommande = int.Parse(this.reponse[8].ToString());
                 }
 
@@ -2006,30 +2010,30 @@ namespace Communication
             if (this.DemandeTestCartes && this.statutCentrale != StatutCentrale.Déconnectée && this.statutCentrale != StatutCentrale.RéseauIndisponible)
             {
                 // The card test allows one attempt with a 3000 ms pause. The four data bytes start
-                // at reply index 8 for C1P2FX and 6 for the others. They are reported even if the
-                // exchange failed, and the request stays set until it succeeds.
+                // at reply index 8 for C1P2FX and 6 for the others. They are reported only when
+                // the exchange succeeded, and the request stays set until it does.
                 if (this.Communiquer(0x08, adresseCentrale, "", (byte)4, 0x01, 3000))
                 {
                     this.DemandeTestCartes = false;
-                }
 
-                // Récupération des données de réponse
-                string hexVal = "";
-                int indexDebut;
-                if (this is Centrale_C1P2FXGénérique)
-                {
-                    indexDebut = 8;
-                }
-                else
-                {
-                    indexDebut = 6;
-                }
+                    // Récupération des données de réponse
+                    string hexVal = "";
+                    int indexDebut;
+                    if (this is Centrale_C1P2FXGénérique)
+                    {
+                        indexDebut = 8;
+                    }
+                    else
+                    {
+                        indexDebut = 6;
+                    }
 
-                for (int i = 0; i < 4; i++)
-                {
-                    hexVal += ((byte)reponse[i+indexDebut]).ToString("x02");
+                    for (int i = 0; i < 4; i++)
+                    {
+                        hexVal += ((byte)reponse[i+indexDebut]).ToString("x02");
+                    }
+                    this.OnTestCartes(this, hexVal);
                 }
-                this.OnTestCartes(this, hexVal);
             }
 
             //demande ouverture impulsionelle temporisee

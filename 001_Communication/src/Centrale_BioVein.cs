@@ -106,26 +106,27 @@ namespace Communication
                 int posMemoire = nbEvéElemLus * 14 + débutMémoireEvènements;
                 while (nbEvénementsxTrame != 0)
                 {
-                    // Checked before each read, so a frame can start near the end but the position
-                    // is only wrapped between frames.
+                    // Checked before each read; a frame stops at the end of the buffer, so the
+                    // position is only wrapped between frames.
                     if (posMemoire >= finMémoireEvènements)
                     {
                         posMemoire = débutMémoireEvènements;
                     }
+                    int nbEvtsTrame = Math.Min(9, (finMémoireEvènements - posMemoire) / 14);
 
                     // Serial and modem links read 9 records (126 bytes) per frame; USB reads one
                     // record per frame.
                     if (réseau.TypeRéseau != TypeRéseau.USB)
                     {
-                        if (nbEvénementsxTrame > 9)
+                        if (nbEvénementsxTrame > nbEvtsTrame)
                         {
-                            if (!Communiquer(4, posMemoire, "", 126, 3))
+                            if (!Communiquer(4, posMemoire, "", (byte)(nbEvtsTrame * 14), 3))
                                 return;
                             statutCentrale = StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
-                            nbEvénementsxTrame -= 9;
-                            posMemoire += 126;
-                            this.TraiterEvènement(9);
+                            nbEvénementsxTrame -= nbEvtsTrame;
+                            posMemoire += nbEvtsTrame * 14;
+                            this.TraiterEvènement(nbEvtsTrame);
                         }
                         else
                         {
@@ -141,9 +142,8 @@ namespace Communication
                     }
                     else
                     {
-                        // The return value is ignored on USB, so a failed read still advances and
-                        // parses whatever reponse holds.
-                        Communiquer(4, posMemoire, "", 14, 3);
+                        if (!Communiquer(4, posMemoire, "", 14, 3))
+                            return;
                         statutCentrale = StatutCentrale.Collecte;
                         this.DéclencherOnStatutChange();
                         posMemoire += 14;
@@ -222,6 +222,7 @@ namespace Communication
                     return;
                 }
             }
+            // A send that fails lets the row go, so the next call sends it again.
             drCommande = (DataRow)dsCommandes.Tables[0].Rows[0];
 
             // Pour envoyer par rapport à la centrale //
@@ -254,13 +255,19 @@ namespace Communication
                     // A zero badge number sends nothing, yet the row is still marked as in
                     // progress below.
                     if (numBadge != 0 && !Communiquer(0x18, memoireUser, commande, (byte)(commande.Length / 2), 3))
+                    {
+                        drCommande = null;
                         return;
+                    }
                     break;
                 case 12:
                     this.VérifierStatutCommande = true;
                     // SI IRT "EFFACER CODE BADGE" issu des messages effacer code badge
                     if (!Communiquer(0x25, memoireUser, codeBadge.ToString("x04"), 2, 3))
+                    {
+                        drCommande = null;
                         return;
+                    }
                     break;
 
                 // Writes the 400-byte vein template into image memory at 0x467A0, then sends
@@ -297,11 +304,17 @@ namespace Communication
                     {
                         morceauEmpreinte = cmdEmpreinteBio.Substring(256 * i, 256);
                         if (!Communiquer(0x05, memoireBio + i * 128, morceauEmpreinte, 128, 3))
+                        {
+                            drCommande = null;
                             return;
+                        }
                     }
                     morceauEmpreinte = cmdEmpreinteBio.Substring(768, 32);
                     if (!Communiquer(0x05, memoireBio + 384, morceauEmpreinte, 16, 3))
+                    {
+                        drCommande = null;
                         return;
+                    }
                     // Pour erreur temps réponse
                     int timeout = réseau.TimeOut;
                     // The registration reply can take up to 10 seconds; the previous timeout is
@@ -310,6 +323,7 @@ namespace Communication
                     if (!Communiquer(0x21, memoireUser, commande, (byte)(commande.Length / 2), 3))
                     {
                         réseau.TimeOut = timeout;
+                        drCommande = null;
                         return;
                     }
                     réseau.TimeOut = timeout;

@@ -18,6 +18,10 @@ namespace Communication
 		private const int TAILLE_IMAGE_SPI2	= 102940;
         private const int TAILLE_IMAGE_SPI3 = 0X10040;
 
+		// Set when the template of a logbook record could not be read: the logbook is then read
+		// again from the same place on the next poll.
+		private bool estEmpreinteJBNonLue;
+
 		#endregion 
 
 		/// <summary>
@@ -539,22 +543,23 @@ namespace Communication
                 while (nombre != 0)
                 {
                     // The address wraps to the start of the ring once it reaches the end. Reads
-                    // start on a record boundary but can run past the end inside a 7-record batch.
+                    // start on a record boundary and a 7-record batch stops at the end.
                     if (inc >= compteurOctets) inc = début;
+                    int nbLot = Math.Min(7, (compteurOctets - inc) / 18);
                     if (this.réseau.TypeRéseau != TypeRéseau.USB)
                     {
                         //Uniquement pour le réseau, cause : Ping
-                        if (nombre > 7)
+                        if (nombre > nbLot)
                         {
-                            if (!Communiquer(4, inc, "", (byte)(7 * 18), 3))
+                            if (!Communiquer(4, inc, "", (byte)(nbLot * 18), 3))
                             {
                                 return;
                             }
                             statutCentrale = StatutCentrale.Collecte;
                             DéclencherOnStatutChange();
-                            nombre = nombre - 7;
-                            inc = inc + (7 * 18);
-                            TraiterEvènement(7);
+                            nombre = nombre - nbLot;
+                            inc = inc + (nbLot * 18);
+                            TraiterEvènement(nbLot);
                         }
                         else
                         {
@@ -571,7 +576,10 @@ namespace Communication
                     }
                     else
                     {
-                        Communiquer(4, inc, "", 18, 3);
+                        if (!Communiquer(4, inc, "", 18, 3))
+                        {
+                            return;
+                        }
                         statutCentrale = StatutCentrale.Collecte;
                         DéclencherOnStatutChange();
                         inc = inc + 18;
@@ -623,20 +631,21 @@ namespace Communication
                 }
 
                 int inc = (indice * 12) + débutJB;
-                while (nombre != 0)
+                while (nombre != 0 && !estEmpreinteJBNonLue)
                 {
                     if (inc >= finJB) inc = débutJB;
+                    int nbLot = Math.Min(10, (finJB - inc) / 12);
                     if (réseau.TypeRéseau != TypeRéseau.USB)
                     {
-                        if (nombre > 10)
+                        if (nombre > nbLot)
                         {
-                            if (!Communiquer(0x04, inc, "", (byte)(10 * 12), 3))
+                            if (!Communiquer(0x04, inc, "", (byte)(nbLot * 12), 3))
                             {
                                 return;
                             }
-                            nombre = nombre - 10;
-                            inc = inc + (10 * 12);
-                            TraiterEvènementJB(10);
+                            nombre = nombre - nbLot;
+                            inc = inc + (nbLot * 12);
+                            TraiterEvènementJB(nbLot);
                         }
                         else
                         {
@@ -650,11 +659,19 @@ namespace Communication
                     }
                     else
                     {
-                        Communiquer(0x04, inc, "", (byte)12, 3);
+                        if (!Communiquer(0x04, inc, "", (byte)12, 3))
+                        {
+                            return;
+                        }
                         inc = inc + 12;
                         TraiterEvènementJB(1);
                         nombre--;
                     }
+                }
+                if (estEmpreinteJBNonLue)
+                {
+                    estEmpreinteJBNonLue = false;
+                    return;
                 }
                 this.NombreEvènementsJBBase = nombreEvènementsjb2;
 				
@@ -704,7 +721,7 @@ namespace Communication
                         int decalage = 1980448;
                         // Type 0 reads a 400-byte template from one address, and type 1 reads 384
                         // bytes from another. These reads reuse reponse, so the record string must
-                        // be built first, as it is.
+                        // be built first, as it is. A failed read stops the records here.
                         if (indexEvent == 0)
                         {
                             empreinte = new byte[400];
@@ -714,12 +731,20 @@ namespace Communication
                         {
                             for (int i = 0; i < 3; i++)
                             {
-                                Communiquer(4, decalage + (i * 128), "", 128, 3);
+                                if (!Communiquer(4, decalage + (i * 128), "", 128, 3))
+                                {
+                                    estEmpreinteJBNonLue = true;
+                                    return;
+                                }
                                 Array.Copy(reponse.ToArray(), 8, empreinte, (i * 128), 128);
                             }
                             if (indexEvent == 0)
                             {
-                                Communiquer(4, decalage + 384, "", 16, 3);
+                                if (!Communiquer(4, decalage + 384, "", 16, 3))
+                                {
+                                    estEmpreinteJBNonLue = true;
+                                    return;
+                                }
                                 Array.Copy(reponse.ToArray(), 8, empreinte, 384, 16);
                             }
                         }
@@ -727,12 +752,20 @@ namespace Communication
                         {
                             for (int i = 0; i < 24; i++)
                             {
-                                Communiquer(4, decalage + (i * 16), "", 16, 3);
+                                if (!Communiquer(4, decalage + (i * 16), "", 16, 3))
+                                {
+                                    estEmpreinteJBNonLue = true;
+                                    return;
+                                }
                                 Array.Copy(reponse.ToArray(), 8, empreinte, (i * 16), 16);
                             }
                             if (indexEvent == 0)
                             {
-                                Communiquer(4, decalage + 384, "", 16, 3);
+                                if (!Communiquer(4, decalage + 384, "", 16, 3))
+                                {
+                                    estEmpreinteJBNonLue = true;
+                                    return;
+                                }
                                 Array.Copy(reponse.ToArray(), 8, empreinte, 384, 16);
                             }
                         }
@@ -748,7 +781,11 @@ namespace Communication
                                 // Type 8 reads the template of this slot: 384 bytes per slot from
                                 // base 996944. Example: slot 3 (zero-based 2) starts at
                                 // 996944+768.
-                                Communiquer(4, 996944 + (i * 128) + (384 * index), "", 128, 3);
+                                if (!Communiquer(4, 996944 + (i * 128) + (384 * index), "", 128, 3))
+                                {
+                                    estEmpreinteJBNonLue = true;
+                                    return;
+                                }
                                 Array.Copy(reponse.ToArray(), 8, empreinte, (i * 128), 128);
                             }
                         }
@@ -756,7 +793,11 @@ namespace Communication
                         {
                             for (int i = 0; i < 24; i++)
                             {
-                                Communiquer(4, 996944 + (i * 16) + (384 * index), "", 16, 3);
+                                if (!Communiquer(4, 996944 + (i * 16) + (384 * index), "", 16, 3))
+                                {
+                                    estEmpreinteJBNonLue = true;
+                                    return;
+                                }
                                 Array.Copy(reponse.ToArray(), 8, empreinte, (i * 16), 16);
                             }
                         }
@@ -1177,9 +1218,8 @@ namespace Communication
 			for (int i = 0; i < 8; i++)
 			{
 				InCrc = InCrc * 2;
-				// This tests the doubled CRC, not lc, so this overload gives a different result
-				// from CrcEngine(byte).
-				if ((InCrc * 2) > 0xFF)
+				// Tests the top bit of the data byte, as CrcEngine(byte) does.
+				if ((lc * 2) > 0xFF)
 				{
 					InCrc++;
 				}
