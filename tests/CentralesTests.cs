@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Communication;
@@ -58,6 +59,61 @@ public class CentralesTests
             string où = " FROM Evènement WHERE TypeEvènement = 1 AND Badge = " + (ServiceEnCours.Types[i] == 49 ? 8004 : 7000 + i) + " AND Centrale = " + ServiceEnCours.Numéro(i);
             ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*)" + où) == 1, 20);
         }
+    }
+
+    /// <summary>Hex of n records of the given length from badge 0x100: time 12:00:00 14/12/26, reader 1, nature 2, badge (little-endian).</summary>
+    private static string Enregistrements(int premier, int n, int longueur)
+    {
+        string s = "";
+        for (int k = premier; k < premier + n; k++)
+            s += ("1200001412260102" + (0x100 + k).ToString("X4").Substring(2) + (0x100 + k).ToString("X4").Substring(0, 2)).PadRight(2 * longueur, '0');
+        return s;
+    }
+
+    [Theory]
+    [InlineData(1, 0x1A5FC0, 18)]   // C1P2FX (22)
+    [InlineData(5, 0x244C0, 14)]    // BioVein (49)
+    public void LesEvènementsDeLaFinDuTamponSontLusAvantLeRetourAuDébut(int panneau, int début, int longueur)
+    {
+        Réseau.ValeurDongle = 1;
+        Centrale centrale = ServiceEnCours.Centrales().First(c => c.NuméroCentrale == ServiceEnCours.Numéro(panneau - 1));
+        List<long> badges = new List<long>();
+        centrale.onEvènementsReceiving += (c, e) => { lock (badges) badges.Add(e.NuméroBadge); };
+        // Write index (2 B) and wrap counter at @20. A base one ring ahead takes the new wrap
+        // counter without reading: all is read up to record 9995 of 10000, wrap FF.
+        centrale.NombreEvènementsBase = 19995;
+        ServiceEnCours.Saisir("mem " + panneau + " 20 270BFF");
+        ServiceTests.Attendre(() => centrale.NombreEvènementsBase == 9995, 10);
+        // Then 5 records up to the end and 3 from the start; the wrap counter turns to 00.
+        ServiceEnCours.Saisir("flash " + panneau + " " + (début + 9995 * longueur).ToString("X") + " " + Enregistrements(0, 5, longueur));
+        ServiceEnCours.Saisir("flash " + panneau + " " + début.ToString("X") + " " + Enregistrements(5, 3, longueur));
+        ServiceEnCours.Saisir("mem " + panneau + " 20 000300");
+        ServiceTests.Attendre(() => { lock (badges) return badges.Count >= 8; }, 20);
+        Thread.Sleep(1000);
+        lock (badges) Assert.Equal(Enumerable.Range(0x100, 8).Select(b => (long)b), badges);
+    }
+
+    [Fact]
+    public void LeJournalDeBordDeLaFinDuTamponEstLuAvantLeRetourAuDébut()
+    {
+        Réseau.ValeurDongle = 1;
+        Centrale centrale = ServiceEnCours.Centrales().First(c => c.NuméroCentrale == 91);
+        List<string> dates = new List<string>();
+        centrale.onEvènementsJBReceiving += (c, e) => { lock (dates) dates.Add(e.DateEvt); };
+        // Logbook of 3000 records of 12 bytes from 0x1D1EE0, index and wrap counter at @24: read
+        // up to record 2995, wrap FF, as for the events; then records of type 2 (no template) at
+        // 12:01..12:08, 5 up to the end and 3 from the start.
+        centrale.NombreEvènementsJBBase = 5995;
+        ServiceEnCours.Saisir("mem 1 24 0BB3FF");
+        ServiceTests.Attendre(() => centrale.NombreEvènementsJBBase == 2995, 10);
+        string journal = "";
+        for (int k = 1; k <= 8; k++) journal += "120" + k + "1412260200000000" + "0000";
+        ServiceEnCours.Saisir("flash 1 " + (0x1D1EE0 + 2995 * 12).ToString("X") + " " + journal.Substring(0, 120));
+        ServiceEnCours.Saisir("flash 1 1D1EE0 " + journal.Substring(120));
+        ServiceEnCours.Saisir("mem 1 24 000300");
+        ServiceTests.Attendre(() => { lock (dates) return dates.Count >= 8; }, 20);
+        Thread.Sleep(1000);
+        lock (dates) Assert.Equal(Enumerable.Range(1, 8).Select(k => "#2026-12-14 12:0" + k + "#"), dates);
     }
 
     [Fact]
@@ -141,6 +197,18 @@ public class CentralesTests
         bdd.ExecuteNonQuery("INSERT INTO CommandeCentrale (typeCommande, Badge, NombreBadge, Centrale) VALUES (2, 6000, 1, 0)");
         // Delete badge 6000 (0x1770), one badge: op 0B at the command address 96816 (0x17A30).
         ServiceTests.Attendre(() => ServiceEnCours.Lignes().Skip(avant).Any(l => l.Contains("panel 1 op 0B") && l.Contains("02 00 00 17 70 00 01")), 30);
+    }
+
+    [Fact]
+    public void UneCommandeQueLaCentraleDemandeDeRefaireEstRenvoyée()
+    {
+        Réseau.ValeurDongle = 1;
+        int avant = ServiceEnCours.Lignes().Length;
+        // Status register @27 at 2: the last command is to be sent again (the code clears it).
+        ServiceEnCours.Saisir("mem 1 27 02");
+        bdd.ExecuteNonQuery("INSERT INTO CommandeCentrale (typeCommande, Badge, NombreBadge, Centrale) VALUES (5, 6001, 1, 0)");
+        // Type 5, badge 6001 (0x1771): op 0B at the command address, twice.
+        ServiceTests.Attendre(() => ServiceEnCours.Lignes().Skip(avant).Count(l => l.Contains("panel 1 op 0B") && l.Contains("05 00 00 17 71")) >= 2, 30);
     }
 
     [Fact]

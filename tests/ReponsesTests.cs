@@ -1,9 +1,10 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using Communication;
 using Xunit;
 
-/// <summary>The reply checks of Centrale.Communiquer, on a C4 panel (type 16, address 3).</summary>
+/// <summary>The reply checks of Centrale.Communiquer, on a C4 panel (type 16, address 3), and a pass with no reply.</summary>
 public class ReponsesTests
 {
     /// <summary>A link that hands back the replies it is given, coded as they come off the wire.</summary>
@@ -82,5 +83,45 @@ public class ReponsesTests
         Assert.True(Lire());
         Assert.Equal(3, réseau.Envois);
         Assert.Equal(new List<StatutCentrale> { StatutCentrale.Occupée, StatutCentrale.Occupée, StatutCentrale.Nominal }, statuts);
+    }
+
+    [Fact]
+    public void UnPassageSansRéponseNeRapporteRienEtGardeLesDemandes()
+    {
+        // No reply queued: the card test, then the counters read again, fail on the link.
+        Réseau.ValeurDongle = 1;
+        string résultat = null;
+        centrale.OnTestCartes += (c, r) => résultat = r;
+        centrale.DemandeTestCartes = true;
+        centrale.Travailler();
+        Assert.Null(résultat);
+        Assert.True(centrale.DemandeTestCartes);
+
+        Centrale fx = CentraleProvider.GetCentrale(TypeCentrale.C4PlusFX, réseau, 4, 2);
+        fx.StatutCentrale = StatutCentrale.Nominal;
+        fx.RelectureCompteurs = true;
+        fx.Travailler();
+        Assert.True(fx.RelectureCompteurs);
+    }
+
+    [Theory]
+    [InlineData(TypeCentrale.C1P2FX, 2)]
+    [InlineData(TypeCentrale.C1BioVein, 3)]
+    public void UneCommandeQuiNePartPasEstRenvoyée(TypeCentrale type, int typeCommande)
+    {
+        Centrale c1 = CentraleProvider.GetCentrale(type, réseau, 1, 2);
+        c1.StatutCentrale = StatutCentrale.Nominal;
+        DataTable commandes = new DataTable();
+        foreach (string colonne in new[] { "IndexCommande", "typeCommande", "Badge", "NombreBadge", "IndexBadge", "IndexBadgeBio", "Commande" })
+            commandes.Columns.Add(colonne);
+        commandes.Rows.Add(1, typeCommande, 6000, 1, 5, 7, "AB");
+        c1.Commandes = new DataSet();
+        c1.Commandes.Tables.Add(commandes);
+        // No reply: the send fails, and the next call sends the row again.
+        c1.EnvoyerCommandes();
+        int envois = réseau.Envois;
+        c1.EnvoyerCommandes();
+        Assert.True(réseau.Envois > envois);
+        Assert.Equal(1, commandes.Rows.Count);
     }
 }
