@@ -89,11 +89,45 @@ public class CentralesTests
         Assert.Equal(2, (int)bdd.ExecuteScalar("SELECT StatutAPB FROM Badge WHERE Badge = 5000"));
     }
 
+    [Fact]
+    public void UnPassageSurUneC4PlusFXAvantLaVersion64NeDécomptePasLesPassages()
+    {
+        Réseau.ValeurDongle = 1;
+        System.Diagnostics.Process panneau = Serveurs.Lancer(System.IO.Path.Combine(Serveurs.Racine, "stubs/Centrale/bin/Debug/net10.0/Centrale.dll"),
+            "--tcp " + (ServiceEnCours.PortCentrales + 1) + " --panel 1:18:50", ServiceEnCours.PortCentrales + 1);
+        foreach (string sql in new[] {
+            "DELETE FROM Badge WHERE Badge = 5001", "DELETE FROM [Zone] WHERE [Zone] = 10",
+            "INSERT INTO Réseau (Réseau, Libellé, Type, Argument, Poste) VALUES (82, 'C4PlusFX', 2, '127.0.0.1-" + (ServiceEnCours.PortCentrales + 1) + "', 1)",
+            "INSERT INTO Centrale (Centrale, Réseau, Adresse, TypeCentrale) VALUES (83, 82, 1, 18)",
+            "INSERT INTO Lecteur (Lecteur, Centrale, [Position], ModeAPB, AutoriseComptage) VALUES (904, 83, 1, 1, -1)",
+            "INSERT INTO [Zone] ([Zone], Occupation) VALUES (10, 0)", "INSERT INTO ZoneLecteur ([Zone], Lecteur) VALUES (10, 904)",
+            "INSERT INTO Badge (Badge, StatutAPB, TypeSérie, PassagesRestant) VALUES (5001, 0, 2, 3)" })
+            bdd.ExecuteNonQuery(sql);
+        try
+        {
+            ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT Version FROM Centrale WHERE Centrale = 83") == 50, 20);
+            panneau.StandardInput.WriteLine("1 1 0 5001");
+            panneau.StandardInput.Flush();
+            // The zone occupation is the last rule applied to the event; passes are counted on a
+            // type 18 panel only from version 64.
+            ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT Occupation FROM [Zone] WHERE [Zone] = 10") == 1, 20);
+            Assert.Equal(3, (int)bdd.ExecuteScalar("SELECT PassagesRestant FROM Badge WHERE Badge = 5001"));
+        }
+        finally
+        {
+            foreach (string sql in new[] { "DELETE FROM Centrale WHERE Centrale = 83", "DELETE FROM Réseau WHERE Réseau = 82",
+                "DELETE FROM Lecteur WHERE Lecteur = 904", "DELETE FROM ZoneLecteur WHERE [Zone] = 10" })
+                bdd.ExecuteNonQuery(sql);
+            panneau.Kill();
+        }
+    }
+
     [Theory]
     [InlineData(1, "", "panel 1 op 80")]          // initialise the panel
     [InlineData(3, "0102", "panel 1 op 10")]      // enrolment
     [InlineData(5, "1", "panel 1 op 40")]         // open a door
     [InlineData(6, "5000", "panel 1 op E0")]      // anti-passback reset of a badge
+    [InlineData(6, "3000000000", "panel 1 op E0")] // of a badge above the int range (a BioVein panel present)
     [InlineData(7, "3", "panel 1 op E0")]         // of a group
     [InlineData(8, "", "panel 1 op E0")]          // of the panel
     [InlineData(10, "", "panel 1 op 08")]         // card test
@@ -108,6 +142,37 @@ public class CentralesTests
         bdd.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (" + codeOp + ", 91, '" + commande + "')");
         ServiceTests.Attendre(() => ServiceEnCours.Lignes().Skip(avant).Any(l => System.Text.RegularExpressions.Regex.IsMatch(l, attendu)), 20);
         ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM CommandeCom") == 0, 10);
+    }
+
+    [Fact]
+    public void UneProgrammationDeLecteurPrendLeTypeDuLecteurDeSaCentrale()
+    {
+        // Reader 2 of panel 7 (Centrale 97, the last panel the service holds) is ready to use with
+        // commands (type 102), reader 2 of panel 1 is not; a CBM Prox 3000 command waits. The
+        // programming of reader 2 of panel 1, asked twice, is done each time.
+        Réseau.ValeurDongle = 1;
+        ServiceTests.Attendre(() => ServiceEnCours.Centrales().Last().NuméroCentrale == 97, 10);
+        bdd.ExecuteNonQuery("DELETE FROM Badge WHERE Badge = 6100");
+        bdd.ExecuteNonQuery("INSERT INTO Badge (Badge) VALUES (6100)");
+        bdd.ExecuteNonQuery("INSERT INTO TypeLecteurCentrale (TypeLecteurCentrale, Centrale, [Position], TypeLecteur) VALUES (916, 97, 2, 102)");
+        bdd.ExecuteNonQuery("INSERT INTO CommandeCentrale (typeCommande, Badge, NombreBadge, Centrale) VALUES (4, 6100, 1, 0)");
+        try
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                bdd.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (4, 91, '2')");
+                ServiceTests.Attendre(() => (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM CommandeCom") == 0, 10);
+            }
+            // The C1 panels take the waiting command through their own lists.
+            ServiceTests.Attendre(() => ServiceEnCours.Centrales().All(c => c.Commandes == null || c.Commandes.Tables[0].Rows.Count == 0)
+                && (int)bdd.ExecuteScalar("SELECT COUNT(*) FROM Centrale WHERE EtatCentrale = " + (int)StatutCentrale.MAJ) == 0, 30);
+        }
+        finally
+        {
+            bdd.ExecuteNonQuery("DELETE FROM TypeLecteurCentrale WHERE TypeLecteurCentrale = 916");
+            bdd.ExecuteNonQuery("DELETE FROM CommandeCentrale WHERE Badge = 6100");
+            bdd.ExecuteNonQuery("DELETE FROM CommandeCom WHERE CodeOp = 4");
+        }
     }
 
     [Fact]

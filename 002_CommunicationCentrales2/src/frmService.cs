@@ -615,14 +615,14 @@ namespace CommunicationCentrales2
                                 CentralesOnEvènementsReceiving[0].lecteur, CentralesOnEvènementsReceiving[0].nature,
                                 CentralesOnEvènementsReceiving[0].numéroBadge);
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            TracageErreurs.TraceErreur.TracerErreur(ex);
                         }
                         finally
                         {
                             // The event is removed in finally, so an event whose insert or
-                            // processing throws is not retried.
+                            // processing throws is traced and not retried.
                             CentralesOnEvènementsReceiving.Remove(CentralesOnEvènementsReceiving[0]);
                         }
                     }
@@ -1422,8 +1422,7 @@ namespace CommunicationCentrales2
                         || TypeCentrale == 18
                         || TypeCentrale == 49)
                     {
-                        if (TypeCentrale == 18
-                            || TypeCentrale == 19
+                        if (TypeCentrale == 19
                             || TypeCentrale == 22
                             || TypeCentrale == 58
                             || (TypeCentrale == 18 && objMappage.GetVersionCentraleByCentrale(centrale) >= 64)
@@ -2024,20 +2023,18 @@ namespace CommunicationCentrales2
                                         if (c.NuméroCentrale == (int)dsCommandes.Tables[0].Rows[0]["Centrale"])
                                         {
                                             c.CommandeInitialisationLecteur = dsCommandes.Tables[0].Rows[0]["commande"].ToString();
-                                        }
 
-                                        // The reader type is looked up for every centrale visited,
-                                        // not only the matching one, so the value tested below is
-                                        // that of the last centrale visited.
-                                        typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, 22, int.Parse(dsCommandes.Tables[0].Rows[0]["commande"].ToString()), 0);
+                                            // The reader type is that of the matching centrale.
+                                            typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, 22, int.Parse(dsCommandes.Tables[0].Rows[0]["commande"].ToString()), 0);
 
-                                        // Type lecteur prêt à l'emploi avec commandes
-                                        if (typeLecteur == 102)
-                                        {
-                                            if (c.Commandes == null || c.Commandes.Tables[0].Rows.Count == 0)
+                                            // Type lecteur prêt à l'emploi avec commandes
+                                            if (typeLecteur == 102)
                                             {
-                                                c.Commandes = objMappage.GetCommandesCBMProx3000();
-                                                bEstLectureLecteurNormalPréRempli = true;
+                                                if (c.Commandes == null || c.Commandes.Tables[0].Rows.Count == 0)
+                                                {
+                                                    c.Commandes = objMappage.GetCommandesCBMProx3000();
+                                                    bEstLectureLecteurNormalPréRempli = true;
+                                                }
                                             }
                                         }
                                     }
@@ -2081,7 +2078,7 @@ namespace CommunicationCentrales2
                                             // This applies to every centrale. BioVein centrales
                                             // receive the fingerprint index of the badge, the
                                             // others the badge number.
-                                            c.argumentRazAPB = objMappage.ExistantIndexEmpreinte((long)int.Parse((dsCommandes.Tables[0].Rows[0]["Commande"].ToString())));
+                                            c.argumentRazAPB = objMappage.ExistantIndexEmpreinte(long.Parse((dsCommandes.Tables[0].Rows[0]["Commande"].ToString())));
                                             c.RazAPBBadge = true;
                                         }
                                         else
