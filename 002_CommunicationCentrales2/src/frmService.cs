@@ -28,7 +28,8 @@ namespace CommunicationCentrales2
         /// <summary>
         /// Queues filled by the centrale event handlers and drained one item per pass by
         /// GérerEvènementsObjets. The Centrale queues hold a centrale at most once, because the
-        /// consumer reads its current values when it dequeues it.
+        /// consumer reads its current values when it dequeues it. The handlers run on the networks'
+        /// threads: each queue is locked on itself by its handler and by the consumer.
         /// </summary>
         private List<Centrale> CentralesOnStatutChange = new List<Centrale>();
         private List<Centrale> CentralesOnCommandeEmise = new List<Centrale>();
@@ -471,38 +472,61 @@ namespace CommunicationCentrales2
             {
                 try
                 {
-                    if (CentralesOnStatutChange.Count != 0)
+                    lock (CentralesOnStatutChange)
                     {
-                        if (CentralesOnStatutChange[0] != null)
+                        if (CentralesOnStatutChange.Count != 0)
                         {
-                            // The status is read when the item is dequeued, so several changes
-                            // queued as one entry are seen as the latest status only.
-                            int numéroCentrale = CentralesOnStatutChange[0].NuméroCentrale;
-                            StatutCentrale statut = CentralesOnStatutChange[0].StatutCentrale;
-                            CentralesOnStatutChange.Remove(CentralesOnStatutChange[0]);
-                            // The database status is read before it is overwritten; it is needed
-                            // below to decide which connection event to log.
-                            StatutCentrale statutBdd = (StatutCentrale)objMappage.GetStatutCentrale(numéroCentrale);
-                            if (statut != statutBdd)
+                            if (CentralesOnStatutChange[0] != null)
                             {
-                                objMappage.UpdateStatutCentrale(numéroCentrale, (int)statut);
-                            }
-
-                            // Both strings are wrapped in '#' and use the culture's long time
-                            // pattern ("T"). They are passed to InsérerEvènements unchanged.
-                            string dateEvt = "#" + System.DateTime.Now.ToString("yyyy-MM-dd") + " " + System.DateTime.Now.ToString("T") + "#";
-                            string heure = "#" + System.DateTime.Now.ToString("T") + "#";
-
-                            // No connection or disconnection event is logged when either the old
-                            // or the new status is ClientWeb.
-                            if (statutBdd != StatutCentrale.ClientWeb && statut != StatutCentrale.ClientWeb)
-                            {
-                                // A Deconnexion event is logged only when the database status was
-                                // Init or CommunicationMonoCentrale and the new status is neither.
-                                // Reader and badge are both 0.
-                                if (statutBdd == StatutCentrale.Init || statutBdd == StatutCentrale.CommunicationMonoCentrale)
+                                // The status is read when the item is dequeued, so several changes
+                                // queued as one entry are seen as the latest status only.
+                                int numéroCentrale = CentralesOnStatutChange[0].NuméroCentrale;
+                                StatutCentrale statut = CentralesOnStatutChange[0].StatutCentrale;
+                                CentralesOnStatutChange.Remove(CentralesOnStatutChange[0]);
+                                // The database status is read before it is overwritten; it is needed
+                                // below to decide which connection event to log.
+                                StatutCentrale statutBdd = (StatutCentrale)objMappage.GetStatutCentrale(numéroCentrale);
+                                if (statut != statutBdd)
                                 {
-                                    switch (statut)
+                                    objMappage.UpdateStatutCentrale(numéroCentrale, (int)statut);
+                                }
+
+                                // Both strings are wrapped in '#' and use the culture's long time
+                                // pattern ("T"). They are passed to InsérerEvènements unchanged.
+                                string dateEvt = "#" + System.DateTime.Now.ToString("yyyy-MM-dd") + " " + System.DateTime.Now.ToString("T") + "#";
+                                string heure = "#" + System.DateTime.Now.ToString("T") + "#";
+
+                                // No connection or disconnection event is logged when either the old
+                                // or the new status is ClientWeb.
+                                if (statutBdd != StatutCentrale.ClientWeb && statut != StatutCentrale.ClientWeb)
+                                {
+                                    // A Deconnexion event is logged only when the database status was
+                                    // Init or CommunicationMonoCentrale and the new status is neither.
+                                    // Reader and badge are both 0.
+                                    if (statutBdd == StatutCentrale.Init || statutBdd == StatutCentrale.CommunicationMonoCentrale)
+                                    {
+                                        switch (statut)
+                                        {
+                                            case StatutCentrale.Init:
+                                            case StatutCentrale.CommunicationMonoCentrale:
+                                                break;
+
+                                            default:
+
+                                                objMappage.InsérerEvènements(numéroCentrale, dateEvt,
+                                                    0,
+                                                    (int)TypeEvènement.Deconnexion,
+                                                    0L,
+                                                    heure);
+
+                                                break;
+                                        }
+                                    }
+
+                                    // A Connexion event is logged only in the opposite case: the
+                                    // database status was neither of those two values and the new
+                                    // status is one of them.
+                                    switch (statutBdd)
                                     {
                                         case StatutCentrale.Init:
                                         case StatutCentrale.CommunicationMonoCentrale:
@@ -510,200 +534,207 @@ namespace CommunicationCentrales2
 
                                         default:
 
-                                            objMappage.InsérerEvènements(numéroCentrale, dateEvt,
-                                                0,
-                                                (int)TypeEvènement.Deconnexion,
-                                                0L,
-                                                heure);
+                                            if (statut == StatutCentrale.Init || statut == StatutCentrale.CommunicationMonoCentrale)
+                                            {
+                                                objMappage.InsérerEvènements(numéroCentrale, dateEvt,
+                                                    0,
+                                                    (int)TypeEvènement.Connexion,
+                                                    0L,
+                                                    heure);
+                                            }
 
                                             break;
                                     }
                                 }
-
-                                // A Connexion event is logged only in the opposite case: the
-                                // database status was neither of those two values and the new
-                                // status is one of them.
-                                switch (statutBdd)
-                                {
-                                    case StatutCentrale.Init:
-                                    case StatutCentrale.CommunicationMonoCentrale:
-                                        break;
-
-                                    default:
-
-                                        if (statut == StatutCentrale.Init || statut == StatutCentrale.CommunicationMonoCentrale)
-                                        {
-                                            objMappage.InsérerEvènements(numéroCentrale, dateEvt,
-                                                0,
-                                                (int)TypeEvènement.Connexion,
-                                                0L,
-                                                heure);
-                                        }
-
-                                        break;
-                                }
+                            }
+                            else
+                            {
+                                CentralesOnStatutChange.RemoveAt(0);
                             }
                         }
-                        else
+                    }
+
+                    lock (CentralesOnCommandeEmise)
+                    {
+                        if (CentralesOnCommandeEmise.Count != 0)
                         {
-                            CentralesOnStatutChange.RemoveAt(0);
+                            if (CentralesOnCommandeEmise[0] != null)
+                            {
+                                // The counter written is the centrale's value at dequeue time, so a
+                                // coalesced entry still stores the latest index.
+                                objMappage.UpdateCompteurCommande(CentralesOnCommandeEmise[0].NuméroCentrale, CentralesOnCommandeEmise[0].DernierIndexCommande);
+                                CentralesOnCommandeEmise.Remove(CentralesOnCommandeEmise[0]);
+                            }
+                            else
+                            {
+                                CentralesOnCommandeEmise.RemoveAt(0);
+                            }
                         }
                     }
 
-                    if (CentralesOnCommandeEmise.Count != 0)
+                    lock (CentralesOnNuméroSérieChange)
                     {
-                        if (CentralesOnCommandeEmise[0] != null)
+                        if (CentralesOnNuméroSérieChange.Count != 0)
                         {
-                            // The counter written is the centrale's value at dequeue time, so a
-                            // coalesced entry still stores the latest index.
-                            objMappage.UpdateCompteurCommande(CentralesOnCommandeEmise[0].NuméroCentrale, CentralesOnCommandeEmise[0].DernierIndexCommande);
-                            CentralesOnCommandeEmise.Remove(CentralesOnCommandeEmise[0]);
-                        }
-                        else
-                        {
-                            CentralesOnCommandeEmise.RemoveAt(0);
+                            if (CentralesOnNuméroSérieChange[0] != null)
+                            {
+                                objMappage.UpdateNuméroSérie(CentralesOnNuméroSérieChange[0].NuméroCentrale, CentralesOnNuméroSérieChange[0].NuméroSérie);
+                                CentralesOnNuméroSérieChange.Remove(CentralesOnNuméroSérieChange[0]);
+                            }
+                            else
+                            {
+                                CentralesOnNuméroSérieChange.RemoveAt(0);
+                            }
                         }
                     }
 
-                    if (CentralesOnNuméroSérieChange.Count != 0)
+                    lock (CentralesOnVersionCentraleChange)
                     {
-                        if (CentralesOnNuméroSérieChange[0] != null)
+                        if (CentralesOnVersionCentraleChange.Count != 0)
                         {
-                            objMappage.UpdateNuméroSérie(CentralesOnNuméroSérieChange[0].NuméroCentrale, CentralesOnNuméroSérieChange[0].NuméroSérie);
-                            CentralesOnNuméroSérieChange.Remove(CentralesOnNuméroSérieChange[0]);
-                        }
-                        else
-                        {
-                            CentralesOnNuméroSérieChange.RemoveAt(0);
-                        }
-                    }
-
-                    if (CentralesOnVersionCentraleChange.Count != 0)
-                    {
-                        if (CentralesOnVersionCentraleChange[0] != null)
-                        {
-                            objMappage.UpdateVersionCentrale(CentralesOnVersionCentraleChange[0].NuméroCentrale, CentralesOnVersionCentraleChange[0].VersionCentrale);
-                            CentralesOnVersionCentraleChange.Remove(CentralesOnVersionCentraleChange[0]);
-                        }
-                        else
-                        {
-                            CentralesOnVersionCentraleChange.RemoveAt(0);
+                            if (CentralesOnVersionCentraleChange[0] != null)
+                            {
+                                objMappage.UpdateVersionCentrale(CentralesOnVersionCentraleChange[0].NuméroCentrale, CentralesOnVersionCentraleChange[0].VersionCentrale);
+                                CentralesOnVersionCentraleChange.Remove(CentralesOnVersionCentraleChange[0]);
+                            }
+                            else
+                            {
+                                CentralesOnVersionCentraleChange.RemoveAt(0);
+                            }
                         }
                     }
 
                     // Each event is inserted first and then run through the anti-passback,
                     // counting and zone rules in TraiterEvènements.
-                    if (CentralesOnEvènementsReceiving.Count != 0)
+                    lock (CentralesOnEvènementsReceiving)
                     {
-                        try
+                        if (CentralesOnEvènementsReceiving.Count != 0)
                         {
-                            long resultNumBadge = CentralesOnEvènementsReceiving[0].numéroBadge;
-
-                            // For natures 24 and 25, the stored badge field is replaced by the
-                            // GetIndexAutomatisme result. TraiterEvènements still receives the
-                            // badge number from the centrale.
-                            if (CentralesOnEvènementsReceiving[0].nature == 24 || CentralesOnEvènementsReceiving[0].nature == 25)
+                            try
                             {
-                                resultNumBadge = objMappage.GetIndexAutomatisme(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].numéroBadge);
-                            }
+                                long resultNumBadge = CentralesOnEvènementsReceiving[0].numéroBadge;
 
-                            objMappage.InsérerEvènements(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].dateEvt,
-                                CentralesOnEvènementsReceiving[0].lecteur,
-                                CentralesOnEvènementsReceiving[0].nature,
-                                resultNumBadge, CentralesOnEvènementsReceiving[0].heure);
-                            TraiterEvènements(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].dateEvt,
-                                CentralesOnEvènementsReceiving[0].lecteur, CentralesOnEvènementsReceiving[0].nature,
-                                CentralesOnEvènementsReceiving[0].numéroBadge);
-                        }
-                        catch (Exception ex)
-                        {
-                            TracageErreurs.TraceErreur.TracerErreur(ex);
-                        }
-                        finally
-                        {
-                            // The event is removed in finally, so an event whose insert or
-                            // processing throws is traced and not retried.
-                            CentralesOnEvènementsReceiving.Remove(CentralesOnEvènementsReceiving[0]);
+                                // For natures 24 and 25, the stored badge field is replaced by the
+                                // GetIndexAutomatisme result. TraiterEvènements still receives the
+                                // badge number from the centrale.
+                                if (CentralesOnEvènementsReceiving[0].nature == 24 || CentralesOnEvènementsReceiving[0].nature == 25)
+                                {
+                                    resultNumBadge = objMappage.GetIndexAutomatisme(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].numéroBadge);
+                                }
+
+                                objMappage.InsérerEvènements(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].dateEvt,
+                                    CentralesOnEvènementsReceiving[0].lecteur,
+                                    CentralesOnEvènementsReceiving[0].nature,
+                                    resultNumBadge, CentralesOnEvènementsReceiving[0].heure);
+                                TraiterEvènements(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].dateEvt,
+                                    CentralesOnEvènementsReceiving[0].lecteur, CentralesOnEvènementsReceiving[0].nature,
+                                    CentralesOnEvènementsReceiving[0].numéroBadge);
+                            }
+                            catch (Exception ex)
+                            {
+                                TracageErreurs.TraceErreur.TracerErreur(ex);
+                            }
+                            finally
+                            {
+                                // The event is removed in finally, so an event whose insert or
+                                // processing throws is traced and not retried.
+                                CentralesOnEvènementsReceiving.Remove(CentralesOnEvènementsReceiving[0]);
+                            }
                         }
                     }
 
-                    if (CentralesOnEvènementsReceived.Count != 0)
+                    lock (CentralesOnEvènementsReceived)
                     {
-                        if (CentralesOnEvènementsReceived[0] != null)
+                        if (CentralesOnEvènementsReceived.Count != 0)
                         {
-                            objMappage.UpdateCompteursEvènements(CentralesOnEvènementsReceived[0].NuméroCentrale,
-                                 CentralesOnEvènementsReceived[0].NombreEvènementsBase, CentralesOnEvènementsReceived[0].CompteurEvènementsBase);
-                            CentralesOnEvènementsReceived.Remove(CentralesOnEvènementsReceived[0]);
-                        }
-                        else
-                        {
-                            CentralesOnEvènementsReceived.RemoveAt(0);
+                            if (CentralesOnEvènementsReceived[0] != null)
+                            {
+                                objMappage.UpdateCompteursEvènements(CentralesOnEvènementsReceived[0].NuméroCentrale,
+                                     CentralesOnEvènementsReceived[0].NombreEvènementsBase, CentralesOnEvènementsReceived[0].CompteurEvènementsBase);
+                                CentralesOnEvènementsReceived.Remove(CentralesOnEvènementsReceived[0]);
+                            }
+                            else
+                            {
+                                CentralesOnEvènementsReceived.RemoveAt(0);
+                            }
                         }
                     }
 
                     // The JB command row is inserted before the fingerprint is updated. As with
                     // other events, the item is removed even after a failure, and the failure only
                     // goes to the console.
-                    if (CentralesOnEvènementsReceivingJB.Count != 0)
+                    lock (CentralesOnEvènementsReceivingJB)
                     {
-                        try
+                        if (CentralesOnEvènementsReceivingJB.Count != 0)
                         {
-                            objMappage.InsérerCommandeJB(CentralesOnEvènementsReceivingJB[0].numéroBadge,
-                                                                CentralesOnEvènementsReceivingJB[0].indexEmpreinte, CentralesOnEvènementsReceivingJB[0].nature,
-                                                                CentralesOnEvènementsReceivingJB[0].numéroCentrale);
+                            try
+                            {
+                                objMappage.InsérerCommandeJB(CentralesOnEvènementsReceivingJB[0].numéroBadge,
+                                                                    CentralesOnEvènementsReceivingJB[0].indexEmpreinte, CentralesOnEvènementsReceivingJB[0].nature,
+                                                                    CentralesOnEvènementsReceivingJB[0].numéroCentrale);
 
-                            objMappage.UpdateEmpreinte(CentralesOnEvènementsReceivingJB[0].empreinte, CentralesOnEvènementsReceivingJB[0].numéroBadge,
-                                                                CentralesOnEvènementsReceivingJB[0].indexEmpreinte, CentralesOnEvènementsReceivingJB[0].nature);
-                        }
-                        catch (Exception ex)
-                        {
-                            System.Console.WriteLine(ex.Message);
-                        }
-                        finally
-                        {
-                            CentralesOnEvènementsReceivingJB.Remove(CentralesOnEvènementsReceivingJB[0]);
+                                objMappage.UpdateEmpreinte(CentralesOnEvènementsReceivingJB[0].empreinte, CentralesOnEvènementsReceivingJB[0].numéroBadge,
+                                                                    CentralesOnEvènementsReceivingJB[0].indexEmpreinte, CentralesOnEvènementsReceivingJB[0].nature);
+                            }
+                            catch (Exception ex)
+                            {
+                                System.Console.WriteLine(ex.Message);
+                            }
+                            finally
+                            {
+                                CentralesOnEvènementsReceivingJB.Remove(CentralesOnEvènementsReceivingJB[0]);
+                            }
                         }
                     }
 
-                    if (CentralesOnEvènementsReceivedJB.Count != 0)
+                    lock (CentralesOnEvènementsReceivedJB)
                     {
-                        if (CentralesOnEvènementsReceivedJB[0] != null)
+                        if (CentralesOnEvènementsReceivedJB.Count != 0)
                         {
-                            objMappage.UpdateCompteursEvènementsJB(CentralesOnEvènementsReceivedJB[0].NuméroCentrale,
-                                 CentralesOnEvènementsReceivedJB[0].NombreEvènementsJBBase, CentralesOnEvènementsReceivedJB[0].CompteurEvènementsJBBase);
-                            CentralesOnEvènementsReceivedJB.Remove(CentralesOnEvènementsReceivedJB[0]);
-                        }
-                        else
-                        {
-                            CentralesOnEvènementsReceivedJB.RemoveAt(0);
+                            if (CentralesOnEvènementsReceivedJB[0] != null)
+                            {
+                                objMappage.UpdateCompteursEvènementsJB(CentralesOnEvènementsReceivedJB[0].NuméroCentrale,
+                                     CentralesOnEvènementsReceivedJB[0].NombreEvènementsJBBase, CentralesOnEvènementsReceivedJB[0].CompteurEvènementsJBBase);
+                                CentralesOnEvènementsReceivedJB.Remove(CentralesOnEvènementsReceivedJB[0]);
+                            }
+                            else
+                            {
+                                CentralesOnEvènementsReceivedJB.RemoveAt(0);
+                            }
                         }
                     }
 
                     // Unlike the other queues, header changes are written until the queue is empty
                     // on every pass.
-                    while (CentralesOnEntêteChange.Count != 0)
+                    lock (CentralesOnEntêteChange)
                     {
-                        if (CentralesOnEntêteChange[0] != null)
+                        while (CentralesOnEntêteChange.Count != 0)
                         {
-                            objMappage.UpdateImageEntete(CentralesOnEntêteChange[0].NuméroCentrale, CentralesOnEntêteChange[0].GetImageEntête());
-                            CentralesOnEntêteChange.Remove(CentralesOnEntêteChange[0]);
-                        }
-                        else
-                        {
-                            CentralesOnEntêteChange.RemoveAt(0);
+                            if (CentralesOnEntêteChange[0] != null)
+                            {
+                                objMappage.UpdateImageEntete(CentralesOnEntêteChange[0].NuméroCentrale, CentralesOnEntêteChange[0].GetImageEntête());
+                                CentralesOnEntêteChange.Remove(CentralesOnEntêteChange[0]);
+                            }
+                            else
+                            {
+                                CentralesOnEntêteChange.RemoveAt(0);
+                            }
                         }
                     }
 
-                    if (CentralesOnInit.Count != 0)
+                    lock (CentralesOnInit)
                     {
-                        if (CentralesOnInit[0] != null)
+                        if (CentralesOnInit.Count != 0)
                         {
-                            objMappage.UpdateInitialisationCentrale(CentralesOnInit[0].NuméroCentrale);
-                            CentralesOnInit.Remove(CentralesOnInit[0]);
-                        }
-                        else
-                        {
-                            CentralesOnInit.RemoveAt(0);
+                            if (CentralesOnInit[0] != null)
+                            {
+                                objMappage.UpdateInitialisationCentrale(CentralesOnInit[0].NuméroCentrale);
+                                CentralesOnInit.Remove(CentralesOnInit[0]);
+                            }
+                            else
+                            {
+                                CentralesOnInit.RemoveAt(0);
+                            }
                         }
                     }
                 }
@@ -1146,30 +1177,42 @@ namespace CommunicationCentrales2
                 objMappage.ZoneCommande(numBadge, sender.NuméroCentrale, (int)Commande.ZoneCommande.ComZone, e.NuméroBadge);
             }
 
-            CentralesOnEvènementsReceivingJB.Add(new EvènementJB(sender.NuméroCentrale, e.NuméroBadge, e.IndexEmpreinte, e.Nature, e.Empreinte));
+            lock (CentralesOnEvènementsReceivingJB)
+            {
+                CentralesOnEvènementsReceivingJB.Add(new EvènementJB(sender.NuméroCentrale, e.NuméroBadge, e.IndexEmpreinte, e.Nature, e.Empreinte));
+            }
         }
 
         private void objCentrale_onEvènementsJBReceived(Centrale sender)
         {
-            if (!CentralesOnEvènementsReceivedJB.Contains(sender))
+            lock (CentralesOnEvènementsReceivedJB)
             {
-                CentralesOnEvènementsReceivedJB.Add(sender);
+                if (!CentralesOnEvènementsReceivedJB.Contains(sender))
+                {
+                    CentralesOnEvènementsReceivedJB.Add(sender);
+                }
             }
         }
 
         private void objCentrale_OnInit(Centrale sender)
         {
-            if (!CentralesOnInit.Contains(sender))
+            lock (CentralesOnInit)
             {
-                CentralesOnInit.Add(sender);
+                if (!CentralesOnInit.Contains(sender))
+                {
+                    CentralesOnInit.Add(sender);
+                }
             }
         }
 
         private void objCentrale_onCommandeEmise(Centrale sender)
         {
-            if (!CentralesOnCommandeEmise.Contains(sender))
+            lock (CentralesOnCommandeEmise)
             {
-                CentralesOnCommandeEmise.Add(sender);
+                if (!CentralesOnCommandeEmise.Contains(sender))
+                {
+                    CentralesOnCommandeEmise.Add(sender);
+                }
             }
         }
 
@@ -1188,14 +1231,20 @@ namespace CommunicationCentrales2
                     numBadge = objMappage.ExistantNuméroBadge(0, e.NuméroBadge);
                 }
             }
-            CentralesOnEvènementsReceiving.Add(new Evènement(sender.NuméroCentrale, e.DateEvt, e.Lecteur, e.Nature, numBadge, e.Heure));
+            lock (CentralesOnEvènementsReceiving)
+            {
+                CentralesOnEvènementsReceiving.Add(new Evènement(sender.NuméroCentrale, e.DateEvt, e.Lecteur, e.Nature, numBadge, e.Heure));
+            }
         }
 
         private void objCentrale_onEvènementsReceived(Centrale sender)
         {
-            if (!CentralesOnEvènementsReceived.Contains(sender))
+            lock (CentralesOnEvènementsReceived)
             {
-                CentralesOnEvènementsReceived.Add(sender);
+                if (!CentralesOnEvènementsReceived.Contains(sender))
+                {
+                    CentralesOnEvènementsReceived.Add(sender);
+                }
             }
         }
 
@@ -1610,25 +1659,34 @@ namespace CommunicationCentrales2
 
         private void objCentrale_onEntêteChange(Centrale sender)
         {
-            if (!CentralesOnEntêteChange.Contains(sender))
+            lock (CentralesOnEntêteChange)
             {
-                CentralesOnEntêteChange.Add(sender);
+                if (!CentralesOnEntêteChange.Contains(sender))
+                {
+                    CentralesOnEntêteChange.Add(sender);
+                }
             }
         }
 
         private void objCentrale_onVersionCentraleChange(Centrale sender)
         {
-            if (!CentralesOnVersionCentraleChange.Contains(sender))
+            lock (CentralesOnVersionCentraleChange)
             {
-                CentralesOnVersionCentraleChange.Add(sender);
+                if (!CentralesOnVersionCentraleChange.Contains(sender))
+                {
+                    CentralesOnVersionCentraleChange.Add(sender);
+                }
             }
         }
 
         private void objCentrale_onNuméroSérieChange(Centrale sender)
         {
-            if (!CentralesOnNuméroSérieChange.Contains(sender))
+            lock (CentralesOnNuméroSérieChange)
             {
-                CentralesOnNuméroSérieChange.Add(sender);
+                if (!CentralesOnNuméroSérieChange.Contains(sender))
+                {
+                    CentralesOnNuméroSérieChange.Add(sender);
+                }
             }
         }
 
@@ -1636,9 +1694,12 @@ namespace CommunicationCentrales2
         {
             // A centrale is queued at most once until GérerEvènementsObjets handles it; further
             // notifications in between add nothing.
-            if (!CentralesOnStatutChange.Contains(sender))
+            lock (CentralesOnStatutChange)
             {
-                CentralesOnStatutChange.Add(sender);
+                if (!CentralesOnStatutChange.Contains(sender))
+                {
+                    CentralesOnStatutChange.Add(sender);
+                }
             }
         }
 
