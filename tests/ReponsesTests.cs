@@ -1,9 +1,13 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Communication;
 using Xunit;
 
-/// <summary>The reply checks of Centrale.Communiquer, on a C4 panel (type 16, address 3).</summary>
+/// <summary>
+/// The reply checks of Centrale.Communiquer, on a C4 panel (type 16, address 3), and the exchanges
+/// built on them (event collection, image and password writes) on panels at that address.
+/// </summary>
 public class ReponsesTests
 {
     /// <summary>A link that hands back the replies it is given, coded as they come off the wire.</summary>
@@ -11,6 +15,7 @@ public class ReponsesTests
     {
         public readonly Queue<byte[]> Réponses = new Queue<byte[]>();
         public int Envois;
+        public ArrayList Dernière;
         public RéseauEssai() : base("essai", 1, "", TypeRéseau.IP) { }
         public override bool OuvrirCommunication() { estSocketOuvert = true; return true; }
         public override void FermerCommunication() { estSocketOuvert = false; }
@@ -20,6 +25,7 @@ public class ReponsesTests
         public override bool EmettreTrame(ArrayList trame, ref ArrayList reponse, Centrale centrale, int pause)
         {
             Envois++;
+            Dernière = new ArrayList(trame);
             reponse.Clear();
             if (Réponses.Count == 0) return false;
             foreach (byte b in Réponses.Dequeue()) reponse.Add(b);
@@ -27,11 +33,12 @@ public class ReponsesTests
         }
     }
 
-    /// <summary>Reply of panel 3 to a read at address 0x14: op, then one data byte; checksum right unless told.</summary>
-    private static byte[] Réponse(byte op, int adresse = 0x14, bool sommeJuste = true)
+    /// <summary>Reply of panel 3 to a read at address 0x14: op, then one data byte (or those given); checksum right unless told.</summary>
+    private static byte[] Réponse(byte op, int adresse = 0x14, bool sommeJuste = true, byte[] données = null)
     {
         byte[] r = new byte[23];
-        r[0] = 3 * 4 + 2; r[1] = 1; r[2] = (byte)(adresse >> 8); r[3] = (byte)adresse; r[4] = op; r[6] = 0x42; r[22] = 3;
+        r[0] = 3 * 4 + 2; r[1] = 1; r[2] = (byte)(adresse >> 8); r[3] = (byte)adresse; r[4] = op; r[22] = 3;
+        (données ?? new byte[] { 0x42 }).CopyTo(r, 6);
         for (int i = 1; i < 22; i++) if (i != 5) r[5] ^= r[i];
         if (!sommeJuste) r[5] ^= 1;
         byte[] masque = { 0x07, 0x0E, 0x1C, 0x38, 0x70 };
@@ -82,5 +89,119 @@ public class ReponsesTests
         Assert.True(Lire());
         Assert.Equal(3, réseau.Envois);
         Assert.Equal(new List<StatutCentrale> { StatutCentrale.Occupée, StatutCentrale.Occupée, StatutCentrale.Nominal }, statuts);
+    }
+
+    /// <summary>C4 event records (seconds since 2000, reader and nature, badge), one per badge.</summary>
+    private static byte[] Enregistrements(params int[] badges)
+    {
+        return badges.SelectMany(b => new byte[] { 0, 0, 0x0E, 0x10, 0x02, (byte)(b >> 16), (byte)(b >> 8), (byte)b }).ToArray();
+    }
+
+    private List<long> Collecter(Centrale c)
+    {
+        List<long> badges = new List<long>();
+        c.onEvènementsReceiving += (s, e) => badges.Add(e.NuméroBadge);
+        Outils.Appeler(c, "CollecterEvènements");
+        return badges;
+    }
+
+    [Fact]
+    public void LaDernièreCaseDuJournalEstLueSeulePuisLaCollecteRepartDuDébut()
+    {
+        // C4Plus ring of 1536 records from 0x5000: cursor on the last one, counter at 3 after the wrap.
+        centrale.NombreEvènementsBase = 1535;
+        réseau.Réponses.Enqueue(Réponse(0x02, 0x10, données: new byte[] { 0, 3 }));
+        réseau.Réponses.Enqueue(Réponse(0x02, 0x7FF8, données: Enregistrements(100)));
+        réseau.Réponses.Enqueue(Réponse(0x02, 0x5000, données: Enregistrements(200, 201)));
+        réseau.Réponses.Enqueue(Réponse(0x02, 0x5010, données: Enregistrements(202)));
+        Assert.Equal(new long[] { 100, 200, 201, 202 }, Collecter(centrale));
+        Assert.Equal(3, centrale.NombreEvènementsBase);
+
+        // C4PlusFX ring of 2560 records from 0xACF0: the wrap counter moved, total 1.
+        Centrale fx = CentraleProvider.GetCentrale(TypeCentrale.C4PlusFX, réseau, 3, 2);
+        fx.NombreEvènementsBase = 2559;
+        réseau.Réponses.Enqueue(Réponse(0x02, 0x10, données: new byte[] { 0, 1, 0, 1 }));
+        réseau.Réponses.Enqueue(Réponse(0x02, 0xFCE8, données: Enregistrements(100)));
+        réseau.Réponses.Enqueue(Réponse(0x02, 0xACF0, données: Enregistrements(200)));
+        Assert.Equal(new long[] { 100, 200 }, Collecter(fx));
+        Assert.Equal(1, fx.NombreEvènementsBase);
+    }
+
+    [Fact]
+    public void UneLectureÉchouéeAprèsLeTourLaisseLeCurseurSurLaPremièreCaseManquante()
+    {
+        centrale.NombreEvènementsBase = 1530;
+        réseau.Réponses.Enqueue(Réponse(0x02, 0x10, données: new byte[] { 0, 3 }));
+        réseau.Réponses.Enqueue(Réponse(0x02, 0x7FD0, données: Enregistrements(1, 2)));
+        Assert.Equal(new long[] { 1, 2 }, Collecter(centrale));
+        Assert.Equal(1532, centrale.NombreEvènementsBase);
+    }
+
+    [Theory]
+    [InlineData(TypeCentrale.C4Plus)]
+    [InlineData(TypeCentrale.C4PlusIO)]
+    public void DeuxBlocsChangésDUneZoneLèventSonDrapeau(TypeCentrale type)
+    {
+        Centrale c = CentraleProvider.GetCentrale(type, réseau, 3, 43);
+        System.IO.File.Delete(@"travail\Centrale_43.imgedn");
+        c.SetImagesActuelles();
+        byte[] future = new byte[44272];
+        future[96] = future[112] = 1;
+        c.SetImageFuture(future);
+        réseau.Réponses.Enqueue(Réponse(0x03, 96));
+        réseau.Réponses.Enqueue(Réponse(0x03, 112));
+        // The flag write (0x20) gets no answer: the flags are kept for the next update.
+        Assert.False((bool)Outils.Appeler(c, "MettreAJourCentrale"));
+        Assert.Equal(0x04, (int)Outils.Champ(c, "flagModif"));
+    }
+
+    [Fact]
+    public void UnMotDePasseRefuséNEntrePasDansLEntête()
+    {
+        centrale.MotDePasseCentrale = new byte[] { 1, 2, 3, 4 };
+        Outils.Appeler(centrale, "MettreAJourMotDepasse");
+        Assert.Equal(new byte[4], ((byte[])Outils.Champ(centrale, "imageEntête")).Skip(12));
+    }
+
+    [Fact]
+    public void LeDernierBlocSPIDUneC4PlusFX4_0DéclareSaLongueur()
+    {
+        // The SPI image is 102940 bytes: its last block holds 28 (0x1C).
+        Centrale c = CentraleProvider.GetCentrale(TypeCentrale.C4PlusFX4_0, réseau, 3, 44);
+        System.IO.File.Delete(@"travail\Centrale_44.imgedn");
+        System.IO.File.Delete(@"travail\Centrale_44_SPI.imgedn");
+        c.SetImagesActuelles();
+        c.SetImageFuture(new byte[0xD400]);
+        byte[] spi = Enumerable.Repeat((byte)0xFF, 102940).ToArray();
+        spi[102939] = 0;
+        c.SetImageFutureSPI(spi);
+        Assert.False((bool)Outils.Appeler(c, "MettreAJourCentrale"));
+        // The op 05 frame, unstuffed; its size byte (6) is coded with 07.
+        List<byte> trame = new List<byte>();
+        for (int i = 0; i < réseau.Dernière.Count - 1; i++)
+        {
+            byte b = (byte)réseau.Dernière[i];
+            if (i > 0 && b == 0x10) { b = (byte)réseau.Dernière[++i]; if (b != 0x10) b -= 0x10; }
+            trame.Add(b);
+        }
+        Assert.Equal(0x05, trame[7] ^ 0x0E);
+        Assert.Equal(0x1C, trame[6] ^ 0x07);
+    }
+
+    [Fact]
+    public void UnDétailDeJournalIllisibleNeReprendPasUneRéponseRejetée()
+    {
+        Centrale c = CentraleProvider.GetCentrale(TypeCentrale.C4PlusFX4_0, réseau, 3, 45);
+        // Logbook record of type 1 (template of slot 5): its 3 reads of 128 bytes get a reply that
+        // is rejected (it does not start with 05).
+        ArrayList reponse = (ArrayList)Outils.Champ(c, "reponse");
+        reponse.Clear();
+        foreach (byte b in new byte[] { 5, 3, 0, 0, 0, 0, 12, 6, 0x10, 0x30, 0x14, 0x03, 0x15, 0x01, 0, 0, 0, 0x20, 0, 5 }) reponse.Add(b);
+        for (int i = 0; i < 3; i++) réseau.Réponses.Enqueue(Enumerable.Repeat((byte)0x11, 140).ToArray());
+        InfoEvènementsJB reçu = null;
+        c.onEvènementsJBReceiving += (s, e) => reçu = e;
+        Outils.Appeler(c, "TraiterEvènementJB", 1);
+        Assert.Equal(5, reçu.IndexEmpreinte);
+        Assert.Equal(new byte[384], reçu.Empreinte);
     }
 }

@@ -89,14 +89,16 @@ namespace Communication
                         adresseIndex = 0x5000;
 
                     // More than two records left: read 16 bytes (two records). Otherwise read only
-                    // total * 8 bytes so no stale record is processed.
-                    if (total > 2)
+                    // total * 8 bytes so no stale record is processed; the last slot (0x7FF8) is
+                    // read alone, so no read runs past the end of the history.
+                    if (total > 2 && adresseIndex < 0x7FF8)
                     {
                         if (!this.Communiquer((byte)0, adresseIndex, "", (byte)16, 3))
                         {
                             // On failure the cursor moves only past the records already read, so
-                            // the next collection resumes from the first missing one.
-                            this.nombreEvènementsBase = NbEvent - total;
+                            // the next collection resumes from the first missing one (modulo 1536
+                            // after a wrap).
+                            this.nombreEvènementsBase = (NbEvent - total + 1536) % 1536;
                             this.DéclencherOnEvènementsReceived();
                             return;
                         }
@@ -111,9 +113,10 @@ namespace Communication
                     }
                     else
                     {
-                        if (!this.Communiquer((byte)0, adresseIndex, "", (byte)(total * 8), 3))
+                        int nombre = adresseIndex < 0x7FF8 ? total : 1;
+                        if (!this.Communiquer((byte)0, adresseIndex, "", (byte)(nombre * 8), 3))
                         {
-                            this.nombreEvènementsBase = NbEvent - total;
+                            this.nombreEvènementsBase = (NbEvent - total + 1536) % 1536;
                             this.DéclencherOnEvènementsReceived();
                             return;
                         }
@@ -121,8 +124,9 @@ namespace Communication
                         {
                             statutCentrale = Communication.StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
-                            this.TraiterEvènement(total);
-                            total = 0;
+                            this.TraiterEvènement(nombre);
+                            total -= nombre;
+                            adresseIndex += nombre * 8;
                         }
                     }
                 }
@@ -514,7 +518,7 @@ namespace Communication
 
         /// <summary>
         /// Writes every 16-byte block that differs between the current and future images from
-        /// offset 48. Each changed region toggles a bit in flagModif, which is then written to
+        /// offset 48. Each changed region sets a bit in flagModif, which is then written to
         /// 0x0020.
         /// </summary>
         protected override bool MettreAJourCentrale()
@@ -576,20 +580,18 @@ namespace Communication
                     }
                     if (memAdresseImage == 64)
                     {
-                        // Flags use XOR, so two changes to the same bit within one pass cancel
-                        // each other out.
-                        if (sontTramesDifférentes(trameActCurTel, trameFuturCurTel)) flagModif ^= flagSICETelco;
-                        if (sontTramesDifférentes(trameActCurNat, trameFuturCurNat)) flagModif ^= flagSiteTelco;
+                        if (sontTramesDifférentes(trameActCurTel, trameFuturCurTel)) flagModif |= flagSICETelco;
+                        if (sontTramesDifférentes(trameActCurNat, trameFuturCurNat)) flagModif |= flagSiteTelco;
 
                     }
                     else if (memAdresseImage == 80)
                     {
-                        if (sontTramesDifférentes(trameFuturCurTel, trameActCurTel)) flagModif ^= flagNatureMail;
-                        if (sontTramesDifférentes(trameFuturCurNat, trameActCurNat)) flagModif ^= flagZoneMail;
+                        if (sontTramesDifférentes(trameFuturCurTel, trameActCurTel)) flagModif |= flagNatureMail;
+                        if (sontTramesDifférentes(trameFuturCurNat, trameActCurNat)) flagModif |= flagZoneMail;
                     }
                     else if (memAdresseImage == 48 || (memAdresseImage >= 96 && memAdresseImage < 1216))
                     {
-                        flagModif ^= flagETTA;
+                        flagModif |= flagETTA;
                     }
                 }
                 memAdresseImage += tailleTrame;
@@ -649,7 +651,7 @@ namespace Communication
         }
 
         /// <summary>
-        /// The write result is ignored, and the header is updated even if sending fails.
+        /// The header takes the new password only once the panel has accepted it.
         /// </summary>
         protected override void MettreAJourMotDepasse()
         {
@@ -660,7 +662,8 @@ namespace Communication
                 motDePasse += b.ToString("x02");
             }
 
-            Communiquer((byte)0x01, 0x000C, motDePasse, (byte)0x04, 3);
+            if (!Communiquer((byte)0x01, 0x000C, motDePasse, (byte)0x04, 3))
+                return;
 
             imageEntête[12] = this.MotDePasseCentrale[0];
             imageEntête[13] = this.MotDePasseCentrale[1];

@@ -232,8 +232,9 @@ namespace Communication
                 {
                     if (posMemoire >= 0xFCF0)
                         posMemoire = 0xACF0;
-                    // Reads two records (16 bytes) per frame whatever the link type.
-                    if (nbEvénementsxTrame > 2)
+                    // Reads two records (16 bytes) per frame whatever the link type; the last slot
+                    // (0xFCE8) is read alone, so no read runs past the end of the ring.
+                    if (nbEvénementsxTrame > 2 && posMemoire < 0xFCE8)
                     {
                         if (!Communiquer(0, posMemoire, "", 16, 3))
                             return;
@@ -245,12 +246,14 @@ namespace Communication
                     }
                     else
                     {
-                        if (!Communiquer(0, posMemoire, "", (byte)(nbEvénementsxTrame * 8), 3))
+                        int nombre = posMemoire < 0xFCE8 ? nbEvénementsxTrame : 1;
+                        if (!Communiquer(0, posMemoire, "", (byte)(nombre * 8), 3))
                             return;
                         statutCentrale = StatutCentrale.Collecte;
                         this.DéclencherOnStatutChange();
-                        this.TraiterEvènement(nbEvénementsxTrame);
-                        nbEvénementsxTrame = 0;
+                        this.TraiterEvènement(nombre);
+                        nbEvénementsxTrame -= nombre;
+                        posMemoire += nombre * 8;
                     }
                 }
 

@@ -86,31 +86,32 @@ namespace Communication
                         }
 
                         // The same 384 bytes are read either way: 3×128 over serial, network or
-                        // modem, and 24×16 over USB. Type 0 then adds 16 more, giving 400.
+                        // modem, and 24×16 over USB. Type 0 then adds 16 more, giving 400. A part
+                        // whose read fails is left at zero, not taken from an earlier reply.
                         if (this.réseau.TypeRéseau != TypeRéseau.USB)
                         {
                             for (int l = 0; l < 3; l++)
                             {
-                                Communiquer((byte)4, (adrEvenement + l * 128), "", 128, 3);
-                                Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
+                                if (Communiquer((byte)4, (adrEvenement + l * 128), "", 128, 3))
+                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
                             }
                             if (NbMot == 0x00)
                             {
-                                Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3);
-                                Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 128 * 3, 16);
+                                if (Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3))
+                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 128 * 3, 16);
                             }
                         }
                         else
                         {
                             for (int l = 0; l < 24; l++)
                             {
-                                Communiquer((byte)4, (adrEvenement + l * 16), "", 16, 3);
-                                Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
+                                if (Communiquer((byte)4, (adrEvenement + l * 16), "", 16, 3))
+                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
                             }
                             if (NbMot == 0x00)
                             {
-                                Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3);
-                                Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 16 * 24, 16);
+                                if (Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3))
+                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 16 * 24, 16);
                             }
                         }
                         break;
@@ -126,16 +127,16 @@ namespace Communication
                             {
                                 // Each event owns 384 bytes, so event n starts at 1000576 + 384·n.
                                 // For example, n = 2 gives 1001344.
-                                Communiquer((byte)4, (1000576 + l * 128 + 12 * numEvenement * 32), "", 128, 3);
-                                Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
+                                if (Communiquer((byte)4, (1000576 + l * 128 + 12 * numEvenement * 32), "", 128, 3))
+                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
                             }
                         }
                         else
                         {
                             for (int l = 0; l < 24; l++)
                             {
-                                Communiquer((byte)4, (1000576 + l * 16 + 12 * numEvenement * 32), "", 16, 3);
-                                Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
+                                if (Communiquer((byte)4, (1000576 + l * 16 + 12 * numEvenement * 32), "", 16, 3))
+                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
                             }
                         }
                         break;
@@ -205,7 +206,8 @@ namespace Communication
                 }
                 else
                 {
-                    // The final block is shorter when the image length is not a multiple of 128.
+                    // The final block is shorter when the image length is not a multiple of 128,
+                    // and is sent with its own length.
                     blocImageFutur = new byte[imageFuture.Length - startAddress];
                     blocImageActuelle = new byte[imageActuelle.Length - startAddress];
                     Array.Copy(this.imageFuture, startAddress, blocImageFutur, 0, imageFuture.Length - startAddress);
@@ -218,7 +220,7 @@ namespace Communication
                     for (int i = 0; i < blocImageFutur.Length; i++)
                         trame += blocImageFutur[i].ToString("X02");
 
-                    if (!this.Communiquer((byte)1, 0 + startAddress, trame, (byte)(currentDataSize), 3))
+                    if (!this.Communiquer((byte)1, 0 + startAddress, trame, (byte)(blocImageFutur.Length), 3))
                         return false;
                 }
                 startAddress += currentDataSize;
@@ -257,7 +259,7 @@ namespace Communication
                     for (int i = 0; i < blocImageFutur.Length; i++)
                         trame += (blocImageFutur[i]).ToString("X02");
 
-                    if (!this.Communiquer((byte)5, 0 + startAddress, trame, (byte)currentDataSize, 3))
+                    if (!this.Communiquer((byte)5, 0 + startAddress, trame, (byte)blocImageFutur.Length, 3))
                         return false;
 
                     // The SPI address range decides the flag. 0x000–0x07F sets terminal,

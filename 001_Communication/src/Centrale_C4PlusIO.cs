@@ -30,7 +30,7 @@ namespace Communication
         }
 
         /// <summary>
-        /// Same block-diff update as the base, but a change at offset 64 or 80 toggles one flag for
+        /// Same block-diff update as the base, but a change at offset 64 or 80 sets one flag for
         /// the whole block, and 0x04 covers offset 48 and offsets 96 to 1503.
         /// </summary>
         protected override bool MettreAJourCentrale()
@@ -72,14 +72,12 @@ namespace Communication
                         return false;
 
 
-                    // Flags use XOR, so repeated changes to the same region within one pass cancel
-                    // out.
                     if (memAdresseImage == 64)
-                        flagModif ^= flagSICETelco;
+                        flagModif |= flagSICETelco;
                     else if (memAdresseImage == 80)
-                        flagModif ^= flagSiteTelco;
+                        flagModif |= flagSiteTelco;
                     else if ((memAdresseImage < 64) || (memAdresseImage >= 96 && memAdresseImage < 1504))
-                        flagModif ^= flagNatureMail;
+                        flagModif |= flagNatureMail;
 
 
                 }
