@@ -26,6 +26,7 @@ namespace Communication
 		#region CONSTRUCTEURS
 		public Réseau_IP(string nomRéseau, int indexRéseau, string argumentRéseau, TypeRéseau typeRéseau) : base (nomRéseau, indexRéseau, argumentRéseau, typeRéseau)
 		{
+			timeOut = 2000;
 			try
 			{
 				if (argumentRéseau.Contains("-"))
@@ -70,13 +71,18 @@ namespace Communication
 			set
 			{
 				this.argumentRéseau = value;
-				// Unlike the constructor, no trailing underscores are removed and the octets are
-				// not normalised, so the whole text after '-' must be a valid integer.
+				// As in the constructor, trailing underscores are removed and the octets are
+				// normalised.
 				if (argumentRéseau.Contains("-"))
 				{
 					this.adresseIP = argumentRéseau.Substring(0, argumentRéseau.IndexOf('-'));
 					adresseIP = adresseIP.Trim();
-					this.portIP = Int32.Parse(argumentRéseau.Substring(argumentRéseau.IndexOf('-')+1, argumentRéseau.Length - argumentRéseau.IndexOf('-')-1));
+					if (!adresseIP.StartsWith("DNS:"))
+					{
+						string[] adresse = adresseIP.Split('.');
+						this.adresseIP = int.Parse(adresse[0])+"."+int.Parse(adresse[1])+"."+int.Parse(adresse[2])+"."+int.Parse(adresse[3]);
+					}
+					this.portIP = Int32.Parse(argumentRéseau.Substring(argumentRéseau.IndexOf('-')+1).TrimEnd(new Char[]{'_'}));
 				}
 				else
 				{
@@ -114,12 +120,14 @@ namespace Communication
 		{
 			get
 			{
-				// This throws until OuvrirCommunication has created the socket.
-				return socket.ReceiveTimeout;
+				return timeOut;
 			}
 			set
 			{
-				socket.ReceiveTimeout=value;
+				// Kept for the next opening, and given to the socket at once when it is open.
+				timeOut=value;
+				if (estSocketOuvert)
+					socket.ReceiveTimeout=value;
 			}
 		}
 		
@@ -143,11 +151,9 @@ namespace Communication
 		public override bool OuvrirCommunication()
 		{
 			// Nouvelle socket sur l'IP désirée et avec un attribut de temps d'attente en lecture
-			// Initialisé à 2s.
+			// Initialisé à 2s, ou à la valeur donnée par TimeOut.
 			socket = new TcpClient();
-			// A new TcpClient is created on every open, so a value set through TimeOut before then
-			// is lost and reads fall back to 2000 ms.
-			socket.ReceiveTimeout = 2000;
+			socket.ReceiveTimeout = timeOut;
 
 			try
 			{
@@ -246,7 +252,7 @@ namespace Communication
 				//Envoi TcpIp
 				socket.GetStream().Write((byte[])trame.ToArray(typeof(byte)), 0, trame.Count);
 			}
-			catch (InvalidOperationException ex)
+			catch (Exception ex)
 			{
 				System.Console.WriteLine(ex.Message);
 				FermerCommunication();
