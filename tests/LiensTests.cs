@@ -60,6 +60,50 @@ public class LiensTests
         finally { Arrêter(réseau); Délier(liaison); }
     }
 
+    [Fact]
+    public void LeModemSansAbonnéNuméroteEtRaccroche()
+    {
+        Process[] liaison = RelierCOM1("--modem --panel 1:22");
+        Réseau_Modem réseau = (Réseau_Modem)RéseauProvider.GetRéseau("modem", 9, "0123456789", TypeRéseau.Modem);
+        try
+        {
+            Assert.True(réseau.ConnexionDistante());
+            réseau.DéconnexionModem();
+        }
+        finally { réseau.FermerCommunication(); Délier(liaison); }
+    }
+
+    [Fact]
+    public void UneRéponseC4CoupéeÉchoueEtLaRequêteEstRenvoyée()
+    {
+        // The test answers on the port's other end: 10 bytes of the reply, then, to the request
+        // sent again, the whole reply.
+        string pty = Pty();
+        Process port = OuvrirCOM1(pty);
+        Réseau réseau = RéseauProvider.GetRéseau("série", 8, "COM1", TypeRéseau.PortSérie);
+        Outils.EcrireConnexion("", "travail");
+        Centrale centrale = CentraleProvider.GetCentrale(TypeCentrale.C4Plus, réseau, 3, 1);
+        centrale.StatutCentrale = StatutCentrale.Nominal;
+        try
+        {
+            FileStream panneau = new FileStream(pty, FileMode.Open, FileAccess.ReadWrite);
+            Thread réponses = new Thread(() =>
+            {
+                byte[] requête = new byte[23], réponse = ReponsesTests.Réponse(0x02);
+                foreach (int n in new[] { 10, 23 })
+                {
+                    for (int lu = 0; lu < 23; ) lu += panneau.Read(requête, lu, 23 - lu);
+                    panneau.Write(réponse, 0, n);
+                    panneau.Flush();
+                }
+            });
+            réponses.IsBackground = true;
+            réponses.Start();
+            Assert.True((bool)Outils.Appeler(centrale, "Communiquer", (byte)0x00, 0x14, "", (byte)1, 3, 0));
+        }
+        finally { réseau.FermerCommunication(); Délier(new[] { port }); }
+    }
+
     /// <summary>
     /// Polls the network on its own thread as the service does, panels at bus addresses 1, 2...;
     /// they must reach Nominal with the serial numbers the stand-in gives, then the event typed on
@@ -97,16 +141,24 @@ public class LiensTests
     /// </summary>
     private static Process[] RelierCOM1(string argumentsPanneaux)
     {
-        string dossier = Path.Combine(Serveurs.Racine, "stubs/PortSerie");
-        Process.Start("make", "-s -C \"" + dossier + "\"").WaitForExit();
-        string pty = Path.Combine(Path.GetTempPath(), "liens-" + Process.GetCurrentProcess().Id);
-        Process port = Démarrer(Path.Combine(dossier, "port_serie"), "COM1 \"" + pty + "\"", "port COM1 open");
+        string pty = Pty();
+        Process port = OuvrirCOM1(pty);
         return new[] { port, Démarrer("dotnet", "\"" + Panneaux + "\" --serial \"" + pty + "\" " + argumentsPanneaux, "serial device") };
     }
 
+    private static string Pty() { return Path.Combine(Path.GetTempPath(), "liens-" + Process.GetCurrentProcess().Id); }
+
+    private static Process OuvrirCOM1(string pty)
+    {
+        string dossier = Path.Combine(Serveurs.Racine, "stubs/PortSerie");
+        Process.Start("make", "-s -C \"" + dossier + "\"").WaitForExit();
+        return Démarrer(Path.Combine(dossier, "port_serie"), "COM1 \"" + pty + "\"", "port COM1 open");
+    }
+
+    /// <summary>Stops the panel stand-in if there is one, then the port.</summary>
     private static void Délier(Process[] liaison)
     {
-        liaison[1].Kill();
+        if (liaison.Length > 1) liaison[1].Kill();
         liaison[0].StandardInput.Close();
         liaison[0].WaitForExit(5000);
         File.Delete("COM1");

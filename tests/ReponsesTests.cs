@@ -34,7 +34,7 @@ public class ReponsesTests
     }
 
     /// <summary>Reply of panel 3 to a read at address 0x14: op, then one data byte (or those given); checksum right unless told.</summary>
-    private static byte[] Réponse(byte op, int adresse = 0x14, bool sommeJuste = true, byte[] données = null)
+    internal static byte[] Réponse(byte op, int adresse = 0x14, bool sommeJuste = true, byte[] données = null)
     {
         byte[] r = new byte[23];
         r[0] = 3 * 4 + 2; r[1] = 1; r[2] = (byte)(adresse >> 8); r[3] = (byte)adresse; r[4] = op; r[22] = 3;

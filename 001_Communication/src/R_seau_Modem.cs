@@ -83,26 +83,25 @@ namespace Communication
             DemandeDéconnexion = false;
             if (this.DétectionModem())
             {
-                // Raising the event throws if nobody has subscribed to onStatutConnexionChange.
-                this.Evt_onStatutConnexionChange(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEnCours));
+                this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEnCours));
                 if (this.CommandeModem("ATD" + argumentRéseau, 10, "CONNECT 9600"))
                 {
-                    this.Evt_onStatutConnexionChange(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEffectuée));
+                    this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEffectuée));
                     estConnecté = true;
                     return true;
                 }
-                this.Evt_onStatutConnexionChange(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmEchecConnexion));
+                this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmEchecConnexion));
                 this.serialPort.Close();
                 return false;
             }
-            this.Evt_onStatutConnexionChange(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmModemAbsent));
+            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmModemAbsent));
             this.serialPort.Close();
             return false;
         }
 
         private bool DétectionModem()
         {
-            this.Evt_onStatutConnexionChange(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmRechercheModem));
+            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmRechercheModem));
             // Tries COM1 to COM4 in turn and keeps the first port that answers OK.
             for (int compteurCOM = 1; compteurCOM <= 4; compteurCOM++)
             {
@@ -181,7 +180,7 @@ namespace Communication
         /// </summary>
         public void DéconnexionModem()
         {
-            this.Evt_onStatutConnexionChange(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmDéconnexionEnCours));
+            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmDéconnexionEnCours));
             // The pauses around "+++" are the guard time a modem needs to see it as an escape to
             // command mode rather than data.
             System.Threading.Thread.Sleep(1000);
@@ -190,10 +189,11 @@ namespace Communication
                 this.serialPort.Write("+");
                 System.Threading.Thread.Sleep(20);
             }
-            int timeOut = NbSecondesDepuisMinuit() + 60;
+            int début = NbSecondesDepuisMinuit();
             String réponseModem = "";
-            // Waits up to 60 s for OK; near midnight the clock wraps and the wait can end early.
-            while (NbSecondesDepuisMinuit() < timeOut)
+            // Waits up to 60 s for OK; the seconds counted since midnight start again from 0 at
+            // midnight, hence the modulo.
+            while ((NbSecondesDepuisMinuit() - début + 86400) % 86400 < 60)
             {
                 System.Threading.Thread.Sleep(10);
                 try
@@ -215,7 +215,7 @@ namespace Communication
                     break;
                 }
             }
-            this.Evt_onStatutConnexionChange(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmFinConnexion));
+            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmFinConnexion));
             this.serialPort.Close();
             this.estSocketOuvert = false;
             this.DemandeDéconnexion = false;
@@ -230,8 +230,7 @@ namespace Communication
         private int NbSecondesDepuisMinuit()
         {
             DateTime d = DateTime.Now;
-            // Reads the clock three times, so the fields can come from different seconds.
-            return (d.Hour * 3600) + (System.DateTime.Now.Minute * 60) + System.DateTime.Now.Second;
+            return (d.Hour * 3600) + (d.Minute * 60) + d.Second;
         }
     }
 }

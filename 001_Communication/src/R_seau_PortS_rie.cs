@@ -246,8 +246,9 @@ namespace Communication
                     #region RETOUR EN ARRIERE DU DECODAGE
 
                     // C4Plus-family replies are fixed 23-byte frames whose last byte, index 22,
-                    // must be 3. Anything else is discarded with the rest of the input.
-                    if (centrale is Centrale_C4PlusGénérique && (byte)reponseTrame[22] != 3)
+                    // must be 3. Anything else, a reply cut short included, is discarded with the
+                    // rest of the input.
+                    if (centrale is Centrale_C4PlusGénérique && (reponseTrame.Count < 23 || (byte)reponseTrame[22] != 3))
                     {
                         ViderBuffer();
                         return false;
