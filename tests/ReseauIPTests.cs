@@ -79,4 +79,22 @@ public class ReseauIPTests
         }
         finally { réseau.FermerCommunication(); écoute.Stop(); }
     }
+
+    [Fact]
+    public void UneLigneDuChargeurSansRéponseÉchoue()
+    {
+        TcpListener écoute = new TcpListener(IPAddress.Loopback, 0);
+        Réseau_IP réseau = Relier(écoute);
+        try
+        {
+            Assert.True(réseau.OuvrirCommunication());
+            // The unit ends its side of the connection without answering the line.
+            Socket s = écoute.AcceptSocket();
+            s.Shutdown(SocketShutdown.Send);
+            ArrayList reponse = new ArrayList();
+            Assert.False(réseau.EmettreTrame("S00300001FC", ref reponse));
+            s.Close();
+        }
+        finally { réseau.FermerCommunication(); écoute.Stop(); }
+    }
 }

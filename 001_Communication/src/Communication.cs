@@ -209,14 +209,17 @@ namespace Communication
 				return false;
 			}
 			
-			// The pause leaves the unit time to answer. Only one byte of the reply is read, and a
-			// value of -1 at end of stream is cast to 255.
+			// The pause leaves the unit time to answer. Only one byte of the reply is read; -1,
+			// the end of the stream, is no answer.
 			Thread.Sleep(150);
 
 			try
 			{
 				reponse.Clear();
-				reponse.Add((byte)socket.GetStream().ReadByte());
+				int octet = socket.GetStream().ReadByte();
+				if (octet == -1)
+					return false;
+				reponse.Add((byte)octet);
 			}
 			catch (Exception ex)
 			{
