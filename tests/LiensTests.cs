@@ -90,12 +90,17 @@ public class LiensTests
             Thread réponses = new Thread(() =>
             {
                 byte[] requête = new byte[23], réponse = ReponsesTests.Réponse(0x02);
-                foreach (int n in new[] { 10, 23 })
+                try
                 {
-                    for (int lu = 0; lu < 23; ) lu += panneau.Read(requête, lu, 23 - lu);
-                    panneau.Write(réponse, 0, n);
-                    panneau.Flush();
+                    using (panneau)
+                        foreach (int n in new[] { 10, 23 })
+                        {
+                            for (int lu = 0; lu < 23; ) lu += panneau.Read(requête, lu, 23 - lu);
+                            panneau.Write(réponse, 0, n);
+                            panneau.Flush();
+                        }
                 }
+                catch (IOException) { }   // the port closed first: the test has failed already
             });
             réponses.IsBackground = true;
             réponses.Start();
