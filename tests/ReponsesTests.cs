@@ -197,25 +197,32 @@ public class ReponsesTests
         Assert.Equal(0x04, (int)Outils.Champ(c, "flagModif"));
     }
 
-    [Fact]
-    public void UnMotDePasseRefuséNEntrePasDansLEntête()
+    // The password goes in the header at 12 on a C4, at 8 on a C1.
+    [Theory]
+    [InlineData(TypeCentrale.C4Plus, 12)]
+    [InlineData(TypeCentrale.C1P2FX, 8)]
+    public void UnMotDePasseRefuséNEntrePasDansLEntête(TypeCentrale type, int position)
     {
-        centrale.MotDePasseCentrale = new byte[] { 1, 2, 3, 4 };
-        Outils.Appeler(centrale, "MettreAJourMotDepasse");
-        Assert.Equal(new byte[4], ((byte[])Outils.Champ(centrale, "imageEntête")).Skip(12));
+        Centrale c = CentraleProvider.GetCentrale(type, réseau, 3, 1);
+        c.MotDePasseCentrale = new byte[] { 1, 2, 3, 4 };
+        Outils.Appeler(c, "MettreAJourMotDepasse");
+        Assert.Equal(new byte[4], ((byte[])Outils.Champ(c, "imageEntête")).Skip(position).Take(4));
     }
 
-    [Fact]
-    public void LeDernierBlocSPIDUneC4PlusFX4_0DéclareSaLongueur()
+    // The SPI image of a C4PlusFX4_0 is 102940 bytes, its last block holds 28 (0x1C); that of a
+    // C1P2FX is 96432 bytes, its last block holds 48 (0x30).
+    [Theory]
+    [InlineData(TypeCentrale.C4PlusFX4_0, 102940, 0x1C)]
+    [InlineData(TypeCentrale.C1P2FX, 96432, 0x30)]
+    public void LeDernierBlocSPIDéclareSaLongueur(TypeCentrale type, int tailleSPI, int dernierBloc)
     {
-        // The SPI image is 102940 bytes: its last block holds 28 (0x1C).
-        Centrale c = CentraleProvider.GetCentrale(TypeCentrale.C4PlusFX4_0, réseau, 3, 44);
+        Centrale c = CentraleProvider.GetCentrale(type, réseau, 3, 44);
         System.IO.File.Delete(@"travail\Centrale_44.imgedn");
         System.IO.File.Delete(@"travail\Centrale_44_SPI.imgedn");
         c.SetImagesActuelles();
         c.SetImageFuture(new byte[0xD400]);
-        byte[] spi = Enumerable.Repeat((byte)0xFF, 102940).ToArray();
-        spi[102939] = 0;
+        byte[] spi = Enumerable.Repeat((byte)0xFF, tailleSPI).ToArray();
+        spi[tailleSPI - 1] = 0;
         c.SetImageFutureSPI(spi);
         Assert.False((bool)Outils.Appeler(c, "MettreAJourCentrale"));
         // The op 05 frame, unstuffed; its size byte (6) is coded with 07.
@@ -227,7 +234,7 @@ public class ReponsesTests
             trame.Add(b);
         }
         Assert.Equal(0x05, trame[7] ^ 0x0E);
-        Assert.Equal(0x1C, trame[6] ^ 0x07);
+        Assert.Equal(dernierBloc, trame[6] ^ 0x07);
     }
 
     [Fact]

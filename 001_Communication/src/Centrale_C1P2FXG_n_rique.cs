@@ -271,9 +271,8 @@ namespace Communication
 						q+=trameFuture[j].ToString("X02");
 					}
 					
-					// The length byte always sends 128, even for a shorter last block, and the
-					// data string carries the real byte count.
-					if (!Communiquer(1,adresse+i,q,(byte)taille,3))
+					// A shorter last block is sent with its own length.
+					if (!Communiquer(1,adresse+i,q,(byte)trameFuture.Length,3))
 					{
 						return false;
 					}				
@@ -312,7 +311,7 @@ namespace Communication
 
 					// Opcode 5 writes the SPI image. Blocks in the first 128 bytes or between
 					// 80000 and 92336 set reload flags for the panel.
-					if (!Communiquer((byte)5,adresse+i,q,(byte)taille,3))
+					if (!Communiquer((byte)5,adresse+i,q,(byte)trameFuture.Length,3))
 					{
 						return false;
 					}
@@ -409,8 +408,9 @@ namespace Communication
 				{
 					codemp+=octet.ToString("x02");
 				}
-				// The result of the write is ignored, and the header copy is updated regardless.
-				this.Communiquer(1,8,codemp,4,3);
+				// The header copy takes the new password only once the panel has accepted it.
+				if (!this.Communiquer(1,8,codemp,4,3))
+					return;
 				imageEntête[8]=MotDePasseCentrale[0];
 				imageEntête[9]=MotDePasseCentrale[1];
 				imageEntête[10]=MotDePasseCentrale[2];

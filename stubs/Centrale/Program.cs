@@ -268,8 +268,8 @@ namespace StandIn
                 case 0x01:
                 case 0x05:
                 {
-                    // C1: the data actually carried (the size byte says 80 even for a short last
-                    // block); C4: as many as the size byte says (the frame pads to 16 data bytes).
+                    // C1: the data actually carried; C4: as many as the size byte says (the frame
+                    // pads to 16 data bytes).
                     bool dongle = Write(op == 0x05 && C1, addr, data);
                     what = (op == 1 ? "write" : "write flash") + " @" + addr.ToString("X6") + " n=" + data.Length + " <- "
                         + Program.HexText(data) + (dongle ? " (dongle cell left 00)" : "");
