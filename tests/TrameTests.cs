@@ -21,6 +21,16 @@ public class TrameTests
     }
 
     [Fact]
+    public void LeCrcDUneChaîneHexaEstCeluiDesMêmesOctets()
+    {
+        // The frame CRC skips the start byte; the hex-string CRC covers every byte it is given.
+        Centrale centrale = Créer(TypeCentrale.C1P2FX, 1);
+        typeof(Centrale).GetMethod("CalculerCRC", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new[] { typeof(ArrayList) }, null)
+            .Invoke(centrale, new object[] { new ArrayList { (byte)0x04, (byte)0x81, (byte)0xFF, (byte)0x00 } });
+        Assert.Equal(Outils.Champ(centrale, "CRC"), Outils.Appeler(centrale, "CalculerCRC16", "81FF00"));
+    }
+
+    [Fact]
     public void TrameC4CodéeAvecSommeXor()
     {
         Centrale centrale = Créer(TypeCentrale.C4Plus, 3);
