@@ -16,7 +16,7 @@ public static class Serveurs
     public static string ChaîneConnexion(string bdd) { return "Data Source=127.0.0.1," + PortSql + ";Initial Catalog=" + bdd + ";User ID=sa;Password="; }
 
     private static Process sql;
-    private static readonly string Schéma = Path.Combine(Racine, "005_FormImportExport/SenatorFx.sql");
+    private static readonly string Schéma = Path.Combine(Racine, "FormImportExport/SenatorFx.sql");
 
     private static string TrouverRacine()
     {

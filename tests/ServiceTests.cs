@@ -14,7 +14,7 @@ public class ServiceTests
     public static Process DémarrerService(string dossier, string bdd, int poste)
     {
         Directory.CreateDirectory(Path.Combine(dossier, "travail"));
-        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Serveurs.Racine, "002_CommunicationCentrales2/bin/Debug/net48/CommunicationCentrales2.exe") + "\" \""
+        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Serveurs.Racine, "CommunicationCentrales2/bin/Debug/net48/CommunicationCentrales2.exe") + "\" \""
             + Serveurs.ChaîneConnexion(bdd).Replace(' ', '%') + "\" System.Data.SqlClient \"" + Path.GetFullPath(Path.Combine(dossier, "travail")) + "/\" " + poste);
         psi.UseShellExecute = false;
         psi.WorkingDirectory = dossier;

@@ -1,6 +1,6 @@
 // Stand-in for the access-control panels ("centrales"), for tests and trials only: it is not a
 // panel and holds no panel firmware. It emulates one or more panels on one link so that the
-// service's own code (001_Communication) can talk to them, framing and memory map as that code
+// service's own code (Communication) can talk to them, framing and memory map as that code
 // implements them.
 //
 // Usage
