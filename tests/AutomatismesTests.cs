@@ -118,9 +118,9 @@ public class AutomatismesTests : IDisposable
         int avant = ServiceEnCours.Lignes().Length;
         bdd.ExecuteNonQuery("INSERT INTO CommandeCom (CodeOp, Centrale, Commande) VALUES (19, 0, '50')");
         foreach (string attendu in attendus) Vérifier(avant, attendu);
-        // The call is logged as automatism 50 started.
+        // The command is reset last, after the call is logged as automatism 50 started.
+        Vérifier(avant, "SELECT COUNT(*) FROM CommandeCom WHERE CodeOp = 19|0");
         Assert.True(Nombre("Evènement WHERE TypeEvènement = 42 AND Badge = 50 AND Centrale = 0") >= 1);
-        Assert.Equal(0, Nombre("CommandeCom WHERE CodeOp = 19"));
     }
 
     [Fact]
