@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using Xunit;
 
-/// <summary>The export builder of 003 (an automatism of action 25 runs it): one export of each type, into .xls and .xml.</summary>
+/// <summary>The export builder (an automatism of action 25 runs it): one export of each type, into .xls and .xml.</summary>
 public class ExportTests
 {
     private readonly DataAccess.DataAccess da;
