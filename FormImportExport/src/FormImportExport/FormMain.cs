@@ -628,10 +628,10 @@ namespace FormImportExport
                         byte[] bt;
                         bt = Encoding.Default.GetBytes(val);
                         bt.ToString();
-                        string test = "TAB:";
+                        string listeOctets = "TAB:";
                         foreach (byte b in bt)
-                            test += b + "||";
-                        result.Append(test);
+                            listeOctets += b + "||";
+                        result.Append(listeOctets);
                     }
                     else
                     {
@@ -642,10 +642,10 @@ namespace FormImportExport
                 else if (o is byte[])
                 {
                     // les octets sont écrits comme les textes spéciaux, en liste d'octets
-                    string test = "TAB:";
+                    string listeOctets = "TAB:";
                     foreach (byte b in (byte[])o)
-                        test += b + "||";
-                    result.Append(test);
+                        listeOctets += b + "||";
+                    result.Append(listeOctets);
                 }
                 else
                 {
@@ -775,18 +775,18 @@ namespace FormImportExport
                             {
                                 if (objects[i].StartsWith("TAB:"))
                                 {
-                                    string tø = "";
-                                    tø = objects[i].Replace("TAB:", "");
-                                    tø = tø.Replace("||", "|");
-                                    string[] test = tø.ToString().Split('|');
+                                    string liste = "";
+                                    liste = objects[i].Replace("TAB:", "");
+                                    liste = liste.Replace("||", "|");
+                                    string[] valeurs = liste.Split('|');
                                     byte[] bt;
-                                    bt = new byte[test.Length - 1];
+                                    bt = new byte[valeurs.Length - 1];
 
                                     try
                                     {
-                                        for (int j = 0; j < test.Length - 1; j++)
+                                        for (int j = 0; j < valeurs.Length - 1; j++)
                                         {
-                                            bt[j] = Convert.ToByte(test[j]);
+                                            bt[j] = Convert.ToByte(valeurs[j]);
                                         }
                                         rowtoadd[columns[i]] = Encoding.Default.GetString(bt);
                                     }
