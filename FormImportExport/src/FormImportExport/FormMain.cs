@@ -1493,9 +1493,9 @@ namespace FormImportExport
                 lock (messages) messages.Add(resources.GetString("string24"));
                th.Suspend(); 
             }
-            catch (Exception ex0)
+            catch (Exception ex)
             {
-                lock (messages) messages.Add(ex0.ToString());
+                lock (messages) messages.Add(ex.ToString());
             }
         } // Fin ImportExport
 
