@@ -339,9 +339,9 @@ namespace FormImportExport
             {
                 InitializeComponent();
                 this.langue = langue;
-                PathAccess = str.Replace("%", " "); ;
+                PathAccess = str.Replace("%", " ");
                 string[] lstpath = str.Split('\\');
-                BddName = lstpath[lstpath.Length - 1].ToString().Replace(".dbs", "").Replace("%", " ");
+                BddName = lstpath[lstpath.Length - 1].Replace(".dbs", "").Replace("%", " ");
 
             }
             catch (Exception ex)
