@@ -26,7 +26,7 @@ namespace FormImportExport
                     cul = 1043;
                 }
 
-                // Only the UI culture gets the swapped code; the form on line 33 still receives
+                // Only the UI culture gets the swapped code; the form below still receives
                 // the unswapped args[1].
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(cul);
 
