@@ -775,8 +775,7 @@ namespace FormImportExport
                             {
                                 if (objects[i].StartsWith("TAB:"))
                                 {
-                                    string liste = "";
-                                    liste = objects[i].Replace("TAB:", "");
+                                    string liste = objects[i].Replace("TAB:", "");
                                     liste = liste.Replace("||", "|");
                                     string[] valeurs = liste.Split('|');
                                     byte[] bt;
