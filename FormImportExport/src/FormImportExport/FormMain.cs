@@ -1410,8 +1410,7 @@ namespace FormImportExport
             userName = textBoxName.Text;
             password = textBoxMPD.Text;
 
-            ThreadStart s = new ThreadStart(ImportExport);
-            th = new Thread(s);
+            th = new Thread(new ThreadStart(ImportExport));
             th.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
             th.Start();
 
