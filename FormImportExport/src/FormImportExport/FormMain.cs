@@ -339,9 +339,9 @@ namespace FormImportExport
             {
                 InitializeComponent();
                 this.langue = langue;
-                PathAccess = str.Replace("%", " "); ;
+                PathAccess = str.Replace("%", " ");
                 string[] lstpath = str.Split('\\');
-                BddName = lstpath[lstpath.Length - 1].ToString().Replace(".dbs", "").Replace("%", " ");
+                BddName = lstpath[lstpath.Length - 1].Replace(".dbs", "").Replace("%", " ");
 
             }
             catch (Exception ex)
@@ -628,10 +628,10 @@ namespace FormImportExport
                         byte[] bt;
                         bt = Encoding.Default.GetBytes(val);
                         bt.ToString();
-                        string test = "TAB:";
+                        string listeOctets = "TAB:";
                         foreach (byte b in bt)
-                            test += b + "||";
-                        result.Append(test);
+                            listeOctets += b + "||";
+                        result.Append(listeOctets);
                     }
                     else
                     {
@@ -642,10 +642,10 @@ namespace FormImportExport
                 else if (o is byte[])
                 {
                     // les octets sont écrits comme les textes spéciaux, en liste d'octets
-                    string test = "TAB:";
+                    string listeOctets = "TAB:";
                     foreach (byte b in (byte[])o)
-                        test += b + "||";
-                    result.Append(test);
+                        listeOctets += b + "||";
+                    result.Append(listeOctets);
                 }
                 else
                 {
@@ -775,18 +775,17 @@ namespace FormImportExport
                             {
                                 if (objects[i].StartsWith("TAB:"))
                                 {
-                                    string tø = "";
-                                    tø = objects[i].Replace("TAB:", "");
-                                    tø = tø.Replace("||", "|");
-                                    string[] test = tø.ToString().Split('|');
+                                    string liste = objects[i].Replace("TAB:", "");
+                                    liste = liste.Replace("||", "|");
+                                    string[] valeurs = liste.Split('|');
                                     byte[] bt;
-                                    bt = new byte[test.Length - 1];
+                                    bt = new byte[valeurs.Length - 1];
 
                                     try
                                     {
-                                        for (int j = 0; j < test.Length - 1; j++)
+                                        for (int j = 0; j < valeurs.Length - 1; j++)
                                         {
-                                            bt[j] = Convert.ToByte(test[j]);
+                                            bt[j] = Convert.ToByte(valeurs[j]);
                                         }
                                         rowtoadd[columns[i]] = Encoding.Default.GetString(bt);
                                     }
@@ -1411,8 +1410,7 @@ namespace FormImportExport
             userName = textBoxName.Text;
             password = textBoxMPD.Text;
 
-            ThreadStart s = new ThreadStart(ImportExport);
-            th = new Thread(s);
+            th = new Thread(new ThreadStart(ImportExport));
             th.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
             th.Start();
 
@@ -1493,9 +1491,9 @@ namespace FormImportExport
                 lock (messages) messages.Add(resources.GetString("string24"));
                th.Suspend(); 
             }
-            catch (Exception ex0)
+            catch (Exception ex)
             {
-                lock (messages) messages.Add(ex0.ToString());
+                lock (messages) messages.Add(ex.ToString());
             }
         } // Fin ImportExport
 
