@@ -17,13 +17,13 @@ namespace MappingServiceBdd
         /// </summary>
         public void SetImageCentraleC1P2FX(int Centrale)
         {
-            int IndexIO = 0;
-            string Test;
+            int version = 0;
+            string motDePasse;
             int indexOctet;
             // Every byte starts at 0xFF, so any offset that no section writes goes out as 0xFF.
             for (indexOctet = 0; indexOctet < ImageFutureSPI.Length; indexOctet++)
             {
-                ImageFutureSPI[indexOctet] = Convert.ToByte((int) 0xff);
+                ImageFutureSPI[indexOctet] = Convert.ToByte(0xff);
             }
             // The header block (0x70 bytes from offset 0) is zeroed over the 0xFF fill, so unused
             // header bytes read as 0.
@@ -32,14 +32,14 @@ namespace MappingServiceBdd
             DataSet dSet = dta.GetDataSet("SELECT * FROM Centrale WHERE Centrale = " + Centrale);
             try
             {
-                // The "version" column is kept as IndexIO and gates later fields (the APB
+                // The "version" column gates later fields (the APB
                 // cycle-test bit needs at least 0x22). A missing row or a value that does not
                 // parse gives 0, which turns those fields off.
-                IndexIO = int.Parse(dSet.Tables[0].Rows[0]["version"].ToString());
+                version = int.Parse(dSet.Tables[0].Rows[0]["version"].ToString());
             }
             catch
             {
-                IndexIO = 0;
+                version = 0;
             }
             try
             {
@@ -56,15 +56,15 @@ namespace MappingServiceBdd
                     int niveauAlerte;
                     // ToString on a DataRow value never returns null, so this test always passes.
                     // A password shorter than four bytes leaves the rest of its four bytes at 0.
-                    Test = dSet.Tables[0].Rows[0]["motpasse"].ToString();
-                    if (Test != null)
+                    motDePasse = dSet.Tables[0].Rows[0]["motpasse"].ToString();
+                    if (motDePasse != null)
                     {
-                        for (indexCar = 0; indexCar < 4 && indexCar < Encoding.Default.GetBytes(Test).Length; indexCar++)
+                        for (indexCar = 0; indexCar < 4 && indexCar < Encoding.Default.GetBytes(motDePasse).Length; indexCar++)
                         {
                             // The password goes into ImageFuture, not ImageFutureSPI. The string
                             // is encoded again on every pass, and only the first four bytes are
                             // copied.
-                            ImageFuture[12 + indexCar] = Encoding.Default.GetBytes(Test)[indexCar];
+                            ImageFuture[12 + indexCar] = Encoding.Default.GetBytes(motDePasse)[indexCar];
                         }
                     }
                     ImageFutureSPI[0] = byte.Parse(dSet.Tables[0].Rows[0]["EffractionBoitier"].ToString());
@@ -76,23 +76,23 @@ namespace MappingServiceBdd
                         // comment, this means load shedding when open.
                         apb += 2; // délestage si ouvert
                     }
-                    ImageFutureSPI[2] = Convert.ToByte((int) (apb & 0xff));
+                    ImageFutureSPI[2] = Convert.ToByte(apb & 0xff);
                     // ATB and transit delay are stored in minutes and sent as seconds, big-endian
                     // over two bytes. For example, 5 min gives 300 = 0x012C, so byte 3 = 0x01 and
                     // byte 4 = 0x2C. Values above 1092 minutes overflow the 16 bits and only the
                     // low part is kept.
                     atb = ((int) dSet.Tables[0].Rows[0]["ATB"]) * 60;
-                    ImageFutureSPI[3] = Convert.ToByte((int) ((atb >> 8) & 0xff));
-                    ImageFutureSPI[4] = Convert.ToByte((int) (atb & 0xff));
+                    ImageFutureSPI[3] = Convert.ToByte((atb >> 8) & 0xff);
+                    ImageFutureSPI[4] = Convert.ToByte(atb & 0xff);
                     delaiTransit = int.Parse(dSet.Tables[0].Rows[0]["DélaiTransit"].ToString()) * 60;
-                    ImageFutureSPI[5] = Convert.ToByte((int) ((delaiTransit >> 8) & 0xff));
-                    ImageFutureSPI[6] = Convert.ToByte((int) (delaiTransit & 0xff));
+                    ImageFutureSPI[5] = Convert.ToByte((delaiTransit >> 8) & 0xff);
+                    ImageFutureSPI[6] = Convert.ToByte(delaiTransit & 0xff);
                     // Byte 7 is not written here and keeps the 0 from the header init.
                     ImageFutureSPI[8] = this.NombreCartesIO();
                     adresseCartes = this.AdresseCartesEntrees(Centrale);
-                    ImageFutureSPI[9] = Convert.ToByte((int) ((adresseCartes >> 8) & 0xff));
-                    ImageFutureSPI[10] = Convert.ToByte((int) (adresseCartes & 0xff));
-                    ImageFutureSPI[11] = Convert.ToByte((bool.Parse(dSet.Tables[0].Rows[0]["ModeHeureEteHiver"].ToString()) ? ((int) 1) : ((int) 0)));
+                    ImageFutureSPI[9] = Convert.ToByte((adresseCartes >> 8) & 0xff);
+                    ImageFutureSPI[10] = Convert.ToByte(adresseCartes & 0xff);
+                    ImageFutureSPI[11] = Convert.ToByte((bool.Parse(dSet.Tables[0].Rows[0]["ModeHeureEteHiver"].ToString()) ? 1 : 0));
                     niveauAlerte = int.Parse(dSet.Tables[0].Rows[0]["NiveauAlerte"].ToString());
                     ImageFutureSPI[12] = Convert.ToByte(niveauAlerte);
                 }
@@ -235,7 +235,7 @@ namespace MappingServiceBdd
                                 // four bytes. The flag byte before it is 1 only when the time is
                                 // positive. An empty cell sets the flag to 0 and leaves the four
                                 // bytes at 0.
-                                dureeValidation = (int)(int.Parse(dataSet.Tables[0].Rows[ligne]["DureValidationBadge"].ToString()) * 60);
+                                dureeValidation = int.Parse(dataSet.Tables[0].Rows[ligne]["DureValidationBadge"].ToString()) * 60;
                                 if (dureeValidation > 0)
                                     ImageFutureSPI[(adresse + 21)] = (byte)1;
                                 else
@@ -301,7 +301,7 @@ namespace MappingServiceBdd
                         case 0x62:
                             numeroSerie = int.Parse(dataSet.Tables[0].Rows[ligne]["NuméroSérieBioFx"].ToString());
                             // The unit receives the install code plus 1, as 24 bits big-endian.
-                            codeInstallation = (int) ParamInstall("CodeInstallation", 0) + 1;
+                            codeInstallation = ParamInstall("CodeInstallation", 0) + 1;
                             ImageFutureSPI[(adresse + 14)] = Convert.ToByte(((numeroSerie >> 0x10) & 0xff));
                             ImageFutureSPI[(adresse + 15)] = Convert.ToByte(((numeroSerie >> 8) & 0xff));
                             ImageFutureSPI[(adresse + 0x10)] = Convert.ToByte((numeroSerie & 0xff));
@@ -309,7 +309,7 @@ namespace MappingServiceBdd
                             // example, 5 goes out as 2). Values under 3 are sent as they are.
                             if (int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()) >= 3)
                             {
-                                ImageFutureSPI[(adresse + 0x11)] = Convert.ToByte((int) (int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()) - 3));
+                                ImageFutureSPI[(adresse + 0x11)] = Convert.ToByte(int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()) - 3);
                             }
                             else
                             {
@@ -337,9 +337,9 @@ namespace MappingServiceBdd
                             ImageFutureSPI[(adresse + 20)] = Convert.ToByte(((tempoSens2 >> 8) & 0xffL));
                             ImageFutureSPI[(adresse + 0x15)] = Convert.ToByte((tempoSens2 & 0xffL));
                             ImageFutureSPI[(adresse + 0x16)] = byte.Parse(dataSet.Tables[0].Rows[ligne]["NbreEnrolement"].ToString());
-                            ImageFutureSPI[(adresse + 0x17)] = Convert.ToByte((bool.Parse(dataSet.Tables[0].Rows[ligne]["BuzzerBioVein"].ToString()) ? ((int) 1) : ((int) 0)));
-                            ImageFutureSPI[(adresse + 0x18)] = Convert.ToByte((bool.Parse(dataSet.Tables[0].Rows[ligne]["EffractionBioVein"].ToString()) ? ((int) 1) : ((int) 0)));
-                            ImageFutureSPI[(adresse + 0x19)] = Convert.ToByte((bool.Parse(dataSet.Tables[0].Rows[ligne]["ArrachementBioVein"].ToString()) ? ((int) 1) : ((int) 0)));
+                            ImageFutureSPI[(adresse + 0x17)] = Convert.ToByte((bool.Parse(dataSet.Tables[0].Rows[ligne]["BuzzerBioVein"].ToString()) ? 1 : 0));
+                            ImageFutureSPI[(adresse + 0x18)] = Convert.ToByte((bool.Parse(dataSet.Tables[0].Rows[ligne]["EffractionBioVein"].ToString()) ? 1 : 0));
+                            ImageFutureSPI[(adresse + 0x19)] = Convert.ToByte((bool.Parse(dataSet.Tables[0].Rows[ligne]["ArrachementBioVein"].ToString()) ? 1 : 0));
                             break;
                         case 0x14:
                             ImageFutureSPI[(adresse + 14)] = byte.Parse(dataSet.Tables[0].Rows[ligne]["NombreBit"].ToString());
@@ -365,7 +365,7 @@ namespace MappingServiceBdd
                             // to byte.
                             if (int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()) >= 0)
                             {
-                                ImageFutureSPI[(adresse + 0x11)] = (byte) ((int) int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()));
+                                ImageFutureSPI[(adresse + 0x11)] = (byte) int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString());
                             }
                             else
                             {
@@ -374,13 +374,13 @@ namespace MappingServiceBdd
                             break;
                         case 0x66:
                             numeroSerie = int.Parse(dataSet.Tables[0].Rows[ligne]["NuméroSérieBioFx"].ToString());
-                            codeInstallation = (int) ParamInstall("CodeInstallation", 0) + 1;
+                            codeInstallation = ParamInstall("CodeInstallation", 0) + 1;
                             ImageFutureSPI[(adresse + 14)] = Convert.ToByte(((numeroSerie >> 0x10) & 0xff));
                             ImageFutureSPI[(adresse + 15)] = Convert.ToByte(((numeroSerie >> 8) & 0xff));
                             ImageFutureSPI[(adresse + 0x10)] = Convert.ToByte((numeroSerie & 0xff));
                             if (int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()) >= 3)
                             {
-                                ImageFutureSPI[(adresse + 0x11)] = Convert.ToByte((int) (int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()) - 3));
+                                ImageFutureSPI[(adresse + 0x11)] = Convert.ToByte(int.Parse(dataSet.Tables[0].Rows[ligne]["TempoSECUR"].ToString()) - 3);
                             }
                             else
                             {
@@ -414,15 +414,15 @@ namespace MappingServiceBdd
                     }
                 }
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception2);
+                TraceErreur.TracerErreur(exception);
             }
 
             // Two 0x40-byte reader blocks at 0x30 and 0x70 are zeroed here. The second one is
             // overwritten at once by the automation fill below.
             InitImage(ref ImageFutureSPI, 0, 0x40, 0x30);
-            DataSet dataSet2 = dta.GetDataSet("SELECT * FROM Lecteur WHERE Centrale = " + Centrale);
+            DataSet dsLecteur = dta.GetDataSet("SELECT * FROM Lecteur WHERE Centrale = " + Centrale);
             try
             {
                 int ligne;
@@ -431,14 +431,14 @@ namespace MappingServiceBdd
                 bool estType103;
                 bool entryProx;
                 string SQLQuery;
-                for (ligne = 0; ligne < dataSet2.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsLecteur.Tables[0].Rows.Count; ligne++)
                 {
                     estBiovFxII = false;
                     estType100 = false;
                     estType103 = false;
                     // Position 1 uses the block at 0x30 and any other position uses 80 (0x50).
                     // Each block is 0x20 bytes wide.
-                    if (((int) dataSet2.Tables[0].Rows[ligne]["Position"]) == 1)
+                    if (((int) dsLecteur.Tables[0].Rows[ligne]["Position"]) == 1)
                     {
                         adresse = 0x30;
                         if (typeLecteur1 == 20)
@@ -470,29 +470,29 @@ namespace MappingServiceBdd
                             estType103 = true;
                         }
                     }
-                    if (!bool.Parse(dataSet2.Tables[0].Rows[ligne]["EstUnClavier"].ToString()))
+                    if (!bool.Parse(dsLecteur.Tables[0].Rows[ligne]["EstUnClavier"].ToString()))
                     {
-                        ImageFutureSPI[adresse] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["ModeAPB"].ToString());
+                        ImageFutureSPI[adresse] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["ModeAPB"].ToString());
                         // Units with version 0x22 or above get bit 0x40 set on the APB mode when
                         // the cycle test is enabled.
-                        if (IndexIO >= 0x22)
+                        if (version >= 0x22)
                         {
-                            ImageFutureSPI[adresse] = (byte) (ImageFutureSPI[adresse] + (bool.Parse(dataSet2.Tables[0].Rows[ligne]["modetestecycleAPB"].ToString()) ? 0x40 : 0));
+                            ImageFutureSPI[adresse] = (byte) (ImageFutureSPI[adresse] + (bool.Parse(dsLecteur.Tables[0].Rows[ligne]["modetestecycleAPB"].ToString()) ? 0x40 : 0));
                         }
-                        ImageFutureSPI[(adresse + 1)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["TempoCarteIO"].ToString());
-                        entryProx = bool.Parse(dataSet2.Tables[0].Rows[ligne]["EntryProx"].ToString());
+                        ImageFutureSPI[(adresse + 1)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["TempoCarteIO"].ToString());
+                        entryProx = bool.Parse(dsLecteur.Tables[0].Rows[ligne]["EntryProx"].ToString());
                         // A reader with EntryProx takes its slot from the integrated keypad.
                         // Otherwise the fingerprint slot is used if a fingerprint is required,
                         // then the code slot if it is below 0xFF, and 0 if neither applies.
                         if (!entryProx)
                         {
-                            if ((bool) dataSet2.Tables[0].Rows[ligne]["ExigeEmpreinte"])
+                            if ((bool) dsLecteur.Tables[0].Rows[ligne]["ExigeEmpreinte"])
                             {
-                                ImageFutureSPI[(adresse + 2)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["PlageEmpreinte"].ToString());
+                                ImageFutureSPI[(adresse + 2)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["PlageEmpreinte"].ToString());
                             }
-                            else if ((int) dataSet2.Tables[0].Rows[ligne]["PlageCode"] < 0xff)
+                            else if ((int) dsLecteur.Tables[0].Rows[ligne]["PlageCode"] < 0xff)
                             {
-                                ImageFutureSPI[(adresse + 2)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["PlageCode"].ToString());
+                                ImageFutureSPI[(adresse + 2)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["PlageCode"].ToString());
                             }
                             else
                             {
@@ -501,37 +501,37 @@ namespace MappingServiceBdd
                         }
                         else
                         {
-                            ImageFutureSPI[(adresse + 2)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["PlageClavierIntegrer"].ToString());
+                            ImageFutureSPI[(adresse + 2)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["PlageClavierIntegrer"].ToString());
                         }
-                        if ((bool) dataSet2.Tables[0].Rows[ligne]["ControleCG"])
+                        if ((bool) dsLecteur.Tables[0].Rows[ligne]["ControleCG"])
                         {
                             // Bit 7 of this byte flags CG control, and the low bits hold the
                             // resource. A resource of 128 or more would collide with the flag.
-                            ImageFutureSPI[(adresse + 3)] = (byte) (((int) int.Parse(dataSet2.Tables[0].Rows[ligne]["RessCG"].ToString())) + 0x80);
+                            ImageFutureSPI[(adresse + 3)] = (byte) (int.Parse(dsLecteur.Tables[0].Rows[ligne]["RessCG"].ToString()) + 0x80);
                         }
                         else
                         {
-                            ImageFutureSPI[(adresse + 3)] = (byte) ((int) int.Parse(dataSet2.Tables[0].Rows[ligne]["RessCG"].ToString()));
+                            ImageFutureSPI[(adresse + 3)] = (byte) int.Parse(dsLecteur.Tables[0].Rows[ligne]["RessCG"].ToString());
                         }
-                        ImageFutureSPI[(adresse + 4)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["TempoCG"].ToString());
-                        ImageFutureSPI[(adresse + 5)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["RessBP"].ToString());
-                        ImageFutureSPI[(adresse + 6)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["RessCP"].ToString());
-                        ImageFutureSPI[(adresse + 7)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["TempoCP"].ToString());
-                        ImageFutureSPI[(adresse + 8)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["RessDV"].ToString());
-                        ImageFutureSPI[(adresse + 9)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["RessPB"].ToString());
-                        ImageFutureSPI[(adresse + 10)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["TempoPB"].ToString());
-                        ImageFutureSPI[(adresse + 11)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["RessAA"].ToString());
-                        ImageFutureSPI[(adresse + 12)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["TempoAA"].ToString());
-                        ImageFutureSPI[(adresse + 13)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["PlageAccompagnateur"].ToString());
-                        ImageFutureSPI[(adresse + 14)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["TempoAccompagnateur"].ToString());
+                        ImageFutureSPI[(adresse + 4)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["TempoCG"].ToString());
+                        ImageFutureSPI[(adresse + 5)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["RessBP"].ToString());
+                        ImageFutureSPI[(adresse + 6)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["RessCP"].ToString());
+                        ImageFutureSPI[(adresse + 7)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["TempoCP"].ToString());
+                        ImageFutureSPI[(adresse + 8)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["RessDV"].ToString());
+                        ImageFutureSPI[(adresse + 9)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["RessPB"].ToString());
+                        ImageFutureSPI[(adresse + 10)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["TempoPB"].ToString());
+                        ImageFutureSPI[(adresse + 11)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["RessAA"].ToString());
+                        ImageFutureSPI[(adresse + 12)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["TempoAA"].ToString());
+                        ImageFutureSPI[(adresse + 13)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["PlageAccompagnateur"].ToString());
+                        ImageFutureSPI[(adresse + 14)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["TempoAccompagnateur"].ToString());
                         int modeClavier = 0;
                         // Keypad mode priority: a linked digicode resource comes first (6 when
                         // that resource's reader type is 100, else 1), then 3 for EntryProx or
                         // type 0x67, then 4 for type 20, then 5 for type 100 with an associated
                         // reader, then 0.
-                        if (int.Parse(dataSet2.Tables[0].Rows[ligne]["RessourceDigicode"].ToString()) > 0)
+                        if (int.Parse(dsLecteur.Tables[0].Rows[ligne]["RessourceDigicode"].ToString()) > 0)
                         {
-                            if (this.GetTypeLecteurCentrale(Centrale, 0x16, int.Parse(dataSet2.Tables[0].Rows[ligne]["RessourceDigicode"].ToString()), IndexIO) == 100)
+                            if (this.GetTypeLecteurCentrale(Centrale, 0x16, int.Parse(dsLecteur.Tables[0].Rows[ligne]["RessourceDigicode"].ToString()), version) == 100)
                             {
                                 modeClavier = 6;
                             }
@@ -548,7 +548,7 @@ namespace MappingServiceBdd
                         {
                             modeClavier = 4;
                         }
-                        else if (estType100 && this.GetLecteurAssocie(int.Parse(dataSet2.Tables[0].Rows[ligne]["Position"].ToString()), Centrale) > 0)
+                        else if (estType100 && this.GetLecteurAssocie(int.Parse(dsLecteur.Tables[0].Rows[ligne]["Position"].ToString()), Centrale) > 0)
                         {
                             modeClavier = 5;
                         }
@@ -562,9 +562,9 @@ namespace MappingServiceBdd
                             // The DBNull check comes after ToString, so it can never be the reason
                             // this branch is skipped; the empty-string test is what catches a
                             // missing value.
-                            if ((dataSet2.Tables[0].Rows[ligne]["DelaiCodeNPP"].ToString() != "") && (dataSet2.Tables[0].Rows[ligne]["DelaiCodeNPP"] != null))
+                            if ((dsLecteur.Tables[0].Rows[ligne]["DelaiCodeNPP"].ToString() != "") && (dsLecteur.Tables[0].Rows[ligne]["DelaiCodeNPP"] != null))
                             {
-                                ImageFutureSPI[(adresse + 0x10)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["DelaiCodeNPP"].ToString());
+                                ImageFutureSPI[(adresse + 0x10)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["DelaiCodeNPP"].ToString());
                             }
                             else
                             {
@@ -573,20 +573,20 @@ namespace MappingServiceBdd
                         }
                         else
                         {
-                            ImageFutureSPI[(adresse + 0x10)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["DélaiSaisie"].ToString());
+                            ImageFutureSPI[(adresse + 0x10)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["DélaiSaisie"].ToString());
                         }
-                        ImageFutureSPI[(adresse + 0x11)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["NombreEssais"].ToString());
-                        ImageFutureSPI[(adresse + 0x12)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["DélaiBlocage"].ToString());
-                        ImageFutureSPI[(adresse + 0x13)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["PlageClavierIntegrer"].ToString());
-                        this.ChargementProfilsLecteur(int.Parse(dataSet2.Tables[0].Rows[ligne]["Lecteur"].ToString()), adresse, IndexIO, true);
+                        ImageFutureSPI[(adresse + 0x11)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["NombreEssais"].ToString());
+                        ImageFutureSPI[(adresse + 0x12)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["DélaiBlocage"].ToString());
+                        ImageFutureSPI[(adresse + 0x13)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["PlageClavierIntegrer"].ToString());
+                        this.ChargementProfilsLecteur(int.Parse(dsLecteur.Tables[0].Rows[ligne]["Lecteur"].ToString()), adresse, version, true);
                         // A remote-command value of 4 or more means an opening command is pending.
                         // The door is opened, and 4 is subtracted and stored back, so the command
                         // fires only once per image build.
-                        if (int.Parse(dataSet2.Tables[0].Rows[ligne]["Télécommande"].ToString()) >= 4)
+                        if (int.Parse(dsLecteur.Tables[0].Rows[ligne]["Télécommande"].ToString()) >= 4)
                         {
-                            this.OuvertureLecteur(Centrale, int.Parse(dataSet2.Tables[0].Rows[ligne]["Position"].ToString()));
-                            int telecommande = int.Parse(dataSet2.Tables[0].Rows[ligne]["Télécommande"].ToString()) - 4;
-                            SQLQuery = "UPDATE lecteur SET Télécommande=" + telecommande.ToString() + " WHERE lecteur=" + ((int) dataSet2.Tables[0].Rows[ligne]["Lecteur"]);
+                            this.OuvertureLecteur(Centrale, int.Parse(dsLecteur.Tables[0].Rows[ligne]["Position"].ToString()));
+                            int telecommande = int.Parse(dsLecteur.Tables[0].Rows[ligne]["Télécommande"].ToString()) - 4;
+                            SQLQuery = "UPDATE lecteur SET Télécommande=" + telecommande.ToString() + " WHERE lecteur=" + ((int) dsLecteur.Tables[0].Rows[ligne]["Lecteur"]);
                             dta.ExecuteNonQuery(SQLQuery);
                         }
                     }
@@ -595,18 +595,18 @@ namespace MappingServiceBdd
                         // A keypad-only reader is fixed at mode 2. Its APB and resource bytes stay
                         // at 0.
                         ImageFutureSPI[(adresse + 15)] = 2;
-                        ImageFutureSPI[(adresse + 0x10)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["DélaiSaisie"].ToString());
-                        ImageFutureSPI[(adresse + 0x11)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["NombreEssais"].ToString());
-                        ImageFutureSPI[(adresse + 0x12)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["DélaiBlocage"].ToString());
-                        ImageFutureSPI[(adresse + 0x13)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["PlageClavierIntegrer"].ToString());
-                        ImageFutureSPI[(adresse + 20)] = byte.Parse(dataSet2.Tables[0].Rows[ligne]["PlageCode"].ToString());
-                        this.ChargementProfilsLecteur(int.Parse(dataSet2.Tables[0].Rows[ligne]["Lecteur"].ToString()), adresse, IndexIO, true);
+                        ImageFutureSPI[(adresse + 0x10)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["DélaiSaisie"].ToString());
+                        ImageFutureSPI[(adresse + 0x11)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["NombreEssais"].ToString());
+                        ImageFutureSPI[(adresse + 0x12)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["DélaiBlocage"].ToString());
+                        ImageFutureSPI[(adresse + 0x13)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["PlageClavierIntegrer"].ToString());
+                        ImageFutureSPI[(adresse + 20)] = byte.Parse(dsLecteur.Tables[0].Rows[ligne]["PlageCode"].ToString());
+                        this.ChargementProfilsLecteur(int.Parse(dsLecteur.Tables[0].Rows[ligne]["Lecteur"].ToString()), adresse, version, true);
                     }
                 }
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception3);
+                TraceErreur.TracerErreur(exception);
             }
 
             int indexAutomatisme = 1;
@@ -614,19 +614,19 @@ namespace MappingServiceBdd
             // The automation area is 0x1000 bytes from 0x70, filled with 0xFF. The first record is
             // written at 0x80.
             InitImage(ref ImageFutureSPI, 0xff, 0x1000, 0x70);
-            DataSet dataSet3 = dta.GetDataSet("SELECT * FROM Automatisme where Centrale = " + Centrale);
+            DataSet dsAutomatisme = dta.GetDataSet("SELECT * FROM Automatisme where Centrale = " + Centrale);
             try
             {
                 int ligne;
                 int indexCar;
-                for (ligne = 0; ligne < dataSet3.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsAutomatisme.Tables[0].Rows.Count; ligne++)
                 {
                     // Each automation takes a 0x40-byte record that is zeroed first. Byte 0 holds
                     // the 1-based index, with bit 7 set when the automation is disabled. The text
                     // starts at byte 1, and nothing limits its length to 63 bytes.
                     InitImage(ref ImageFutureSPI, 0, 0x40, adresse);
-                    ImageFutureSPI[adresse] = Convert.ToByte((int) (indexAutomatisme + ((int.Parse(dataSet3.Tables[0].Rows[ligne]["DésactiveAuto"].ToString()) == 1) ? 0x80 : 0)));
-                    string chaine = dataSet3.Tables[0].Rows[ligne]["Chaine"].ToString();
+                    ImageFutureSPI[adresse] = Convert.ToByte(indexAutomatisme + ((int.Parse(dsAutomatisme.Tables[0].Rows[ligne]["DésactiveAuto"].ToString()) == 1) ? 0x80 : 0));
+                    string chaine = dsAutomatisme.Tables[0].Rows[ligne]["Chaine"].ToString();
                     for (indexCar = 0; indexCar < Encoding.Default.GetBytes(chaine).Length; indexCar++)
                     {
                         ImageFutureSPI[(adresse + indexCar) + 1] = Encoding.Default.GetBytes(chaine)[indexCar];
@@ -634,36 +634,36 @@ namespace MappingServiceBdd
                     // The index given to this automation is written back to the database, so it
                     // must match its slot here. The index follows query order, and the query has
                     // no ORDER BY.
-                    dta.ExecuteNonQuery("Update Automatisme set IndexCentrale = " + indexAutomatisme + " where centrale = " + Centrale + " AND Automatisme=" + int.Parse(dataSet3.Tables[0].Rows[ligne]["Automatisme"].ToString()));
+                    dta.ExecuteNonQuery("Update Automatisme set IndexCentrale = " + indexAutomatisme + " where centrale = " + Centrale + " AND Automatisme=" + int.Parse(dsAutomatisme.Tables[0].Rows[ligne]["Automatisme"].ToString()));
                     indexAutomatisme++;
                     adresse += 0x40;
                 }
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception4);
+                TraceErreur.TracerErreur(exception);
             }
 
             adresse = 0x1070;
             int indexPlage = 0;
             InitImage(ref ImageFutureSPI, 0xff, 0x3300, adresse);
-            DataSet dataSet4 = dta.GetDataSet("SELECT * FROM PlageAutom ORDER BY PlageAutom");
+            DataSet dsPlageAutom = dta.GetDataSet("SELECT * FROM PlageAutom ORDER BY PlageAutom");
             try
             {
                 int ligne;
                 int jour;
-                for (ligne = 0; ligne < dataSet4.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsPlageAutom.Tables[0].Rows.Count; ligne++)
                 {
                     string[] jours = new string[8];
-                    jours[0] = dataSet4.Tables[0].Rows[ligne]["Lundi"].ToString();
-                    jours[1] = dataSet4.Tables[0].Rows[ligne]["Mardi"].ToString();
-                    jours[2] = dataSet4.Tables[0].Rows[ligne]["Mercredi"].ToString();
-                    jours[3] = dataSet4.Tables[0].Rows[ligne]["Jeudi"].ToString();
-                    jours[4] = dataSet4.Tables[0].Rows[ligne]["Vendredi"].ToString();
-                    jours[5] = dataSet4.Tables[0].Rows[ligne]["Samedi"].ToString();
-                    jours[6] = dataSet4.Tables[0].Rows[ligne]["Dimanche"].ToString();
-                    jours[7] = dataSet4.Tables[0].Rows[ligne]["Feriés"].ToString();
-                    indexPlage = int.Parse(dataSet4.Tables[0].Rows[ligne]["plageAutom"].ToString()) - 1;
+                    jours[0] = dsPlageAutom.Tables[0].Rows[ligne]["Lundi"].ToString();
+                    jours[1] = dsPlageAutom.Tables[0].Rows[ligne]["Mardi"].ToString();
+                    jours[2] = dsPlageAutom.Tables[0].Rows[ligne]["Mercredi"].ToString();
+                    jours[3] = dsPlageAutom.Tables[0].Rows[ligne]["Jeudi"].ToString();
+                    jours[4] = dsPlageAutom.Tables[0].Rows[ligne]["Vendredi"].ToString();
+                    jours[5] = dsPlageAutom.Tables[0].Rows[ligne]["Samedi"].ToString();
+                    jours[6] = dsPlageAutom.Tables[0].Rows[ligne]["Dimanche"].ToString();
+                    jours[7] = dsPlageAutom.Tables[0].Rows[ligne]["Feriés"].ToString();
+                    indexPlage = int.Parse(dsPlageAutom.Tables[0].Rows[ligne]["plageAutom"].ToString()) - 1;
                     // Each automation slot record is 0x198 bytes, placed by the 1-based slot
                     // number. For example, slot 3 starts at 0x1070 + 2*0x198 = 0x13A0. It begins
                     // with 8 zero bytes, then the slots for the seven weekdays plus holidays.
@@ -688,9 +688,9 @@ namespace MappingServiceBdd
                     }
                 }
             }
-            catch (Exception exception5)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception5);
+                TraceErreur.TracerErreur(exception);
             }
 
             adresse = 0x4370;
@@ -700,22 +700,22 @@ namespace MappingServiceBdd
 
             adresse = 0xa970;
             InitImage(ref ImageFutureSPI, 0xff, 0x900, adresse);
-            DataSet dataSet5 = dta.GetDataSet("SELECT * FROM Férié ORDER BY Date");
+            DataSet dsFérié = dta.GetDataSet("SELECT * FROM Férié ORDER BY Date");
             try
             {
                 int ligne;
-                for (ligne = 0; ligne < dataSet5.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsFérié.Tables[0].Rows.Count; ligne++)
                 {
                     // Each holiday is sent as its start and end date in ddMMyy format, 12
                     // characters, with a flag for a renewable date. ChargementPeriode returns the
                     // next address, so rows pack in date order.
-                    string sPeriode = ((DateTime) dataSet5.Tables[0].Rows[ligne]["Date"]).ToString("ddMMyy") + ((DateTime) dataSet5.Tables[0].Rows[ligne]["Au"]).ToString("ddMMyy");
-                    adresse = this.ChargementPeriode(adresse, sPeriode, ((bool) dataSet5.Tables[0].Rows[ligne]["Renouvelable"]) ? 1 : 0);
+                    string sPeriode = ((DateTime) dsFérié.Tables[0].Rows[ligne]["Date"]).ToString("ddMMyy") + ((DateTime) dsFérié.Tables[0].Rows[ligne]["Au"]).ToString("ddMMyy");
+                    adresse = this.ChargementPeriode(adresse, sPeriode, ((bool) dsFérié.Tables[0].Rows[ligne]["Renouvelable"]) ? 1 : 0);
                 }
             }
-            catch (Exception exception7)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception7);
+                TraceErreur.TracerErreur(exception);
             }
 
             int maxCompteur = 0;
@@ -724,13 +724,13 @@ namespace MappingServiceBdd
             adresse = 0xb270;
             InitImage(ref ImageFutureSPI, 0xff, 0x2800, adresse);
             InitImage(ref ImageFutureSPI, 0xff, 0x4000, 0xda70);
-            DataSet dataSet6 = dta.GetDataSet("SELECT * FROM Groupe ORDER BY Groupe");
+            DataSet dsGroupe = dta.GetDataSet("SELECT * FROM Groupe ORDER BY Groupe");
             try
             {
                 int ligne;
-                for (ligne = 0; ligne < dataSet6.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsGroupe.Tables[0].Rows.Count; ligne++)
                 {
-                    groupe = int.Parse(dataSet6.Tables[0].Rows[ligne]["Groupe"].ToString());
+                    groupe = int.Parse(dsGroupe.Tables[0].Rows[ligne]["Groupe"].ToString());
                     // Each group has a 10-byte record indexed by its 1-based number. For example,
                     // group 2 is at 0xB27A.
                     adresse = 0xb270 + ((groupe - 1) * 10);
@@ -738,20 +738,20 @@ namespace MappingServiceBdd
                     // Bytes 2 and 3 of the record hold MaxCompteur, big-endian. Byte 1 is skipped
                     // here.
                     adresse++;
-                    maxCompteur = int.Parse(dataSet6.Tables[0].Rows[ligne]["MaxCompteur"].ToString());
+                    maxCompteur = int.Parse(dsGroupe.Tables[0].Rows[ligne]["MaxCompteur"].ToString());
                     ImageFutureSPI[++adresse] = Convert.ToByte(((maxCompteur >> 8) & 0xff));
                     ImageFutureSPI[++adresse] = Convert.ToByte((maxCompteur & 0xff));
                     indexGroupe = (groupe - 1) * 4;
                     // These two flags go into ImageFuture at a stride of 4 per group, with bytes 1
                     // and 2 untouched.
-                    ImageFuture[0xb0 + indexGroupe] = Convert.ToByte((bool.Parse(dataSet6.Tables[0].Rows[ligne]["Interdit"].ToString()) ? ((int) 1) : ((int) 0)));
-                    ImageFuture[(0xb0 + indexGroupe) + 3] = Convert.ToByte((bool.Parse(dataSet6.Tables[0].Rows[ligne]["Interdittrasite"].ToString()) ? ((int) 1) : ((int) 0)));
+                    ImageFuture[0xb0 + indexGroupe] = Convert.ToByte((bool.Parse(dsGroupe.Tables[0].Rows[ligne]["Interdit"].ToString()) ? 1 : 0));
+                    ImageFuture[(0xb0 + indexGroupe) + 3] = Convert.ToByte((bool.Parse(dsGroupe.Tables[0].Rows[ligne]["Interdittrasite"].ToString()) ? 1 : 0));
                     // The lift-card data starts at record byte 4.
                     this.CalculCarteascenseurC1P2FX(++adresse, Centrale, groupe);
                     // The group labels are 0x10-byte records from 0xDA70, with the text at offset
                     // 1. A 16-byte label therefore spills one byte into the next group's record.
                     adresse = 0xda70 + ((groupe - 1) * 0x10);
-                    string s = dataSet6.Tables[0].Rows[ligne]["Libellé"].ToString();
+                    string s = dsGroupe.Tables[0].Rows[ligne]["Libellé"].ToString();
                     int count = Encoding.Default.GetBytes(s).Length;
                     if (count > 0x10)
                     {
@@ -763,9 +763,9 @@ namespace MappingServiceBdd
                     }
                 }
             }
-            catch (Exception exception8)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception8);
+                TraceErreur.TracerErreur(exception);
             }
 
             adresse = 0x11a70;
@@ -773,24 +773,24 @@ namespace MappingServiceBdd
 
             adresse = 0x13870;
             InitImage(ref ImageFutureSPI, 0xff, 0x20, adresse);
-            DataSet dataSet7 = dta.GetDataSet("SELECT * FROM CentraleCodeSite Where Centrale = " + Centrale);
+            DataSet dsCodeSite = dta.GetDataSet("SELECT * FROM CentraleCodeSite Where Centrale = " + Centrale);
             int nbCodesSite = 0;
             try
             {
                 int ligne;
-                for (ligne = 0; ligne < dataSet7.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsCodeSite.Tables[0].Rows.Count; ligne++)
                 {
                     // Each site code is 16-bit big-endian. The 0x20-byte area holds 16 codes, and
                     // more than that run into the distributor code at 0x13890.
-                    ImageFutureSPI[adresse] = Convert.ToByte(((((int) dataSet7.Tables[0].Rows[ligne]["codeSite"]) >> 8) & 0xff));
-                    ImageFutureSPI[adresse + 1] = Convert.ToByte((((int) dataSet7.Tables[0].Rows[ligne]["codeSite"]) & 0xff));
+                    ImageFutureSPI[adresse] = Convert.ToByte(((((int) dsCodeSite.Tables[0].Rows[ligne]["codeSite"]) >> 8) & 0xff));
+                    ImageFutureSPI[adresse + 1] = Convert.ToByte((((int) dsCodeSite.Tables[0].Rows[ligne]["codeSite"]) & 0xff));
                     adresse += 2;
                     nbCodesSite++;
                 }
             }
-            catch (Exception exception10)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception10);
+                TraceErreur.TracerErreur(exception);
             }
 
             adresse = 0x13890;
@@ -799,7 +799,7 @@ namespace MappingServiceBdd
             ImageFutureSPI[adresse + 1] = Convert.ToByte((codeDistributeur & 0xff));
             adresse = 0x138b0;
             InitImage(ref ImageFutureSPI, 0xff, 0x3000, adresse);
-            DataSet dataSet9 = dta.GetDataSet("SELECT * FROM MessageC1P2FX Where Centrale = " + Centrale);
+            DataSet dsMessage = dta.GetDataSet("SELECT * FROM MessageC1P2FX Where Centrale = " + Centrale);
             int adresseMessage = 0;
             string ligne1 = "";
             string ligne2 = "";
@@ -807,26 +807,26 @@ namespace MappingServiceBdd
             {
                 int ligne;
                 int indexCar;
-                for (ligne = 0; ligne < dataSet9.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsMessage.Tables[0].Rows.Count; ligne++)
                 {
                     // An empty line is left blank.
                     ligne1 = "";
                     ligne2 = "";
-                    if (dataSet9.Tables[0].Rows[ligne]["Ligne1"].ToString() != "")
+                    if (dsMessage.Tables[0].Rows[ligne]["Ligne1"].ToString() != "")
                     {
-                        ligne1 = dataSet9.Tables[0].Rows[ligne]["Ligne1"].ToString().ToUpper();
+                        ligne1 = dsMessage.Tables[0].Rows[ligne]["Ligne1"].ToString().ToUpper();
                     }
-                    if (dataSet9.Tables[0].Rows[ligne]["Ligne2"].ToString() != "")
+                    if (dsMessage.Tables[0].Rows[ligne]["Ligne2"].ToString() != "")
                     {
-                        ligne2 = dataSet9.Tables[0].Rows[ligne]["Ligne2"].ToString().ToUpper();
+                        ligne2 = dsMessage.Tables[0].Rows[ligne]["Ligne2"].ToString().ToUpper();
                     }
                     // The target address is the slot of the row's message.
-                    if (dataSet9.Tables[0].Rows[ligne]["Message"].ToString().Length > 0)
+                    if (dsMessage.Tables[0].Rows[ligne]["Message"].ToString().Length > 0)
                     {
                         // Messages are 0x20 bytes each, placed by message number: line 1 in the
                         // first 16 bytes, line 2 in the next 16, both uppercased and cut to 16
                         // bytes.
-                        adresseMessage = adresse + (0x20 * int.Parse(dataSet9.Tables[0].Rows[ligne]["Message"].ToString()));
+                        adresseMessage = adresse + (0x20 * int.Parse(dsMessage.Tables[0].Rows[ligne]["Message"].ToString()));
                     }
                     for (indexCar = 0; indexCar < Encoding.Default.GetBytes(ligne1).Length; indexCar++)
                     {
@@ -845,9 +845,9 @@ namespace MappingServiceBdd
                     }
                 }
             }
-            catch (Exception exception11)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception11);
+                TraceErreur.TracerErreur(exception);
             }
 
             adresse = 0x168b0;
@@ -856,26 +856,26 @@ namespace MappingServiceBdd
             int typeLecteurCentrale2 = 0;
             // This reads the TypeLecteurCentrale id of each position, which the transit delay
             // table keys on through Lecteur2.
-            DataSet dataSet10 = dta.GetDataSet("Select * From TypeLecteurCentrale where Centrale = " + Centrale);
+            DataSet dsTypeLecteurCentrale = dta.GetDataSet("Select * From TypeLecteurCentrale where Centrale = " + Centrale);
             try
             {
                 int ligne;
-                for (ligne = 0; ligne < dataSet10.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsTypeLecteurCentrale.Tables[0].Rows.Count; ligne++)
                 {
-                    switch (int.Parse(dataSet10.Tables[0].Rows[ligne]["Position"].ToString()))
+                    switch (int.Parse(dsTypeLecteurCentrale.Tables[0].Rows[ligne]["Position"].ToString()))
                     {
                         case 1:
-                            typeLecteurCentrale1 = int.Parse(dataSet10.Tables[0].Rows[ligne]["TypeLecteurCentrale"].ToString());
+                            typeLecteurCentrale1 = int.Parse(dsTypeLecteurCentrale.Tables[0].Rows[ligne]["TypeLecteurCentrale"].ToString());
                             break;
                         case 2:
-                            typeLecteurCentrale2 = int.Parse(dataSet10.Tables[0].Rows[ligne]["TypeLecteurCentrale"].ToString());
+                            typeLecteurCentrale2 = int.Parse(dsTypeLecteurCentrale.Tables[0].Rows[ligne]["TypeLecteurCentrale"].ToString());
                             break;
                     }
                 }
             }
-            catch (Exception exception12)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception12);
+                TraceErreur.TracerErreur(exception);
             }
 
             int delai = 0;
@@ -883,17 +883,17 @@ namespace MappingServiceBdd
             // Transit delays are sent in seconds over two bytes, indexed by the 1-based address of
             // Lecteur1. The table for position 1 starts at 0x168B0 and the one for position 2 at
             // 0x16AB0. Each table holds 256 entries.
-            DataSet dataSet11 = dta.GetDataSet("Select * From DelaiTransit Where Lecteur2 =" + typeLecteurCentrale1 + " Or Lecteur2 = " + typeLecteurCentrale2 + " order by Lecteur2");
+            DataSet dsDelaiTransit = dta.GetDataSet("Select * From DelaiTransit Where Lecteur2 =" + typeLecteurCentrale1 + " Or Lecteur2 = " + typeLecteurCentrale2 + " order by Lecteur2");
             try
             {
                 int ligne;
-                for (ligne = 0; ligne < dataSet11.Tables[0].Rows.Count; ligne++)
+                for (ligne = 0; ligne < dsDelaiTransit.Tables[0].Rows.Count; ligne++)
                 {
-                    delai = int.Parse(dataSet11.Tables[0].Rows[ligne]["Delai"].ToString()) * 60;
-                    adresseDelai = this.GetAdresseLecteur(int.Parse(dataSet11.Tables[0].Rows[ligne]["Lecteur1"].ToString())) - 1;
+                    delai = int.Parse(dsDelaiTransit.Tables[0].Rows[ligne]["Delai"].ToString()) * 60;
+                    adresseDelai = this.GetAdresseLecteur(int.Parse(dsDelaiTransit.Tables[0].Rows[ligne]["Lecteur1"].ToString())) - 1;
                     // When both positions share the same id, every matching row goes into the
                     // position 1 table.
-                    if (int.Parse(dataSet11.Tables[0].Rows[ligne]["Lecteur2"].ToString()) == typeLecteurCentrale1)
+                    if (int.Parse(dsDelaiTransit.Tables[0].Rows[ligne]["Lecteur2"].ToString()) == typeLecteurCentrale1)
                     {
                         adresseDelai = (adresseDelai * 2) + 0x168b0;
                     }
@@ -905,9 +905,9 @@ namespace MappingServiceBdd
                     ImageFutureSPI[adresseDelai + 1] = Convert.ToByte((delai & 0xff));
                 }
             }
-            catch (Exception exception13)
+            catch (Exception exception)
             {
-                TraceErreur.TracerErreur(exception13);
+                TraceErreur.TracerErreur(exception);
             }
         }
     }
