@@ -151,19 +151,19 @@ namespace MappingServiceBdd
 
             InitImage(ref this.ImageFutureSPI, 255, 32, adresse);
 
-            DataSet resultDA1 = dtGroupe.GetDataSet("SELECT * FROM CentraleCodeSite Where Centrale = " + _centrale);
+            DataSet dsCodeSite = dtGroupe.GetDataSet("SELECT * FROM CentraleCodeSite Where Centrale = " + _centrale);
 
             int g = 0;
 
             try
             {
-                for (k = 0; k < resultDA1.Tables[0].Rows.Count; k++)
+                for (k = 0; k < dsCodeSite.Tables[0].Rows.Count; k++)
                 {
                     // The codeSite column is cast straight to int, so any other column type throws
                     // and stops the loop. Site codes are stored big-endian two bytes apart; a
                     // 32-byte area holds 16 codes.
-                    ImageFutureSPI[adresse] = (byte)(((int)resultDA1.Tables[0].Rows[k]["codeSite"] / 256) & 0xFF);
-                    ImageFutureSPI[adresse + 1] = (byte)((int)resultDA1.Tables[0].Rows[k]["codeSite"] & 0xFF);
+                    ImageFutureSPI[adresse] = (byte)(((int)dsCodeSite.Tables[0].Rows[k]["codeSite"] / 256) & 0xFF);
+                    ImageFutureSPI[adresse + 1] = (byte)((int)dsCodeSite.Tables[0].Rows[k]["codeSite"] & 0xFF);
                     adresse += 2;
                     g++;
                 }
@@ -190,7 +190,7 @@ namespace MappingServiceBdd
 
             InitImage(ref this.ImageFutureSPI, 255, 12288, adresse);
 
-            DataSet resultDA2 = dtGroupe.GetDataSet("SELECT * FROM MessageC1P2FX Where Centrale = " + _centrale);
+            DataSet dsMessage = dtGroupe.GetDataSet("SELECT * FROM MessageC1P2FX Where Centrale = " + _centrale);
 
             int addr = 0;
 
@@ -199,23 +199,23 @@ namespace MappingServiceBdd
 
             try
             {
-                for (j = 0; j < resultDA2.Tables[0].Rows.Count; j++)
+                for (j = 0; j < dsMessage.Tables[0].Rows.Count; j++)
                 {
                     // An empty Ligne1 or Ligne2 leaves that line blank.
                     ligneUn = "";
                     ligneDeux = "";
-                    if (resultDA2.Tables[0].Rows[j]["Ligne1"].ToString() != "")
-                        ligneUn = resultDA2.Tables[0].Rows[j]["Ligne1"].ToString().ToUpper();
+                    if (dsMessage.Tables[0].Rows[j]["Ligne1"].ToString() != "")
+                        ligneUn = dsMessage.Tables[0].Rows[j]["Ligne1"].ToString().ToUpper();
 
-                    if (resultDA2.Tables[0].Rows[j]["Ligne2"].ToString() != "")
-                        ligneDeux = resultDA2.Tables[0].Rows[j]["Ligne2"].ToString().ToUpper();
+                    if (dsMessage.Tables[0].Rows[j]["Ligne2"].ToString() != "")
+                        ligneDeux = dsMessage.Tables[0].Rows[j]["Ligne2"].ToString().ToUpper();
 
                     // The target address is the slot of the row's message.
-                    if (resultDA2.Tables[0].Rows[j]["Message"].ToString().Length != 0)
+                    if (dsMessage.Tables[0].Rows[j]["Message"].ToString().Length != 0)
                     {
                         // Each message takes 32 bytes, two 16-character lines; message 2 starts at
                         // 80048 + 64.
-                        addr = adresse + (32 * (int.Parse(resultDA2.Tables[0].Rows[j]["Message"].ToString())));
+                        addr = adresse + (32 * (int.Parse(dsMessage.Tables[0].Rows[j]["Message"].ToString())));
                     }
 
                     for (k = 0; k < Encoding.Default.GetBytes(ligneUn).Length; k++)
@@ -242,23 +242,23 @@ namespace MappingServiceBdd
 
             adresse = 92336;
             InitImage(ref ImageFutureSPI, 255, 256 * 2, adresse);
-            int delai1er = 0;
-            int delai2eme = 0;
+            int typeLecteurCentrale1 = 0;
+            int typeLecteurCentrale2 = 0;
 
-            DataSet resultDA3 = dtGroupe.GetDataSet("Select * From TypeLecteurCentrale where Centrale = " + _centrale);
+            DataSet dsTypeLecteurCentrale = dtGroupe.GetDataSet("Select * From TypeLecteurCentrale where Centrale = " + _centrale);
             try
             {
-                for (k = 0; k < resultDA3.Tables[0].Rows.Count; k++)
+                for (k = 0; k < dsTypeLecteurCentrale.Tables[0].Rows.Count; k++)
                 {
                     // The reader type at Position 1 or 2 picks which destination's transit delays
                     // get loaded; other positions are ignored.
-                    switch (int.Parse(resultDA3.Tables[0].Rows[k]["Position"].ToString()))
+                    switch (int.Parse(dsTypeLecteurCentrale.Tables[0].Rows[k]["Position"].ToString()))
                     {
                         case 1:
-                            delai1er = int.Parse(resultDA3.Tables[0].Rows[k]["TypeLecteurCentrale"].ToString());
+                            typeLecteurCentrale1 = int.Parse(dsTypeLecteurCentrale.Tables[0].Rows[k]["TypeLecteurCentrale"].ToString());
                             break;
                         case 2:
-                            delai2eme = int.Parse(resultDA3.Tables[0].Rows[k]["TypeLecteurCentrale"].ToString());
+                            typeLecteurCentrale2 = int.Parse(dsTypeLecteurCentrale.Tables[0].Rows[k]["TypeLecteurCentrale"].ToString());
                             break;
                     }
                 }
@@ -273,17 +273,17 @@ namespace MappingServiceBdd
             int Delai = 0;
             int adrLecteur = 0;
 
-            DataSet resultDA4 = dtGroupe.GetDataSet("Select * From DelaiTransit Where Lecteur2 =" + delai1er + " Or Lecteur2 = " + delai2eme + " order by Lecteur2");
+            DataSet dsDelaiTransit = dtGroupe.GetDataSet("Select * From DelaiTransit Where Lecteur2 =" + typeLecteurCentrale1 + " Or Lecteur2 = " + typeLecteurCentrale2 + " order by Lecteur2");
             try
             {
-                for (k = 0; k < resultDA4.Tables[0].Rows.Count; k++)
+                for (k = 0; k < dsDelaiTransit.Tables[0].Rows.Count; k++)
                 {
                     // Delay minutes are stored in seconds, big-endian; 5 becomes 300, written as 1
                     // and 44.
-                    Delai = (int.Parse(resultDA4.Tables[0].Rows[k]["Delai"].ToString()) * 60);
-                    adrLecteur = (GetAdresseLecteur(int.Parse(resultDA4.Tables[0].Rows[k]["Lecteur1"].ToString())) - 1);
+                    Delai = (int.Parse(dsDelaiTransit.Tables[0].Rows[k]["Delai"].ToString()) * 60);
+                    adrLecteur = (GetAdresseLecteur(int.Parse(dsDelaiTransit.Tables[0].Rows[k]["Lecteur1"].ToString())) - 1);
 
-                    if (int.Parse(resultDA4.Tables[0].Rows[k]["Lecteur2"].ToString()) == delai1er)
+                    if (int.Parse(dsDelaiTransit.Tables[0].Rows[k]["Lecteur2"].ToString()) == typeLecteurCentrale1)
                         adrLecteur = adrLecteur * 2 + adresse;
                     else
                         adrLecteur = adrLecteur * 2 + adresse + 512;
@@ -361,17 +361,17 @@ namespace MappingServiceBdd
             adresse = 43376;   //0xA970
             InitImage(ref this.ImageFutureSPI, 255, 2304, adresse);
 
-            DataSet resultDA1 = dtPlage.GetDataSet("SELECT * FROM Férié ORDER BY Date");
+            DataSet dsFérié = dtPlage.GetDataSet("SELECT * FROM Férié ORDER BY Date");
 
             string Periode = "";
             try // empécher le plantage si pb mais aussi lorsqu'il n'y a pas de tableau
             {
-                for (int j = 0; j < resultDA1.Tables[0].Rows.Count; j++)
+                for (int j = 0; j < dsFérié.Tables[0].Rows.Count; j++)
                 {
                     // Each holiday becomes a 12-character ddMMyy+ddMMyy span, for example
                     // 251223251223. A DBNull in Date or Au fails the cast and stops the loop.
-                    Periode = ((DateTime)resultDA1.Tables[0].Rows[j]["Date"]).ToString("ddMMyy") + ((DateTime)resultDA1.Tables[0].Rows[j]["Au"]).ToString("ddMMyy");
-                    adresse = ChargementPeriode(adresse, Periode, ((bool)resultDA1.Tables[0].Rows[j]["Renouvelable"]) ? 1 : 0);
+                    Periode = ((DateTime)dsFérié.Tables[0].Rows[j]["Date"]).ToString("ddMMyy") + ((DateTime)dsFérié.Tables[0].Rows[j]["Au"]).ToString("ddMMyy");
+                    adresse = ChargementPeriode(adresse, Periode, ((bool)dsFérié.Tables[0].Rows[j]["Renouvelable"]) ? 1 : 0);
                 }
             }
             catch (Exception errExcep)
