@@ -238,16 +238,16 @@ namespace MappingServiceBdd
 			adresse = adresse + 240;
 
 			// PoolSorties
-			DataSet ds1 = db.GetDataSet("SELECT * FROM PoolSorties WHERE Centrale = " + Centrale + " Order By PoolSorties Asc");
+			DataSet dsPoolSorties = db.GetDataSet("SELECT * FROM PoolSorties WHERE Centrale = " + Centrale + " Order By PoolSorties Asc");
 
-			for (int i = 0; i < ds1.Tables[0].Rows.Count; i++)
+			for (int i = 0; i < dsPoolSorties.Tables[0].Rows.Count; i++)
 			{
 				int j = 0;
 				// Output pool n starts at the shifted base + (n - 1) * 21: one zero byte, then 10
 				// pairs of bytes. Sorties needs at least 100 characters here, because no padding
 				// is added.
-				Adresse = adresse + ((int.Parse(ds1.Tables[0].Rows[i]["PoolSorties"].ToString()) - 1) * 21);
-				str = ds1.Tables[0].Rows[i]["Sorties"].ToString();
+				Adresse = adresse + ((int.Parse(dsPoolSorties.Tables[0].Rows[i]["PoolSorties"].ToString()) - 1) * 21);
+				str = dsPoolSorties.Tables[0].Rows[i]["Sorties"].ToString();
 				ImageFutureSPI[Adresse] = 0;
 				Adresse++;
 
@@ -317,13 +317,13 @@ namespace MappingServiceBdd
 				adresse = adresse + 256;
 
 				// PoolSorties
-				DataSet ds1 = db.GetDataSet("SELECT * FROM PoolSorties WHERE Centrale = " + Centrale + " Order By PoolSorties Asc");
+				DataSet dsPoolSorties = db.GetDataSet("SELECT * FROM PoolSorties WHERE Centrale = " + Centrale + " Order By PoolSorties Asc");
 
-				for (int i = 0; i < ds1.Tables[0].Rows.Count; i++)
+				for (int i = 0; i < dsPoolSorties.Tables[0].Rows.Count; i++)
 				{
 					int j = 0;
-					Adresse = adresse + ((int.Parse(ds1.Tables[0].Rows[i]["PoolSorties"].ToString()) - 1) * 21);
-					str = ds1.Tables[0].Rows[i]["Sorties"].ToString();
+					Adresse = adresse + ((int.Parse(dsPoolSorties.Tables[0].Rows[i]["PoolSorties"].ToString()) - 1) * 21);
+					str = dsPoolSorties.Tables[0].Rows[i]["Sorties"].ToString();
 					ImageFutureSPI[Adresse] = 0;
 					Adresse++;
 
@@ -378,14 +378,14 @@ namespace MappingServiceBdd
 				// bytes are what remains.
 				ImageFutureSPI[adresse] = 0xff;
 				ImageFutureSPI[adresse + 1] = 0xff;
-				DataSet ds1 = db.GetDataSet("SELECT Lecteur.Lecteur, Lecteur.[Position] as pos FROM Lecteur" +
+				DataSet dsLecteur = db.GetDataSet("SELECT Lecteur.Lecteur, Lecteur.[Position] as pos FROM Lecteur" +
 												"   INNER JOIN GroupePlageLecteur ON Lecteur.Lecteur" +
 												" = GroupePlageLecteur.Lecteur Where Lecteur.Centrale = " + centrale + " And" +
 												" GroupePlageLecteur.Groupe = " + Groupe + "");
 
-				for (int i = 0; i < ds1.Tables[0].Rows.Count; i++)
+				for (int i = 0; i < dsLecteur.Tables[0].Rows.Count; i++)
 				{
-					Lecteur = int.Parse(ds1.Tables[0].Rows[i]["pos"].ToString()) - 1;
+					Lecteur = int.Parse(dsLecteur.Tables[0].Rows[i]["pos"].ToString()) - 1;
 					// There is no check for position >= 0 here, unlike in the first loop.
 					ImageFutureSPI[adresse + Lecteur] = 0;
 				}
