@@ -16,12 +16,12 @@ namespace MappingServiceBdd
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.sortieHandler = (Mappage.SortieEventHandler)Delegate.Combine(this.sortieHandler, value);
+                this.sortieHandler += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.sortieHandler = (Mappage.SortieEventHandler)Delegate.Remove(this.sortieHandler, value);
+                this.sortieHandler -= value;
             }
         }
         #endregion
@@ -425,25 +425,25 @@ namespace MappingServiceBdd
 			else
 				longueurChaine = 9;
 
-			for(int i2 = 0; i2 < nuplet.Length; i2 += longueurChaine)
+			for(int indexOctet = 0; indexOctet < nuplet.Length; indexOctet += longueurChaine)
 			{
 				i++;
 				if(longueurChaine == 9)
 				{
-					profil = nuplet[i2+2] + nuplet[i2+1] * 256;
-					equipement = nuplet[i2+5] + nuplet[i2+4] * 256 + nuplet[i2+3]*65536;
-					action = nuplet[i2+8] + nuplet[i2+7] * 256 + nuplet[i2+6]*65536;
+					profil = nuplet[indexOctet+2] + nuplet[indexOctet+1] * 256;
+					equipement = nuplet[indexOctet+5] + nuplet[indexOctet+4] * 256 + nuplet[indexOctet+3]*65536;
+					action = nuplet[indexOctet+8] + nuplet[indexOctet+7] * 256 + nuplet[indexOctet+6]*65536;
 				}
 				else
 				{
-					profil = nuplet[i2+2] + nuplet[i2+1] * 256;
-					equipement = (nuplet[i2+6] & 0xFF) + ((nuplet[i2+5] * 256) & 0xFFFF) + ((nuplet[i2+4] * 65536) & 0xFFFFFF) + ((nuplet[i2+3] * 16777216) & 0xFFFFFFFF);
-					action = (nuplet[i2+9] & 0xFF) + ((nuplet[i2+8] * 256) & 0xFFFF) + ((nuplet[i2+7] * 65536) & 0xFFFFFF);
+					profil = nuplet[indexOctet+2] + nuplet[indexOctet+1] * 256;
+					equipement = (nuplet[indexOctet+6] & 0xFF) + ((nuplet[indexOctet+5] * 256) & 0xFFFF) + ((nuplet[indexOctet+4] * 65536) & 0xFFFFFF) + ((nuplet[indexOctet+3] * 16777216) & 0xFFFFFFFF);
+					action = (nuplet[indexOctet+9] & 0xFF) + ((nuplet[indexOctet+8] * 256) & 0xFFFF) + ((nuplet[indexOctet+7] * 65536) & 0xFFFFFF);
 				}
 
 				bool COMMANDE_AUTO = false;
 
-				switch(nuplet[i2])
+				switch(nuplet[indexOctet])
 				{
 					
 					case 1:
@@ -581,7 +581,7 @@ namespace MappingServiceBdd
 							{
 								int retour = da.ExecuteNonQuery("DELETE FROM badge WHERE badge=" + BadgeActuel);
 								// On met a jour la table AutoCommande seulement si le badge a ete effectivement supprime
-								if(int.Parse(retour.ToString()) > 0)
+								if(retour > 0)
 								{
 									// The command bytes are bound to @commande, as Résa does for the same insert.
 									System.Data.Common.DbConnection cnx = providerName.ToUpper() == "SQLSERVER" || providerName.ToUpper() == "SYSTEM.DATA.SQLCLIENT"
@@ -604,7 +604,7 @@ namespace MappingServiceBdd
 							{
                                 int retour = da.ExecuteNonQuery("UPDATE badge SET supprimé=-1, statut=3 WHERE badge=" + BadgeActuel);
 								// On met a jour la table AutoCommande seulement si le badge a ete effectivement supprime
-								if(int.Parse(retour.ToString()) > 0)
+								if(retour > 0)
 									ExecuteAction("INSERT INTO AutoCommande(typeCommande, IndexAuto) VALUES(1," + BadgeActuel + ")");
 							}
 							#endregion
@@ -620,13 +620,13 @@ namespace MappingServiceBdd
 						if(action > 0)
 							SQLZone += " And Groupe = " + action;
 						DataSet dsZone = da.GetDataSet(SQLZone);
-						for(int i3 = 0; i3 < dsZone.Tables[0].Rows.Count; i3++)
+						for(int ligne = 0; ligne < dsZone.Tables[0].Rows.Count; ligne++)
 						{
-							ExecuteAction("UPDATE Badge SET StatutAPB = 0 Where Badge = " + int.Parse(dsZone.Tables[0].Rows[i3]["Badge"].ToString()));
-							ExecuteAction("DELETE FROM AutoCommande WHERE IndexAuto = " + int.Parse(dsZone.Tables[0].Rows[i3]["Badge"].ToString()) + " AND typeCommande = 1");
+							ExecuteAction("UPDATE Badge SET StatutAPB = 0 Where Badge = " + int.Parse(dsZone.Tables[0].Rows[ligne]["Badge"].ToString()));
+							ExecuteAction("DELETE FROM AutoCommande WHERE IndexAuto = " + int.Parse(dsZone.Tables[0].Rows[ligne]["Badge"].ToString()) + " AND typeCommande = 1");
 							// On ajoute une commande ligne COM
-							ExecuteAction("INSERT INTO CommandeCom(CodeOp, Commande, Centrale) VALUES ( 6, " + int.Parse(dsZone.Tables[0].Rows[i3]["Badge"].ToString()) + ", 0)");
-							ExecuteAction("INSERT INTO AutoCommande(IndexAuto, Centrale, typeCommande) VALUES (" + int.Parse(dsZone.Tables[0].Rows[i3]["Badge"].ToString()) + ", 0, 1)");
+							ExecuteAction("INSERT INTO CommandeCom(CodeOp, Commande, Centrale) VALUES ( 6, " + int.Parse(dsZone.Tables[0].Rows[ligne]["Badge"].ToString()) + ", 0)");
+							ExecuteAction("INSERT INTO AutoCommande(IndexAuto, Centrale, typeCommande) VALUES (" + int.Parse(dsZone.Tables[0].Rows[ligne]["Badge"].ToString()) + ", 0, 1)");
 
 							COMMANDE_AUTO = true;
 						}
