@@ -154,18 +154,20 @@ namespace MappingServiceBdd
             }
 
             // --- Automatisme ---
-            Int32 i1 = 0;
-            Int32 i2 = 0;
-            Int32 i4 = 0;
-            Int32 i5 = 0;
-            // i6 hands out intermediate resource numbers for chained events. It starts at 64 and
-            // skips any value with bit 3 set, so the numbers run 64-71, then 80-87. After 87 it
-            // reaches 96, which stops the loop, so there are at most 16 intermediate resources.
-            Int32 i6 = 64;
-            Int32 j1 = 0;
-            // j2 is the base of the order table. Each order takes 4 bytes, at j2 + j1 * 4.
-            Int32 j2 = 288; // -- Ordre Auto
-            Int32 j3 = 0;
+            Int32 evt1 = 0;
+            Int32 evt2 = 0;
+            Int32 evtAuto = 0;
+            Int32 nbAutos = 0;
+            // ressourceIntermediaire hands out intermediate resource numbers for chained events.
+            // It starts at 64 and skips any value with bit 3 set, so the numbers run 64-71, then
+            // 80-87. After 87 it reaches 96, which stops the loop, so there are at most 16
+            // intermediate resources.
+            Int32 ressourceIntermediaire = 64;
+            Int32 nbOrdres = 0;
+            // adresseOrdres is the base of the order table. Each order takes 4 bytes, at
+            // adresseOrdres + nbOrdres * 4.
+            Int32 adresseOrdres = 288; // -- Ordre Auto
+            Int32 echange = 0;
 
             StartAdr = 96;
             InitImage(ref ImageFuture, 0, 192, StartAdr);
@@ -175,14 +177,14 @@ namespace MappingServiceBdd
             Param1 = 0;
             Param2 = 0;
             Param3 = 0;
-            i1 = 0;
-            i2 = 0;
-            i4 = 0;
-            i5 = 0;
-            i6 = 64;
-            j1 = 0;
-            j2 = 288;
-            j3 = 0;
+            evt1 = 0;
+            evt2 = 0;
+            evtAuto = 0;
+            nbAutos = 0;
+            ressourceIntermediaire = 64;
+            nbOrdres = 0;
+            adresseOrdres = 288;
+            echange = 0;
 
             DataSet RsAuto = oReq.GetDataSet("SELECT * FROM Automatisme WHERE Centrale = " + Centrale + " ORDER BY Automatisme");
 
@@ -192,36 +194,36 @@ namespace MappingServiceBdd
                 {
                     Param1 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Ressource1"].ToString());
                     Param2 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Ressource2"].ToString());
-                    i1 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt1"].ToString());
-                    i2 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt2"].ToString());
+                    evt1 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt1"].ToString());
+                    evt2 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt2"].ToString());
 
                     // Event code 8 on the first event is turned into an extra order. Its output is
                     // a new intermediate resource, and the automation then watches that resource
                     // with event code 4.
-                    if (i1 == 8)
+                    if (evt1 == 8)
                     { // -- Evt 1 --
-                        if (i6 == 96)
+                        if (ressourceIntermediaire == 96)
                         {
                             break;
                         }
 
-                        ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
-                        ImageFuture[j2 + 1 + (j1 * 4)] = 0;
-                        ImageFuture[j2 + 2 + (j1 * 4)] = 4;
-                        ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
-                        Param1 = i6;
-                        j1++;
-                        i6++;
+                        ImageFuture[adresseOrdres + (nbOrdres * 4)] = (byte)Param1;
+                        ImageFuture[adresseOrdres + 1 + (nbOrdres * 4)] = 0;
+                        ImageFuture[adresseOrdres + 2 + (nbOrdres * 4)] = 4;
+                        ImageFuture[adresseOrdres + 3 + (nbOrdres * 4)] = (byte)ressourceIntermediaire;
+                        Param1 = ressourceIntermediaire;
+                        nbOrdres++;
+                        ressourceIntermediaire++;
                         // This skips values with bit 3 set. For example, 71 becomes 72, which
                         // becomes 80.
-                        if ((i6 & 8) > 0) i6 += 8;
+                        if ((ressourceIntermediaire & 8) > 0) ressourceIntermediaire += 8;
 
-                        if (i6 == 96)
+                        if (ressourceIntermediaire == 96)
                         {
                             break;
                         }
 
-                        i1 = 4;
+                        evt1 = 4;
                     }
 
                     // A nonzero Opération combines both resources into one order. Its result is a
@@ -229,100 +231,100 @@ namespace MappingServiceBdd
                     // event 4.
                     if (byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Opération"].ToString()) > 0)
                     { // -- Opération --
-                        if (i2 == 8)
+                        if (evt2 == 8)
                         { // -- Evt 2 --
-                            if (i6 == 96)
+                            if (ressourceIntermediaire == 96)
                             {
                                 break;
                             }
 
-                            ImageFuture[j2 + (j1 * 4)] = (byte)Param2;
-                            ImageFuture[j2 + 1 + (j1 * 4)] = 0;
-                            ImageFuture[j2 + 2 + (j1 * 4)] = 4;
-                            ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
-                            Param2 = i6;
-                            j1++;
-                            i6++;
-                            if ((i6 & 8) > 0)
-                                i6 += 8;
+                            ImageFuture[adresseOrdres + (nbOrdres * 4)] = (byte)Param2;
+                            ImageFuture[adresseOrdres + 1 + (nbOrdres * 4)] = 0;
+                            ImageFuture[adresseOrdres + 2 + (nbOrdres * 4)] = 4;
+                            ImageFuture[adresseOrdres + 3 + (nbOrdres * 4)] = (byte)ressourceIntermediaire;
+                            Param2 = ressourceIntermediaire;
+                            nbOrdres++;
+                            ressourceIntermediaire++;
+                            if ((ressourceIntermediaire & 8) > 0)
+                                ressourceIntermediaire += 8;
 
-                            if (i6 == 96)
+                            if (ressourceIntermediaire == 96)
                             {
                                 break;
                             }
 
-                            i2 = 4;
+                            evt2 = 4;
                         }
 
                         // When the second resource is 128 or above, the two resources and their
                         // events are swapped so that it comes first.
                         if (Param2 >= 128)
                         {
-                            j3 = Param2;
+                            echange = Param2;
                             Param2 = Param1;
-                            Param1 = j3;
-                            j3 = i2;
-                            i2 = i1;
-                            i1 = j3;
+                            Param1 = echange;
+                            echange = evt2;
+                            evt2 = evt1;
+                            evt1 = echange;
                         }
 
-                        if (i6 == 96)
+                        if (ressourceIntermediaire == 96)
                         {
                             break;
                         }
 
-                        ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
-                        ImageFuture[j2 + 1 + (j1 * 4)] = (byte)Param2;
-                        ImageFuture[j2 + 2 + (j1 * 4)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Opération"].ToString());
-                        ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
+                        ImageFuture[adresseOrdres + (nbOrdres * 4)] = (byte)Param1;
+                        ImageFuture[adresseOrdres + 1 + (nbOrdres * 4)] = (byte)Param2;
+                        ImageFuture[adresseOrdres + 2 + (nbOrdres * 4)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Opération"].ToString());
+                        ImageFuture[adresseOrdres + 3 + (nbOrdres * 4)] = (byte)ressourceIntermediaire;
 
-                        Param3 = i6;
-                        j1++;
+                        Param3 = ressourceIntermediaire;
+                        nbOrdres++;
 
-                        i6++;
-                        if ((i6 & 8) > 0) i6 += 8;
+                        ressourceIntermediaire++;
+                        if ((ressourceIntermediaire & 8) > 0) ressourceIntermediaire += 8;
 
-                        i4 = 4; // Ordre toujours sur évt 1
+                        evtAuto = 4; // Ordre toujours sur évt 1
                     }
                     else
                     {
                         // With no operation, the automation watches the first resource directly,
                         // using its own event code.
                         Param3 = Param1;
-                        i4 = i1;
+                        evtAuto = evt1;
                     }
 
-                    // Each automation entry is 6 bytes at 96 + i5 * 6: a 1-based index, the
+                    // Each automation entry is 6 bytes at 96 + nbAutos * 6: a 1-based index, the
                     // resource, the event, the action code, the action resource and the tempo.
-                    ImageFuture[StartAdr + (i5 * 6)] = (byte)(i5 + 1);
+                    ImageFuture[StartAdr + (nbAutos * 6)] = (byte)(nbAutos + 1);
 
                     // When RessourceAction is 0, event codes 4 and 8 are sent as 1 and 2. Other
                     // codes pass through unchanged.
                     if (Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["RessourceAction"].ToString()) == 0)
                     {
-                        if (i4 == 4)
+                        if (evtAuto == 4)
                         {
-                            i4 = 1;
+                            evtAuto = 1;
                         }
 
-                        if (i4 == 8)
+                        if (evtAuto == 8)
                         {
-                            i4 = 2;
+                            evtAuto = 2;
                         }
                     }
 
-                    ImageFuture[StartAdr + 1 + (i5 * 6)] = (byte)Param3;
-                    ImageFuture[StartAdr + 2 + (i5 * 6)] = (byte)i4;
-                    ImageFuture[StartAdr + 3 + (i5 * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["CodeAction"].ToString());
-                    ImageFuture[StartAdr + 4 + (i5 * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["RessourceAction"].ToString());
-                    ImageFuture[StartAdr + 5 + (i5 * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["TempoAction"].ToString());
+                    ImageFuture[StartAdr + 1 + (nbAutos * 6)] = (byte)Param3;
+                    ImageFuture[StartAdr + 2 + (nbAutos * 6)] = (byte)evtAuto;
+                    ImageFuture[StartAdr + 3 + (nbAutos * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["CodeAction"].ToString());
+                    ImageFuture[StartAdr + 4 + (nbAutos * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["RessourceAction"].ToString());
+                    ImageFuture[StartAdr + 5 + (nbAutos * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["TempoAction"].ToString());
 
-                    i5++;
+                    nbAutos++;
 
                     // The 1-based slot written into the image is stored back as IndexCentrale, so
                     // each database row can be matched to its position in the controller. The loop
                     // follows the ORDER BY Automatisme order.
-                    oReq.ExecuteNonQuery("UPDATE Automatisme Set IndexCentrale = " + i5 + " Where centrale = " + Centrale + " AND Automatisme = " + Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Automatisme"].ToString()));
+                    oReq.ExecuteNonQuery("UPDATE Automatisme Set IndexCentrale = " + nbAutos + " Where centrale = " + Centrale + " AND Automatisme = " + Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Automatisme"].ToString()));
                 }
             }
             catch (Exception ex)
