@@ -398,11 +398,11 @@ namespace MappingServiceBdd
                     // Each date is written as BCD: the decimal digit pairs are read as hex. For
                     // example, 25/12/23 becomes 0x25 0x12 0x23. The Date column must hold a
                     // DateTime for this cast to work.
-                    String dw11 = ((DateTime)RsFerie.Tables[0].Rows[LigneFerie]["Date"]).ToString("ddMMyy");
+                    String dateFerie = ((DateTime)RsFerie.Tables[0].Rows[LigneFerie]["Date"]).ToString("ddMMyy");
 
-                    ImageFuture[StartAdr + (LigneFerie * 3)] = byte.Parse(dw11.Substring(0, 2), NumberStyles.HexNumber);
-                    ImageFuture[StartAdr + 1 + (LigneFerie * 3)] = byte.Parse(dw11.Substring(2, 2), NumberStyles.HexNumber);
-                    ImageFuture[StartAdr + 2 + (LigneFerie * 3)] = byte.Parse(dw11.Substring(4, 2), NumberStyles.HexNumber);
+                    ImageFuture[StartAdr + (LigneFerie * 3)] = byte.Parse(dateFerie.Substring(0, 2), NumberStyles.HexNumber);
+                    ImageFuture[StartAdr + 1 + (LigneFerie * 3)] = byte.Parse(dateFerie.Substring(2, 2), NumberStyles.HexNumber);
+                    ImageFuture[StartAdr + 2 + (LigneFerie * 3)] = byte.Parse(dateFerie.Substring(4, 2), NumberStyles.HexNumber);
                 }
             }
             catch (Exception ex)
@@ -439,13 +439,13 @@ namespace MappingServiceBdd
             // --- Séries Badges ---
             StartAdr = 1504;
 
-            Int32 t1 = 0;
-            Int32 t2 = 0;
+            Int32 statut = 0;
+            Int32 statutAPB = 0;
             Int32 Activation = 0;
             Int32 serie = 0;
             Int32 nb = 0;
             Int32 Ptr = 8;
-            Int32 iAPB1 = ParamInstall("APBGlobal", 0);
+            Int32 apbGlobal = ParamInstall("APBGlobal", 0);
 
             // Badges are read grouped by series. A row with IndexSérie 0 opens a new series, and
             // the rows after it are added to that series.
@@ -487,7 +487,7 @@ namespace MappingServiceBdd
                         Ptr = 8;
                     }
 
-                    t1 = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["Statut"].ToString());
+                    statut = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["Statut"].ToString());
 
                     // Status 3 is forced when the validity has not started yet, when it has
                     // already ended, when the group is forbidden, or when the badge is deleted. A
@@ -497,7 +497,7 @@ namespace MappingServiceBdd
                     {
                         if (DateTime.Now.CompareTo(d) <= 0)
                         {
-                            t1 = 3;
+                            statut = 3;
                         }
                     }
 
@@ -505,38 +505,38 @@ namespace MappingServiceBdd
                     {
                         if (DateTime.Now.CompareTo(d) >= 0)
                         {
-                            t1 = 3;
+                            statut = 3;
                         }
                     }
 
                     if (BadgeInterdit[Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["groupe"].ToString())] == 1)
                     {
-                        t1 = 3;
+                        statut = 3;
                     }
 
                     if (Boolean.Parse(RsBadges.Tables[0].Rows[LigneBadge]["supprimé"].ToString()))
                     {
-                        t1 = 3;
+                        statut = 3;
                     }
 
                     Activation = Boolean.Parse(RsBadges.Tables[0].Rows[LigneBadge]["ActivationAlarme"].ToString()) ? 2 : 0;
 
                     // --- Version et type APB ---
-                    if (iAPB1 > 0)
+                    if (apbGlobal > 0)
                     { // --- Global APB
-                        t2 = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString());
+                        statutAPB = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString());
                     }
                     else
                     { // --- Individuel 
                         // In individual APB mode only StatutAPB 3 is kept. Any other value is sent
                         // as 0.
-                        t2 = (Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString()) == 3 ? 3 : 0);
+                        statutAPB = (Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString()) == 3 ? 3 : 0);
                     }
 
                     // Each badge takes two bytes. The first holds the status in bits 6-7 and the
                     // APB status in bits 4-5, plus the group rights and the alarm value 2. For
                     // example, status 1 with APB 0, rights 8 and no alarm gives 0x48.
-                    ImageFuture[StartAdr + Ptr] = (byte)((t1 * 64) + (t2 * 16) + Droits[Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["groupe"].ToString())] + Activation);
+                    ImageFuture[StartAdr + Ptr] = (byte)((statut * 64) + (statutAPB * 16) + Droits[Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["groupe"].ToString())] + Activation);
                     Ptr += 1;
 
                     // A PlageAccès of 255 means no range and is sent as 0. Other values are
@@ -578,7 +578,7 @@ namespace MappingServiceBdd
             // --- Plages horaires ---
             StartAdr = 16384;
 
-            Int32 c = 0;
+            Int32 plageHoraire = 0;
 
             // Time ranges use 128 bytes each from 16384. The cleared block is 1024 bytes long.
             InitImage(ref ImageFuture, 0, 1024, StartAdr);
@@ -599,10 +599,10 @@ namespace MappingServiceBdd
                     CreneauJour[5] = RsPlageHoraire.Tables[0].Rows[LignePlage]["Samedi"].ToString();
                     CreneauJour[6] = RsPlageHoraire.Tables[0].Rows[LignePlage]["Dimanche"].ToString();
                     CreneauJour[7] = RsPlageHoraire.Tables[0].Rows[LignePlage]["Feriés"].ToString();
-                    c = Int32.Parse(RsPlageHoraire.Tables[0].Rows[LignePlage]["PlageHoraire"].ToString()) - 1;
+                    plageHoraire = Int32.Parse(RsPlageHoraire.Tables[0].Rows[LignePlage]["PlageHoraire"].ToString()) - 1;
 
                     // PlageHoraire is 1-based. For example, range 2 starts at 16384 + 128 = 16512.
-                    StartAdr = 16384 + (c * 128);
+                    StartAdr = 16384 + (plageHoraire * 128);
 
                     // --- Chargerment des créneaux ---
                     for (Int32 Jour = 0; Jour < 8; Jour++)
