@@ -641,7 +641,7 @@ namespace MappingServiceBdd
             byte[] GroupeFPByte = new byte[17];
 
             int pos = 0;
-            string XXXXXXXXX = "";
+            string chaineSorties = "";
             string Req;
 
             //Carte I/O
@@ -666,10 +666,10 @@ namespace MappingServiceBdd
                     TabCarte[pos - 1] = DsCarteIO.Tables[0].Rows[IndexCarteIO]["CodeSortie"].ToString().PadLeft(10, '0');
 
                 }
-                XXXXXXXXX = "0000";
+                chaineSorties = "0000";
                 for (int Cpt = 0; Cpt < 10; Cpt++)
                 {
-                    XXXXXXXXX = XXXXXXXXX + TabCarte[Cpt];
+                    chaineSorties = chaineSorties + TabCarte[Cpt];
                 }
 
 
@@ -678,7 +678,7 @@ namespace MappingServiceBdd
                 {
                     // The output bytes go into positions 4 to 16, after the 4 reader bytes. Chunks
                     // are taken from the end of the string, as for the I/O cards.
-                    GroupeFPByte[Ind / 8 + 4] = byte.Parse(ConvB2DInv2(XXXXXXXXX.Substring(96 - Ind, 8)).ToString());
+                    GroupeFPByte[Ind / 8 + 4] = byte.Parse(ConvB2DInv2(chaineSorties.Substring(96 - Ind, 8)).ToString());
                 }
 
             }

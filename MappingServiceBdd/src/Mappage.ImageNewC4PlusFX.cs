@@ -249,12 +249,12 @@ namespace MappingServiceBdd
                             temp = (int)DsLecteurs.Tables[0].Rows[i]["TempoSECUR"];
                             ImageFutureSPI[++Offset] = (byte)(temp);
 
-                            long temp2 = long.Parse(DsLecteurs.Tables[0].Rows[i]["TempoSENS"].ToString());
-                            long temp3 = long.Parse(DsLecteurs.Tables[0].Rows[i]["TempoSENS2"].ToString());
-                            ImageFutureSPI[++Offset] = (byte)(temp2 / 0x100 & 0xFF);
-                            ImageFutureSPI[++Offset] = (byte)(temp2 & 0xFF);
-                            ImageFutureSPI[++Offset] = (byte)(temp3 / 0x100 & 0xFF);
-                            ImageFutureSPI[++Offset] = (byte)(temp3 & 0xFF);
+                            long tempoSens = long.Parse(DsLecteurs.Tables[0].Rows[i]["TempoSENS"].ToString());
+                            long tempoSens2 = long.Parse(DsLecteurs.Tables[0].Rows[i]["TempoSENS2"].ToString());
+                            ImageFutureSPI[++Offset] = (byte)(tempoSens / 0x100 & 0xFF);
+                            ImageFutureSPI[++Offset] = (byte)(tempoSens & 0xFF);
+                            ImageFutureSPI[++Offset] = (byte)(tempoSens2 / 0x100 & 0xFF);
+                            ImageFutureSPI[++Offset] = (byte)(tempoSens2 & 0xFF);
                             ImageFutureSPI[++Offset] = byte.Parse(DsLecteurs.Tables[0].Rows[i]["NbreEnrolement"].ToString());
                             ImageFutureSPI[++Offset] = (byte)(bool.Parse(DsLecteurs.Tables[0].Rows[i]["BuzzerBioVein"].ToString()) ? 1 : 0);
                             ImageFutureSPI[++Offset] = (byte)(bool.Parse(DsLecteurs.Tables[0].Rows[i]["EffractionBioVein"].ToString()) ? 1 : 0);
