@@ -236,7 +236,7 @@ namespace MappingServiceBdd
 
             //Paramètres lecteurs
             int position = 0;
-            int alimClavierVert = 0, alimClavierOrange = 0, type = 0;
+            int typeLecteur1 = 0, typeLecteur2 = 0, type = 0;
             // One row per reader position. Position 1 uses the block at offset 0, and any other
             // position uses the block at offset 17.
             DataSet dsTypeLecteurCentrale = da.GetDataSet("SELECT * FROM TypeLecteurCentrale WHERE Centrale = " + _centrale + " ORDER BY [position]");
@@ -281,9 +281,9 @@ namespace MappingServiceBdd
                     // The mapped types are kept so the door section below can tell which reader
                     // type sits at each position.
                     if (index == 1)
-                        alimClavierVert = type;
+                        typeLecteur1 = type;
                     else
-                        alimClavierOrange = type;
+                        typeLecteur2 = type;
 
                     // The type byte is written before the parameters. The switch uses the mapped
                     // value, not the raw one.
@@ -634,21 +634,21 @@ namespace MappingServiceBdd
                     if ((int)dsLecteur.Tables[0].Rows[i2]["Position"] == 1)
                     {
                         position = 48;
-                        if (alimClavierVert == 20)
+                        if (typeLecteur1 == 20)
                             bLecteurBadgeyExterne = true;
-                        if (alimClavierVert == 100)
+                        if (typeLecteur1 == 100)
                             bLecteurBadgeyInterne = true;
-                        if (alimClavierVert == 103)
+                        if (typeLecteur1 == 103)
                             bLecteurBioVeinFX = true;
                     }
                     else
                     {
                         position = 80;
-                        if (alimClavierOrange == 20)
+                        if (typeLecteur2 == 20)
                             bLecteurBadgeyExterne = true;
-                        if (alimClavierOrange == 100)
+                        if (typeLecteur2 == 100)
                             bLecteurBadgeyInterne = true;
-                        if (alimClavierOrange == 103)
+                        if (typeLecteur2 == 103)
                             bLecteurBioVeinFX = true;
                     }
 
@@ -783,8 +783,8 @@ namespace MappingServiceBdd
                             // The opening happens before the counter is updated. If the update
                             // fails, the next build opens the reader again.
                             OuvertureLecteur(_centrale, int.Parse(dsLecteur.Tables[0].Rows[i2]["Position"].ToString()));
-                            int nbEssais = int.Parse(dsLecteur.Tables[0].Rows[i2]["Télécommande"].ToString()) - 4;
-                            sqlCommande = "UPDATE lecteur SET Télécommande=" + nbEssais.ToString() + " WHERE lecteur=" + (int)dsLecteur.Tables[0].Rows[i2]["Lecteur"];
+                            int telecommande = int.Parse(dsLecteur.Tables[0].Rows[i2]["Télécommande"].ToString()) - 4;
+                            sqlCommande = "UPDATE lecteur SET Télécommande=" + telecommande.ToString() + " WHERE lecteur=" + (int)dsLecteur.Tables[0].Rows[i2]["Lecteur"];
                             da.ExecuteNonQuery(sqlCommande);
 
                         }
