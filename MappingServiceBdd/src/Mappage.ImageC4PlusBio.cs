@@ -25,10 +25,10 @@ namespace MappingServiceBdd
 			bool estUnLecteur = false;
 			int modeMemoire = 0;
 				
-			DataAccess.DataAccess dataAccess1 = DataProvider.GetDataAccess(connectionString,providerName);
+			DataAccess.DataAccess dataAccess = DataProvider.GetDataAccess(connectionString,providerName);
 			// Only the first 16 site codes are kept, and slots with no row stay 0. The array is
 			// filled here but no later step in this method reads it.
-			DataSet dataSetCS = dataAccess1.GetDataSet("SELECT CodeSite From CentraleCodeSite Where Centrale = " + Centrale);
+			DataSet dataSetCS = dataAccess.GetDataSet("SELECT CodeSite From CentraleCodeSite Where Centrale = " + Centrale);
 			try
 			{
 				for (int codeSites = 0; codeSites < dataSetCS.Tables[0].Rows.Count; codeSites++)
@@ -47,7 +47,7 @@ namespace MappingServiceBdd
 			// Runs before the unit row is read, whatever that row holds.
 			ParamInstall("CodeDistributeur",0);
 						
-			DataSet dataSetCentrale = dataAccess1.GetDataSet("Select * From Centrale Where Centrale = " + Centrale);
+			DataSet dataSetCentrale = dataAccess.GetDataSet("Select * From Centrale Where Centrale = " + Centrale);
 			try
 			{
 				if (dataSetCentrale.Tables[0].Rows.Count > 0)
@@ -98,7 +98,7 @@ namespace MappingServiceBdd
 				// version.
 				index = 80;
 
-				DataSet dataSetLecteur = dataAccess1.GetDataSet("Select * From Lecteur Where Centrale=" + Centrale);
+				DataSet dataSetLecteur = dataAccess.GetDataSet("Select * From Lecteur Where Centrale=" + Centrale);
 				for (int lecteur=0; lecteur<dataSetLecteur.Tables[0].Rows.Count; lecteur++)
                 {
 					// On a single-reader unit the range bytes are forced to 0 and the code to "0".
@@ -170,7 +170,7 @@ namespace MappingServiceBdd
 			// Clears the 2304 bytes from 112, which is room for 16 blocks of 144 bytes. The query
 			// only loads ranges 1 to 8.
 			InitImage(ref ImageFuture,0,2304,index);
-			DataSet dataSetPlageAutom = dataAccess1.GetDataSet("SELECT * FROM PlageAutom Where PlageAutom <= 8 ORDER BY PlageAutom");
+			DataSet dataSetPlageAutom = dataAccess.GetDataSet("SELECT * FROM PlageAutom Where PlageAutom <= 8 ORDER BY PlageAutom");
 			try
 			{
 				for (int i=0; i< dataSetPlageAutom.Tables[0].Rows.Count;i++)
@@ -204,7 +204,7 @@ namespace MappingServiceBdd
 			// Clears 192 bytes, which is 32 entries of 6 bytes. This matches the TOP 32 in the
 			// query, so the holiday table never goes past 7248.
 			InitImage(ref ImageFuture,0,192,index);
-			DataSet dataSetFeries = dataAccess1.GetDataSet("SELECT TOP 32 * FROM Férié ORDER BY Date");
+			DataSet dataSetFeries = dataAccess.GetDataSet("SELECT TOP 32 * FROM Férié ORDER BY Date");
 			try
 			{
 				for (int jourFeries=0; jourFeries< dataSetFeries.Tables[0].Rows.Count; jourFeries++)
@@ -234,7 +234,7 @@ namespace MappingServiceBdd
 			// Clears 4608 bytes from 2432, which is room for 32 blocks of 144 bytes ending at
 			// 7040, just below the holiday table.
 			InitImage(ref ImageFuture,0,4608,index);
-			DataSet dataSetPlageHoraire  = dataAccess1.GetDataSet("Select * From PlageHoraire ORDER BY PlageHoraire");
+			DataSet dataSetPlageHoraire  = dataAccess.GetDataSet("Select * From PlageHoraire ORDER BY PlageHoraire");
 			try
 			{
 				for (int i=0; i< dataSetPlageHoraire.Tables[0].Rows.Count;i++)
@@ -267,7 +267,7 @@ namespace MappingServiceBdd
 			int[] groupes = new int[101];
 			int numgrp = 0;
 
-			DataSet dataSetGroupeModifiable = dataAccess1.GetDataSet("Select Groupe, Interdit From Groupe Where Groupe<= 100");
+			DataSet dataSetGroupeModifiable = dataAccess.GetDataSet("Select Groupe, Interdit From Groupe Where Groupe<= 100");
 			try
 			{
 				for (int groupemax=0; groupemax<dataSetGroupeModifiable.Tables[0].Rows.Count; groupemax++)
@@ -283,7 +283,7 @@ namespace MappingServiceBdd
 
 
 			index=7264;
-			DataSet dataSetGpePLecteur = dataAccess1.GetDataSet("Select * From GroupePlageLecteur Where Lecteur In(Select Lecteur From Lecteur Where Centrale = " + Centrale + ")");
+			DataSet dataSetGpePLecteur = dataAccess.GetDataSet("Select * From GroupePlageLecteur Where Lecteur In(Select Lecteur From Lecteur Where Centrale = " + Centrale + ")");
 			try
 			{
 				for (int gpecentral=0; gpecentral<dataSetGpePLecteur.Tables[0].Rows.Count; gpecentral++)
@@ -308,7 +308,7 @@ namespace MappingServiceBdd
 			string tempMessageLigne2 = "";
 			string longueurLigne="";
 			int longueur=0;
-			DataSet dataSetMessage = dataAccess1.GetDataSet("Select Ligne1, Ligne2, Message From Message Where Centrale = " + Centrale);
+			DataSet dataSetMessage = dataAccess.GetDataSet("Select Ligne1, Ligne2, Message From Message Where Centrale = " + Centrale);
 			try
 			{
 				for (int message=0; message< dataSetMessage.Tables[0].Rows.Count; message++)
@@ -337,19 +337,19 @@ namespace MappingServiceBdd
 									tempMessageLigne1 = " " + tempMessageLigne1 ;
 								}
 							}
-							for (int tm1=0; tm1<16; tm1++)
+							for (int indexCar=0; indexCar<16; indexCar++)
 							{
 								// Each character is written as its byte in the default code page.
-								ImageFuture[index+tm1] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[tm1];
+								ImageFuture[index+indexCar] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[indexCar];
 							}
 							ImageFuture[index+0x11] = 0x20;
 							ImageFuture[index+0x12] = 0x00;
 						}
 						else
 						{
-							for (int tm1=0; tm1<tempMessageLigne1.Length; tm1++)
+							for (int indexCar=0; indexCar<tempMessageLigne1.Length; indexCar++)
 							{
-								ImageFuture[index+tm1] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[tm1];
+								ImageFuture[index+indexCar] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[indexCar];
 							}
 							// After a long line, a space byte marks where the text ends.
 							ImageFuture[index+tempMessageLigne1.Length] = 0x20; // ] + Espace --> pour identifier les caractères de fin
@@ -370,9 +370,9 @@ namespace MappingServiceBdd
 								tempMessageLigne2 = " " + tempMessageLigne2 ;
 							}
 						}
-						for (int tm2=0; tm2<16; tm2++)
+						for (int indexCar=0; indexCar<16; indexCar++)
 						{
-							ImageFuture[index+48+tm2] = System.Text.Encoding.Default.GetBytes(tempMessageLigne2)[tm2];
+							ImageFuture[index+48+indexCar] = System.Text.Encoding.Default.GetBytes(tempMessageLigne2)[indexCar];
 						}
 					}
 					else
@@ -423,9 +423,9 @@ namespace MappingServiceBdd
 						tempMessageLigne1 += tempMessageLigne2;
 
 						index = 25632 + 32 * (System.Int32.Parse(dataSetMessage.Tables[0].Rows[message]["Message"].ToString())-1);
-						for (int tm1=0; tm1 < 32; tm1++)
+						for (int indexCar=0; indexCar < 32; indexCar++)
 						{
-							ImageFuture[index+tm1] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[tm1];
+							ImageFuture[index+indexCar] = System.Text.Encoding.Default.GetBytes(tempMessageLigne1)[indexCar];
 						}
 					}
 				}
@@ -453,7 +453,7 @@ namespace MappingServiceBdd
 				// area is what gets sent.
 				if ( modeMemoire == 0 || modeMemoire == -1 )
 				{
-                  DataSet dataSetBadges = dataAccess1.GetDataSet("SELECT * FROM Badge ORDER BY Série, IndexSérie");
+                  DataSet dataSetBadges = dataAccess.GetDataSet("SELECT * FROM Badge ORDER BY Série, IndexSérie");
                   for (int badgelue=0; badgelue< dataSetBadges.Tables[0].Rows.Count; badgelue++)
                   {
                       
@@ -551,7 +551,7 @@ namespace MappingServiceBdd
 							  index++;
 						  }
 
-						  DataSet dataSetBadge = dataAccess1.GetDataSet("Select Badge,Slot1,Slot2 From CentraleBadge Where Centrale =" + Centrale
+						  DataSet dataSetBadge = dataAccess.GetDataSet("Select Badge,Slot1,Slot2 From CentraleBadge Where Centrale =" + Centrale
 							  +" and Badge = " + numeroBadge);
 						  if (dataSetBadge.Tables[0].Rows.Count > 0)
 						  {
