@@ -451,7 +451,7 @@ namespace MappingServiceBdd
 			
 				// Badges are written only in memory modes 0 and -1. In any other mode, the cleared
 				// area is what gets sent.
-				if ( modeMemoire == 0 || modeMemoire == -1 )
+				if ( modeMemoire == (int)TypeGestionMemoire.tgmI2c || modeMemoire == (int)TypeGestionMemoire.tgmRien )
 				{
                   DataSet dataSetBadges = dataAccess.GetDataSet("SELECT * FROM Badge ORDER BY Série, IndexSérie");
                   for (int badgelue=0; badgelue< dataSetBadges.Tables[0].Rows.Count; badgelue++)

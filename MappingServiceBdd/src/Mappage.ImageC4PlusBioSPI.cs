@@ -91,7 +91,7 @@ namespace MappingServiceBdd
             int ModeMemoire = int.Parse(objData.ExecuteScalar(CommandeSQL).ToString());
 
             // Mode 0 means no memory image is built for this unit, and nothing is allocated.
-            if (ModeMemoire == 0)
+            if (ModeMemoire == (int)TypeGestionMemoire.tgmI2c)
             {
                 return;
             }
@@ -101,7 +101,7 @@ namespace MappingServiceBdd
             // whose size depends on the memory mode (292000 bytes for mode 2 and above, 156000
             // otherwise). Example: max address 100 in mode 1 gives 100*34 + 156000 = 159400 bytes.
             // An empty badge table has no maximum and counts as 0.
-            TailleImageFuture = ((dsCentrale.Tables[0].Rows[0]["max"] == DBNull.Value) ? 0 : int.Parse(dsCentrale.Tables[0].Rows[0]["max"].ToString()) * 34) + ((ModeMemoire >= 2) ? 292000 : 156000);
+            TailleImageFuture = ((dsCentrale.Tables[0].Rows[0]["max"] == DBNull.Value) ? 0 : int.Parse(dsCentrale.Tables[0].Rows[0]["max"].ToString()) * 34) + ((ModeMemoire >= (int)TypeGestionMemoire.tgmSPIGD) ? 292000 : 156000);
             ImageFutureSPI = new byte[TailleImageFuture];
 
             //Vide ImageFutureSPI
@@ -245,14 +245,14 @@ namespace MappingServiceBdd
 
                         // In memory mode 2, fingerprint addresses are moved up by 0x3520 and
                         // stored as three big-endian bytes.
-                        Valeur = ((ModeMemoire == 2) ? 0x3520 : 0) + int.Parse(dsPersonnes.Tables[0].Rows[i]["AdresseEmp1"].ToString());
+                        Valeur = ((ModeMemoire == (int)TypeGestionMemoire.tgmSPIGD) ? 0x3520 : 0) + int.Parse(dsPersonnes.Tables[0].Rows[i]["AdresseEmp1"].ToString());
                         this.ImageFutureSPI[Offset_Image + 10] = (byte)((Valeur / 0x10000) & 0xff);
                         this.ImageFutureSPI[Offset_Image + 11] = (byte)((Valeur / 0x100) & 0xff);
                         this.ImageFutureSPI[Offset_Image + 12] = (byte)(Valeur & 0xff);
                     }
                     else
                     {
-                        Valeur = ((ModeMemoire == 2) ? 0x3520 : 0) + int.Parse(dsPersonnes.Tables[0].Rows[i]["AdresseEmp1"].ToString());
+                        Valeur = ((ModeMemoire == (int)TypeGestionMemoire.tgmSPIGD) ? 0x3520 : 0) + int.Parse(dsPersonnes.Tables[0].Rows[i]["AdresseEmp1"].ToString());
                         empreinte = dsPersonnes.Tables[0].Rows[i]["Empreinte1"].ToString();
                         this.ImageFutureSPI[Offset_Image + 8] = (byte)((empreinte.Length / 0x100) & 0xff);
                         this.ImageFutureSPI[Offset_Image + 9] = (byte)(empreinte.Length & 0xff);
@@ -261,7 +261,7 @@ namespace MappingServiceBdd
                         this.ImageFutureSPI[Offset_Image + 12] = (byte)(Valeur & 0xff);
                     }
 
-                    Valeur = ((ModeMemoire == 2) ? 0x3520 : 0) + int.Parse(dsPersonnes.Tables[0].Rows[i]["AdresseEmp2"].ToString());
+                    Valeur = ((ModeMemoire == (int)TypeGestionMemoire.tgmSPIGD) ? 0x3520 : 0) + int.Parse(dsPersonnes.Tables[0].Rows[i]["AdresseEmp2"].ToString());
                     empreinte2 = dsPersonnes.Tables[0].Rows[i]["Empreinte2"].ToString();
                     this.ImageFutureSPI[Offset_Image + 13] = (byte)((empreinte2.Length / 0x100) & 0xff);
                     this.ImageFutureSPI[Offset_Image + 14] = (byte)(empreinte2.Length & 0xff);
