@@ -918,14 +918,11 @@ namespace MappingServiceBdd
 
             //puis adresse dans la structure
             int Indice = 0;
-            long wpp;
             //144 octets de 0 à 143
             for (int Cpt = 0; Cpt < 144; Cpt++)
             {
                 //plage de 0 à 287 => il faut placer 144 plages 
-                wpp = TableauPlage[Cpt];
-
-                ImageFuture[adresse + Cpt] = (byte)wpp;
+                ImageFuture[adresse + Cpt] = (byte)TableauPlage[Cpt];
                 Indice = Indice + 2;
             }
 

@@ -631,8 +631,7 @@ namespace MappingServiceBdd
 			DataAccess.DataAccess db;
 			db = DataProvider.GetDataAccess(connectionString, providerName);
 			// The count of boards with Mode 0 must be 255 or less, otherwise byte.Parse throws.
-			byte val = byte.Parse(db.ExecuteScalar("Select count(CarteIO) As Nombre From CarteIO Where Mode = 0").ToString());
-			return val;
+			return byte.Parse(db.ExecuteScalar("Select count(CarteIO) As Nombre From CarteIO Where Mode = 0").ToString());
 		}
 
 		private int AdresseCartesEntrees(int Centrale)

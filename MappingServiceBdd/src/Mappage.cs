@@ -176,9 +176,7 @@ namespace MappingServiceBdd
             {
                 // The cast requires the column to come back as a boxed int; any other type, a null
                 // or an error returns 0.
-                int resultat = (int)DA.ExecuteScalar(requete);
-
-                return resultat;
+                return (int)DA.ExecuteScalar(requete);
             }
             catch
             {
@@ -301,8 +299,7 @@ namespace MappingServiceBdd
             try
             {
                 // A missing row, a null or a non-boolean value is reported as connected (false).
-                bool valeur = bool.Parse(DA.ExecuteScalar(requete).ToString());
-                return valeur;
+                return bool.Parse(DA.ExecuteScalar(requete).ToString());
             }
             catch { return false; }
 
@@ -771,9 +768,7 @@ namespace MappingServiceBdd
 
             DataAccess.DataAccess DA = DataAccess.DataProvider.GetDataAccess(connectionString, providerName);
 
-            DataSet Info = DA.GetDataSet(requete);
-
-            return Info;
+            return DA.GetDataSet(requete);
         }
 
         public void UpdateNiveauAlerteDansCentrale(long code)
@@ -806,9 +801,7 @@ namespace MappingServiceBdd
 
             DataAccess.DataAccess DA = DataAccess.DataProvider.GetDataAccess(connectionString, providerName);
 
-            DataSet DS = DA.GetDataSet(requete);
-
-            return DS;
+            return DA.GetDataSet(requete);
         }
 
         /// <summary>
