@@ -453,14 +453,14 @@ namespace MappingServiceBdd
                 if (ds.Tables[0].Rows.Count > 0)
                 {
                     int mot = 0;
-                    string sd = ds.Tables[0].Rows[0]["motpasse"].ToString();
+                    string motPasse = ds.Tables[0].Rows[0]["motpasse"].ToString();
                     // Only the first four bytes of the password in the default code page are sent;
                     // a shorter password is replaced by four zero bytes instead of being padded.
-                    if (Encoding.Default.GetBytes(sd).Length >= 4)
+                    if (Encoding.Default.GetBytes(motPasse).Length >= 4)
                     {
                         for (int i = 0; i < 4; i++)
                         {
-                            ImageFuture[12 + i] = (Encoding.Default.GetBytes(sd))[i];
+                            ImageFuture[12 + i] = (Encoding.Default.GetBytes(motPasse))[i];
                         }
                     }
                     else
@@ -595,14 +595,14 @@ namespace MappingServiceBdd
                         else
                             ImageFuture[++LigneLecteur] = (byte)OriPlage;
 
-                        bool VBiometrior = bool.Parse(data.Tables[0].Rows[k]["ExigeEmpreinte"].ToString());
+                        bool exigeEmpreinte = bool.Parse(data.Tables[0].Rows[k]["ExigeEmpreinte"].ToString());
 
                         // Byte 2 holds the fingerprint schedule, the code schedule, or the
                         // integrated keypad schedule. A code schedule of 255 or more is sent as 0
                         // because it would not fit in a byte.
                         if (!lecteur) //si ce n'est pas un clavier intégré
                         {
-                            if (VBiometrior)
+                            if (exigeEmpreinte)
                                 ImageFuture[++LigneLecteur] = byte.Parse(data.Tables[0].Rows[k]["PlageEmpreinte"].ToString());
                             else
                                 if (int.Parse(data.Tables[0].Rows[k]["PlageCode"].ToString()) >= 255)
@@ -676,7 +676,7 @@ namespace MappingServiceBdd
                               " Where Lecteur = " + int.Parse(data.Tables[0].Rows[k]["Lecteur"].ToString()));
                         }
                         int Mode = 0;
-                        if (!VBiometrior)//sans empreite
+                        if (!exigeEmpreinte)//sans empreite
                         {
                             if (lecteur)// si c un clavier integrer
                             {
@@ -707,7 +707,7 @@ namespace MappingServiceBdd
                             Mode = int.Parse(data.Tables[0].Rows[k]["Télécommande"].ToString()) | 128;
                             // With fingerprint both bits 5 and 6 are set (96), and bit 4 then
                             // means access is allowed without a fingerprint.
-                            Mode |= VBiometrior ? 96 : 0;
+                            Mode |= exigeEmpreinte ? 96 : 0;
                             Mode |= bool.Parse(data.Tables[0].Rows[k]["AutoriseSansEmpreinte"].ToString()) ? 16 : 0;
                             Mode |= (bool.Parse(data.Tables[0].Rows[k]["AutoriseComptage"].ToString()) && (!ExistePlusdeUneCentraleAvecLecteurPassage())) ? 4 : 0;
                             Mode |= (bool.Parse(data.Tables[0].Rows[k]["ReagitPassage"].ToString())) ? 8 : 0;                            
