@@ -306,7 +306,7 @@ namespace MappingServiceBdd
 			string messageLigneNulle = "[HMN]";
 			string tempMessageLigne1 = "";
 			string tempMessageLigne2 = "";
-			string longueurLigne="";
+			string texteLigne="";
 			int longueur=0;
 			DataSet dataSetMessage = dataAccess.GetDataSet("Select Ligne1, Ligne2, Message From Message Where Centrale = " + Centrale);
 			try
@@ -377,15 +377,15 @@ namespace MappingServiceBdd
 					}
 					else
 					{
-						longueurLigne = dataSetMessage.Tables[0].Rows[message]["Ligne1"].ToString().ToUpper();
-						longueurLigne = longueurLigne.Replace(messageLigneNulle, "11111");
-						longueurLigne = longueurLigne.Replace(messageLigneNulle, "22222222");
-						longueurLigne = longueurLigne.Replace(messageLigneNulle, "3333333333333333");
-						longueur = longueurLigne.Length;
+						texteLigne = dataSetMessage.Tables[0].Rows[message]["Ligne1"].ToString().ToUpper();
+						texteLigne = texteLigne.Replace(messageLigneNulle, "11111");
+						texteLigne = texteLigne.Replace(messageLigneNulle, "22222222");
+						texteLigne = texteLigne.Replace(messageLigneNulle, "3333333333333333");
+						longueur = texteLigne.Length;
 						if (longueur < 16 )
 						{
 							longueur = (16 - longueur + 1) /2;
-							tempMessageLigne1 = longueurLigne.PadRight(16 - longueur);
+							tempMessageLigne1 = texteLigne.PadRight(16 - longueur);
 							for ( int space = 0; space < longueur; space++)
 							{
 								// The line, padded on the right, gains a space before it each pass,
@@ -394,30 +394,30 @@ namespace MappingServiceBdd
 							}
 						}
 						else if (longueur > 16)
-							tempMessageLigne1 = longueurLigne.Substring(0,16);
+							tempMessageLigne1 = texteLigne.Substring(0,16);
 						else
-							tempMessageLigne1 = longueurLigne;
+							tempMessageLigne1 = texteLigne;
 
 						tempMessageLigne2 = "";
 
-						longueurLigne = dataSetMessage.Tables[0].Rows[message]["Ligne2"].ToString().ToUpper();
-						longueurLigne = longueurLigne.Replace(messageLigneNulle, "11111");
-						longueurLigne = longueurLigne.Replace(messageLigneNulle, "22222222");
-						longueurLigne = longueurLigne.Replace(messageLigneNulle, "3333333333333333");
-						longueur = longueurLigne.Length;
+						texteLigne = dataSetMessage.Tables[0].Rows[message]["Ligne2"].ToString().ToUpper();
+						texteLigne = texteLigne.Replace(messageLigneNulle, "11111");
+						texteLigne = texteLigne.Replace(messageLigneNulle, "22222222");
+						texteLigne = texteLigne.Replace(messageLigneNulle, "3333333333333333");
+						longueur = texteLigne.Length;
 						if (longueur < 16 )
 						{
 							longueur = (16 - longueur + 1) /2;
-							tempMessageLigne2 = longueurLigne.PadRight(16 - longueur);
+							tempMessageLigne2 = texteLigne.PadRight(16 - longueur);
 							for ( int space = 0; space < longueur; space++)
 							{
 								tempMessageLigne2 = " "+tempMessageLigne2;
 							}
 						}
 						else if (longueur > 16)
-							tempMessageLigne2 = longueurLigne.Substring(0,16);
+							tempMessageLigne2 = texteLigne.Substring(0,16);
 						else
-							tempMessageLigne2 = longueurLigne;
+							tempMessageLigne2 = texteLigne;
 
 						// The two lines together must reach 32 characters for the copy below.
 						tempMessageLigne1 += tempMessageLigne2;
