@@ -16,8 +16,8 @@ namespace MappingServiceBdd
         /// </summary>
         private int ChargementCreneauC4Plus(int Adresse, string str, int NombreRetournement)
         {
-            int Valeur1 = 0;
-            int Valeur2 = 0;
+            int ValeurPrecedente = 0;
+            int ValeurCourante = 0;
             int AdresseEcriture = Adresse;
 
             int[] tableau = new int[288];
@@ -33,28 +33,28 @@ namespace MappingServiceBdd
             // le calcul nécessite de connaître tous les plages sur 1 j
             for (int Index = 0; Index < 287; Index++)
             {
-                Valeur2 = tableau[Index];
+                ValeurCourante = tableau[Index];
                 // A rise opens a slot. Only falls count toward NombreRetournement, so a slot is
                 // counted once it closes.
-                if(Valeur1 < Valeur2)
+                if(ValeurPrecedente < ValeurCourante)
                 {
                     this.ImageFuture[AdresseEcriture++] = this.BinVersBCD((byte) this.ConvPasVersHeure(Index).Hour);
                     this.ImageFuture[AdresseEcriture++] = this.BinVersBCD((byte) this.ConvPasVersHeure(Index).Minute);
                 }
-                else if (Valeur1 > Valeur2)
+                else if (ValeurPrecedente > ValeurCourante)
                 {
                     this.ImageFuture[AdresseEcriture++] = this.BinVersBCD((byte) this.ConvPasVersHeure(Index).Hour);
                     this.ImageFuture[AdresseEcriture++] = this.BinVersBCD((byte) this.ConvPasVersHeure(Index).Minute);
                     Retournement++;
                 }
-                Valeur1 = Valeur2;
+                ValeurPrecedente = ValeurCourante;
                 if (Retournement >= NombreRetournement)
                 {
                     break;
                 }
             }
             //Pour l'heure 23H59
-            if (Valeur1 == 1)
+            if (ValeurPrecedente == 1)
             {
                 this.ImageFuture[AdresseEcriture++] = this.BinVersBCD(0x17);
                 this.ImageFuture[AdresseEcriture++] = this.BinVersBCD(0x3b);
