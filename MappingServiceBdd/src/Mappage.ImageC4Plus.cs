@@ -154,18 +154,20 @@ namespace MappingServiceBdd
             }
 
             // --- Automatisme ---
-            Int32 i1 = 0;
-            Int32 i2 = 0;
-            Int32 i4 = 0;
-            Int32 i5 = 0;
-            // i6 hands out intermediate resource numbers for chained events. It starts at 64 and
-            // skips any value with bit 3 set, so the numbers run 64-71, then 80-87. After 87 it
-            // reaches 96, which stops the loop, so there are at most 16 intermediate resources.
-            Int32 i6 = 64;
-            Int32 j1 = 0;
-            // j2 is the base of the order table. Each order takes 4 bytes, at j2 + j1 * 4.
-            Int32 j2 = 288; // -- Ordre Auto
-            Int32 j3 = 0;
+            Int32 evt1 = 0;
+            Int32 evt2 = 0;
+            Int32 evtAuto = 0;
+            Int32 nbAutos = 0;
+            // ressourceIntermediaire hands out intermediate resource numbers for chained events.
+            // It starts at 64 and skips any value with bit 3 set, so the numbers run 64-71, then
+            // 80-87. After 87 it reaches 96, which stops the loop, so there are at most 16
+            // intermediate resources.
+            Int32 ressourceIntermediaire = 64;
+            Int32 nbOrdres = 0;
+            // adresseOrdres is the base of the order table. Each order takes 4 bytes, at
+            // adresseOrdres + nbOrdres * 4.
+            Int32 adresseOrdres = 288; // -- Ordre Auto
+            Int32 echange = 0;
 
             StartAdr = 96;
             InitImage(ref ImageFuture, 0, 192, StartAdr);
@@ -175,14 +177,14 @@ namespace MappingServiceBdd
             Param1 = 0;
             Param2 = 0;
             Param3 = 0;
-            i1 = 0;
-            i2 = 0;
-            i4 = 0;
-            i5 = 0;
-            i6 = 64;
-            j1 = 0;
-            j2 = 288;
-            j3 = 0;
+            evt1 = 0;
+            evt2 = 0;
+            evtAuto = 0;
+            nbAutos = 0;
+            ressourceIntermediaire = 64;
+            nbOrdres = 0;
+            adresseOrdres = 288;
+            echange = 0;
 
             DataSet RsAuto = oReq.GetDataSet("SELECT * FROM Automatisme WHERE Centrale = " + Centrale + " ORDER BY Automatisme");
 
@@ -192,36 +194,36 @@ namespace MappingServiceBdd
                 {
                     Param1 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Ressource1"].ToString());
                     Param2 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Ressource2"].ToString());
-                    i1 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt1"].ToString());
-                    i2 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt2"].ToString());
+                    evt1 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt1"].ToString());
+                    evt2 = Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Evt2"].ToString());
 
                     // Event code 8 on the first event is turned into an extra order. Its output is
                     // a new intermediate resource, and the automation then watches that resource
                     // with event code 4.
-                    if (i1 == 8)
+                    if (evt1 == 8)
                     { // -- Evt 1 --
-                        if (i6 == 96)
+                        if (ressourceIntermediaire == 96)
                         {
                             break;
                         }
 
-                        ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
-                        ImageFuture[j2 + 1 + (j1 * 4)] = 0;
-                        ImageFuture[j2 + 2 + (j1 * 4)] = 4;
-                        ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
-                        Param1 = i6;
-                        j1++;
-                        i6++;
+                        ImageFuture[adresseOrdres + (nbOrdres * 4)] = (byte)Param1;
+                        ImageFuture[adresseOrdres + 1 + (nbOrdres * 4)] = 0;
+                        ImageFuture[adresseOrdres + 2 + (nbOrdres * 4)] = 4;
+                        ImageFuture[adresseOrdres + 3 + (nbOrdres * 4)] = (byte)ressourceIntermediaire;
+                        Param1 = ressourceIntermediaire;
+                        nbOrdres++;
+                        ressourceIntermediaire++;
                         // This skips values with bit 3 set. For example, 71 becomes 72, which
                         // becomes 80.
-                        if ((i6 & 8) > 0) i6 += 8;
+                        if ((ressourceIntermediaire & 8) > 0) ressourceIntermediaire += 8;
 
-                        if (i6 == 96)
+                        if (ressourceIntermediaire == 96)
                         {
                             break;
                         }
 
-                        i1 = 4;
+                        evt1 = 4;
                     }
 
                     // A nonzero Opération combines both resources into one order. Its result is a
@@ -229,100 +231,100 @@ namespace MappingServiceBdd
                     // event 4.
                     if (byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Opération"].ToString()) > 0)
                     { // -- Opération --
-                        if (i2 == 8)
+                        if (evt2 == 8)
                         { // -- Evt 2 --
-                            if (i6 == 96)
+                            if (ressourceIntermediaire == 96)
                             {
                                 break;
                             }
 
-                            ImageFuture[j2 + (j1 * 4)] = (byte)Param2;
-                            ImageFuture[j2 + 1 + (j1 * 4)] = 0;
-                            ImageFuture[j2 + 2 + (j1 * 4)] = 4;
-                            ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
-                            Param2 = i6;
-                            j1++;
-                            i6++;
-                            if ((i6 & 8) > 0)
-                                i6 += 8;
+                            ImageFuture[adresseOrdres + (nbOrdres * 4)] = (byte)Param2;
+                            ImageFuture[adresseOrdres + 1 + (nbOrdres * 4)] = 0;
+                            ImageFuture[adresseOrdres + 2 + (nbOrdres * 4)] = 4;
+                            ImageFuture[adresseOrdres + 3 + (nbOrdres * 4)] = (byte)ressourceIntermediaire;
+                            Param2 = ressourceIntermediaire;
+                            nbOrdres++;
+                            ressourceIntermediaire++;
+                            if ((ressourceIntermediaire & 8) > 0)
+                                ressourceIntermediaire += 8;
 
-                            if (i6 == 96)
+                            if (ressourceIntermediaire == 96)
                             {
                                 break;
                             }
 
-                            i2 = 4;
+                            evt2 = 4;
                         }
 
                         // When the second resource is 128 or above, the two resources and their
                         // events are swapped so that it comes first.
                         if (Param2 >= 128)
                         {
-                            j3 = Param2;
+                            echange = Param2;
                             Param2 = Param1;
-                            Param1 = j3;
-                            j3 = i2;
-                            i2 = i1;
-                            i1 = j3;
+                            Param1 = echange;
+                            echange = evt2;
+                            evt2 = evt1;
+                            evt1 = echange;
                         }
 
-                        if (i6 == 96)
+                        if (ressourceIntermediaire == 96)
                         {
                             break;
                         }
 
-                        ImageFuture[j2 + (j1 * 4)] = (byte)Param1;
-                        ImageFuture[j2 + 1 + (j1 * 4)] = (byte)Param2;
-                        ImageFuture[j2 + 2 + (j1 * 4)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Opération"].ToString());
-                        ImageFuture[j2 + 3 + (j1 * 4)] = (byte)i6;
+                        ImageFuture[adresseOrdres + (nbOrdres * 4)] = (byte)Param1;
+                        ImageFuture[adresseOrdres + 1 + (nbOrdres * 4)] = (byte)Param2;
+                        ImageFuture[adresseOrdres + 2 + (nbOrdres * 4)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Opération"].ToString());
+                        ImageFuture[adresseOrdres + 3 + (nbOrdres * 4)] = (byte)ressourceIntermediaire;
 
-                        Param3 = i6;
-                        j1++;
+                        Param3 = ressourceIntermediaire;
+                        nbOrdres++;
 
-                        i6++;
-                        if ((i6 & 8) > 0) i6 += 8;
+                        ressourceIntermediaire++;
+                        if ((ressourceIntermediaire & 8) > 0) ressourceIntermediaire += 8;
 
-                        i4 = 4; // Ordre toujours sur évt 1
+                        evtAuto = 4; // Ordre toujours sur évt 1
                     }
                     else
                     {
                         // With no operation, the automation watches the first resource directly,
                         // using its own event code.
                         Param3 = Param1;
-                        i4 = i1;
+                        evtAuto = evt1;
                     }
 
-                    // Each automation entry is 6 bytes at 96 + i5 * 6: a 1-based index, the
+                    // Each automation entry is 6 bytes at 96 + nbAutos * 6: a 1-based index, the
                     // resource, the event, the action code, the action resource and the tempo.
-                    ImageFuture[StartAdr + (i5 * 6)] = (byte)(i5 + 1);
+                    ImageFuture[StartAdr + (nbAutos * 6)] = (byte)(nbAutos + 1);
 
                     // When RessourceAction is 0, event codes 4 and 8 are sent as 1 and 2. Other
                     // codes pass through unchanged.
                     if (Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["RessourceAction"].ToString()) == 0)
                     {
-                        if (i4 == 4)
+                        if (evtAuto == 4)
                         {
-                            i4 = 1;
+                            evtAuto = 1;
                         }
 
-                        if (i4 == 8)
+                        if (evtAuto == 8)
                         {
-                            i4 = 2;
+                            evtAuto = 2;
                         }
                     }
 
-                    ImageFuture[StartAdr + 1 + (i5 * 6)] = (byte)Param3;
-                    ImageFuture[StartAdr + 2 + (i5 * 6)] = (byte)i4;
-                    ImageFuture[StartAdr + 3 + (i5 * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["CodeAction"].ToString());
-                    ImageFuture[StartAdr + 4 + (i5 * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["RessourceAction"].ToString());
-                    ImageFuture[StartAdr + 5 + (i5 * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["TempoAction"].ToString());
+                    ImageFuture[StartAdr + 1 + (nbAutos * 6)] = (byte)Param3;
+                    ImageFuture[StartAdr + 2 + (nbAutos * 6)] = (byte)evtAuto;
+                    ImageFuture[StartAdr + 3 + (nbAutos * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["CodeAction"].ToString());
+                    ImageFuture[StartAdr + 4 + (nbAutos * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["RessourceAction"].ToString());
+                    ImageFuture[StartAdr + 5 + (nbAutos * 6)] = byte.Parse(RsAuto.Tables[0].Rows[LigneAuto]["TempoAction"].ToString());
 
-                    i5++;
+                    nbAutos++;
 
                     // The 1-based slot written into the image is stored back as IndexCentrale, so
                     // each database row can be matched to its position in the controller. The loop
                     // follows the ORDER BY Automatisme order.
-                    oReq.ExecuteNonQuery("UPDATE Automatisme Set IndexCentrale = " + i5 + " Where centrale = " + Centrale + " AND Automatisme = " + Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Automatisme"].ToString()));
+                    oReq.ExecuteNonQuery("UPDATE Automatisme Set IndexCentrale = " + nbAutos + " Where centrale = " + Centrale + " AND Automatisme = " + Int32.Parse(RsAuto.Tables[0].Rows[LigneAuto]["Automatisme"].ToString()));
                 }
             }
             catch (Exception ex)
@@ -396,11 +398,11 @@ namespace MappingServiceBdd
                     // Each date is written as BCD: the decimal digit pairs are read as hex. For
                     // example, 25/12/23 becomes 0x25 0x12 0x23. The Date column must hold a
                     // DateTime for this cast to work.
-                    String dw11 = ((DateTime)RsFerie.Tables[0].Rows[LigneFerie]["Date"]).ToString("ddMMyy");
+                    String dateFerie = ((DateTime)RsFerie.Tables[0].Rows[LigneFerie]["Date"]).ToString("ddMMyy");
 
-                    ImageFuture[StartAdr + (LigneFerie * 3)] = byte.Parse(dw11.Substring(0, 2), NumberStyles.HexNumber);
-                    ImageFuture[StartAdr + 1 + (LigneFerie * 3)] = byte.Parse(dw11.Substring(2, 2), NumberStyles.HexNumber);
-                    ImageFuture[StartAdr + 2 + (LigneFerie * 3)] = byte.Parse(dw11.Substring(4, 2), NumberStyles.HexNumber);
+                    ImageFuture[StartAdr + (LigneFerie * 3)] = byte.Parse(dateFerie.Substring(0, 2), NumberStyles.HexNumber);
+                    ImageFuture[StartAdr + 1 + (LigneFerie * 3)] = byte.Parse(dateFerie.Substring(2, 2), NumberStyles.HexNumber);
+                    ImageFuture[StartAdr + 2 + (LigneFerie * 3)] = byte.Parse(dateFerie.Substring(4, 2), NumberStyles.HexNumber);
                 }
             }
             catch (Exception ex)
@@ -437,13 +439,13 @@ namespace MappingServiceBdd
             // --- Séries Badges ---
             StartAdr = 1504;
 
-            Int32 t1 = 0;
-            Int32 t2 = 0;
+            Int32 statut = 0;
+            Int32 statutAPB = 0;
             Int32 Activation = 0;
             Int32 serie = 0;
             Int32 nb = 0;
             Int32 Ptr = 8;
-            Int32 iAPB1 = ParamInstall("APBGlobal", 0);
+            Int32 apbGlobal = ParamInstall("APBGlobal", 0);
 
             // Badges are read grouped by series. A row with IndexSérie 0 opens a new series, and
             // the rows after it are added to that series.
@@ -485,7 +487,7 @@ namespace MappingServiceBdd
                         Ptr = 8;
                     }
 
-                    t1 = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["Statut"].ToString());
+                    statut = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["Statut"].ToString());
 
                     // Status 3 is forced when the validity has not started yet, when it has
                     // already ended, when the group is forbidden, or when the badge is deleted. A
@@ -495,7 +497,7 @@ namespace MappingServiceBdd
                     {
                         if (DateTime.Now.CompareTo(d) <= 0)
                         {
-                            t1 = 3;
+                            statut = 3;
                         }
                     }
 
@@ -503,38 +505,38 @@ namespace MappingServiceBdd
                     {
                         if (DateTime.Now.CompareTo(d) >= 0)
                         {
-                            t1 = 3;
+                            statut = 3;
                         }
                     }
 
                     if (BadgeInterdit[Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["groupe"].ToString())] == 1)
                     {
-                        t1 = 3;
+                        statut = 3;
                     }
 
                     if (Boolean.Parse(RsBadges.Tables[0].Rows[LigneBadge]["supprimé"].ToString()))
                     {
-                        t1 = 3;
+                        statut = 3;
                     }
 
                     Activation = Boolean.Parse(RsBadges.Tables[0].Rows[LigneBadge]["ActivationAlarme"].ToString()) ? 2 : 0;
 
                     // --- Version et type APB ---
-                    if (iAPB1 > 0)
+                    if (apbGlobal > 0)
                     { // --- Global APB
-                        t2 = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString());
+                        statutAPB = Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString());
                     }
                     else
                     { // --- Individuel 
                         // In individual APB mode only StatutAPB 3 is kept. Any other value is sent
                         // as 0.
-                        t2 = (Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString()) == 3 ? 3 : 0);
+                        statutAPB = (Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["StatutAPB"].ToString()) == 3 ? 3 : 0);
                     }
 
                     // Each badge takes two bytes. The first holds the status in bits 6-7 and the
                     // APB status in bits 4-5, plus the group rights and the alarm value 2. For
                     // example, status 1 with APB 0, rights 8 and no alarm gives 0x48.
-                    ImageFuture[StartAdr + Ptr] = (byte)((t1 * 64) + (t2 * 16) + Droits[Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["groupe"].ToString())] + Activation);
+                    ImageFuture[StartAdr + Ptr] = (byte)((statut * 64) + (statutAPB * 16) + Droits[Int32.Parse(RsBadges.Tables[0].Rows[LigneBadge]["groupe"].ToString())] + Activation);
                     Ptr += 1;
 
                     // A PlageAccès of 255 means no range and is sent as 0. Other values are
@@ -576,7 +578,7 @@ namespace MappingServiceBdd
             // --- Plages horaires ---
             StartAdr = 16384;
 
-            Int32 c = 0;
+            Int32 plageHoraire = 0;
 
             // Time ranges use 128 bytes each from 16384. The cleared block is 1024 bytes long.
             InitImage(ref ImageFuture, 0, 1024, StartAdr);
@@ -597,10 +599,10 @@ namespace MappingServiceBdd
                     CreneauJour[5] = RsPlageHoraire.Tables[0].Rows[LignePlage]["Samedi"].ToString();
                     CreneauJour[6] = RsPlageHoraire.Tables[0].Rows[LignePlage]["Dimanche"].ToString();
                     CreneauJour[7] = RsPlageHoraire.Tables[0].Rows[LignePlage]["Feriés"].ToString();
-                    c = Int32.Parse(RsPlageHoraire.Tables[0].Rows[LignePlage]["PlageHoraire"].ToString()) - 1;
+                    plageHoraire = Int32.Parse(RsPlageHoraire.Tables[0].Rows[LignePlage]["PlageHoraire"].ToString()) - 1;
 
                     // PlageHoraire is 1-based. For example, range 2 starts at 16384 + 128 = 16512.
-                    StartAdr = 16384 + (c * 128);
+                    StartAdr = 16384 + (plageHoraire * 128);
 
                     // --- Chargerment des créneaux ---
                     for (Int32 Jour = 0; Jour < 8; Jour++)
