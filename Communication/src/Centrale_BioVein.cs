@@ -11,11 +11,11 @@ namespace Communication
     /// Panel driver for the BioVein model: reads 14-byte event records from a ring buffer and
     /// writes badge and vein-print commands; image handling comes from the C1P2FX base.
     /// </summary>
-    internal class Centrale_BioVein : Communication.Centrale_C1P2FXGénérique
+    internal class Centrale_BioVein : Centrale_C1P2FXGénérique
     {
         #region CONSTRUCTEUR
 
-        public Centrale_BioVein(Communication.Réseau réseau, int adresseCentrale, int numéroCentrale)
+        public Centrale_BioVein(Réseau réseau, int adresseCentrale, int numéroCentrale)
             : base(réseau, adresseCentrale, numéroCentrale)
         {
             // End-of-frame marker value; the C4Plus drivers use 3, this family uses 6.

@@ -4,12 +4,12 @@ using TracageErreurs;
 
 namespace Communication
 {
-    internal class Centrale_C4Plus : Communication.Centrale_C4PlusGénérique
+    internal class Centrale_C4Plus : Centrale_C4PlusGénérique
     {
         /// <summary>
         /// Plain C4Plus: same protocol as the FX model but without a residual image file.
         /// </summary>
-        public Centrale_C4Plus(Communication.Réseau réseau, int adresseCentrale, int numéroCentrale)
+        public Centrale_C4Plus(Réseau réseau, int adresseCentrale, int numéroCentrale)
             : base(réseau, adresseCentrale, numéroCentrale)
         {
             this.typeCentrale = TypeCentrale.C4Plus;

@@ -13,7 +13,7 @@ namespace Communication
         {
             ETX = 0x03;
 
-            typeCentrale = Communication.TypeCentrale.C4PlusBio;
+            typeCentrale = TypeCentrale.C4PlusBio;
             imageEntête = new byte[16];
 
             versionMapping = 0x11;	//Version minimale des tables correspondant à la C4Plus BIO
@@ -31,7 +31,7 @@ namespace Communication
 
         protected override void Connecter()
         {
-            statutCentrale = Communication.StatutCentrale.TypeIncompatible;
+            statutCentrale = StatutCentrale.TypeIncompatible;
             return;
         }
     }

@@ -9,11 +9,11 @@ namespace Communication
     /// C4PlusFX driver: 8-byte event records timestamped in seconds since 2000, and a second
     /// residual image written from address 65008.
     /// </summary>
-    internal class Centrale_C4PlusFX : Communication.Centrale_C4PlusGénérique
+    internal class Centrale_C4PlusFX : Centrale_C4PlusGénérique
     {	
         #region CONSTRUCTEUR
 
-        public Centrale_C4PlusFX(Communication.Réseau réseau, int adresseCentrale, int numéroCentrale)
+        public Centrale_C4PlusFX(Réseau réseau, int adresseCentrale, int numéroCentrale)
             : base(réseau, adresseCentrale, numéroCentrale)
         {
             this.typeCentrale = TypeCentrale.C4PlusFX;

@@ -104,7 +104,7 @@ namespace Communication
                         }
                         else
                         {
-                            statutCentrale = Communication.StatutCentrale.Collecte;
+                            statutCentrale = StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
                             total -= 2;
                             adresseIndex += 16;
@@ -122,7 +122,7 @@ namespace Communication
                         }
                         else
                         {
-                            statutCentrale = Communication.StatutCentrale.Collecte;
+                            statutCentrale = StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
                             this.TraiterEvènement(nombre);
                             total -= nombre;
@@ -297,14 +297,14 @@ namespace Communication
                 // Reply byte 6 holds the panel type and must equal this class's typeCentrale.
                 if ((int)this.typeCentrale != Int32.Parse(this.reponse[6].ToString()))
                 {
-                    statutCentrale = Communication.StatutCentrale.TypeIncompatible;
+                    statutCentrale = StatutCentrale.TypeIncompatible;
                     this.DéclencherOnStatutChange();
                     return;
                 }
 
                 if (this.versioncentrale < VersionMinimale)
                 {
-                    statutCentrale = Communication.StatutCentrale.VersionIncompatible;
+                    statutCentrale = StatutCentrale.VersionIncompatible;
                     this.DéclencherOnStatutChange();
                     return;
                 }
@@ -325,7 +325,7 @@ namespace Communication
 
                         if (imageEntête[12] != (byte)this.reponse[18] || imageEntête[13] != (byte)this.reponse[19] || imageEntête[14] != (byte)this.reponse[20] || imageEntête[15] != (byte)this.reponse[21])
                         {
-                            statutCentrale = Communication.StatutCentrale.MotPasseIncorrect;
+                            statutCentrale = StatutCentrale.MotPasseIncorrect;
                             DéclencherOnStatutChange();
                             return;
                         }
@@ -334,12 +334,12 @@ namespace Communication
                     {
                         if (this.MotDePasseCentrale[0] != (byte)this.reponse[18] || this.MotDePasseCentrale[1] != (byte)this.reponse[19] || this.MotDePasseCentrale[2] != (byte)this.reponse[20] || this.MotDePasseCentrale[3] != (byte)this.reponse[21])
                         {
-                            this.statutCentrale = Communication.StatutCentrale.MotPasseIncorrect;
+                            this.statutCentrale = StatutCentrale.MotPasseIncorrect;
                             this.DéclencherOnStatutChange();
                             return;
                         }
 
-                        this.statutCentrale = Communication.StatutCentrale.Nominal;
+                        this.statutCentrale = StatutCentrale.Nominal;
                         this.DéclencherOnStatutChange();
                     }
                 }
@@ -352,7 +352,7 @@ namespace Communication
                     chaineErreur += "date de dernière programmation sur centrale : " + this.reponse[14] + " - " + this.reponse[15] + " - " + this.reponse[16] + " - " + this.reponse[17] + " -> ";
                     chaineErreur += "date de dernière programmation dans la bdd : " + imageEntête[8] + " - " + imageEntête[9] + " - " + imageEntête[10] + " - " + imageEntête[11];
 
-                    this.statutCentrale = Communication.StatutCentrale.Reset;
+                    this.statutCentrale = StatutCentrale.Reset;
                     this.DéclencherOnStatutChange();
 
                     TraceErreur.TracerErreur(chaineErreur);
@@ -361,7 +361,7 @@ namespace Communication
                     return;
                 }
 
-                statutCentrale = Communication.StatutCentrale.Nominal;
+                statutCentrale = StatutCentrale.Nominal;
                 this.DéclencherOnStatutChange();
                 return;
             }
@@ -369,7 +369,7 @@ namespace Communication
             {
                 // When the standard frame gets no answer, a C4PlusFX may really be a 4.0 model,
                 // which is then probed with the C1P2FX frame.
-                if (this.typeCentrale == Communication.TypeCentrale.C4PlusFX)
+                if (this.typeCentrale == TypeCentrale.C4PlusFX)
                 {
                     //si on n'arrive pas à communiquer avec la C4PlusFX via la trame standard, on vérifie qu'il ne s agit pas d'une c4plusfx 4.0.
                     //si on a bien à faire à une c4plusfx 4.0 alors on demande le changement du type de la centrale
@@ -389,9 +389,9 @@ namespace Communication
         public bool estUneC4PlusFX4_0()
         {
             //si on n'arrive pas à communiquer avec la C4PlusFX via la trame standard, on vérifie qu'il ne s agit pas d'une c4plusfx 4.0
-            Centrale centraletest = CentraleProvider.GetCentrale(Communication.TypeCentrale.C1P2FX, réseau, adresseCentrale, numéroCentrale);
+            Centrale centraletest = CentraleProvider.GetCentrale(TypeCentrale.C1P2FX, réseau, adresseCentrale, numéroCentrale);
 
-            centraletest.StatutCentrale = Communication.StatutCentrale.TypeIncompatible;
+            centraletest.StatutCentrale = StatutCentrale.TypeIncompatible;
 
             if (centraletest.TesterCommunicationC1P2FX(0, 0, "", 16, 3))
             {
@@ -470,24 +470,24 @@ namespace Communication
         {
             this.NombreEvènementsBase = 0;
             this.CompteurEvènementsBase = 0;
-            statutCentrale = Communication.StatutCentrale.Reset;
+            statutCentrale = StatutCentrale.Reset;
 
             DéclencherOnStatutChange();
             DéclencherOnInit();
 
             File.Delete(fichierImage);
             
-            if (typeCentrale == Communication.TypeCentrale.C4PlusFX)
+            if (typeCentrale == TypeCentrale.C4PlusFX)
             {
                 File.Delete(fichierImageRésiduelle);
             }
 
-            if (typeCentrale == Communication.TypeCentrale.C4PlusFX)
+            if (typeCentrale == TypeCentrale.C4PlusFX)
             {
                 if (!this.Communiquer((byte)0x80, 0x0000, "08", 0x01, 3))
                     return false;
             }
-            else if (typeCentrale == Communication.TypeCentrale.C4Plus || typeCentrale == Communication.TypeCentrale.C4PlusIO)
+            else if (typeCentrale == TypeCentrale.C4Plus || typeCentrale == TypeCentrale.C4PlusIO)
             {                
                 if (!this.Communiquer((byte)0x01, 0x0020, "08", 0x01, 3))
                     return false;
@@ -523,7 +523,7 @@ namespace Communication
         /// </summary>
         protected override bool MettreAJourCentrale()
         {
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
 
             byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE à JOUR OBLIGATOIRE DE l'IMAGE EN CENTRALE
@@ -602,7 +602,7 @@ namespace Communication
             {
                 if (!Communiquer((byte)0x01, 0x0020, flagModif.ToString("x02"), (byte)0x01, 3))
                 {
-                    statutCentrale = Communication.StatutCentrale.Déconnectée;
+                    statutCentrale = StatutCentrale.Déconnectée;
                     this.DéclencherOnStatutChange();
                     return false;
                 }
@@ -622,7 +622,7 @@ namespace Communication
                 return false;
 
             this.MettreALheure();
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
             
             return true;

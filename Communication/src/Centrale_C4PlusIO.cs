@@ -10,7 +10,7 @@ namespace Communication
         public Centrale_C4PlusIO(Réseau réseau, int adresseCentrale, int numéroCentrale)
             : base(réseau, adresseCentrale, numéroCentrale)
         {
-            typeCentrale = Communication.TypeCentrale.C4PlusIO;
+            typeCentrale = TypeCentrale.C4PlusIO;
 
             ETX = 0x03;
 
@@ -35,7 +35,7 @@ namespace Communication
         /// </summary>
         protected override bool MettreAJourCentrale()
         {
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
 
             byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE AJOUR OBLIGATS'IMAGE EN CENTRALE
@@ -88,7 +88,7 @@ namespace Communication
             {
                 if (!Communiquer((byte)0x01, 0x0020, flagModif.ToString("x02"), 0x01, ETX))
                 {
-                    statutCentrale = Communication.StatutCentrale.Déconnectée;
+                    statutCentrale = StatutCentrale.Déconnectée;
                     this.DéclencherOnStatutChange();
                     return false;
                 }
@@ -107,7 +107,7 @@ namespace Communication
                 return false;
 
             this.MettreALheure();
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
 
             return true;

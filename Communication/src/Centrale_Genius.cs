@@ -8,12 +8,12 @@ namespace Communication
     /// Genius panels reuse the C1P2FX protocol as is; only the type, end marker and file names are
     /// set here.
     /// </summary>
-    internal class Centrale_Genius : Communication.Centrale_C1P2FXGénérique
+    internal class Centrale_Genius : Centrale_C1P2FXGénérique
     {
 
         #region CONSTRUCTEUR
 
-        public Centrale_Genius(Communication.Réseau réseau, int adresseCentrale, int numéroCentrale)
+        public Centrale_Genius(Réseau réseau, int adresseCentrale, int numéroCentrale)
             : base(réseau, adresseCentrale, numéroCentrale)
         {
             ETX = 6;

@@ -22,7 +22,7 @@ namespace Communication
 
     #endregion
 
-    public class Réseau_Modem : Communication.Réseau_PortSérie
+    public class Réseau_Modem : Réseau_PortSérie
     {
         public enum StatutConnexionModem 
         { 
@@ -66,7 +66,7 @@ namespace Communication
                 this.Evt_onTraceConnexion -=  value;
             }
         }
-        public Réseau_Modem(string nomRéseau, int indexRéseau, string argumentRéseau, Communication.TypeRéseau typeRéseau)
+        public Réseau_Modem(string nomRéseau, int indexRéseau, string argumentRéseau, TypeRéseau typeRéseau)
             : base(nomRéseau, indexRéseau, argumentRéseau, typeRéseau)
         {
             // ReadLine waits at most one second, and CommandeModem counts its timeouts in these
@@ -83,25 +83,25 @@ namespace Communication
             DemandeDéconnexion = false;
             if (this.DétectionModem())
             {
-                this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEnCours));
+                this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEnCours));
                 if (this.CommandeModem("ATD" + argumentRéseau, 10, "CONNECT 9600"))
                 {
-                    this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEffectuée));
+                    this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEffectuée));
                     estConnecté = true;
                     return true;
                 }
-                this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmEchecConnexion));
+                this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmEchecConnexion));
                 this.serialPort.Close();
                 return false;
             }
-            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmModemAbsent));
+            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmModemAbsent));
             this.serialPort.Close();
             return false;
         }
 
         private bool DétectionModem()
         {
-            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmRechercheModem));
+            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmRechercheModem));
             // Tries COM1 to COM4 in turn and keeps the first port that answers OK.
             for (int compteurCOM = 1; compteurCOM <= 4; compteurCOM++)
             {
@@ -180,7 +180,7 @@ namespace Communication
         /// </summary>
         public void DéconnexionModem()
         {
-            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmDéconnexionEnCours));
+            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmDéconnexionEnCours));
             // The pauses around "+++" are the guard time a modem needs to see it as an escape to
             // command mode rather than data.
             System.Threading.Thread.Sleep(1000);
@@ -215,14 +215,14 @@ namespace Communication
                     break;
                 }
             }
-            this.Evt_onStatutConnexionChange?.Invoke(new Communication.StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmFinConnexion));
+            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmFinConnexion));
             this.serialPort.Close();
             this.estSocketOuvert = false;
             this.DemandeDéconnexion = false;
             estConnecté = false;
-            foreach (Communication.Centrale c in GetCentrales())
+            foreach (Centrale c in GetCentrales())
             {
-                c.StatutCentrale = Communication.StatutCentrale.RéseauIndisponible;
+                c.StatutCentrale = StatutCentrale.RéseauIndisponible;
                 c.DéclencherOnStatutChange();
             }
         }
