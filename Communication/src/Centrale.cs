@@ -1815,7 +1815,7 @@ namespace Communication
             
             if (this.statutCentrale == StatutCentrale.Nominal && this.RelectureCompteurs)
             {
-                if (((object)this is Centrale_C1P2FXGénérique ) || (object)this is Centrale_C4PlusFX || (object)this is Centrale_BioVein)
+                if ((this is Centrale_C1P2FXGénérique) || this is Centrale_C4PlusFX || this is Centrale_BioVein)
                 {
                     if (this.statutCentrale != StatutCentrale.Déconnectée
                         && this.statutCentrale != StatutCentrale.RéseauIndisponible)
@@ -1848,7 +1848,7 @@ namespace Communication
                                 Array.Copy(reponse.ToArray(), ignore, datasCompteur, 0, 128);
                             }
                         }
-                        if ( (object)this is Centrale_C4PlusFX)
+                        if (this is Centrale_C4PlusFX)
                         {
                             // C4PlusFX keeps its counters at 44144 (0xAC70). They are read in
                             // eight 16-byte blocks whatever the link.
@@ -2012,7 +2012,7 @@ namespace Communication
                 // The card test allows one attempt with a 3000 ms pause. The four data bytes start
                 // at reply index 8 for C1P2FX and 6 for the others. They are reported only when
                 // the exchange succeeded, and the request stays set until it does.
-                if (this.Communiquer(0x08, adresseCentrale, "", (byte)4, 0x01, 3000))
+                if (this.Communiquer(0x08, adresseCentrale, "", 4, 0x01, 3000))
                 {
                     this.DemandeTestCartes = false;
 

@@ -223,7 +223,7 @@ namespace Communication
                 }
             }
             // A send that fails lets the row go, so the next call sends it again.
-            drCommande = (DataRow)dsCommandes.Tables[0].Rows[0];
+            drCommande = dsCommandes.Tables[0].Rows[0];
 
             // Pour envoyer par rapport à la centrale //
             byte[] encoded = System.Text.Encoding.Default.GetBytes(drCommande["commande"].ToString());

@@ -277,7 +277,7 @@ namespace Communication
 						return false;
 					}				
 				}
-				i+=(int)taille;
+				i+=taille;
 
 			}
 
@@ -311,7 +311,7 @@ namespace Communication
 
 					// Opcode 5 writes the SPI image. Blocks in the first 128 bytes or between
 					// 80000 and 92336 set reload flags for the panel.
-					if (!Communiquer((byte)5,adresse+i,q,(byte)trameFuture.Length,3))
+					if (!Communiquer(5,adresse+i,q,(byte)trameFuture.Length,3))
 					{
 						return false;
 					}
@@ -324,7 +324,7 @@ namespace Communication
 						flagModif=(byte)(this.flagModif | flag2);
 					}
 				}
-				i+=(int)taille;
+				i+=taille;
 
 			}
 
@@ -659,7 +659,7 @@ namespace Communication
                     }
                     else
                     {
-                        if (!Communiquer(0x04, inc, "", (byte)12, 3))
+                        if (!Communiquer(0x04, inc, "", 12, 3))
                         {
                             return;
                         }
@@ -1110,7 +1110,7 @@ namespace Communication
 
 			while (data!="")
 			{
-				commande.Add((byte)(byte.Parse(data.Substring(0,2),System.Globalization.NumberStyles.HexNumber))); 
+				commande.Add(byte.Parse(data.Substring(0,2),System.Globalization.NumberStyles.HexNumber)); 
 				data=data.Substring(2);
 
 			}

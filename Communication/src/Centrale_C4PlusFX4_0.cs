@@ -92,26 +92,26 @@ namespace Communication
                         {
                             for (int l = 0; l < 3; l++)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + l * 128), "", 128, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
+                                if (Communiquer(4, (adrEvenement + l * 128), "", 128, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 128, 128);
                             }
                             if (NbMot == 0x00)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 128 * 3, 16);
+                                if (Communiquer(4, (adrEvenement + (12 * 32)), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, codeError, 128 * 3, 16);
                             }
                         }
                         else
                         {
                             for (int l = 0; l < 24; l++)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + l * 16), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
+                                if (Communiquer(4, (adrEvenement + l * 16), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 16, 16);
                             }
                             if (NbMot == 0x00)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 16 * 24, 16);
+                                if (Communiquer(4, (adrEvenement + (12 * 32)), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, codeError, 16 * 24, 16);
                             }
                         }
                         break;
@@ -127,16 +127,16 @@ namespace Communication
                             {
                                 // Each event owns 384 bytes, so event n starts at 1000576 + 384·n.
                                 // For example, n = 2 gives 1001344.
-                                if (Communiquer((byte)4, (1000576 + l * 128 + 12 * numEvenement * 32), "", 128, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
+                                if (Communiquer(4, (1000576 + l * 128 + 12 * numEvenement * 32), "", 128, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 128, 128);
                             }
                         }
                         else
                         {
                             for (int l = 0; l < 24; l++)
                             {
-                                if (Communiquer((byte)4, (1000576 + l * 16 + 12 * numEvenement * 32), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
+                                if (Communiquer(4, (1000576 + l * 16 + 12 * numEvenement * 32), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 16, 16);
                             }
                         }
                         break;
@@ -220,7 +220,7 @@ namespace Communication
                     for (int i = 0; i < blocImageFutur.Length; i++)
                         trame += blocImageFutur[i].ToString("X02");
 
-                    if (!this.Communiquer((byte)1, 0 + startAddress, trame, (byte)(blocImageFutur.Length), 3))
+                    if (!this.Communiquer(1, 0 + startAddress, trame, (byte)(blocImageFutur.Length), 3))
                         return false;
                 }
                 startAddress += currentDataSize;
@@ -259,7 +259,7 @@ namespace Communication
                     for (int i = 0; i < blocImageFutur.Length; i++)
                         trame += (blocImageFutur[i]).ToString("X02");
 
-                    if (!this.Communiquer((byte)5, 0 + startAddress, trame, (byte)blocImageFutur.Length, 3))
+                    if (!this.Communiquer(5, 0 + startAddress, trame, (byte)blocImageFutur.Length, 3))
                         return false;
 
                     // The SPI address range decides the flag. 0x000–0x07F sets terminal,
@@ -290,11 +290,11 @@ namespace Communication
             string FlagModif = "";
             // The flag word is sent as four hex characters, high byte first. For example, 0x0F14
             // becomes "0f14".
-            FlagModif += ((int)flagModif / 256).ToString("x02");
-            FlagModif += ((int)flagModif % 256).ToString("x02");
+            FlagModif += (flagModif / 256).ToString("x02");
+            FlagModif += (flagModif % 256).ToString("x02");
             if (flagModif != 0)
             {
-                if (!(this.Communiquer((byte)128, 0, FlagModif, 2, 3)))
+                if (!(this.Communiquer(128, 0, FlagModif, 2, 3)))
                 {
                     this.statutCentrale = StatutCentrale.Déconnectée;
                     DéclencherOnStatutChange();
@@ -311,7 +311,7 @@ namespace Communication
 
             // Rereads the 16-byte header so the local copy reflects the controller after
             // programming.
-            if (this.Communiquer((byte)0, 0, "", (byte)(16), 3))
+            if (this.Communiquer(0, 0, "", 16, 3))
             {
                 MajEntêteCentrale();
             }

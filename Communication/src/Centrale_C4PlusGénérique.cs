@@ -41,7 +41,7 @@ namespace Communication
         /// </summary>
         protected override void CollecterEvènements()
         {
-            if (!Communiquer((byte)0, 16, "", (byte)6, 3))
+            if (!Communiquer(0, 16, "", 6, 3))
                     return;
 
             // Event counter is big-endian in reply bytes 6 and 7, for example 0x01 0x2C gives 300.
@@ -93,7 +93,7 @@ namespace Communication
                     // read alone, so no read runs past the end of the history.
                     if (total > 2 && adresseIndex < 0x7FF8)
                     {
-                        if (!this.Communiquer((byte)0, adresseIndex, "", (byte)16, 3))
+                        if (!this.Communiquer(0, adresseIndex, "", 16, 3))
                         {
                             // On failure the cursor moves only past the records already read, so
                             // the next collection resumes from the first missing one (modulo 1536
@@ -114,7 +114,7 @@ namespace Communication
                     else
                     {
                         int nombre = adresseIndex < 0x7FF8 ? total : 1;
-                        if (!this.Communiquer((byte)0, adresseIndex, "", (byte)(nombre * 8), 3))
+                        if (!this.Communiquer(0, adresseIndex, "", (byte)(nombre * 8), 3))
                         {
                             this.nombreEvènementsBase = (NbEvent - total + 1536) % 1536;
                             this.DéclencherOnEvènementsReceived();
@@ -284,7 +284,7 @@ namespace Communication
         /// </summary>
         protected override void Connecter()
         {
-            if (this.Communiquer((byte)0, 0, "", (byte)16, 3))
+            if (this.Communiquer(0, 0, "", 16, 3))
             {
                 if (this.imageEntête.Length == 0) this.imageEntête = new byte[16];
 
@@ -484,12 +484,12 @@ namespace Communication
 
             if (typeCentrale == TypeCentrale.C4PlusFX)
             {
-                if (!this.Communiquer((byte)0x80, 0x0000, "08", 0x01, 3))
+                if (!this.Communiquer(0x80, 0x0000, "08", 0x01, 3))
                     return false;
             }
             else if (typeCentrale == TypeCentrale.C4Plus || typeCentrale == TypeCentrale.C4PlusIO)
             {                
-                if (!this.Communiquer((byte)0x01, 0x0020, "08", 0x01, 3))
+                if (!this.Communiquer(0x01, 0x0020, "08", 0x01, 3))
                     return false;
             }
             else
@@ -561,7 +561,7 @@ namespace Communication
                         stTrameFuture += trameFuture[i].ToString("X02");
 
                      // The write size stays 16 even for a shorter last block.
-                     if (!Communiquer((byte)0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, 3)) //Ecriture des trames en mémoire EEPROM
+                     if (!Communiquer(0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, 3)) //Ecriture des trames en mémoire EEPROM
                          return false;
 
                     byte[] trameActCurTel = new byte[8];
@@ -600,7 +600,7 @@ namespace Communication
             // the next attempt.
             if (flagModif != 0)
             {
-                if (!Communiquer((byte)0x01, 0x0020, flagModif.ToString("x02"), (byte)0x01, 3))
+                if (!Communiquer(0x01, 0x0020, flagModif.ToString("x02"), 0x01, 3))
                 {
                     statutCentrale = StatutCentrale.Déconnectée;
                     this.DéclencherOnStatutChange();
@@ -614,7 +614,7 @@ namespace Communication
                 return false;
 
             // The header is read back after writing the date, so the local copy matches the panel.
-            if (this.Communiquer((byte)0x00, 0x0000, "", (byte)0x10, 3))
+            if (this.Communiquer(0x00, 0x0000, "", 0x10, 3))
             {
                 MajEntêteCentrale();
             }
@@ -637,7 +637,7 @@ namespace Communication
             TimeSpan difference = new System.TimeSpan(maintenant.Ticks - depart.Ticks);
             String chaineDiff = ((long)difference.TotalSeconds).ToString("X08");
 
-            if (!this.Communiquer((byte)0x01, 0x0008, chaineDiff, (byte)0x04, 3))
+            if (!this.Communiquer(0x01, 0x0008, chaineDiff, 0x04, 3))
                 return false;
 
             imageEntête[8] = byte.Parse(chaineDiff.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
@@ -662,7 +662,7 @@ namespace Communication
                 motDePasse += b.ToString("x02");
             }
 
-            if (!Communiquer((byte)0x01, 0x000C, motDePasse, (byte)0x04, 3))
+            if (!Communiquer(0x01, 0x000C, motDePasse, 0x04, 3))
                 return;
 
             imageEntête[12] = this.MotDePasseCentrale[0];
@@ -697,7 +697,7 @@ namespace Communication
                 System.DateTime.Now.Day.ToString("D02") + System.DateTime.Now.Month.ToString("D02") + (System.DateTime.Now.Year - 2000).ToString("D02");
 
 
-            this.Communiquer((byte)0x20, 0x0000, chaine, (byte)0x07, 3);
+            this.Communiquer(0x20, 0x0000, chaine, 0x07, 3);
         }
 
         /// <summary>

@@ -68,7 +68,7 @@ namespace Communication
                         stTrameFuture += trameFuture[i].ToString("X02");
 
                     // ETX (0x03) is passed where the base passes 3, so the value is the same.
-                    if (!Communiquer((byte)0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, ETX)) //Ecriture des trames en mémoire EEPROM
+                    if (!Communiquer(0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, ETX)) //Ecriture des trames en mémoire EEPROM
                         return false;
 
 
@@ -86,7 +86,7 @@ namespace Communication
             }
             if (flagModif != 0)
             {
-                if (!Communiquer((byte)0x01, 0x0020, flagModif.ToString("x02"), 0x01, ETX))
+                if (!Communiquer(0x01, 0x0020, flagModif.ToString("x02"), 0x01, ETX))
                 {
                     statutCentrale = StatutCentrale.Déconnectée;
                     this.DéclencherOnStatutChange();
@@ -99,7 +99,7 @@ namespace Communication
             if (!MettreAJourDateProg())
                 return false;
 
-            if (Communiquer((byte)0x00, 0x0000, "", (byte)0x10, ETX))
+            if (Communiquer(0x00, 0x0000, "", 0x10, ETX))
             {
                 MajEntêteCentrale();
             }

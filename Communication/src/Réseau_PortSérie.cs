@@ -269,9 +269,9 @@ namespace Communication
 
                     #region DECODAGE
 
-                    for (int i = 0; i < (reponseTrame).Count; i++)
+                    for (int i = 0; i < reponseTrame.Count; i++)
                     {
-                        if ((byte)(reponseTrame)[i] != (byte)destufferTrame[i])
+                        if ((byte)reponseTrame[i] != (byte)destufferTrame[i])
                         {
                             alignementOK = false;
                             break;
@@ -314,10 +314,10 @@ namespace Communication
             ArrayList tramedestuffée = new ArrayList();
             bool AjouterOctet;
 
-            for (int i = 0; i < (trame).Count; i++)
+            for (int i = 0; i < trame.Count; i++)
             {
                 AjouterOctet = false;
-                if ((byte)(trame)[i] == 16)
+                if ((byte)trame[i] == 16)
                 {
                     AjouterOctet = true;
                     i++;
@@ -325,7 +325,7 @@ namespace Communication
 
                 if (AjouterOctet)
                 {
-                    switch ((byte)(trame)[i])
+                    switch ((byte)trame[i])
                     {
                         case 22:
                             tramedestuffée.Add((byte)6);
@@ -345,7 +345,7 @@ namespace Communication
                     }
                 }
                 else
-                    tramedestuffée.Add((byte)(trame)[i]);
+                    tramedestuffée.Add((byte)trame[i]);
             }
             return tramedestuffée;
         }
