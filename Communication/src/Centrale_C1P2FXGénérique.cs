@@ -230,9 +230,9 @@ namespace Communication
 		{
 			statutCentrale=StatutCentrale.MAJ;
 			DéclencherOnStatutChange();
-            byte flag2 = 4;
-            byte flag3 = 16;
-            byte flag4 = 32;
+            byte flagTerminal = 4;
+            byte flagQuintet = 16;
+            byte flagOctet = 32;
                              //Taille trames
             int taille = 0;
 
@@ -317,11 +317,11 @@ namespace Communication
 					}
 					if(i<=127)
 					{
-						flagModif=(byte)(this.flagModif | flag2 | flag3 | flag4);
+						flagModif=(byte)(this.flagModif | flagTerminal | flagQuintet | flagOctet);
 					}
 					else if(i>=80000 && i<92336)
 					{
-						flagModif=(byte)(this.flagModif | flag2);
+						flagModif=(byte)(this.flagModif | flagTerminal);
 					}
 				}
 				i+=taille;
@@ -977,10 +977,10 @@ namespace Communication
 		/// </summary>
 		protected override void InitialiserLecteurs()
 		{
-			byte flag1=64;
-			byte flag2=128;
+			byte flagLecteur1=64;
+			byte flagLecteur2=128;
 
-			flagModif=(byte)(this.flagModif | flag1 | flag2);
+			flagModif=(byte)(this.flagModif | flagLecteur1 | flagLecteur2);
 		}
 
 		/// <summary>

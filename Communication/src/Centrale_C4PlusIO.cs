@@ -40,7 +40,7 @@ namespace Communication
 
             byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE AJOUR OBLIGATS'IMAGE EN CENTRALE
             byte flagSiteTelco = 0x20;
-            byte flagNatureMail = 0x04;
+            byte flagETTA = 0x04;
             int tailleTrame = 16;
             byte[] trameActuelle = new byte[tailleTrame];
             byte[] trameFuture = new byte[tailleTrame];
@@ -77,7 +77,7 @@ namespace Communication
                     else if (memAdresseImage == 80)
                         flagModif |= flagSiteTelco;
                     else if ((memAdresseImage < 64) || (memAdresseImage >= 96 && memAdresseImage < 1504))
-                        flagModif |= flagNatureMail;
+                        flagModif |= flagETTA;
 
 
                 }
