@@ -454,31 +454,31 @@ namespace Communication
 		protected override void CollecterEvènements()
 		{
 			int début=0;
-			int compteurOctets=0;
+			int fin=0;
 			int débutJB=0;
 			int finJB=0;
 
             // Event ring layout in panel memory: records of 18 bytes from début up to
-            // compteurOctets, and logbook records of 12 bytes from débutJB to finJB. Example:
+            // fin, and logbook records of 12 bytes from débutJB to finJB. Example:
             // 10000*18=180000=1908448-1728448. Any other panel type leaves all bounds at 0.
             switch (this.typeCentrale)
             {
                 case TypeCentrale.C4PlusFX4_0:
                     début = 1732224;
-                    compteurOctets = 1912224;
+                    fin = 1912224;
                     débutJB = 1912288;
                     finJB = 1948288;
                     break;
                 case TypeCentrale.Genius:
                 case TypeCentrale.C1P2FX:
                     début = 1728448;
-                    compteurOctets = 1908448;
+                    fin = 1908448;
                     débutJB = 1908448;
                     finJB = 1944448;
                     break;
             }
 
-            bool flag = false;
+            bool flagRécupérerEvènement = false;
 			
 			#region événements standards
 			
@@ -493,8 +493,8 @@ namespace Communication
 			// the dongle state. Bytes 12-14 are the same index and counter for the logbook.
 			int nombreEvènements=(byte)reponse[8]*256+(byte)reponse[9];
 			int compteurEvènements=(byte)reponse[10];
-            int nombreEvènementsjb2 = (byte)reponse[12] * 256 + (byte)reponse[13];
-            int compteurEvènementsjb2 = (byte)reponse[14];
+            int nombreEvènementsJB = (byte)reponse[12] * 256 + (byte)reponse[13];
+            int compteurEvènementsJB = (byte)reponse[14];
 
 			// On détecte une suppression / chargement de dongle sur le réseau
 			if(estDongleDétecté && (byte)reponse[11]==0x00)
@@ -509,14 +509,14 @@ namespace Communication
 			{				
 				//Si mémoire défilante
 				if (this.compteurEvènementsBase != compteurEvènements)
-					flag = true;
+					flagRécupérerEvènement = true;
 				int nombre;
 				int indice;
 				if(nombreEvènements>=nombreEvènementsBase)
 				{
 					// After a wrap with the index ahead, the whole ring of 10000 records is
 					// reread, starting at the current index, which is the oldest record.
-					if(flag)
+					if(flagRécupérerEvènement)
 					{
                         indice = nombreEvènements;
                         nombre = 10000;
@@ -531,7 +531,7 @@ namespace Communication
 				{
 					// Index going backward with no wrap is treated as inconsistent, and nothing is
 					// read. This also skips the logbook section.
-					if(!flag)
+					if(!flagRécupérerEvènement)
 						return;
                     indice = nombreEvènementsBase;
                     // Wrapped with the index behind: everything from the old index to the end,
@@ -544,8 +544,8 @@ namespace Communication
                 {
                     // The address wraps to the start of the ring once it reaches the end. Reads
                     // start on a record boundary and a 7-record batch stops at the end.
-                    if (inc >= compteurOctets) inc = début;
-                    int nbLot = Math.Min(7, (compteurOctets - inc) / 18);
+                    if (inc >= fin) inc = début;
+                    int nbLot = Math.Min(7, (fin - inc) / 18);
                     if (this.réseau.TypeRéseau != TypeRéseau.USB)
                     {
                         //Uniquement pour le réseau, cause : Ping
@@ -596,38 +596,38 @@ namespace Communication
 			#endregion 
 
 			#region journal de bord
-			flag=false;
+			flagRécupérerEvènement=false;
 
             // S'il y a des nouveaux évènements, on les uploade
-            if (this.compteurEvènementsJBBase != compteurEvènementsjb2 || this.nombreEvènementsJBBase != nombreEvènementsjb2)
+            if (this.compteurEvènementsJBBase != compteurEvènementsJB || this.nombreEvènementsJBBase != nombreEvènementsJB)
 			{				
 
                 int nombre;
                 int indice;
                 //Si mémoire défilante
-                if (this.compteurEvènementsJBBase != compteurEvènementsjb2)
-                    flag = true;
-                if (nombreEvènementsjb2 >= nombreEvènementsJBBase)
+                if (this.compteurEvènementsJBBase != compteurEvènementsJB)
+                    flagRécupérerEvènement = true;
+                if (nombreEvènementsJB >= nombreEvènementsJBBase)
                 {
-                    if (flag)
+                    if (flagRécupérerEvènement)
                     {
-                        indice = nombreEvènementsjb2;
+                        indice = nombreEvènementsJB;
                         nombre = 3000;
                     }
                     else
                     {
                         indice = nombreEvènementsJBBase;
-                        nombre = nombreEvènementsjb2 - nombreEvènementsJBBase;
+                        nombre = nombreEvènementsJB - nombreEvènementsJBBase;
                     }
                 }
                 else
                 {
-                    if (!flag)
+                    if (!flagRécupérerEvènement)
                         return;
                     indice = nombreEvènementsJBBase;
                     // The logbook ring holds 3000 records of 12 bytes (36000 bytes). Batches are
                     // 10 records, 120 bytes.
-                    nombre = 3000 - (nombreEvènementsJBBase - nombreEvènementsjb2);
+                    nombre = 3000 - (nombreEvènementsJBBase - nombreEvènementsJB);
                 }
 
                 int inc = (indice * 12) + débutJB;
@@ -673,9 +673,9 @@ namespace Communication
                     estEmpreinteJBNonLue = false;
                     return;
                 }
-                this.NombreEvènementsJBBase = nombreEvènementsjb2;
+                this.NombreEvènementsJBBase = nombreEvènementsJB;
 				
-				this.compteurEvènementsJBBase=compteurEvènementsjb2;
+				this.compteurEvènementsJBBase=compteurEvènementsJB;
                 DéclencherOnEvènementsJBReceived();
             }
             #endregion
