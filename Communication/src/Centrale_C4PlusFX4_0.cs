@@ -48,25 +48,24 @@ namespace Communication
                 dataJB += ((byte)reponse[8 + i]).ToString("X02");
             }
 
-            int NbMot;
+            int nature;
             long datetolong;
             string dateTime;
             int numEvenement;
-            byte[] codeError;
+            byte[] empreinte;
 
 
             while (dataJB != "")
             {
-                NbMot = int.Parse(dataJB.Substring(10, 2), System.Globalization.NumberStyles.HexNumber);
-                dataJB.Substring(12, 12);
+                nature = int.Parse(dataJB.Substring(10, 2), System.Globalization.NumberStyles.HexNumber);
                 datetolong = 0;
                 dateTime = "";
                 numEvenement = 0;
-                codeError = new byte[12 * 32];
+                empreinte = new byte[12 * 32];
 
                 //Attribution de Num Arg + le tableau d'octet
                 //associé à l'argument dans le journal de bord.
-                switch (NbMot)
+                switch (nature)
                 {
                     case 0x00:
                     case 0x01:
@@ -79,9 +78,9 @@ namespace Communication
                         int adrEvenement = (0x1E9540);
 
                         // Type 0 reads 400 bytes from its own address. Type 1 reads 384.
-                        if (NbMot == 0x00)
+                        if (nature == 0x00)
                         {
-                            codeError = new byte[400];
+                            empreinte = new byte[400];
                             adrEvenement = (0x1E9850);
                         }
 
@@ -93,12 +92,12 @@ namespace Communication
                             for (int l = 0; l < 3; l++)
                             {
                                 if (Communiquer(4, (adrEvenement + l * 128), "", 128, 3))
-                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 128, 128);
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 128, 128);
                             }
-                            if (NbMot == 0x00)
+                            if (nature == 0x00)
                             {
                                 if (Communiquer(4, (adrEvenement + (12 * 32)), "", 16, 3))
-                                    Array.Copy(this.reponse.ToArray(), 8, codeError, 128 * 3, 16);
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, 128 * 3, 16);
                             }
                         }
                         else
@@ -106,12 +105,12 @@ namespace Communication
                             for (int l = 0; l < 24; l++)
                             {
                                 if (Communiquer(4, (adrEvenement + l * 16), "", 16, 3))
-                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 16, 16);
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 16, 16);
                             }
-                            if (NbMot == 0x00)
+                            if (nature == 0x00)
                             {
                                 if (Communiquer(4, (adrEvenement + (12 * 32)), "", 16, 3))
-                                    Array.Copy(this.reponse.ToArray(), 8, codeError, 16 * 24, 16);
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, 16 * 24, 16);
                             }
                         }
                         break;
@@ -128,7 +127,7 @@ namespace Communication
                                 // Each event owns 384 bytes, so event n starts at 1000576 + 384·n.
                                 // For example, n = 2 gives 1001344.
                                 if (Communiquer(4, (1000576 + l * 128 + 12 * numEvenement * 32), "", 128, 3))
-                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 128, 128);
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 128, 128);
                             }
                         }
                         else
@@ -136,7 +135,7 @@ namespace Communication
                             for (int l = 0; l < 24; l++)
                             {
                                 if (Communiquer(4, (1000576 + l * 16 + 12 * numEvenement * 32), "", 16, 3))
-                                    Array.Copy(this.reponse.ToArray(), 8, codeError, l * 16, 16);
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 16, 16);
                             }
                         }
                         break;
@@ -154,7 +153,7 @@ namespace Communication
                 // The date is formatted as "#20yy-mm-dd hh:mm#", built from the first five bytes
                 // of the event.
                 InfoEvènementsJB infoEvent = new InfoEvènementsJB("#20" + dataJB.Substring(8, 2) + "-" + dataJB.Substring(6, 2) + "-" + dataJB.Substring(4, 2) + " "
-                    + dataJB.Substring(0, 2) + ":" + dataJB.Substring(2, 2) + "#", datetolong, numEvenement, NbMot, codeError);
+                    + dataJB.Substring(0, 2) + ":" + dataJB.Substring(2, 2) + "#", datetolong, numEvenement, nature, empreinte);
 
                 DéclencherOnEvènementJBReceiving(infoEvent);
 
