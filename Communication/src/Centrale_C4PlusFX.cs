@@ -296,15 +296,15 @@ namespace Communication
                     string identifiant = evenements.Substring(8, 2);
                     // The low 6 bits give the nature; the top 2 bits plus one give the keypad,
                     // e.g. 0x45 gives nature 5 on keypad 2.
-                    int identifiantclavier = byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) & 0x3f;
-                    int identifiantclavierfinal = (byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) / 0x40) + 1;
+                    int nature = byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) & 0x3f;
+                    int identifiantclavier = (byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) / 0x40) + 1;
 
                     // Lecture du numero de badge
                     string numbadge = evenements.Substring(10, 2) + evenements.Substring(12, 2) + evenements.Substring(14, 2);
                     long numerobadge = long.Parse(numbadge, System.Globalization.NumberStyles.HexNumber);
 
-                    InfoEvènements infoEvt = new InfoEvènements("#" + date + "#", identifiantclavierfinal,
-                        ConvertirNatureEvènement(identifiantclavier), int.Parse(numerobadge.ToString()), "#" + heure + "#");
+                    InfoEvènements infoEvt = new InfoEvènements("#" + date + "#", identifiantclavier,
+                        ConvertirNatureEvènement(nature), int.Parse(numerobadge.ToString()), "#" + heure + "#");
                     this.DéclencherOnEvènementReceiving(infoEvt);
 
                     evenements = evenements.Substring(16);
