@@ -38,34 +38,9 @@ namespace Communication
         public delegate void TraceConnexionEventHandler(string info);
         public delegate void ConnexionModemEventHandler(StatutConnexionModemEventArgs e);
 
-        private ConnexionModemEventHandler Evt_onStatutConnexionChange;
-        public event ConnexionModemEventHandler onStatutConnexionChange
-        {
-        // Synchronized add and remove lock the instance, so subscription changes cannot overlap.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]add
-            {
-                this.Evt_onStatutConnexionChange += value;
-            }
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] remove
-            {
-               this. Evt_onStatutConnexionChange -= value;
-            }
-        }
+        public event ConnexionModemEventHandler onStatutConnexionChange;
 
-        private TraceConnexionEventHandler Evt_onTraceConnexion;
-        public event Réseau_Modem.TraceConnexionEventHandler onTraceConnexion
-        {
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add
-            {
-                this.Evt_onTraceConnexion += value;
-            }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove
-            {
-                this.Evt_onTraceConnexion -=  value;
-            }
-        }
+        public event TraceConnexionEventHandler onTraceConnexion;
         public Réseau_Modem(string nomRéseau, int indexRéseau, string argumentRéseau, TypeRéseau typeRéseau)
             : base(nomRéseau, indexRéseau, argumentRéseau, typeRéseau)
         {
@@ -83,25 +58,25 @@ namespace Communication
             DemandeDéconnexion = false;
             if (this.DétectionModem())
             {
-                this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEnCours));
+                this.onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEnCours));
                 if (this.CommandeModem("ATD" + argumentRéseau, 10, "CONNECT 9600"))
                 {
-                    this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEffectuée));
+                    this.onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmConnexionEffectuée));
                     estConnecté = true;
                     return true;
                 }
-                this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmEchecConnexion));
+                this.onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmEchecConnexion));
                 this.serialPort.Close();
                 return false;
             }
-            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmModemAbsent));
+            this.onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmModemAbsent));
             this.serialPort.Close();
             return false;
         }
 
         private bool DétectionModem()
         {
-            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmRechercheModem));
+            this.onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmRechercheModem));
             // Tries COM1 to COM4 in turn and keeps the first port that answers OK.
             for (int compteurCOM = 1; compteurCOM <= 4; compteurCOM++)
             {
@@ -180,7 +155,7 @@ namespace Communication
         /// </summary>
         public void DéconnexionModem()
         {
-            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmDéconnexionEnCours));
+            this.onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmDéconnexionEnCours));
             // The pauses around "+++" are the guard time a modem needs to see it as an escape to
             // command mode rather than data.
             System.Threading.Thread.Sleep(1000);
@@ -215,7 +190,7 @@ namespace Communication
                     break;
                 }
             }
-            this.Evt_onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmFinConnexion));
+            this.onStatutConnexionChange?.Invoke(new StatutConnexionModemEventArgs(IndexRéseau, StatutConnexionModem.scmFinConnexion));
             this.serialPort.Close();
             this.estSocketOuvert = false;
             this.DemandeDéconnexion = false;
