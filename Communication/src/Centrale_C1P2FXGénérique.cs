@@ -370,13 +370,13 @@ namespace Communication
 		/// <returns></returns>
 		protected override bool MettreAJourDateProg()
 		{
-			// The epoch is 2000-01-01 local time despite the variable name. The value is seconds
+			// The epoch is 2000-01-01 local time. The value is seconds
 			// as 8 hex digits, big-endian, written at header offset 4. Example: 0x12345678 gives
 			// bytes 12 34 56 78.
-			DateTime date1970= new DateTime(2000,1,1);
+			DateTime date2000= new DateTime(2000,1,1);
 			DateTime datenow=DateTime.Now;
 			System.TimeSpan heuresolaire;
-			heuresolaire=new TimeSpan(datenow.Ticks - date1970.Ticks);
+			heuresolaire=new TimeSpan(datenow.Ticks - date2000.Ticks);
 			string timemodif= ((long)heuresolaire.TotalSeconds).ToString("X08");
 			
 			if(!Communiquer(1,4,timemodif,4,3))
