@@ -62,7 +62,7 @@ namespace Communication
 				// its decimal value.
 				if(this.typeCentrale!=(TypeCentrale)(int.Parse(reponse[8].ToString())))
 				{
-					if((typeCentrale==TypeCentrale.C4PlusFX4_0) && (int.Parse(reponse[8].ToString())==18))
+					if((typeCentrale==TypeCentrale.C4PlusFX4_0) && (int.Parse(reponse[8].ToString())==(int)TypeCentrale.C4PlusFX))
 					{
 						//-> cas possible : la centrale C4Plus peut prétendre être une C1P2FX si son image a été vidée mais ce n'est pas une erreur critique
 					}
