@@ -234,9 +234,7 @@ namespace Communication
             byte flagQuintet = 16;
             byte flagOctet = 32;
                              //Taille trames
-            int taille = 0;
-
-            taille = 128;
+            int taille = 128;
 
 
 			byte[] trameActuelle=new byte[taille];
@@ -1168,8 +1166,7 @@ namespace Communication
             // A received frame ends with two CRC bytes and one end byte. Those three bytes are
             // removed before the CRC is recomputed, so the CRC covers the same span as on
             // transmission.
-            byte t = (byte)reponse[reponse.Count - 3];
-            crc = t.ToString("X02") + ((byte)reponse[reponse.Count-2]).ToString("X02");
+            crc = ((byte)reponse[reponse.Count - 3]).ToString("X02") + ((byte)reponse[reponse.Count-2]).ToString("X02");
 
             // After this the response list no longer holds its trailer, and later reads use
             // offsets from the start of the frame only.
@@ -1178,23 +1175,20 @@ namespace Communication
             reponse.RemoveAt(reponse.Count - 1);
 			
 			CalculerCRC(reponse);
-            byte x = (byte)(CRC / 256);
-            string vcrc=x.ToString("X02") + ((byte)(CRC % 256)).ToString("X02");
+            string vcrc=((byte)(CRC / 256)).ToString("X02") + ((byte)(CRC % 256)).ToString("X02");
 			
 			return (crc==vcrc);
 		}
 
 		private void CrcEngine(byte carac)
 		{
-			int ll;
 			for(int i=0;i < 8;i++)
 			{
 				this.CRC*=2;
-				ll=(int)carac;
 				// Tests the top bit of the data byte: any byte of 128 or more doubled goes past
 				// 255. That bit becomes the new low bit of the CRC. Example: 0x80*2=256 gives
 				// CRC++.
-				if ((ll * 2) > 255)
+				if ((carac * 2) > 255)
 				{
 					CRC++;
 				}

@@ -182,8 +182,7 @@ namespace Communication
             byte flagBarrette = 0x40;
             byte flagImageSPI = 0x80;
 
-            int currentDataSize = 0;
-            currentDataSize = 0x80;
+            int currentDataSize = 0x80;
 
             byte[] blocImageActuelle = new byte[currentDataSize];
             byte[] blocImageFutur = new byte[currentDataSize];
