@@ -54,8 +54,8 @@ namespace Communication
             // the remaining counter.
             if (!Communiquer(0, 0x20, "", 6 + 1, 3))
                 return;
-            int nbEvéElementsTotal = (byte)reponse[8] * 256 + (byte)reponse[9];
-            int nbEvéElementsRestant = (byte)reponse[10];
+            int nbEvènementsTotal = (byte)reponse[8] * 256 + (byte)reponse[9];
+            int nbEvènementsRestant = (byte)reponse[10];
             // Byte 11 at zero means the dongle is gone; the event fires only on the transition
             // from detected to absent.
             if (estDongleDétecté && (byte)reponse[11] == 0)
@@ -64,31 +64,31 @@ namespace Communication
                 Communication.Réseau.ValeurDongle = 0;
                 this.DéclencherOnDongleDétection(Communication.Réseau.ValeurDongle);
             }
-            if ((this.compteurEvènementsBase != nbEvéElementsRestant)
-                || (this.nombreEvènementsBase != nbEvéElementsTotal))
+            if ((this.compteurEvènementsBase != nbEvènementsRestant)
+                || (this.nombreEvènementsBase != nbEvènementsTotal))
             {
                 // A change in the remaining counter forces a full pass over the buffer (10000
                 // records) starting at the current total.
-                if (nbEvéElementsRestant != this.compteurEvènementsBase)
+                if (nbEvènementsRestant != this.compteurEvènementsBase)
                 {
                     flagRécupérerEvènement = true;
                 }
-                int nbEvénementsxTrame = 0;
-                int nbEvéElemLus = 0;
+                int nbEvènementsÀLire = 0;
+                int nbEvènementsLus = 0;
                 // A total that has dropped below the last seen value means the count wrapped; with
                 // an unchanged remaining counter nothing is read and the stored counters stay as
                 // they were.
-                if (nbEvéElementsTotal >= this.nombreEvènementsBase)
+                if (nbEvènementsTotal >= this.nombreEvènementsBase)
                 {
                     if (flagRécupérerEvènement)
                     {
-                        nbEvéElemLus = nbEvéElementsTotal;
-                        nbEvénementsxTrame = 10000;
+                        nbEvènementsLus = nbEvènementsTotal;
+                        nbEvènementsÀLire = 10000;
                     }
                     else
                     {
-                        nbEvéElemLus = this.nombreEvènementsBase;
-                        nbEvénementsxTrame = nbEvéElementsTotal - this.nombreEvènementsBase;
+                        nbEvènementsLus = this.nombreEvènementsBase;
+                        nbEvènementsÀLire = nbEvènementsTotal - this.nombreEvènementsBase;
                     }
                 }
                 else
@@ -97,14 +97,14 @@ namespace Communication
                     {
                         return;
                     }
-                    nbEvéElemLus = this.nombreEvènementsBase;
+                    nbEvènementsLus = this.nombreEvènementsBase;
                     // Records read across the wrap, e.g. base 9990 and total 5 gives 10000 - 9985
                     // = 15.
-                    nbEvénementsxTrame = 10000 - (this.nombreEvènementsBase - nbEvéElementsTotal);
+                    nbEvènementsÀLire = 10000 - (this.nombreEvènementsBase - nbEvènementsTotal);
                 }
                 // Each record is 14 bytes, so record 100 starts at 100 * 14 + 0x244C0 = 0x24A38.
-                int posMemoire = nbEvéElemLus * 14 + débutMémoireEvènements;
-                while (nbEvénementsxTrame != 0)
+                int posMemoire = nbEvènementsLus * 14 + débutMémoireEvènements;
+                while (nbEvènementsÀLire != 0)
                 {
                     // Checked before each read; a frame stops at the end of the buffer, so the
                     // position is only wrapped between frames.
@@ -118,13 +118,13 @@ namespace Communication
                     // record per frame.
                     if (réseau.TypeRéseau != TypeRéseau.USB)
                     {
-                        if (nbEvénementsxTrame > nbEvtsTrame)
+                        if (nbEvènementsÀLire > nbEvtsTrame)
                         {
                             if (!Communiquer(4, posMemoire, "", (byte)(nbEvtsTrame * 14), 3))
                                 return;
                             statutCentrale = StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
-                            nbEvénementsxTrame -= nbEvtsTrame;
+                            nbEvènementsÀLire -= nbEvtsTrame;
                             posMemoire += nbEvtsTrame * 14;
                             this.TraiterEvènement(nbEvtsTrame);
                         }
@@ -132,12 +132,12 @@ namespace Communication
                         {
                             // The byte cast is safe here because at most 9 records (126 bytes)
                             // remain.
-                            if (!Communiquer(4, posMemoire, "", (byte)(nbEvénementsxTrame * 14), 3))
+                            if (!Communiquer(4, posMemoire, "", (byte)(nbEvènementsÀLire * 14), 3))
                                 return;
                             statutCentrale = StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
-                            this.TraiterEvènement(nbEvénementsxTrame);
-                            nbEvénementsxTrame = 0;
+                            this.TraiterEvènement(nbEvènementsÀLire);
+                            nbEvènementsÀLire = 0;
                         }
                     }
                     else
@@ -147,14 +147,14 @@ namespace Communication
                         statutCentrale = StatutCentrale.Collecte;
                         this.DéclencherOnStatutChange();
                         posMemoire += 14;
-                        nbEvénementsxTrame--;
+                        nbEvènementsÀLire--;
                         this.TraiterEvènement(1);
                     }
                 }
                 // Counters are saved only after the whole loop; any early return leaves them
                 // unchanged so the same range is read again on the next poll.
-                this.nombreEvènementsBase = nbEvéElementsTotal;
-                this.compteurEvènementsBase = nbEvéElementsRestant;
+                this.nombreEvènementsBase = nbEvènementsTotal;
+                this.compteurEvènementsBase = nbEvènementsRestant;
                 this.DéclencherOnEvènementsReceived();
             }
             if (statutCentrale != StatutCentrale.Nominal)

@@ -177,8 +177,8 @@ namespace Communication
             if (!Communiquer(0, 0x10, "", 6, 3))
                 return;
             // Here the remaining counter is two bytes (8-9) and the dongle flag is byte 10.
-            int nbEvéElementsTotal = (byte)reponse[6] * 256 + (byte)reponse[7];
-            int nbEvéElementsRestant = (byte)reponse[8] * 256 + (byte)reponse[9];
+            int nbEvènementsTotal = (byte)reponse[6] * 256 + (byte)reponse[7];
+            int nbEvènementsRestant = (byte)reponse[8] * 256 + (byte)reponse[9];
 
             if (estDongleDétecté && (byte)reponse[10] == 0)
             {
@@ -186,26 +186,26 @@ namespace Communication
                 Communication.Réseau.ValeurDongle = 0;
                 this.DéclencherOnDongleDétection(Communication.Réseau.ValeurDongle);
             }
-            if ((this.compteurEvènementsBase != nbEvéElementsRestant) || (this.nombreEvènementsBase != nbEvéElementsTotal))
+            if ((this.compteurEvènementsBase != nbEvènementsRestant) || (this.nombreEvènementsBase != nbEvènementsTotal))
             {
-                if (nbEvéElementsRestant != this.compteurEvènementsBase)
+                if (nbEvènementsRestant != this.compteurEvènementsBase)
                 {
                     flagRécupérerEvènement = true;
                 }
 
-                int nbEvénementsxTrame = 0;
-                int nbEvéElemLus = 0;
-                if (nbEvéElementsTotal >= this.nombreEvènementsBase)
+                int nbEvènementsÀLire = 0;
+                int nbEvènementsLus = 0;
+                if (nbEvènementsTotal >= this.nombreEvènementsBase)
                 {
                     if (flagRécupérerEvènement)
                     {
-                        nbEvéElemLus = nbEvéElementsTotal;
-                        nbEvénementsxTrame = 2560;
+                        nbEvènementsLus = nbEvènementsTotal;
+                        nbEvènementsÀLire = 2560;
                     }
                     else
                     {
-                        nbEvéElemLus = this.nombreEvènementsBase;
-                        nbEvénementsxTrame = nbEvéElementsTotal - this.nombreEvènementsBase;
+                        nbEvènementsLus = this.nombreEvènementsBase;
+                        nbEvènementsÀLire = nbEvènementsTotal - this.nombreEvènementsBase;
                     }
                 }
                 else
@@ -220,45 +220,45 @@ namespace Communication
                         this.DéclencherOnEvènementsReceived();
                         return;
                     }
-                    nbEvéElemLus = this.nombreEvènementsBase;
+                    nbEvènementsLus = this.nombreEvènementsBase;
                     // Records read across the wrap, e.g. base 2550 and total 4 gives 2560 - 2546 =
                     // 14.
-                    nbEvénementsxTrame = 2560 - (this.nombreEvènementsBase - nbEvéElementsTotal);
+                    nbEvènementsÀLire = 2560 - (this.nombreEvènementsBase - nbEvènementsTotal);
                 }
 
-                int posMemoire = nbEvéElemLus * 8 + 0xACF0;
+                int posMemoire = nbEvènementsLus * 8 + 0xACF0;
 
-                while (nbEvénementsxTrame != 0)
+                while (nbEvènementsÀLire != 0)
                 {
                     if (posMemoire >= 0xFCF0)
                         posMemoire = 0xACF0;
                     // Reads two records (16 bytes) per frame whatever the link type; the last slot
                     // (0xFCE8) is read alone, so no read runs past the end of the ring.
-                    if (nbEvénementsxTrame > 2 && posMemoire < 0xFCE8)
+                    if (nbEvènementsÀLire > 2 && posMemoire < 0xFCE8)
                     {
                         if (!Communiquer(0, posMemoire, "", 16, 3))
                             return;
                         statutCentrale = StatutCentrale.Collecte;
                         this.DéclencherOnStatutChange();
-                        nbEvénementsxTrame -= 2;
+                        nbEvènementsÀLire -= 2;
                         posMemoire += 16;
                         this.TraiterEvènement(2);
                     }
                     else
                     {
-                        int nombre = posMemoire < 0xFCE8 ? nbEvénementsxTrame : 1;
+                        int nombre = posMemoire < 0xFCE8 ? nbEvènementsÀLire : 1;
                         if (!Communiquer(0, posMemoire, "", (byte)(nombre * 8), 3))
                             return;
                         statutCentrale = StatutCentrale.Collecte;
                         this.DéclencherOnStatutChange();
                         this.TraiterEvènement(nombre);
-                        nbEvénementsxTrame -= nombre;
+                        nbEvènementsÀLire -= nombre;
                         posMemoire += nombre * 8;
                     }
                 }
 
-                this.nombreEvènementsBase = nbEvéElementsTotal;
-                this.compteurEvènementsBase = nbEvéElementsRestant;
+                this.nombreEvènementsBase = nbEvènementsTotal;
+                this.compteurEvènementsBase = nbEvènementsRestant;
                 this.DéclencherOnEvènementsReceived();
             }
         }
