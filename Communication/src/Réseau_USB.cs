@@ -33,7 +33,7 @@ namespace Communication
             trame = "";
 
             for (int i = 0; i < bytes.Length; i++)
-                trame += ((byte)bytes[i]).ToString("x02");
+                trame += bytes[i].ToString("x02");
 
 
             switch (typeCentrale)
@@ -69,7 +69,7 @@ namespace Communication
             trame = "";
 
             for (int i = 0; i < bytes.Length; i++)
-                trame += ((byte)bytes[i]).ToString("x02");
+                trame += bytes[i].ToString("x02");
 
             success = objUSB.CommandeC485FX(trame, ref reponse, Int32.Parse(this.argumentRéseau));
             if (success == false)
