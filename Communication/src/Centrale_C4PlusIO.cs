@@ -38,7 +38,7 @@ namespace Communication
             statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
 
-            byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE AJOUR OBLIGATS'IMAGE EN CENTRALE
+            byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE à JOUR OBLIGATOIRE DE l'IMAGE EN CENTRALE
             byte flagSiteTelco = 0x20;
             byte flagETTA = 0x04;
             int tailleTrame = 16;
