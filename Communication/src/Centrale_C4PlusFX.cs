@@ -47,20 +47,20 @@ namespace Communication
             statutCentrale = StatutCentrale.MAJ;
             DéclencherOnStatutChange();
             byte USER = 0x10, CODE = 0x20, BADGEE = 0x40, ANGLAIS = 0x80, FLAGRESID = 0x04;
-            int commande = 16;
-            byte[] TableauModificationBrut = new byte[commande];
-            byte[] TableauModification = new byte[commande];
+            int tailleTrame = 16;
+            byte[] TableauModificationBrut = new byte[tailleTrame];
+            byte[] TableauModification = new byte[tailleTrame];
             int Décalage = 0;
 
             // Starts at 0x20, so the first 32 bytes of the image are never written.
-            for (int i = 0x20; i < imageFuture.Length; i += commande)
+            for (int i = 0x20; i < imageFuture.Length; i += tailleTrame)
             {
                 // The last block is sized from each image separately, so a shorter current image
                 // gives a shorter comparison buffer.
-                if (imageFuture.Length - i > commande)
+                if (imageFuture.Length - i > tailleTrame)
                 {
-                    Array.Copy(imageActuelle, i, TableauModificationBrut, 0, commande);
-                    Array.Copy(imageFuture, i, TableauModification, 0, commande);
+                    Array.Copy(imageActuelle, i, TableauModificationBrut, 0, tailleTrame);
+                    Array.Copy(imageFuture, i, TableauModification, 0, tailleTrame);
                 }
                 else
                 {
@@ -77,7 +77,7 @@ namespace Communication
                         image += TableauModification[j].ToString("X02");
                     }
                     // Always sends a length of 16, even for a shorter final block.
-                    if (!Communiquer(0x01, Décalage + i, image, (byte)commande, 3))
+                    if (!Communiquer(0x01, Décalage + i, image, (byte)tailleTrame, 3))
                         return false;
                     // Each offset range sets its own bit, e.g. a change at 0x40 sets both USER and
                     // FLAGRESID.
@@ -116,18 +116,18 @@ namespace Communication
                 }
                 flagModif = 0;
             }
-            TableauModificationBrut = new byte[commande];
-            TableauModification = new byte[commande];
+            TableauModificationBrut = new byte[tailleTrame];
+            TableauModification = new byte[tailleTrame];
             int Décalage2 = 0;
 
             // The loop index gives the panel address (65008 upward) and Décalage2 the offset in
             // the residual arrays; both step by 16.
-            for (int i = 65008; i < imageFutureRésiduelle.Length + 65008; i += commande)
+            for (int i = 65008; i < imageFutureRésiduelle.Length + 65008; i += tailleTrame)
             {
-                if (imageFutureRésiduelle.Length - Décalage2 > commande)
+                if (imageFutureRésiduelle.Length - Décalage2 > tailleTrame)
                 {
-                    Array.Copy(imageActuelleRésiduelle, Décalage2, TableauModificationBrut, 0, commande);
-                    Array.Copy(imageFutureRésiduelle, Décalage2, TableauModification, 0, commande);
+                    Array.Copy(imageActuelleRésiduelle, Décalage2, TableauModificationBrut, 0, tailleTrame);
+                    Array.Copy(imageFutureRésiduelle, Décalage2, TableauModification, 0, tailleTrame);
                 }
                 else
                 {
@@ -143,10 +143,10 @@ namespace Communication
                     {
                         image += TableauModification[j].ToString("X02");
                     }
-                    if (!Communiquer(0x01, Décalage + i, image, (byte)commande, 3))
+                    if (!Communiquer(0x01, Décalage + i, image, (byte)tailleTrame, 3))
                         return false;
                 }
-                Décalage2 += commande;
+                Décalage2 += tailleTrame;
             }
             if (!MettreAJourDateProg())
                 return false;
