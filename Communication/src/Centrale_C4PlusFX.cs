@@ -9,11 +9,11 @@ namespace Communication
     /// C4PlusFX driver: 8-byte event records timestamped in seconds since 2000, and a second
     /// residual image written from address 65008.
     /// </summary>
-    internal class Centrale_C4PlusFX : Communication.Centrale_C4PlusGénérique
+    internal class Centrale_C4PlusFX : Centrale_C4PlusGénérique
     {	
         #region CONSTRUCTEUR
 
-        public Centrale_C4PlusFX(Communication.Réseau réseau, int adresseCentrale, int numéroCentrale)
+        public Centrale_C4PlusFX(Réseau réseau, int adresseCentrale, int numéroCentrale)
             : base(réseau, adresseCentrale, numéroCentrale)
         {
             this.typeCentrale = TypeCentrale.C4PlusFX;
@@ -47,20 +47,20 @@ namespace Communication
             statutCentrale = StatutCentrale.MAJ;
             DéclencherOnStatutChange();
             byte USER = 0x10, CODE = 0x20, BADGEE = 0x40, ANGLAIS = 0x80, FLAGRESID = 0x04;
-            int commande = 16;
-            byte[] TableauModificationBrut = new byte[commande];
-            byte[] TableauModification = new byte[commande];
+            int tailleTrame = 16;
+            byte[] TableauModificationBrut = new byte[tailleTrame];
+            byte[] TableauModification = new byte[tailleTrame];
             int Décalage = 0;
 
             // Starts at 0x20, so the first 32 bytes of the image are never written.
-            for (int i = 0x20; i < imageFuture.Length; i += commande)
+            for (int i = 0x20; i < imageFuture.Length; i += tailleTrame)
             {
                 // The last block is sized from each image separately, so a shorter current image
                 // gives a shorter comparison buffer.
-                if (imageFuture.Length - i > commande)
+                if (imageFuture.Length - i > tailleTrame)
                 {
-                    Array.Copy(imageActuelle, i, TableauModificationBrut, 0, commande);
-                    Array.Copy(imageFuture, i, TableauModification, 0, commande);
+                    Array.Copy(imageActuelle, i, TableauModificationBrut, 0, tailleTrame);
+                    Array.Copy(imageFuture, i, TableauModification, 0, tailleTrame);
                 }
                 else
                 {
@@ -77,7 +77,7 @@ namespace Communication
                         image += TableauModification[j].ToString("X02");
                     }
                     // Always sends a length of 16, even for a shorter final block.
-                    if (!Communiquer(0x01, Décalage + i, image, (byte)commande, 3))
+                    if (!Communiquer(0x01, Décalage + i, image, (byte)tailleTrame, 3))
                         return false;
                     // Each offset range sets its own bit, e.g. a change at 0x40 sets both USER and
                     // FLAGRESID.
@@ -116,18 +116,18 @@ namespace Communication
                 }
                 flagModif = 0;
             }
-            TableauModificationBrut = new byte[commande];
-            TableauModification = new byte[commande];
+            TableauModificationBrut = new byte[tailleTrame];
+            TableauModification = new byte[tailleTrame];
             int Décalage2 = 0;
 
             // The loop index gives the panel address (65008 upward) and Décalage2 the offset in
             // the residual arrays; both step by 16.
-            for (int i = 65008; i < imageFutureRésiduelle.Length + 65008; i += commande)
+            for (int i = 65008; i < imageFutureRésiduelle.Length + 65008; i += tailleTrame)
             {
-                if (imageFutureRésiduelle.Length - Décalage2 > commande)
+                if (imageFutureRésiduelle.Length - Décalage2 > tailleTrame)
                 {
-                    Array.Copy(imageActuelleRésiduelle, Décalage2, TableauModificationBrut, 0, commande);
-                    Array.Copy(imageFutureRésiduelle, Décalage2, TableauModification, 0, commande);
+                    Array.Copy(imageActuelleRésiduelle, Décalage2, TableauModificationBrut, 0, tailleTrame);
+                    Array.Copy(imageFutureRésiduelle, Décalage2, TableauModification, 0, tailleTrame);
                 }
                 else
                 {
@@ -143,10 +143,10 @@ namespace Communication
                     {
                         image += TableauModification[j].ToString("X02");
                     }
-                    if (!Communiquer(0x01, Décalage + i, image, (byte)commande, 3))
+                    if (!Communiquer(0x01, Décalage + i, image, (byte)tailleTrame, 3))
                         return false;
                 }
-                Décalage2 += commande;
+                Décalage2 += tailleTrame;
             }
             if (!MettreAJourDateProg())
                 return false;
@@ -177,8 +177,8 @@ namespace Communication
             if (!Communiquer(0, 0x10, "", 6, 3))
                 return;
             // Here the remaining counter is two bytes (8-9) and the dongle flag is byte 10.
-            int nbEvéElementsTotal = (byte)reponse[6] * 256 + (byte)reponse[7];
-            int nbEvéElementsRestant = (byte)reponse[8] * 256 + (byte)reponse[9];
+            int nbEvènementsTotal = (byte)reponse[6] * 256 + (byte)reponse[7];
+            int nbEvènementsRestant = (byte)reponse[8] * 256 + (byte)reponse[9];
 
             if (estDongleDétecté && (byte)reponse[10] == 0)
             {
@@ -186,26 +186,26 @@ namespace Communication
                 Communication.Réseau.ValeurDongle = 0;
                 this.DéclencherOnDongleDétection(Communication.Réseau.ValeurDongle);
             }
-            if ((this.compteurEvènementsBase != nbEvéElementsRestant) || (this.nombreEvènementsBase != nbEvéElementsTotal))
+            if ((this.compteurEvènementsBase != nbEvènementsRestant) || (this.nombreEvènementsBase != nbEvènementsTotal))
             {
-                if (nbEvéElementsRestant != this.compteurEvènementsBase)
+                if (nbEvènementsRestant != this.compteurEvènementsBase)
                 {
                     flagRécupérerEvènement = true;
                 }
 
-                int nbEvénementsxTrame = 0;
-                int nbEvéElemLus = 0;
-                if (nbEvéElementsTotal >= this.nombreEvènementsBase)
+                int nbEvènementsÀLire = 0;
+                int nbEvènementsLus = 0;
+                if (nbEvènementsTotal >= this.nombreEvènementsBase)
                 {
                     if (flagRécupérerEvènement)
                     {
-                        nbEvéElemLus = nbEvéElementsTotal;
-                        nbEvénementsxTrame = 2560;
+                        nbEvènementsLus = nbEvènementsTotal;
+                        nbEvènementsÀLire = 2560;
                     }
                     else
                     {
-                        nbEvéElemLus = this.nombreEvènementsBase;
-                        nbEvénementsxTrame = nbEvéElementsTotal - this.nombreEvènementsBase;
+                        nbEvènementsLus = this.nombreEvènementsBase;
+                        nbEvènementsÀLire = nbEvènementsTotal - this.nombreEvènementsBase;
                     }
                 }
                 else
@@ -220,45 +220,45 @@ namespace Communication
                         this.DéclencherOnEvènementsReceived();
                         return;
                     }
-                    nbEvéElemLus = this.nombreEvènementsBase;
+                    nbEvènementsLus = this.nombreEvènementsBase;
                     // Records read across the wrap, e.g. base 2550 and total 4 gives 2560 - 2546 =
                     // 14.
-                    nbEvénementsxTrame = 2560 - (this.nombreEvènementsBase - nbEvéElementsTotal);
+                    nbEvènementsÀLire = 2560 - (this.nombreEvènementsBase - nbEvènementsTotal);
                 }
 
-                int posMemoire = nbEvéElemLus * 8 + 0xACF0;
+                int posMemoire = nbEvènementsLus * 8 + 0xACF0;
 
-                while (nbEvénementsxTrame != 0)
+                while (nbEvènementsÀLire != 0)
                 {
                     if (posMemoire >= 0xFCF0)
                         posMemoire = 0xACF0;
                     // Reads two records (16 bytes) per frame whatever the link type; the last slot
                     // (0xFCE8) is read alone, so no read runs past the end of the ring.
-                    if (nbEvénementsxTrame > 2 && posMemoire < 0xFCE8)
+                    if (nbEvènementsÀLire > 2 && posMemoire < 0xFCE8)
                     {
                         if (!Communiquer(0, posMemoire, "", 16, 3))
                             return;
                         statutCentrale = StatutCentrale.Collecte;
                         this.DéclencherOnStatutChange();
-                        nbEvénementsxTrame -= 2;
+                        nbEvènementsÀLire -= 2;
                         posMemoire += 16;
                         this.TraiterEvènement(2);
                     }
                     else
                     {
-                        int nombre = posMemoire < 0xFCE8 ? nbEvénementsxTrame : 1;
+                        int nombre = posMemoire < 0xFCE8 ? nbEvènementsÀLire : 1;
                         if (!Communiquer(0, posMemoire, "", (byte)(nombre * 8), 3))
                             return;
                         statutCentrale = StatutCentrale.Collecte;
                         this.DéclencherOnStatutChange();
                         this.TraiterEvènement(nombre);
-                        nbEvénementsxTrame -= nombre;
+                        nbEvènementsÀLire -= nombre;
                         posMemoire += nombre * 8;
                     }
                 }
 
-                this.nombreEvènementsBase = nbEvéElementsTotal;
-                this.compteurEvènementsBase = nbEvéElementsRestant;
+                this.nombreEvènementsBase = nbEvènementsTotal;
+                this.compteurEvènementsBase = nbEvènementsRestant;
                 this.DéclencherOnEvènementsReceived();
             }
         }
@@ -296,15 +296,15 @@ namespace Communication
                     string identifiant = evenements.Substring(8, 2);
                     // The low 6 bits give the nature; the top 2 bits plus one give the keypad,
                     // e.g. 0x45 gives nature 5 on keypad 2.
-                    int identifiantclavier = byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) & 0x3f;
-                    int identifiantclavierfinal = (byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) / 0x40) + 1;
+                    int nature = byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) & 0x3f;
+                    int identifiantclavier = (byte.Parse(identifiant, System.Globalization.NumberStyles.HexNumber) / 0x40) + 1;
 
                     // Lecture du numero de badge
                     string numbadge = evenements.Substring(10, 2) + evenements.Substring(12, 2) + evenements.Substring(14, 2);
                     long numerobadge = long.Parse(numbadge, System.Globalization.NumberStyles.HexNumber);
 
-                    InfoEvènements infoEvt = new InfoEvènements("#" + date + "#", identifiantclavierfinal,
-                        ConvertirNatureEvènement(identifiantclavier), int.Parse(numerobadge.ToString()), "#" + heure + "#");
+                    InfoEvènements infoEvt = new InfoEvènements("#" + date + "#", identifiantclavier,
+                        ConvertirNatureEvènement(nature), int.Parse(numerobadge.ToString()), "#" + heure + "#");
                     this.DéclencherOnEvènementReceiving(infoEvt);
 
                     evenements = evenements.Substring(16);

@@ -48,25 +48,24 @@ namespace Communication
                 dataJB += ((byte)reponse[8 + i]).ToString("X02");
             }
 
-            int NbMot;
+            int nature;
             long datetolong;
             string dateTime;
             int numEvenement;
-            byte[] codeError;
+            byte[] empreinte;
 
 
             while (dataJB != "")
             {
-                NbMot = int.Parse(dataJB.Substring(10, 2), System.Globalization.NumberStyles.HexNumber);
-                dataJB.Substring(12, 12);
+                nature = int.Parse(dataJB.Substring(10, 2), System.Globalization.NumberStyles.HexNumber);
                 datetolong = 0;
                 dateTime = "";
                 numEvenement = 0;
-                codeError = new byte[12 * 32];
+                empreinte = new byte[12 * 32];
 
                 //Attribution de Num Arg + le tableau d'octet
                 //associé à l'argument dans le journal de bord.
-                switch (NbMot)
+                switch (nature)
                 {
                     case 0x00:
                     case 0x01:
@@ -79,9 +78,9 @@ namespace Communication
                         int adrEvenement = (0x1E9540);
 
                         // Type 0 reads 400 bytes from its own address. Type 1 reads 384.
-                        if (NbMot == 0x00)
+                        if (nature == 0x00)
                         {
-                            codeError = new byte[400];
+                            empreinte = new byte[400];
                             adrEvenement = (0x1E9850);
                         }
 
@@ -92,26 +91,26 @@ namespace Communication
                         {
                             for (int l = 0; l < 3; l++)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + l * 128), "", 128, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
+                                if (Communiquer(4, (adrEvenement + l * 128), "", 128, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 128, 128);
                             }
-                            if (NbMot == 0x00)
+                            if (nature == 0x00)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 128 * 3, 16);
+                                if (Communiquer(4, (adrEvenement + (12 * 32)), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, 128 * 3, 16);
                             }
                         }
                         else
                         {
                             for (int l = 0; l < 24; l++)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + l * 16), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
+                                if (Communiquer(4, (adrEvenement + l * 16), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 16, 16);
                             }
-                            if (NbMot == 0x00)
+                            if (nature == 0x00)
                             {
-                                if (Communiquer((byte)4, (adrEvenement + (12 * 32)), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, 16 * 24, 16);
+                                if (Communiquer(4, (adrEvenement + (12 * 32)), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, 16 * 24, 16);
                             }
                         }
                         break;
@@ -127,16 +126,16 @@ namespace Communication
                             {
                                 // Each event owns 384 bytes, so event n starts at 1000576 + 384·n.
                                 // For example, n = 2 gives 1001344.
-                                if (Communiquer((byte)4, (1000576 + l * 128 + 12 * numEvenement * 32), "", 128, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 128, 128);
+                                if (Communiquer(4, (1000576 + l * 128 + 12 * numEvenement * 32), "", 128, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 128, 128);
                             }
                         }
                         else
                         {
                             for (int l = 0; l < 24; l++)
                             {
-                                if (Communiquer((byte)4, (1000576 + l * 16 + 12 * numEvenement * 32), "", 16, 3))
-                                    Array.Copy((Array)this.reponse.ToArray(), 8, (Array)codeError, l * 16, 16);
+                                if (Communiquer(4, (1000576 + l * 16 + 12 * numEvenement * 32), "", 16, 3))
+                                    Array.Copy(this.reponse.ToArray(), 8, empreinte, l * 16, 16);
                             }
                         }
                         break;
@@ -154,7 +153,7 @@ namespace Communication
                 // The date is formatted as "#20yy-mm-dd hh:mm#", built from the first five bytes
                 // of the event.
                 InfoEvènementsJB infoEvent = new InfoEvènementsJB("#20" + dataJB.Substring(8, 2) + "-" + dataJB.Substring(6, 2) + "-" + dataJB.Substring(4, 2) + " "
-                    + dataJB.Substring(0, 2) + ":" + dataJB.Substring(2, 2) + "#", datetolong, numEvenement, NbMot, codeError);
+                    + dataJB.Substring(0, 2) + ":" + dataJB.Substring(2, 2) + "#", datetolong, numEvenement, nature, empreinte);
 
                 DéclencherOnEvènementJBReceiving(infoEvent);
 
@@ -183,8 +182,7 @@ namespace Communication
             byte flagBarrette = 0x40;
             byte flagImageSPI = 0x80;
 
-            int currentDataSize = 0;
-            currentDataSize = 0x80;
+            int currentDataSize = 0x80;
 
             byte[] blocImageActuelle = new byte[currentDataSize];
             byte[] blocImageFutur = new byte[currentDataSize];
@@ -220,7 +218,7 @@ namespace Communication
                     for (int i = 0; i < blocImageFutur.Length; i++)
                         trame += blocImageFutur[i].ToString("X02");
 
-                    if (!this.Communiquer((byte)1, 0 + startAddress, trame, (byte)(blocImageFutur.Length), 3))
+                    if (!this.Communiquer(1, 0 + startAddress, trame, (byte)(blocImageFutur.Length), 3))
                         return false;
                 }
                 startAddress += currentDataSize;
@@ -259,7 +257,7 @@ namespace Communication
                     for (int i = 0; i < blocImageFutur.Length; i++)
                         trame += (blocImageFutur[i]).ToString("X02");
 
-                    if (!this.Communiquer((byte)5, 0 + startAddress, trame, (byte)blocImageFutur.Length, 3))
+                    if (!this.Communiquer(5, 0 + startAddress, trame, (byte)blocImageFutur.Length, 3))
                         return false;
 
                     // The SPI address range decides the flag. 0x000–0x07F sets terminal,
@@ -290,11 +288,11 @@ namespace Communication
             string FlagModif = "";
             // The flag word is sent as four hex characters, high byte first. For example, 0x0F14
             // becomes "0f14".
-            FlagModif += ((int)flagModif / 256).ToString("x02");
-            FlagModif += ((int)flagModif % 256).ToString("x02");
+            FlagModif += (flagModif / 256).ToString("x02");
+            FlagModif += (flagModif % 256).ToString("x02");
             if (flagModif != 0)
             {
-                if (!(this.Communiquer((byte)128, 0, FlagModif, 2, 3)))
+                if (!(this.Communiquer(128, 0, FlagModif, 2, 3)))
                 {
                     this.statutCentrale = StatutCentrale.Déconnectée;
                     DéclencherOnStatutChange();
@@ -311,7 +309,7 @@ namespace Communication
 
             // Rereads the 16-byte header so the local copy reflects the controller after
             // programming.
-            if (this.Communiquer((byte)0, 0, "", (byte)(16), 3))
+            if (this.Communiquer(0, 0, "", 16, 3))
             {
                 MajEntêteCentrale();
             }

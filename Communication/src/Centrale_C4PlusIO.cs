@@ -10,7 +10,7 @@ namespace Communication
         public Centrale_C4PlusIO(Réseau réseau, int adresseCentrale, int numéroCentrale)
             : base(réseau, adresseCentrale, numéroCentrale)
         {
-            typeCentrale = Communication.TypeCentrale.C4PlusIO;
+            typeCentrale = TypeCentrale.C4PlusIO;
 
             ETX = 0x03;
 
@@ -35,12 +35,12 @@ namespace Communication
         /// </summary>
         protected override bool MettreAJourCentrale()
         {
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
 
-            byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE AJOUR OBLIGATS'IMAGE EN CENTRALE
+            byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE à JOUR OBLIGATOIRE DE l'IMAGE EN CENTRALE
             byte flagSiteTelco = 0x20;
-            byte flagNatureMail = 0x04;
+            byte flagETTA = 0x04;
             int tailleTrame = 16;
             byte[] trameActuelle = new byte[tailleTrame];
             byte[] trameFuture = new byte[tailleTrame];
@@ -68,7 +68,7 @@ namespace Communication
                         stTrameFuture += trameFuture[i].ToString("X02");
 
                     // ETX (0x03) is passed where the base passes 3, so the value is the same.
-                    if (!Communiquer((byte)0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, ETX)) //Ecriture des trames en mémoire EEPROM
+                    if (!Communiquer(0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, ETX)) //Ecriture des trames en mémoire EEPROM
                         return false;
 
 
@@ -77,7 +77,7 @@ namespace Communication
                     else if (memAdresseImage == 80)
                         flagModif |= flagSiteTelco;
                     else if ((memAdresseImage < 64) || (memAdresseImage >= 96 && memAdresseImage < 1504))
-                        flagModif |= flagNatureMail;
+                        flagModif |= flagETTA;
 
 
                 }
@@ -86,9 +86,9 @@ namespace Communication
             }
             if (flagModif != 0)
             {
-                if (!Communiquer((byte)0x01, 0x0020, flagModif.ToString("x02"), 0x01, ETX))
+                if (!Communiquer(0x01, 0x0020, flagModif.ToString("x02"), 0x01, ETX))
                 {
-                    statutCentrale = Communication.StatutCentrale.Déconnectée;
+                    statutCentrale = StatutCentrale.Déconnectée;
                     this.DéclencherOnStatutChange();
                     return false;
                 }
@@ -99,7 +99,7 @@ namespace Communication
             if (!MettreAJourDateProg())
                 return false;
 
-            if (Communiquer((byte)0x00, 0x0000, "", (byte)0x10, ETX))
+            if (Communiquer(0x00, 0x0000, "", 0x10, ETX))
             {
                 MajEntêteCentrale();
             }
@@ -107,7 +107,7 @@ namespace Communication
                 return false;
 
             this.MettreALheure();
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
 
             return true;

@@ -62,7 +62,7 @@ namespace Communication
 				// its decimal value.
 				if(this.typeCentrale!=(TypeCentrale)(int.Parse(reponse[8].ToString())))
 				{
-					if((typeCentrale==TypeCentrale.C4PlusFX4_0) && (int.Parse(reponse[8].ToString())==18))
+					if((typeCentrale==TypeCentrale.C4PlusFX4_0) && (int.Parse(reponse[8].ToString())==(int)TypeCentrale.C4PlusFX))
 					{
 						//-> cas possible : la centrale C4Plus peut prétendre être une C1P2FX si son image a été vidée mais ce n'est pas une erreur critique
 					}
@@ -230,13 +230,11 @@ namespace Communication
 		{
 			statutCentrale=StatutCentrale.MAJ;
 			DéclencherOnStatutChange();
-            byte flag2 = 4;
-            byte flag3 = 16;
-            byte flag4 = 32;
+            byte flagTerminal = 4;
+            byte flagQuintet = 16;
+            byte flagOctet = 32;
                              //Taille trames
-            int taille = 0;
-
-            taille = 128;
+            int taille = 128;
 
 
 			byte[] trameActuelle=new byte[taille];
@@ -277,7 +275,7 @@ namespace Communication
 						return false;
 					}				
 				}
-				i+=(int)taille;
+				i+=taille;
 
 			}
 
@@ -311,20 +309,20 @@ namespace Communication
 
 					// Opcode 5 writes the SPI image. Blocks in the first 128 bytes or between
 					// 80000 and 92336 set reload flags for the panel.
-					if (!Communiquer((byte)5,adresse+i,q,(byte)trameFuture.Length,3))
+					if (!Communiquer(5,adresse+i,q,(byte)trameFuture.Length,3))
 					{
 						return false;
 					}
 					if(i<=127)
 					{
-						flagModif=(byte)(this.flagModif | flag2 | flag3 | flag4);
+						flagModif=(byte)(this.flagModif | flagTerminal | flagQuintet | flagOctet);
 					}
 					else if(i>=80000 && i<92336)
 					{
-						flagModif=(byte)(this.flagModif | flag2);
+						flagModif=(byte)(this.flagModif | flagTerminal);
 					}
 				}
-				i+=(int)taille;
+				i+=taille;
 
 			}
 
@@ -370,13 +368,13 @@ namespace Communication
 		/// <returns></returns>
 		protected override bool MettreAJourDateProg()
 		{
-			// The epoch is 2000-01-01 local time despite the variable name. The value is seconds
+			// The epoch is 2000-01-01 local time. The value is seconds
 			// as 8 hex digits, big-endian, written at header offset 4. Example: 0x12345678 gives
 			// bytes 12 34 56 78.
-			DateTime date1970= new DateTime(2000,1,1);
+			DateTime date2000= new DateTime(2000,1,1);
 			DateTime datenow=DateTime.Now;
 			System.TimeSpan heuresolaire;
-			heuresolaire=new TimeSpan(datenow.Ticks - date1970.Ticks);
+			heuresolaire=new TimeSpan(datenow.Ticks - date2000.Ticks);
 			string timemodif= ((long)heuresolaire.TotalSeconds).ToString("X08");
 			
 			if(!Communiquer(1,4,timemodif,4,3))
@@ -454,31 +452,31 @@ namespace Communication
 		protected override void CollecterEvènements()
 		{
 			int début=0;
-			int compteurOctets=0;
+			int fin=0;
 			int débutJB=0;
 			int finJB=0;
 
             // Event ring layout in panel memory: records of 18 bytes from début up to
-            // compteurOctets, and logbook records of 12 bytes from débutJB to finJB. Example:
+            // fin, and logbook records of 12 bytes from débutJB to finJB. Example:
             // 10000*18=180000=1908448-1728448. Any other panel type leaves all bounds at 0.
             switch (this.typeCentrale)
             {
                 case TypeCentrale.C4PlusFX4_0:
                     début = 1732224;
-                    compteurOctets = 1912224;
+                    fin = 1912224;
                     débutJB = 1912288;
                     finJB = 1948288;
                     break;
                 case TypeCentrale.Genius:
                 case TypeCentrale.C1P2FX:
                     début = 1728448;
-                    compteurOctets = 1908448;
+                    fin = 1908448;
                     débutJB = 1908448;
                     finJB = 1944448;
                     break;
             }
 
-            bool flag = false;
+            bool flagRécupérerEvènement = false;
 			
 			#region événements standards
 			
@@ -493,8 +491,8 @@ namespace Communication
 			// the dongle state. Bytes 12-14 are the same index and counter for the logbook.
 			int nombreEvènements=(byte)reponse[8]*256+(byte)reponse[9];
 			int compteurEvènements=(byte)reponse[10];
-            int nombreEvènementsjb2 = (byte)reponse[12] * 256 + (byte)reponse[13];
-            int compteurEvènementsjb2 = (byte)reponse[14];
+            int nombreEvènementsJB = (byte)reponse[12] * 256 + (byte)reponse[13];
+            int compteurEvènementsJB = (byte)reponse[14];
 
 			// On détecte une suppression / chargement de dongle sur le réseau
 			if(estDongleDétecté && (byte)reponse[11]==0x00)
@@ -509,14 +507,14 @@ namespace Communication
 			{				
 				//Si mémoire défilante
 				if (this.compteurEvènementsBase != compteurEvènements)
-					flag = true;
+					flagRécupérerEvènement = true;
 				int nombre;
 				int indice;
 				if(nombreEvènements>=nombreEvènementsBase)
 				{
 					// After a wrap with the index ahead, the whole ring of 10000 records is
 					// reread, starting at the current index, which is the oldest record.
-					if(flag)
+					if(flagRécupérerEvènement)
 					{
                         indice = nombreEvènements;
                         nombre = 10000;
@@ -531,7 +529,7 @@ namespace Communication
 				{
 					// Index going backward with no wrap is treated as inconsistent, and nothing is
 					// read. This also skips the logbook section.
-					if(!flag)
+					if(!flagRécupérerEvènement)
 						return;
                     indice = nombreEvènementsBase;
                     // Wrapped with the index behind: everything from the old index to the end,
@@ -544,8 +542,8 @@ namespace Communication
                 {
                     // The address wraps to the start of the ring once it reaches the end. Reads
                     // start on a record boundary and a 7-record batch stops at the end.
-                    if (inc >= compteurOctets) inc = début;
-                    int nbLot = Math.Min(7, (compteurOctets - inc) / 18);
+                    if (inc >= fin) inc = début;
+                    int nbLot = Math.Min(7, (fin - inc) / 18);
                     if (this.réseau.TypeRéseau != TypeRéseau.USB)
                     {
                         //Uniquement pour le réseau, cause : Ping
@@ -596,38 +594,38 @@ namespace Communication
 			#endregion 
 
 			#region journal de bord
-			flag=false;
+			flagRécupérerEvènement=false;
 
             // S'il y a des nouveaux évènements, on les uploade
-            if (this.compteurEvènementsJBBase != compteurEvènementsjb2 || this.nombreEvènementsJBBase != nombreEvènementsjb2)
+            if (this.compteurEvènementsJBBase != compteurEvènementsJB || this.nombreEvènementsJBBase != nombreEvènementsJB)
 			{				
 
                 int nombre;
                 int indice;
                 //Si mémoire défilante
-                if (this.compteurEvènementsJBBase != compteurEvènementsjb2)
-                    flag = true;
-                if (nombreEvènementsjb2 >= nombreEvènementsJBBase)
+                if (this.compteurEvènementsJBBase != compteurEvènementsJB)
+                    flagRécupérerEvènement = true;
+                if (nombreEvènementsJB >= nombreEvènementsJBBase)
                 {
-                    if (flag)
+                    if (flagRécupérerEvènement)
                     {
-                        indice = nombreEvènementsjb2;
+                        indice = nombreEvènementsJB;
                         nombre = 3000;
                     }
                     else
                     {
                         indice = nombreEvènementsJBBase;
-                        nombre = nombreEvènementsjb2 - nombreEvènementsJBBase;
+                        nombre = nombreEvènementsJB - nombreEvènementsJBBase;
                     }
                 }
                 else
                 {
-                    if (!flag)
+                    if (!flagRécupérerEvènement)
                         return;
                     indice = nombreEvènementsJBBase;
                     // The logbook ring holds 3000 records of 12 bytes (36000 bytes). Batches are
                     // 10 records, 120 bytes.
-                    nombre = 3000 - (nombreEvènementsJBBase - nombreEvènementsjb2);
+                    nombre = 3000 - (nombreEvènementsJBBase - nombreEvènementsJB);
                 }
 
                 int inc = (indice * 12) + débutJB;
@@ -659,7 +657,7 @@ namespace Communication
                     }
                     else
                     {
-                        if (!Communiquer(0x04, inc, "", (byte)12, 3))
+                        if (!Communiquer(0x04, inc, "", 12, 3))
                         {
                             return;
                         }
@@ -673,9 +671,9 @@ namespace Communication
                     estEmpreinteJBNonLue = false;
                     return;
                 }
-                this.NombreEvènementsJBBase = nombreEvènementsjb2;
+                this.NombreEvènementsJBBase = nombreEvènementsJB;
 				
-				this.compteurEvènementsJBBase=compteurEvènementsjb2;
+				this.compteurEvènementsJBBase=compteurEvènementsJB;
                 DéclencherOnEvènementsJBReceived();
             }
             #endregion
@@ -977,10 +975,10 @@ namespace Communication
 		/// </summary>
 		protected override void InitialiserLecteurs()
 		{
-			byte flag1=64;
-			byte flag2=128;
+			byte flagLecteur1=64;
+			byte flagLecteur2=128;
 
-			flagModif=(byte)(this.flagModif | flag1 | flag2);
+			flagModif=(byte)(this.flagModif | flagLecteur1 | flagLecteur2);
 		}
 
 		/// <summary>
@@ -1110,7 +1108,7 @@ namespace Communication
 
 			while (data!="")
 			{
-				commande.Add((byte)(byte.Parse(data.Substring(0,2),System.Globalization.NumberStyles.HexNumber))); 
+				commande.Add(byte.Parse(data.Substring(0,2),System.Globalization.NumberStyles.HexNumber)); 
 				data=data.Substring(2);
 
 			}
@@ -1168,8 +1166,7 @@ namespace Communication
             // A received frame ends with two CRC bytes and one end byte. Those three bytes are
             // removed before the CRC is recomputed, so the CRC covers the same span as on
             // transmission.
-            byte t = (byte)reponse[reponse.Count - 3];
-            crc = t.ToString("X02") + ((byte)reponse[reponse.Count-2]).ToString("X02");
+            crc = ((byte)reponse[reponse.Count - 3]).ToString("X02") + ((byte)reponse[reponse.Count-2]).ToString("X02");
 
             // After this the response list no longer holds its trailer, and later reads use
             // offsets from the start of the frame only.
@@ -1178,23 +1175,20 @@ namespace Communication
             reponse.RemoveAt(reponse.Count - 1);
 			
 			CalculerCRC(reponse);
-            byte x = (byte)(CRC / 256);
-            string vcrc=x.ToString("X02") + ((byte)(CRC % 256)).ToString("X02");
+            string vcrc=((byte)(CRC / 256)).ToString("X02") + ((byte)(CRC % 256)).ToString("X02");
 			
 			return (crc==vcrc);
 		}
 
 		private void CrcEngine(byte carac)
 		{
-			int ll;
 			for(int i=0;i < 8;i++)
 			{
 				this.CRC*=2;
-				ll=(int)carac;
 				// Tests the top bit of the data byte: any byte of 128 or more doubled goes past
 				// 255. That bit becomes the new low bit of the CRC. Example: 0x80*2=256 gives
 				// CRC++.
-				if ((ll * 2) > 255)
+				if ((carac * 2) > 255)
 				{
 					CRC++;
 				}

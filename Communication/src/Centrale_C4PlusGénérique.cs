@@ -41,7 +41,7 @@ namespace Communication
         /// </summary>
         protected override void CollecterEvènements()
         {
-            if (!Communiquer((byte)0, 16, "", (byte)6, 3))
+            if (!Communiquer(0, 16, "", 6, 3))
                     return;
 
             // Event counter is big-endian in reply bytes 6 and 7, for example 0x01 0x2C gives 300.
@@ -93,7 +93,7 @@ namespace Communication
                     // read alone, so no read runs past the end of the history.
                     if (total > 2 && adresseIndex < 0x7FF8)
                     {
-                        if (!this.Communiquer((byte)0, adresseIndex, "", (byte)16, 3))
+                        if (!this.Communiquer(0, adresseIndex, "", 16, 3))
                         {
                             // On failure the cursor moves only past the records already read, so
                             // the next collection resumes from the first missing one (modulo 1536
@@ -104,7 +104,7 @@ namespace Communication
                         }
                         else
                         {
-                            statutCentrale = Communication.StatutCentrale.Collecte;
+                            statutCentrale = StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
                             total -= 2;
                             adresseIndex += 16;
@@ -114,7 +114,7 @@ namespace Communication
                     else
                     {
                         int nombre = adresseIndex < 0x7FF8 ? total : 1;
-                        if (!this.Communiquer((byte)0, adresseIndex, "", (byte)(nombre * 8), 3))
+                        if (!this.Communiquer(0, adresseIndex, "", (byte)(nombre * 8), 3))
                         {
                             this.nombreEvènementsBase = (NbEvent - total + 1536) % 1536;
                             this.DéclencherOnEvènementsReceived();
@@ -122,7 +122,7 @@ namespace Communication
                         }
                         else
                         {
-                            statutCentrale = Communication.StatutCentrale.Collecte;
+                            statutCentrale = StatutCentrale.Collecte;
                             this.DéclencherOnStatutChange();
                             this.TraiterEvènement(nombre);
                             total -= nombre;
@@ -284,7 +284,7 @@ namespace Communication
         /// </summary>
         protected override void Connecter()
         {
-            if (this.Communiquer((byte)0, 0, "", (byte)16, 3))
+            if (this.Communiquer(0, 0, "", 16, 3))
             {
                 if (this.imageEntête.Length == 0) this.imageEntête = new byte[16];
 
@@ -297,14 +297,14 @@ namespace Communication
                 // Reply byte 6 holds the panel type and must equal this class's typeCentrale.
                 if ((int)this.typeCentrale != Int32.Parse(this.reponse[6].ToString()))
                 {
-                    statutCentrale = Communication.StatutCentrale.TypeIncompatible;
+                    statutCentrale = StatutCentrale.TypeIncompatible;
                     this.DéclencherOnStatutChange();
                     return;
                 }
 
                 if (this.versioncentrale < VersionMinimale)
                 {
-                    statutCentrale = Communication.StatutCentrale.VersionIncompatible;
+                    statutCentrale = StatutCentrale.VersionIncompatible;
                     this.DéclencherOnStatutChange();
                     return;
                 }
@@ -325,7 +325,7 @@ namespace Communication
 
                         if (imageEntête[12] != (byte)this.reponse[18] || imageEntête[13] != (byte)this.reponse[19] || imageEntête[14] != (byte)this.reponse[20] || imageEntête[15] != (byte)this.reponse[21])
                         {
-                            statutCentrale = Communication.StatutCentrale.MotPasseIncorrect;
+                            statutCentrale = StatutCentrale.MotPasseIncorrect;
                             DéclencherOnStatutChange();
                             return;
                         }
@@ -334,12 +334,12 @@ namespace Communication
                     {
                         if (this.MotDePasseCentrale[0] != (byte)this.reponse[18] || this.MotDePasseCentrale[1] != (byte)this.reponse[19] || this.MotDePasseCentrale[2] != (byte)this.reponse[20] || this.MotDePasseCentrale[3] != (byte)this.reponse[21])
                         {
-                            this.statutCentrale = Communication.StatutCentrale.MotPasseIncorrect;
+                            this.statutCentrale = StatutCentrale.MotPasseIncorrect;
                             this.DéclencherOnStatutChange();
                             return;
                         }
 
-                        this.statutCentrale = Communication.StatutCentrale.Nominal;
+                        this.statutCentrale = StatutCentrale.Nominal;
                         this.DéclencherOnStatutChange();
                     }
                 }
@@ -352,7 +352,7 @@ namespace Communication
                     chaineErreur += "date de dernière programmation sur centrale : " + this.reponse[14] + " - " + this.reponse[15] + " - " + this.reponse[16] + " - " + this.reponse[17] + " -> ";
                     chaineErreur += "date de dernière programmation dans la bdd : " + imageEntête[8] + " - " + imageEntête[9] + " - " + imageEntête[10] + " - " + imageEntête[11];
 
-                    this.statutCentrale = Communication.StatutCentrale.Reset;
+                    this.statutCentrale = StatutCentrale.Reset;
                     this.DéclencherOnStatutChange();
 
                     TraceErreur.TracerErreur(chaineErreur);
@@ -361,7 +361,7 @@ namespace Communication
                     return;
                 }
 
-                statutCentrale = Communication.StatutCentrale.Nominal;
+                statutCentrale = StatutCentrale.Nominal;
                 this.DéclencherOnStatutChange();
                 return;
             }
@@ -369,7 +369,7 @@ namespace Communication
             {
                 // When the standard frame gets no answer, a C4PlusFX may really be a 4.0 model,
                 // which is then probed with the C1P2FX frame.
-                if (this.typeCentrale == Communication.TypeCentrale.C4PlusFX)
+                if (this.typeCentrale == TypeCentrale.C4PlusFX)
                 {
                     //si on n'arrive pas à communiquer avec la C4PlusFX via la trame standard, on vérifie qu'il ne s agit pas d'une c4plusfx 4.0.
                     //si on a bien à faire à une c4plusfx 4.0 alors on demande le changement du type de la centrale
@@ -389,9 +389,9 @@ namespace Communication
         public bool estUneC4PlusFX4_0()
         {
             //si on n'arrive pas à communiquer avec la C4PlusFX via la trame standard, on vérifie qu'il ne s agit pas d'une c4plusfx 4.0
-            Centrale centraletest = CentraleProvider.GetCentrale(Communication.TypeCentrale.C1P2FX, réseau, adresseCentrale, numéroCentrale);
+            Centrale centraletest = CentraleProvider.GetCentrale(TypeCentrale.C1P2FX, réseau, adresseCentrale, numéroCentrale);
 
-            centraletest.StatutCentrale = Communication.StatutCentrale.TypeIncompatible;
+            centraletest.StatutCentrale = StatutCentrale.TypeIncompatible;
 
             if (centraletest.TesterCommunicationC1P2FX(0, 0, "", 16, 3))
             {
@@ -470,26 +470,26 @@ namespace Communication
         {
             this.NombreEvènementsBase = 0;
             this.CompteurEvènementsBase = 0;
-            statutCentrale = Communication.StatutCentrale.Reset;
+            statutCentrale = StatutCentrale.Reset;
 
             DéclencherOnStatutChange();
             DéclencherOnInit();
 
             File.Delete(fichierImage);
             
-            if (typeCentrale == Communication.TypeCentrale.C4PlusFX)
+            if (typeCentrale == TypeCentrale.C4PlusFX)
             {
                 File.Delete(fichierImageRésiduelle);
             }
 
-            if (typeCentrale == Communication.TypeCentrale.C4PlusFX)
+            if (typeCentrale == TypeCentrale.C4PlusFX)
             {
-                if (!this.Communiquer((byte)0x80, 0x0000, "08", 0x01, 3))
+                if (!this.Communiquer(0x80, 0x0000, "08", 0x01, 3))
                     return false;
             }
-            else if (typeCentrale == Communication.TypeCentrale.C4Plus || typeCentrale == Communication.TypeCentrale.C4PlusIO)
+            else if (typeCentrale == TypeCentrale.C4Plus || typeCentrale == TypeCentrale.C4PlusIO)
             {                
-                if (!this.Communiquer((byte)0x01, 0x0020, "08", 0x01, 3))
+                if (!this.Communiquer(0x01, 0x0020, "08", 0x01, 3))
                     return false;
             }
             else
@@ -523,7 +523,7 @@ namespace Communication
         /// </summary>
         protected override bool MettreAJourCentrale()
         {
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
 
             byte flagSICETelco = 0x10;        //Etat ETTA SICE :MISE à JOUR OBLIGATOIRE DE l'IMAGE EN CENTRALE
@@ -561,7 +561,7 @@ namespace Communication
                         stTrameFuture += trameFuture[i].ToString("X02");
 
                      // The write size stays 16 even for a shorter last block.
-                     if (!Communiquer((byte)0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, 3)) //Ecriture des trames en mémoire EEPROM
+                     if (!Communiquer(0x01, adresseImage + memAdresseImage, stTrameFuture, (byte)tailleTrame, 3)) //Ecriture des trames en mémoire EEPROM
                          return false;
 
                     byte[] trameActCurTel = new byte[8];
@@ -600,9 +600,9 @@ namespace Communication
             // the next attempt.
             if (flagModif != 0)
             {
-                if (!Communiquer((byte)0x01, 0x0020, flagModif.ToString("x02"), (byte)0x01, 3))
+                if (!Communiquer(0x01, 0x0020, flagModif.ToString("x02"), 0x01, 3))
                 {
-                    statutCentrale = Communication.StatutCentrale.Déconnectée;
+                    statutCentrale = StatutCentrale.Déconnectée;
                     this.DéclencherOnStatutChange();
                     return false;
                 }
@@ -614,7 +614,7 @@ namespace Communication
                 return false;
 
             // The header is read back after writing the date, so the local copy matches the panel.
-            if (this.Communiquer((byte)0x00, 0x0000, "", (byte)0x10, 3))
+            if (this.Communiquer(0x00, 0x0000, "", 0x10, 3))
             {
                 MajEntêteCentrale();
             }
@@ -622,7 +622,7 @@ namespace Communication
                 return false;
 
             this.MettreALheure();
-            statutCentrale = Communication.StatutCentrale.MAJ;
+            statutCentrale = StatutCentrale.MAJ;
             this.DéclencherOnStatutChange();
             
             return true;
@@ -637,7 +637,7 @@ namespace Communication
             TimeSpan difference = new System.TimeSpan(maintenant.Ticks - depart.Ticks);
             String chaineDiff = ((long)difference.TotalSeconds).ToString("X08");
 
-            if (!this.Communiquer((byte)0x01, 0x0008, chaineDiff, (byte)0x04, 3))
+            if (!this.Communiquer(0x01, 0x0008, chaineDiff, 0x04, 3))
                 return false;
 
             imageEntête[8] = byte.Parse(chaineDiff.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
@@ -662,7 +662,7 @@ namespace Communication
                 motDePasse += b.ToString("x02");
             }
 
-            if (!Communiquer((byte)0x01, 0x000C, motDePasse, (byte)0x04, 3))
+            if (!Communiquer(0x01, 0x000C, motDePasse, 0x04, 3))
                 return;
 
             imageEntête[12] = this.MotDePasseCentrale[0];
@@ -697,7 +697,7 @@ namespace Communication
                 System.DateTime.Now.Day.ToString("D02") + System.DateTime.Now.Month.ToString("D02") + (System.DateTime.Now.Year - 2000).ToString("D02");
 
 
-            this.Communiquer((byte)0x20, 0x0000, chaine, (byte)0x07, 3);
+            this.Communiquer(0x20, 0x0000, chaine, 0x07, 3);
         }
 
         /// <summary>
