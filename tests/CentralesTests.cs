@@ -31,6 +31,7 @@ public class CentralesTests
     public void LesEvènementsNeSontCollectésQueDerrièreLeDongle()
     {
         Réseau.ValeurDongle = 0;
+        Thread.Sleep(2000);  // a polling pass begun with the dongle present ends first
         int avant = ServiceEnCours.Lignes().Length;
         ServiceEnCours.Saisir("1 1 2 305419896");
         Thread.Sleep(3000);
