@@ -1257,7 +1257,7 @@ namespace CommunicationCentrales2
         {
             long TypeLect = 0;
             bool EmpreinteExigee = false;
-            int TypeCentrale;
+            int typeCentrale;
             long TypeEvt;
             long TypeAPBLect = 0, ModeAPBLecteur = 0;
             bool ModeTesteCycleAPBLecteur = false;
@@ -1268,7 +1268,7 @@ namespace CommunicationCentrales2
             lecteurEv = lecteurEv & 15; // Numéro de lecteur uniquement
 
             // Lecture du type de centrale
-            TypeCentrale = objMappage.GetTypeCentraleByCentrale(centrale);
+            typeCentrale = objMappage.GetTypeCentraleByCentrale(centrale);
             // Empreinte exigée par lecteur
             DataSet dsLecteurEv = objMappage.GetLecteurByCentraleEtPosition(centrale, lecteurEv);
             EmpreinteExigee = dsLecteurEv.Tables[0].Rows.Count > 0 && objMappage.EstEmpreinteExigéeByLecteur(int.Parse(dsLecteurEv.Tables[0].Rows[0]["Lecteur"].ToString()));
@@ -1277,9 +1277,9 @@ namespace CommunicationCentrales2
             {
                 // Types 18 and 19 need extra lookups. For type 19 the nature is converted with
                 // GetEvtC4PlusFromEvtC4PLUSBIO before the range test below.
-                if (TypeCentrale == 18 || TypeCentrale == 19)
+                if (typeCentrale == 18 || typeCentrale == 19)
                 {
-                    CentraleDotée = (TypeCentrale == 19);
+                    CentraleDotée = (typeCentrale == 19);
                     // Lecture WEIR connecté sur lecteur
                     TypeLect = objMappage.GetTypeLecteurByCentrale(centrale);
                     if (!CentraleDotée)
@@ -1287,14 +1287,14 @@ namespace CommunicationCentrales2
                         CentraleDotée = (TypeLect == 20) && EmpreinteExigee;
                     }
                     //---------------mise exception pour apb-anti-passeback--
-                    if (TypeCentrale == 18 && TypeLect == 20 && nature == 1)
+                    if (typeCentrale == 18 && TypeLect == 20 && nature == 1)
                     {
                         // On type 18 with reader type 20, nature 1 is handled as 59 from here on,
                         // before classification.
                         nature = 59;
                     }
 
-                    if (TypeCentrale == 19)
+                    if (typeCentrale == 19)
                     {
                         nature = (int)GetEvtC4PlusFromEvtC4PLUSBIO(nature);
                     }
@@ -1415,7 +1415,7 @@ namespace CommunicationCentrales2
                             // Without global anti-passback, only centrales of type 18 or below
                             // with a version under 64 get a cycle reset, addressed to this
                             // centrale alone.
-                            if (TypeCentrale <= 18 && versionCentrale < 64)
+                            if (typeCentrale <= 18 && versionCentrale < 64)
                             {
                                 foreach (Réseau réseau in réseaux)
                                 {
@@ -1466,16 +1466,16 @@ namespace CommunicationCentrales2
                 if (ligneBadge != null && nature == 0)
                 {
                     if ((int)ligneBadge["typeSérie"] == (int)TypeSérie.avecpassage
-                        || TypeCentrale == 22
-                        || TypeCentrale == 58
-                        || TypeCentrale == 18
-                        || TypeCentrale == 49)
+                        || typeCentrale == 22
+                        || typeCentrale == 58
+                        || typeCentrale == 18
+                        || typeCentrale == 49)
                     {
-                        if (TypeCentrale == 19
-                            || TypeCentrale == 22
-                            || TypeCentrale == 58
-                            || (TypeCentrale == 18 && objMappage.GetVersionCentraleByCentrale(centrale) >= 64)
-                            || TypeCentrale == 49
+                        if (typeCentrale == 19
+                            || typeCentrale == 22
+                            || typeCentrale == 58
+                            || (typeCentrale == 18 && objMappage.GetVersionCentraleByCentrale(centrale) >= 64)
+                            || typeCentrale == 49
                             )
                         {
                             // Passes are deducted only at readers the database allows for
@@ -1554,25 +1554,25 @@ namespace CommunicationCentrales2
                 // last CalculAutoCentrale argument is false for a start and true for an end.
                 if (nature == (int)TypeEvènement.DECLENCHEMENT_AUTOMATISME)
                 {
-                    if (TypeCentrale == 22
-                                || TypeCentrale == 58
-                                || TypeCentrale == 20
-                                || TypeCentrale == 18
-                                || TypeCentrale == 49)
+                    if (typeCentrale == 22
+                                || typeCentrale == 58
+                                || typeCentrale == 20
+                                || typeCentrale == 18
+                                || typeCentrale == 49)
                     {
-                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, false, TypeCentrale);
+                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, false, typeCentrale);
                     }
                 }
 
                 if (nature == (int)TypeEvènement.FIN_AUTOMATISME)
                 {
-                    if (TypeCentrale == 22
-                                || TypeCentrale == 58
-                                || TypeCentrale == 20
-                                || TypeCentrale == 18
-                                || TypeCentrale == 49)
+                    if (typeCentrale == 22
+                                || typeCentrale == 58
+                                || typeCentrale == 20
+                                || typeCentrale == 18
+                                || typeCentrale == 49)
                     {
-                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, true, TypeCentrale);
+                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, true, typeCentrale);
                     }
                 }
 
