@@ -1277,9 +1277,9 @@ namespace CommunicationCentrales2
             {
                 // Types 18 and 19 need extra lookups. For type 19 the nature is converted with
                 // GetEvtC4PlusFromEvtC4PLUSBIO before the range test below.
-                if (typeCentrale == 18 || typeCentrale == 19)
+                if (typeCentrale == (int)TypeCentrale.C4PlusFX || typeCentrale == (int)TypeCentrale.C4PlusBio)
                 {
-                    CentraleDotée = (typeCentrale == 19);
+                    CentraleDotée = (typeCentrale == (int)TypeCentrale.C4PlusBio);
                     // Lecture WEIR connecté sur lecteur
                     TypeLect = objMappage.GetTypeLecteurByCentrale(centrale);
                     if (!CentraleDotée)
@@ -1287,14 +1287,14 @@ namespace CommunicationCentrales2
                         CentraleDotée = (TypeLect == 20) && EmpreinteExigee;
                     }
                     //---------------mise exception pour apb-anti-passeback--
-                    if (typeCentrale == 18 && TypeLect == 20 && nature == 1)
+                    if (typeCentrale == (int)TypeCentrale.C4PlusFX && TypeLect == 20 && nature == 1)
                     {
                         // On type 18 with reader type 20, nature 1 is handled as 59 from here on,
                         // before classification.
                         nature = 59;
                     }
 
-                    if (typeCentrale == 19)
+                    if (typeCentrale == (int)TypeCentrale.C4PlusBio)
                     {
                         nature = (int)GetEvtC4PlusFromEvtC4PLUSBIO(nature);
                     }
@@ -1415,7 +1415,7 @@ namespace CommunicationCentrales2
                             // Without global anti-passback, only centrales of type 18 or below
                             // with a version under 64 get a cycle reset, addressed to this
                             // centrale alone.
-                            if (typeCentrale <= 18 && versionCentrale < 64)
+                            if (typeCentrale <= (int)TypeCentrale.C4PlusFX && versionCentrale < 64)
                             {
                                 foreach (Réseau réseau in réseaux)
                                 {
@@ -1466,16 +1466,16 @@ namespace CommunicationCentrales2
                 if (ligneBadge != null && nature == 0)
                 {
                     if ((int)ligneBadge["typeSérie"] == (int)TypeSérie.avecpassage
-                        || typeCentrale == 22
-                        || typeCentrale == 58
-                        || typeCentrale == 18
-                        || typeCentrale == 49)
+                        || typeCentrale == (int)TypeCentrale.C1P2FX
+                        || typeCentrale == (int)TypeCentrale.Genius
+                        || typeCentrale == (int)TypeCentrale.C4PlusFX
+                        || typeCentrale == (int)TypeCentrale.BioVein)
                     {
-                        if (typeCentrale == 19
-                            || typeCentrale == 22
-                            || typeCentrale == 58
-                            || (typeCentrale == 18 && objMappage.GetVersionCentraleByCentrale(centrale) >= 64)
-                            || typeCentrale == 49
+                        if (typeCentrale == (int)TypeCentrale.C4PlusBio
+                            || typeCentrale == (int)TypeCentrale.C1P2FX
+                            || typeCentrale == (int)TypeCentrale.Genius
+                            || (typeCentrale == (int)TypeCentrale.C4PlusFX && objMappage.GetVersionCentraleByCentrale(centrale) >= 64)
+                            || typeCentrale == (int)TypeCentrale.BioVein
                             )
                         {
                             // Passes are deducted only at readers the database allows for
@@ -1554,11 +1554,11 @@ namespace CommunicationCentrales2
                 // last CalculAutoCentrale argument is false for a start and true for an end.
                 if (nature == (int)TypeEvènement.DECLENCHEMENT_AUTOMATISME)
                 {
-                    if (typeCentrale == 22
-                                || typeCentrale == 58
-                                || typeCentrale == 20
-                                || typeCentrale == 18
-                                || typeCentrale == 49)
+                    if (typeCentrale == (int)TypeCentrale.C1P2FX
+                                || typeCentrale == (int)TypeCentrale.Genius
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX4_0
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX
+                                || typeCentrale == (int)TypeCentrale.BioVein)
                     {
                         objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, false, typeCentrale);
                     }
@@ -1566,11 +1566,11 @@ namespace CommunicationCentrales2
 
                 if (nature == (int)TypeEvènement.FIN_AUTOMATISME)
                 {
-                    if (typeCentrale == 22
-                                || typeCentrale == 58
-                                || typeCentrale == 20
-                                || typeCentrale == 18
-                                || typeCentrale == 49)
+                    if (typeCentrale == (int)TypeCentrale.C1P2FX
+                                || typeCentrale == (int)TypeCentrale.Genius
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX4_0
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX
+                                || typeCentrale == (int)TypeCentrale.BioVein)
                     {
                         objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, true, typeCentrale);
                     }
@@ -2086,7 +2086,7 @@ namespace CommunicationCentrales2
                                             c.CommandeInitialisationLecteur = dsCommandes.Tables[0].Rows[0]["commande"].ToString();
 
                                             // The reader type is that of the matching centrale.
-                                            typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, 22, int.Parse(dsCommandes.Tables[0].Rows[0]["commande"].ToString()), 0);
+                                            typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, (int)TypeCentrale.C1P2FX, int.Parse(dsCommandes.Tables[0].Rows[0]["commande"].ToString()), 0);
 
                                             // Type lecteur prêt à l'emploi avec commandes
                                             if (typeLecteur == 102)
