@@ -617,7 +617,7 @@ namespace CommunicationCentrales2
                                 // For natures 24 and 25, the stored badge field is replaced by the
                                 // GetIndexAutomatisme result. TraiterEvènements still receives the
                                 // badge number from the centrale.
-                                if (CentralesOnEvènementsReceiving[0].nature == 24 || CentralesOnEvènementsReceiving[0].nature == 25)
+                                if (CentralesOnEvènementsReceiving[0].nature == (int)TypeEvènement.DECLENCHEMENT_AUTOMATISME || CentralesOnEvènementsReceiving[0].nature == (int)TypeEvènement.FIN_AUTOMATISME)
                                 {
                                     resultNumBadge = objMappage.GetIndexAutomatisme(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].numéroBadge);
                                 }
