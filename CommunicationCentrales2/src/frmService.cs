@@ -1259,7 +1259,7 @@ namespace CommunicationCentrales2
             bool EmpreinteExigee = false;
             int typeCentrale;
             long TypeEvt;
-            long TypeAPBLect = 0, ModeAPBLecteur = 0;
+            long NuméroLecteur = 0, ModeAPBLecteur = 0;
             bool ModeTesteCycleAPBLecteur = false;
             bool CentraleDotée = false;
 
@@ -1334,11 +1334,11 @@ namespace CommunicationCentrales2
                     DataSet ds = objMappage.GetLecteurByCentraleEtPosition(centrale, lecteurEv);
 
                     // The reader row is loaded only for natures below 80. Otherwise, or when no
-                    // row is found, TypeAPBLect and ModeAPBLecteur stay 0 and the anti-passback
+                    // row is found, NuméroLecteur and ModeAPBLecteur stay 0 and the anti-passback
                     // and occupation blocks below do nothing.
                     if (ds.Tables[0].Rows.Count != 0)
                     {
-                        TypeAPBLect = long.Parse(ds.Tables[0].Rows[0]["Lecteur"].ToString());
+                        NuméroLecteur = long.Parse(ds.Tables[0].Rows[0]["Lecteur"].ToString());
                         ModeAPBLecteur = long.Parse(ds.Tables[0].Rows[0]["modeAPB"].ToString());
                         ModeTesteCycleAPBLecteur = bool.Parse(ds.Tables[0].Rows[0]["ModeTesteCycleAPB"].ToString());
                     }
@@ -1394,7 +1394,7 @@ namespace CommunicationCentrales2
                         ligneBadge["StatutAPB"] = ModeAPBLecteur - (long)StatutAPBBadge.apbPasse;
                     }
 
-                    ligneBadge["DernierLecteur"] = TypeAPBLect;
+                    ligneBadge["DernierLecteur"] = NuméroLecteur;
                     ligneBadge["DateDernierPassage"] = dateEv;
 
                     // A badge flagged BadgeRAZAPB first resets the anti-passback records of this
@@ -1480,7 +1480,7 @@ namespace CommunicationCentrales2
                         {
                             // Passes are deducted only at readers the database allows for
                             // counting.
-                            if (this.objMappage.LecteurAutoriseComptagePassages(TypeAPBLect))
+                            if (this.objMappage.LecteurAutoriseComptagePassages(NuméroLecteur))
                             {
                                 bool estPlusieursCentrales = this.objMappage.ExistePlusdeUneCentraleAvecLecteurPassage();
 
@@ -1527,7 +1527,7 @@ namespace CommunicationCentrales2
                 // still write it back.
                 if (ModeAPBLecteur > 0 && nature == 0)
                 {
-                    DataTable tblZones = objMappage.GetZoneOccupationByLecteur(TypeAPBLect).Tables[0];
+                    DataTable tblZones = objMappage.GetZoneOccupationByLecteur(NuméroLecteur).Tables[0];
 
                     foreach (DataRow l in tblZones.Rows)
                     {
@@ -1560,7 +1560,7 @@ namespace CommunicationCentrales2
                                 || typeCentrale == (int)TypeCentrale.C4PlusFX
                                 || typeCentrale == (int)TypeCentrale.BioVein)
                     {
-                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, false, typeCentrale);
+                        objMappage.CalculAutoCentrale(badge, (int)NuméroLecteur, centrale, false, typeCentrale);
                     }
                 }
 
@@ -1572,7 +1572,7 @@ namespace CommunicationCentrales2
                                 || typeCentrale == (int)TypeCentrale.C4PlusFX
                                 || typeCentrale == (int)TypeCentrale.BioVein)
                     {
-                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, true, typeCentrale);
+                        objMappage.CalculAutoCentrale(badge, (int)NuméroLecteur, centrale, true, typeCentrale);
                     }
                 }
 
@@ -1584,7 +1584,7 @@ namespace CommunicationCentrales2
                 }
 
                 // Called for every event, whatever its nature.
-                objMappage.AutoOnlin(nature, (int)TypeAPBLect, badge);
+                objMappage.AutoOnlin(nature, (int)NuméroLecteur, badge);
             }
             catch (Exception ex)
             {
