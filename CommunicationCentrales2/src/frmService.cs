@@ -2253,7 +2253,7 @@ namespace CommunicationCentrales2
                                         if (c.NuméroCentrale == (int)dsCommandes.Tables[0].Rows[0]["Centrale"])
                                         {
                                             int numCommande = int.Parse(dsCommandes.Tables[0].Rows[0]["Commande"].ToString());
-                                            int typeL = objMappage.GetNuméroSérieFromLecteur(numCommande);
+                                            int numéroSérie = objMappage.GetNuméroSérieFromLecteur(numCommande);
                                             int n = 0;
                                             // The reader's type is read at the reader's position on its panel, among the
                                             // panel's readers awaiting an upgrade (64: a C4 from version 64 keeps its
@@ -2268,27 +2268,27 @@ namespace CommunicationCentrales2
                                             switch (typeLecteur)
                                             {
                                                 case (int)TypeLecteur.CR_QE:
-                                                    n = typeL;
+                                                    n = numéroSérie;
                                                     break;
 
                                                 case (int)TypeLecteur.CR_02:
-                                                    n = typeL + 1048576;
+                                                    n = numéroSérie + 1048576;
                                                     break;
 
                                                 case (int)TypeLecteur.CY_01:
-                                                    n = typeL + 2097152;
+                                                    n = numéroSérie + 2097152;
                                                     break;
 
                                                 case (int)TypeLecteur.MC_01:
-                                                    n = typeL + 3145728;
+                                                    n = numéroSérie + 3145728;
                                                     break;
 
                                                 case (int)TypeLecteur.MC_02:
-                                                    n = typeL + 4194304;
+                                                    n = numéroSérie + 4194304;
                                                     break;
 
                                                 case (int)TypeLecteur.CBM600Proximity:
-                                                    n = typeL + 6291456;
+                                                    n = numéroSérie + 6291456;
                                                     break;
 
                                                 case (int)TypeLecteur.CYT_02:
