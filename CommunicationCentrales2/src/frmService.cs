@@ -1601,7 +1601,7 @@ namespace CommunicationCentrales2
         private void remiseAPG(long StatutBdg, long Badge, int centrale)
         {
             TrazApb valeur = 0;
-            int typeTPBC;
+            int typeCentrale;
             DataTable dtblcentrales;
             DataSet centrales;
             int RefBadge;
@@ -1619,9 +1619,9 @@ namespace CommunicationCentrales2
 
             if (objMappage.estBadgeExistant(Badge))
             {
-                typeTPBC = objMappage.GetTypeCentraleByCentrale(centrale);
+                typeCentrale = objMappage.GetTypeCentraleByCentrale(centrale);
 
-                centrales = objMappage.GetCentraleForRemiseAPG(centrale, typeTPBC);
+                centrales = objMappage.GetCentraleForRemiseAPG(centrale, typeCentrale);
                 dtblcentrales = centrales.Tables[0];
 
                 // BioVein centrales are addressed by fingerprint index, the others by badge
