@@ -955,52 +955,52 @@ namespace CommunicationCentrales2
             Centrale objCentrale = objRéseau.GetCentrale(objRéseau.GetCentrales().Count - 1);
             objCentrale.ImageEntête = Encoding.Default.GetBytes(objLigneCent["ImageActuelle"].ToString());
 
-            int TryParse;
+            int compteur;
             // An empty or non-numeric counter column (DBNull gives "") restarts that counter at 0.
             // The same rule applies to the four counters below.
-            if (!int.TryParse(objLigneCent["prochainEvt"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["prochainEvt"].ToString(), out compteur))
             {
                 objCentrale.NombreEvènementsBase = 0;
             }
             else
             {
-                objCentrale.NombreEvènementsBase = TryParse;
+                objCentrale.NombreEvènementsBase = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["AncienNbEvtCent"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["AncienNbEvtCent"].ToString(), out compteur))
             {
                 objCentrale.CompteurEvènementsBase = 0;
             }
             else
             {
-                objCentrale.CompteurEvènementsBase = TryParse;
+                objCentrale.CompteurEvènementsBase = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["compteurCommande"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["compteurCommande"].ToString(), out compteur))
             {
                 objCentrale.DernierIndexCommande = 0;
             }
             else
             {
-                objCentrale.DernierIndexCommande = TryParse;
+                objCentrale.DernierIndexCommande = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["prochainEvtJB"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["prochainEvtJB"].ToString(), out compteur))
             {
                 objCentrale.NombreEvènementsJBBase = 0;
             }
             else
             {
-                objCentrale.NombreEvènementsJBBase = TryParse;
+                objCentrale.NombreEvènementsJBBase = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["AncienNbEvtCJB"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["AncienNbEvtCJB"].ToString(), out compteur))
             {
                 objCentrale.CompteurEvènementsJBBase = 0;
             }
             else
             {
-                objCentrale.CompteurEvènementsJBBase = TryParse;
+                objCentrale.CompteurEvènementsJBBase = compteur;
             }
 
             // bool.Parse accepts only "True" or "False", so an empty activeConnexion value throws
