@@ -1408,7 +1408,7 @@ namespace CommunicationCentrales2
                         // cycle reset based on the reader mode.
                         if (estApbGlobal)                               //-------------remise en état du compteur anti passback              
                         {
-                            this.remiseAPG((long)ModeAPBLecteur, badge, centrale);
+                            this.remiseAPG(ModeAPBLecteur, badge, centrale);
                         }
                         else
                         {
@@ -2139,12 +2139,12 @@ namespace CommunicationCentrales2
                                             // This applies to every centrale. BioVein centrales
                                             // receive the fingerprint index of the badge, the
                                             // others the badge number.
-                                            c.argumentRazAPB = objMappage.ExistantIndexEmpreinte(long.Parse((dsCommandes.Tables[0].Rows[0]["Commande"].ToString())));
+                                            c.argumentRazAPB = objMappage.ExistantIndexEmpreinte(long.Parse(dsCommandes.Tables[0].Rows[0]["Commande"].ToString()));
                                             c.RazAPBBadge = true;
                                         }
                                         else
                                         {
-                                            c.argumentRazAPB = long.Parse((dsCommandes.Tables[0].Rows[0]["Commande"].ToString()));
+                                            c.argumentRazAPB = long.Parse(dsCommandes.Tables[0].Rows[0]["Commande"].ToString());
                                             c.RazAPBBadge = true;
                                         }
                                     }
