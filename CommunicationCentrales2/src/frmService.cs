@@ -1170,11 +1170,9 @@ namespace CommunicationCentrales2
         /// </summary>
         private void objCentrale_onEvènementsJBReceiving(Centrale sender, InfoEvènementsJB e)
         {
-            long numBadge = e.NuméroBadge;
-
             if (sender.TypeCentrale == TypeCentrale.BioVein)
             {
-                objMappage.ZoneCommande(numBadge, sender.NuméroCentrale, (int)Commande.ZoneCommande.ComZone, e.NuméroBadge);
+                objMappage.ZoneCommande(e.NuméroBadge, sender.NuméroCentrale, (int)Commande.ZoneCommande.ComZone, e.NuméroBadge);
             }
 
             lock (CentralesOnEvènementsReceivingJB)
