@@ -617,7 +617,7 @@ namespace CommunicationCentrales2
                                 // For natures 24 and 25, the stored badge field is replaced by the
                                 // GetIndexAutomatisme result. TraiterEvènements still receives the
                                 // badge number from the centrale.
-                                if (CentralesOnEvènementsReceiving[0].nature == 24 || CentralesOnEvènementsReceiving[0].nature == 25)
+                                if (CentralesOnEvènementsReceiving[0].nature == (int)TypeEvènement.DECLENCHEMENT_AUTOMATISME || CentralesOnEvènementsReceiving[0].nature == (int)TypeEvènement.FIN_AUTOMATISME)
                                 {
                                     resultNumBadge = objMappage.GetIndexAutomatisme(CentralesOnEvènementsReceiving[0].numéroCentrale, CentralesOnEvènementsReceiving[0].numéroBadge);
                                 }
@@ -955,52 +955,52 @@ namespace CommunicationCentrales2
             Centrale objCentrale = objRéseau.GetCentrale(objRéseau.GetCentrales().Count - 1);
             objCentrale.ImageEntête = Encoding.Default.GetBytes(objLigneCent["ImageActuelle"].ToString());
 
-            int TryParse;
+            int compteur;
             // An empty or non-numeric counter column (DBNull gives "") restarts that counter at 0.
             // The same rule applies to the four counters below.
-            if (!int.TryParse(objLigneCent["prochainEvt"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["prochainEvt"].ToString(), out compteur))
             {
                 objCentrale.NombreEvènementsBase = 0;
             }
             else
             {
-                objCentrale.NombreEvènementsBase = TryParse;
+                objCentrale.NombreEvènementsBase = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["AncienNbEvtCent"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["AncienNbEvtCent"].ToString(), out compteur))
             {
                 objCentrale.CompteurEvènementsBase = 0;
             }
             else
             {
-                objCentrale.CompteurEvènementsBase = TryParse;
+                objCentrale.CompteurEvènementsBase = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["compteurCommande"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["compteurCommande"].ToString(), out compteur))
             {
                 objCentrale.DernierIndexCommande = 0;
             }
             else
             {
-                objCentrale.DernierIndexCommande = TryParse;
+                objCentrale.DernierIndexCommande = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["prochainEvtJB"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["prochainEvtJB"].ToString(), out compteur))
             {
                 objCentrale.NombreEvènementsJBBase = 0;
             }
             else
             {
-                objCentrale.NombreEvènementsJBBase = TryParse;
+                objCentrale.NombreEvènementsJBBase = compteur;
             }
 
-            if (!int.TryParse(objLigneCent["AncienNbEvtCJB"].ToString(), out TryParse))
+            if (!int.TryParse(objLigneCent["AncienNbEvtCJB"].ToString(), out compteur))
             {
                 objCentrale.CompteurEvènementsJBBase = 0;
             }
             else
             {
-                objCentrale.CompteurEvènementsJBBase = TryParse;
+                objCentrale.CompteurEvènementsJBBase = compteur;
             }
 
             // bool.Parse accepts only "True" or "False", so an empty activeConnexion value throws
@@ -1170,11 +1170,9 @@ namespace CommunicationCentrales2
         /// </summary>
         private void objCentrale_onEvènementsJBReceiving(Centrale sender, InfoEvènementsJB e)
         {
-            long numBadge = e.NuméroBadge;
-
             if (sender.TypeCentrale == TypeCentrale.BioVein)
             {
-                objMappage.ZoneCommande(numBadge, sender.NuméroCentrale, (int)Commande.ZoneCommande.ComZone, e.NuméroBadge);
+                objMappage.ZoneCommande(e.NuméroBadge, sender.NuméroCentrale, (int)Commande.ZoneCommande.ComZone, e.NuméroBadge);
             }
 
             lock (CentralesOnEvènementsReceivingJB)
@@ -1257,9 +1255,9 @@ namespace CommunicationCentrales2
         {
             long TypeLect = 0;
             bool EmpreinteExigee = false;
-            int TypeCentrale;
+            int typeCentrale;
             long TypeEvt;
-            long TypeAPBLect = 0, ModeAPBLecteur = 0;
+            long NuméroLecteur = 0, ModeAPBLecteur = 0;
             bool ModeTesteCycleAPBLecteur = false;
             bool CentraleDotée = false;
 
@@ -1268,7 +1266,7 @@ namespace CommunicationCentrales2
             lecteurEv = lecteurEv & 15; // Numéro de lecteur uniquement
 
             // Lecture du type de centrale
-            TypeCentrale = objMappage.GetTypeCentraleByCentrale(centrale);
+            typeCentrale = objMappage.GetTypeCentraleByCentrale(centrale);
             // Empreinte exigée par lecteur
             DataSet dsLecteurEv = objMappage.GetLecteurByCentraleEtPosition(centrale, lecteurEv);
             EmpreinteExigee = dsLecteurEv.Tables[0].Rows.Count > 0 && objMappage.EstEmpreinteExigéeByLecteur(int.Parse(dsLecteurEv.Tables[0].Rows[0]["Lecteur"].ToString()));
@@ -1277,9 +1275,9 @@ namespace CommunicationCentrales2
             {
                 // Types 18 and 19 need extra lookups. For type 19 the nature is converted with
                 // GetEvtC4PlusFromEvtC4PLUSBIO before the range test below.
-                if (TypeCentrale == 18 || TypeCentrale == 19)
+                if (typeCentrale == (int)TypeCentrale.C4PlusFX || typeCentrale == (int)TypeCentrale.C4PlusBio)
                 {
-                    CentraleDotée = (TypeCentrale == 19);
+                    CentraleDotée = (typeCentrale == (int)TypeCentrale.C4PlusBio);
                     // Lecture WEIR connecté sur lecteur
                     TypeLect = objMappage.GetTypeLecteurByCentrale(centrale);
                     if (!CentraleDotée)
@@ -1287,14 +1285,14 @@ namespace CommunicationCentrales2
                         CentraleDotée = (TypeLect == 20) && EmpreinteExigee;
                     }
                     //---------------mise exception pour apb-anti-passeback--
-                    if (TypeCentrale == 18 && TypeLect == 20 && nature == 1)
+                    if (typeCentrale == (int)TypeCentrale.C4PlusFX && TypeLect == 20 && nature == 1)
                     {
                         // On type 18 with reader type 20, nature 1 is handled as 59 from here on,
                         // before classification.
                         nature = 59;
                     }
 
-                    if (TypeCentrale == 19)
+                    if (typeCentrale == (int)TypeCentrale.C4PlusBio)
                     {
                         nature = (int)GetEvtC4PlusFromEvtC4PLUSBIO(nature);
                     }
@@ -1334,11 +1332,11 @@ namespace CommunicationCentrales2
                     DataSet ds = objMappage.GetLecteurByCentraleEtPosition(centrale, lecteurEv);
 
                     // The reader row is loaded only for natures below 80. Otherwise, or when no
-                    // row is found, TypeAPBLect and ModeAPBLecteur stay 0 and the anti-passback
+                    // row is found, NuméroLecteur and ModeAPBLecteur stay 0 and the anti-passback
                     // and occupation blocks below do nothing.
                     if (ds.Tables[0].Rows.Count != 0)
                     {
-                        TypeAPBLect = long.Parse(ds.Tables[0].Rows[0]["Lecteur"].ToString());
+                        NuméroLecteur = long.Parse(ds.Tables[0].Rows[0]["Lecteur"].ToString());
                         ModeAPBLecteur = long.Parse(ds.Tables[0].Rows[0]["modeAPB"].ToString());
                         ModeTesteCycleAPBLecteur = bool.Parse(ds.Tables[0].Rows[0]["ModeTesteCycleAPB"].ToString());
                     }
@@ -1394,7 +1392,7 @@ namespace CommunicationCentrales2
                         ligneBadge["StatutAPB"] = ModeAPBLecteur - (long)StatutAPBBadge.apbPasse;
                     }
 
-                    ligneBadge["DernierLecteur"] = TypeAPBLect;
+                    ligneBadge["DernierLecteur"] = NuméroLecteur;
                     ligneBadge["DateDernierPassage"] = dateEv;
 
                     // A badge flagged BadgeRAZAPB first resets the anti-passback records of this
@@ -1408,14 +1406,14 @@ namespace CommunicationCentrales2
                         // cycle reset based on the reader mode.
                         if (estApbGlobal)                               //-------------remise en état du compteur anti passback              
                         {
-                            this.remiseAPG((long)ModeAPBLecteur, badge, centrale);
+                            this.remiseAPG(ModeAPBLecteur, badge, centrale);
                         }
                         else
                         {
                             // Without global anti-passback, only centrales of type 18 or below
                             // with a version under 64 get a cycle reset, addressed to this
                             // centrale alone.
-                            if (TypeCentrale <= 18 && versionCentrale < 64)
+                            if (typeCentrale <= (int)TypeCentrale.C4PlusFX && versionCentrale < 64)
                             {
                                 foreach (Réseau réseau in réseaux)
                                 {
@@ -1466,21 +1464,21 @@ namespace CommunicationCentrales2
                 if (ligneBadge != null && nature == 0)
                 {
                     if ((int)ligneBadge["typeSérie"] == (int)TypeSérie.avecpassage
-                        || TypeCentrale == 22
-                        || TypeCentrale == 58
-                        || TypeCentrale == 18
-                        || TypeCentrale == 49)
+                        || typeCentrale == (int)TypeCentrale.C1P2FX
+                        || typeCentrale == (int)TypeCentrale.Genius
+                        || typeCentrale == (int)TypeCentrale.C4PlusFX
+                        || typeCentrale == (int)TypeCentrale.BioVein)
                     {
-                        if (TypeCentrale == 19
-                            || TypeCentrale == 22
-                            || TypeCentrale == 58
-                            || (TypeCentrale == 18 && objMappage.GetVersionCentraleByCentrale(centrale) >= 64)
-                            || TypeCentrale == 49
+                        if (typeCentrale == (int)TypeCentrale.C4PlusBio
+                            || typeCentrale == (int)TypeCentrale.C1P2FX
+                            || typeCentrale == (int)TypeCentrale.Genius
+                            || (typeCentrale == (int)TypeCentrale.C4PlusFX && objMappage.GetVersionCentraleByCentrale(centrale) >= 64)
+                            || typeCentrale == (int)TypeCentrale.BioVein
                             )
                         {
                             // Passes are deducted only at readers the database allows for
                             // counting.
-                            if (this.objMappage.LecteurAutoriseComptagePassages(TypeAPBLect))
+                            if (this.objMappage.LecteurAutoriseComptagePassages(NuméroLecteur))
                             {
                                 bool estPlusieursCentrales = this.objMappage.ExistePlusdeUneCentraleAvecLecteurPassage();
 
@@ -1527,7 +1525,7 @@ namespace CommunicationCentrales2
                 // still write it back.
                 if (ModeAPBLecteur > 0 && nature == 0)
                 {
-                    DataTable tblZones = objMappage.GetZoneOccupationByLecteur(TypeAPBLect).Tables[0];
+                    DataTable tblZones = objMappage.GetZoneOccupationByLecteur(NuméroLecteur).Tables[0];
 
                     foreach (DataRow l in tblZones.Rows)
                     {
@@ -1554,25 +1552,25 @@ namespace CommunicationCentrales2
                 // last CalculAutoCentrale argument is false for a start and true for an end.
                 if (nature == (int)TypeEvènement.DECLENCHEMENT_AUTOMATISME)
                 {
-                    if (TypeCentrale == 22
-                                || TypeCentrale == 58
-                                || TypeCentrale == 20
-                                || TypeCentrale == 18
-                                || TypeCentrale == 49)
+                    if (typeCentrale == (int)TypeCentrale.C1P2FX
+                                || typeCentrale == (int)TypeCentrale.Genius
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX4_0
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX
+                                || typeCentrale == (int)TypeCentrale.BioVein)
                     {
-                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, false, TypeCentrale);
+                        objMappage.CalculAutoCentrale(badge, (int)NuméroLecteur, centrale, false, typeCentrale);
                     }
                 }
 
                 if (nature == (int)TypeEvènement.FIN_AUTOMATISME)
                 {
-                    if (TypeCentrale == 22
-                                || TypeCentrale == 58
-                                || TypeCentrale == 20
-                                || TypeCentrale == 18
-                                || TypeCentrale == 49)
+                    if (typeCentrale == (int)TypeCentrale.C1P2FX
+                                || typeCentrale == (int)TypeCentrale.Genius
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX4_0
+                                || typeCentrale == (int)TypeCentrale.C4PlusFX
+                                || typeCentrale == (int)TypeCentrale.BioVein)
                     {
-                        objMappage.CalculAutoCentrale(badge, (int)TypeAPBLect, centrale, true, TypeCentrale);
+                        objMappage.CalculAutoCentrale(badge, (int)NuméroLecteur, centrale, true, typeCentrale);
                     }
                 }
 
@@ -1584,7 +1582,7 @@ namespace CommunicationCentrales2
                 }
 
                 // Called for every event, whatever its nature.
-                objMappage.AutoOnlin(nature, (int)TypeAPBLect, badge);
+                objMappage.AutoOnlin(nature, (int)NuméroLecteur, badge);
             }
             catch (Exception ex)
             {
@@ -1601,7 +1599,7 @@ namespace CommunicationCentrales2
         private void remiseAPG(long StatutBdg, long Badge, int centrale)
         {
             TrazApb valeur = 0;
-            int typeTPBC;
+            int typeCentrale;
             DataTable dtblcentrales;
             DataSet centrales;
             int RefBadge;
@@ -1619,9 +1617,9 @@ namespace CommunicationCentrales2
 
             if (objMappage.estBadgeExistant(Badge))
             {
-                typeTPBC = objMappage.GetTypeCentraleByCentrale(centrale);
+                typeCentrale = objMappage.GetTypeCentraleByCentrale(centrale);
 
-                centrales = objMappage.GetCentraleForRemiseAPG(centrale, typeTPBC);
+                centrales = objMappage.GetCentraleForRemiseAPG(centrale, typeCentrale);
                 dtblcentrales = centrales.Tables[0];
 
                 // BioVein centrales are addressed by fingerprint index, the others by badge
@@ -2086,7 +2084,7 @@ namespace CommunicationCentrales2
                                             c.CommandeInitialisationLecteur = dsCommandes.Tables[0].Rows[0]["commande"].ToString();
 
                                             // The reader type is that of the matching centrale.
-                                            typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, 22, int.Parse(dsCommandes.Tables[0].Rows[0]["commande"].ToString()), 0);
+                                            typeLecteur = objMappage.GetTypeLecteurCentrale(c.NuméroCentrale, (int)TypeCentrale.C1P2FX, int.Parse(dsCommandes.Tables[0].Rows[0]["commande"].ToString()), 0);
 
                                             // Type lecteur prêt à l'emploi avec commandes
                                             if (typeLecteur == 102)
@@ -2139,12 +2137,12 @@ namespace CommunicationCentrales2
                                             // This applies to every centrale. BioVein centrales
                                             // receive the fingerprint index of the badge, the
                                             // others the badge number.
-                                            c.argumentRazAPB = objMappage.ExistantIndexEmpreinte(long.Parse((dsCommandes.Tables[0].Rows[0]["Commande"].ToString())));
+                                            c.argumentRazAPB = objMappage.ExistantIndexEmpreinte(long.Parse(dsCommandes.Tables[0].Rows[0]["Commande"].ToString()));
                                             c.RazAPBBadge = true;
                                         }
                                         else
                                         {
-                                            c.argumentRazAPB = long.Parse((dsCommandes.Tables[0].Rows[0]["Commande"].ToString()));
+                                            c.argumentRazAPB = long.Parse(dsCommandes.Tables[0].Rows[0]["Commande"].ToString());
                                             c.RazAPBBadge = true;
                                         }
                                     }
@@ -2253,7 +2251,7 @@ namespace CommunicationCentrales2
                                         if (c.NuméroCentrale == (int)dsCommandes.Tables[0].Rows[0]["Centrale"])
                                         {
                                             int numCommande = int.Parse(dsCommandes.Tables[0].Rows[0]["Commande"].ToString());
-                                            int typeL = objMappage.GetNuméroSérieFromLecteur(numCommande);
+                                            int numéroSérie = objMappage.GetNuméroSérieFromLecteur(numCommande);
                                             int n = 0;
                                             // The reader's type is read at the reader's position on its panel, among the
                                             // panel's readers awaiting an upgrade (64: a C4 from version 64 keeps its
@@ -2268,27 +2266,27 @@ namespace CommunicationCentrales2
                                             switch (typeLecteur)
                                             {
                                                 case (int)TypeLecteur.CR_QE:
-                                                    n = typeL;
+                                                    n = numéroSérie;
                                                     break;
 
                                                 case (int)TypeLecteur.CR_02:
-                                                    n = typeL + 1048576;
+                                                    n = numéroSérie + 1048576;
                                                     break;
 
                                                 case (int)TypeLecteur.CY_01:
-                                                    n = typeL + 2097152;
+                                                    n = numéroSérie + 2097152;
                                                     break;
 
                                                 case (int)TypeLecteur.MC_01:
-                                                    n = typeL + 3145728;
+                                                    n = numéroSérie + 3145728;
                                                     break;
 
                                                 case (int)TypeLecteur.MC_02:
-                                                    n = typeL + 4194304;
+                                                    n = numéroSérie + 4194304;
                                                     break;
 
                                                 case (int)TypeLecteur.CBM600Proximity:
-                                                    n = typeL + 6291456;
+                                                    n = numéroSérie + 6291456;
                                                     break;
 
                                                 case (int)TypeLecteur.CYT_02:
